@@ -1,0 +1,11 @@
+namespace Weave.Controls;
+
+public struct EditorRequest
+{
+    public EditorRequest(BindableProperties properties)
+    {
+        Properties = properties;
+    }
+
+    public BindableProperties Properties { get; }
+}

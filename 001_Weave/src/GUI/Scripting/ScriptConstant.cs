@@ -1,0 +1,10 @@
+namespace Weave.Scripting;
+
+public class ScriptConstantAttribute : ScriptParameterAttribute
+{
+
+}
+public class ScriptVariableAttribute : ScriptParameterAttribute
+{
+
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Weave.Scripting;
+
+public class CompileException : Exception
+{
+    public CompileException() : base("Unable to compile script!")
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Text.RegularExpressions;
+
+namespace Weave.Markdown.Avalonia;
+
+public class AlertBlock
+{
+	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("alert");
+}

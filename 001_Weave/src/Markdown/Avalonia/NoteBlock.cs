@@ -1,0 +1,8 @@
+using System.Text.RegularExpressions;
+
+namespace Weave.Markdown.Avalonia;
+
+public class NoteBlock
+{
+	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("note");
+}

@@ -1,0 +1,9 @@
+using System.Text.RegularExpressions;
+
+namespace Weave.Markdown.Avalonia;
+
+public class SlideBlock
+{
+	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("slide");
+		
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Weave.Views
+{
+    public partial class PreferencesView : UserControl
+    {
+        public PreferencesView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,394 @@
+using Weave.Utils;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Weave.Controls;
+using Weave.Services;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Collections.Concurrent;
+using Avalonia.Platform.Storage;
+using Weave.Markdown.Avalonia;
+
+namespace Weave.Models
+{
+    public partial class MarkdownDocument : BaseDocument
+    {
+        public BindableText Document { get; } = new();
+        [ObservableProperty] private bool _isSelected;
+        [ObservableProperty] private string? _scrollAnchorId;
+
+        private Dictionary<string, string> _slidecache = [];
+
+        public MarkdownDocument()
+        {
+            Document.PropertyChanged += (sender, args) =>
+            {
+                switch (args.PropertyName)
+                {
+                    case nameof(BindableText.Text):
+                        IsChanged = true;
+                        break;
+                }
+            };
+        }
+
+        protected override async Task DoLoadAsync(StreamReader reader)
+        {
+            await Document.LoadAsync(reader);
+            ScrollAnchorId = null; // new content, clear
+            IsChanged = false;
+        }
+
+        protected override async Task DoSaveAsync(StreamWriter writer)
+        {
+            await Document.SaveAsync(writer);
+            IsChanged = false;
+        }
+
+        public string GetMarkdown() => Document.Text;
+
+        public void SetMarkdown(string markdown) => Document.Set(markdown);
+
+        // Variables code
+
+        public object? GetVariable(Type t, string name)
+        {
+            var mi = GetType().GetMethods().FirstOrDefault(x => Equals(x.Name, "GetVariable") && x.IsGenericMethod)?.MakeGenericMethod(t);
+            return mi?.Invoke(this, [name]);
+        }
+
+        public string[] GetVariables()
+        {
+            return VariableLink.Regex.Matches(Document.Text).Select(x => x.Groups["name"].Value).ToArray();
+        }
+
+        public event EventHandler? Changed;
+
+        private readonly string HeadingChar = "#";
+        private readonly string QuoteChar = ">";
+        private readonly string ListStarChar = "*";
+        private readonly string ListDashChar = "-";
+
+        public async Task<string> Compile(CompileOptions options = default)
+        {
+            var s = Document.Text;
+
+            if (options.IncludePreviewAnchors)
+            {
+                s = MarkdownPreviewAnchors.AddSourceLineMarkers(s);
+            }
+
+            if (ViewModel.Session.IncludeLinkedContent || options.InlineImages)
+            {
+                s = await MarkdownUtils.ReplaceMarkdownLinksWithFileContents(ViewModel, s, Path.GetDirectoryName(FullFileName), recursive: false, options.InlineImages, 
+                    ViewModel.Session.IncludeLinkedContent);
+            }
+
+            if (!ViewModel.Session.IncludeText)
+            {
+                var blocks = RegexDefinitions.BlockRegex("").Matches(s);
+                s = string.Join("\n", blocks.Cast<Match>().Select(m => m.Value));
+            }
+
+            s = await RegexUtils.ReplaceAsync(Controls.FormulaLink.Regex, s, 
+                async m =>
+                {
+                    var value = "";
+                    var link = new FormulaLink().Init(m);
+                    var name = m.Groups["name"].Value;
+                    var formula = ViewModel.GetFormula(name);
+                    if (formula is not null)
+                    {
+                        value = await formula.ExecuteAsync(ViewModel, this, formula, link);
+                    }
+                    return value;
+                });
+
+            s = VariableLink.Regex.Replace(s, m =>
+            {
+                var link = new VariableLink().Init(m);
+                return link.Display();
+            });
+
+            s = WordCountLink.Regex.Replace(s, "");
+
+            if (!ViewModel.Session.AlertsVisible)
+            {
+                s = AlertBlock.Regex.Replace(s, "");
+            }
+
+            if (!ViewModel.Session.NotesVisible)
+            {
+                s = NoteBlock.Regex.Replace(s, "");
+            }
+
+            var f = await DialogHelper.GetBookmarkFolderAsync(ViewModel, ViewModel.Settings.Presentations?.Bookmark);
+            if (!ViewModel.Session.SlidesVisible || f == null)
+            {
+                s = SlideBlock.Regex.Replace(s, "");
+            }
+            else
+            {
+                if (options.RenderSlides)
+                {
+                    // remove slides that don't exist any more
+                    var slides = new List<string>();
+
+                    var f2 = await f.GetItemsAsync().FirstOrDefaultAsync(x => x.Name.Equals($"{ViewModel.Session.PresentationTemplate}.txt", StringComparison.OrdinalIgnoreCase));
+                    if (f2 is IStorageFile f3)
+                    {
+                        await using var stream = await f3.OpenReadAsync();
+                        using var reader = new StreamReader(stream);
+                        var content = reader.ReadToEnd();
+
+                        var pageWidth = ViewModel.Session.PreviewWidth.Value - 30; // compensate for padding and vertical scroll bar
+
+                        if (!string.IsNullOrWhiteSpace(content) && pageWidth >= 1)
+                        {
+                            var renderers = new List<Task<(string, string)>>();
+
+                            var presentation = new PowerpointGen.PresentationTemplate {ViewModel = ViewModel};
+                            presentation.Text.Text = content;
+                            presentation.Check();
+
+                            var renderer = new SlideRenderer(ViewModel, presentation, pageWidth);
+
+                            s = SlideBlock.Regex.Replace(s, m =>
+                            {
+                                var orig = m.Groups[0].Value;
+                                var g = Guid.NewGuid().ToString();
+
+                                renderers.Add(Task.Run(async () =>
+                                {
+                                    if (_slidecache.TryGetValue(orig, out var preview))
+                                    {
+                                        slides.Add(orig);
+                                        return (g, preview);
+                                    }
+
+                                    var previews = await renderer.RenderToDataUri(orig);
+                                    var s = string.Join("\n  \n", previews.Select(x => $"![image]({x})"));
+                                    (string, string) tuple = (g, $"::: slide\n{s}\n:::\n  \n");
+                                    _slidecache[orig] = tuple.Item2;
+                                    slides.Add(orig);
+                                    return tuple;
+                                }));
+
+                                return g;
+                            });
+
+                            Task.WaitAll(renderers);
+                            foreach (var task in renderers)
+                            {
+                                s = s.Replace(task.Result.Item1, task.Result.Item2);
+                            }
+                        }
+                    }
+
+                    foreach (var x in _slidecache.Keys.Where(x => x != null && !slides.Contains(x)).ToArray()) // remove slides that don't exist anymore
+                    {
+                        try
+                        {
+                            _slidecache.Remove(x);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e);
+                        }
+                    }
+                }
+            }
+
+            s = ScriptureUtils.ReplaceScripture(s, Path.Combine(ViewModel.Settings.Translations?.Path ?? "", Path.ChangeExtension(ViewModel.Session.Translation, "xml")), true);
+
+            if (ViewModel.Session.ImplicitLineBreaks)
+            {
+                s = Regex.Replace(s, @"[ \t]*\n", "  \n");
+            }
+
+            return s;
+        }
+
+        private void TransformLines(Func<string, string> transform, bool skipBlankLines)
+        {
+            var pos = Document.Caret;
+            var start = Math.Clamp(Document.Selection.Length > 0 ? Document.Selection.Start : pos, 0, Document.Text.Length);
+            var end = Math.Clamp(start + Document.Selection.Length, start, Document.Text.Length);
+
+            var startLine = Document.GetLineFromCaret(Document.Text, start);
+            var endLine = Document.GetLineFromCaret(Document.Text, end);
+
+            var startBounds = Document.GetLineBounds(Document.Text, startLine);
+            var endBounds = Document.GetLineBounds(Document.Text, endLine);
+
+            // get new lines from transformed lines
+            var lines = new List<string>();
+            for (int i = startLine; i <= endLine; ++i)
+            {
+                var bounds = Document.GetLineBounds(Document.Text, i);
+                var line = Document.Text.Substring(bounds.start, bounds.end - bounds.start);
+                if (skipBlankLines && string.IsNullOrWhiteSpace(line))
+                {
+                    lines.Add(line);
+                    continue;
+                }
+                lines.Add(transform(line));
+            }
+
+            // replace selected region with transformed lines
+            var newText = string.Join("\n", lines);
+            Document.Set(text: newText);
+        }
+
+        private string PrefixLine(string text, string prefix, int level)
+        {
+            // remove other prefixes as was done before
+            text = Regex.Replace(text, @"^[#>*-]*\s+", "").TrimStart();
+            if (level <= 0) return text;
+            var s = string.Join("", Enumerable.Repeat(prefix, level));
+            s += ' ';
+            return s + text;
+        }
+
+        [RelayCommand]
+        private void Heading1() => TransformLines(x => PrefixLine(x, HeadingChar, 1), true);
+
+        [RelayCommand]
+        private void Heading2() => TransformLines(x => PrefixLine(x, HeadingChar, 2), true);
+
+        [RelayCommand]
+        private void Heading3() => TransformLines(x => PrefixLine(x, HeadingChar, 3), true);
+
+        [RelayCommand]
+        private void Heading4() => TransformLines(x => PrefixLine(x, HeadingChar, 4), true);
+
+        [RelayCommand]
+        private void Heading5() => TransformLines(x => PrefixLine(x, HeadingChar, 5), true);
+
+        [RelayCommand]
+        private void Heading6() => TransformLines(x => PrefixLine(x, HeadingChar, 6), true);
+
+        [RelayCommand]
+        private void NoHeading() => TransformLines(x => PrefixLine(x, HeadingChar, 0), true);
+
+        [RelayCommand]
+        private void Quote() => TransformLines(x => PrefixLine(x, QuoteChar, 1), false);
+
+        [RelayCommand]
+        private void PageBreak() => Document.Set(text: "\n---\n");
+
+        private string WrapText(string text, string wrap)
+        {
+            var wrapped = false;
+
+            while (text.StartsWith(wrap))
+            {
+                text = text.Substring(wrap.Length);
+                wrapped = true;
+            }
+
+            while (text.EndsWith(wrap))
+            {
+                text = text.Substring(0, text.Length - wrap.Length);
+                wrapped = true;
+            }
+
+            if (!wrapped)
+            {
+                text = $"{wrap}{text}{wrap}";
+            }
+
+            return text;
+        }
+
+        [RelayCommand]
+        private void Bold() => Document.Set(text: WrapText(Document.SelectedText, "**"));
+
+        [RelayCommand]
+        private void Italic() => Document.Set(text: WrapText(Document.SelectedText, "*"));
+
+        [RelayCommand]
+        private void Underline() => Document.Set(text: WrapText(Document.SelectedText, "__"));
+
+        [RelayCommand]
+        private void StrikeThrough() => Document.Set(text: WrapText(Document.SelectedText, "~~"));
+
+        [RelayCommand]
+        private Task NoList()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task UnorderedList()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task NumericList()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task AlphabeticList()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task RomanList()
+        {
+            return Task.CompletedTask;
+        }
+
+        private string Blockify(string text, string tag)
+        {
+            return $"\n::: {tag}\n{text}\n:::\n";
+        }
+
+        [RelayCommand]
+        private void InsertNote() => Document.Set(text: Blockify(Document.SelectedText, "note"));
+
+        [RelayCommand]
+        private void InsertAlert() => Document.Set(text: Blockify(Document.SelectedText, "alert"));
+
+        [RelayCommand]
+        private void InsertSlide() => Document.Set(text: Blockify(Document.SelectedText, "slide"));
+
+        [RelayCommand]
+        private Task ExpandAll()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task CollapseAll()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task ExpandBlocks()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task CollapseBlocks()
+        {
+            return Task.CompletedTask;
+        }
+
+        [RelayCommand]
+        private Task InsertFootnote()
+        {
+            return Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Weave.Behaviours;
+
+public enum SquareAnchor
+{
+    Height = 0,
+    Width = 1,
+}

@@ -1,0 +1,3 @@
+namespace Weave.Controls.BindableEditor.Diff;
+
+public enum DiffLineKind { Unchanged, Inserted, Deleted, Modified, Imaginary }

@@ -1,0 +1,4 @@
+public enum AssetKind
+{
+    Image = 0,
+}

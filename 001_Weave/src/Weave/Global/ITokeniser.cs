@@ -1,0 +1,6 @@
+using Weave.Controls;
+
+public interface ITokeniser
+{
+    void InsertToken(Link link);
+}

@@ -1,0 +1,7 @@
+namespace Weave.Scripting;
+
+public enum ScriptParameterKind
+{
+    Constant = 0,
+    Variable = 1,
+}

@@ -1,0 +1,326 @@
+#pragma warning disable CA1416 // Validate platform compatibility
+
+using Avalonia.Controls;
+using Avalonia.HtmlRenderer;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using HtmlAgilityPack;
+using MailChimp.Net.Models;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.Scripting;
+using Svg.Skia;
+using Weave;
+using Weave.AI;
+using Weave.ChatTools;
+using Weave.Controls;
+using Weave.Models;
+using Weave.Models.Kindle;
+using Weave.Properties;
+using Weave.Scripting;
+using Weave.ViewModels;
+using Weave.Views;
+using WeCantSpell.Hunspell;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Web;
+using System.Text.Encodings.Web;
+using Avalonia.Styling;
+using Weave.Models.Exports;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Processing;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using UICompiler;
+using Avalonia.Controls.ApplicationLifetimes;
+using System.Xml.Linq;
+using Avalonia.Media;
+using SixLabors.Fonts;
+using SixLabors.ImageSharp.Drawing.Processing;
+
+namespace Weave.ViewModels
+{
+	public partial class MainViewModel : ViewModelBase, IDisposable
+	{
+		[ObservableProperty]
+		private ObservableCollection<MarkdownBlock> _blocks = new ObservableCollection<MarkdownBlock>();
+
+		[ObservableProperty]
+		private ObservableCollection<Weave.Models.Script> _scripts = new ObservableCollection<Weave.Models.Script>();
+
+		[ObservableProperty]
+		private ObservableCollection<IPublishingProfile> _exports = new ObservableCollection<IPublishingProfile>();
+
+		[ObservableProperty]
+		private ObservableCollection<MarkdownDocument> _documents = new ObservableCollection<MarkdownDocument>();
+
+		[ObservableProperty]
+		private ChatViewModel _chat = new ChatViewModel();
+
+		[ObservableProperty]
+		private ObservableCollection<ChatTemplate> _chatTemplates = new ObservableCollection<ChatTemplate>();
+
+		[ObservableProperty]
+		private Action _onDocumentSelected;
+
+		[ObservableProperty]
+		private int _currentWordCount;
+
+		[ObservableProperty]
+		private ObservableCollection<DocumentNode> _outlineRoot = new ObservableCollection<DocumentNode>();
+
+		[ObservableProperty]
+		private MarkdownDocument _selectedDocument;
+
+		[ObservableProperty]
+		private string _preview;
+
+		[ObservableProperty]
+		private string _css;
+
+		private const int AttachmentReadByteLimit = 262144;
+
+		private Dictionary<string, string[]> _imagecache = new Dictionary<string, string[]>();
+
+		private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+		private bool _updatingOutlineFromEditor;
+		private bool _updatingEditorFromOutline;
+
+		[ObservableProperty]
+		private DocumentNode _selectedOutlineNode;
+
+		[ObservableProperty]
+		private int _editorTopVisibleLine;
+
+		private DateTime _updateDue = DateTime.MaxValue;
+		private readonly Task _updateTask;
+
+		public MainViewModel()
+		{
+			RegisterLlmTools();
+
+			_updateTask = Task.Run(async () =>
+			{
+				while (!_cts.Token.IsCancellationRequested)
+				{
+					try
+					{
+						if (DateTime.Now > _updateDue)
+						{
+							_updateDue = DateTime.MaxValue;
+							await UpdateAll();
+						}
+						await Task.Delay(100, _cts.Token);
+					}
+					catch (OperationCanceledException)
+					{
+						// do nothing - semantically this is the cancellation
+					}
+					catch (Exception ex)
+					{
+						Logger.Send(ex);
+						throw;
+					}
+				}
+			}, _cts.Token);
+		}
+
+		private async Task UpdateAll()
+		{
+			var before = DateTime.Now;
+
+			var plain = SelectedDocument != null ? await SelectedDocument.Compile(new CompileOptions(embedImages: true)) : "";
+
+			var markdown = SelectedDocument?.GetMarkdown() ?? "";
+
+			var preview = Session.PreviewVisible && SelectedDocument != null
+				? await SelectedDocument.Compile(new CompileOptions(true, true, true))
+				: plain;
+
+			ObservableCollection<DocumentNode>? newOutline = null;
+			if (Session.OutlineVisible)
+			{
+				newOutline = Session.IncludeLinkedContent && SelectedDocument != null
+					? await MarkdownOutlineBuilder.BuildOutlineAsync(
+						this,
+						markdown,
+						Path.GetDirectoryName(SelectedDocument.FullFileName),
+						Session.OutlineLevel
+					)
+					: MarkdownOutlineBuilder.BuildOutline(markdown, Session.OutlineLevel);
+			}
+
+
+			var afterProcess = DateTime.Now - before;
+
+			Dispatcher.UIThread.Post(() =>
+			{
+				if (newOutline != null)
+				{
+					OutlineRoot = newOutline;
+				}
+				var after = DateTime.Now - before - afterProcess;
+				if (Session.PreviewVisible) Preview = preview;
+				var afterRenderPreview = DateTime.Now - before - (afterProcess + after);
+
+				CurrentWordCount = MarkdownOutlineBuilder.CountTotalWords(plain, Session.OutlineLevel);
+
+				var afterRenderOutline = DateTime.Now - before - (afterProcess + after + afterRenderPreview);
+			});
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (!_disposed)
+			{
+				_disposed = true;
+				if (disposing)
+				{
+					_cts.Cancel();
+					try
+					{
+						_updateTask.Wait();
+					}
+					catch (AggregateException e)
+					when (e.InnerException is OperationCanceledException)
+					{
+						// do nothing - semantically this is the cancellation
+					}
+					catch (Exception ex)
+					{
+						Logger.Send(ex);
+						throw;
+					}
+				}
+			}
+		}
+		~MainViewModel()
+		{
+			Dispose(disposing: false);
+		}
+		bool _disposed = false;
+
+		public void Dispose()
+		{
+			Dispose(disposing: true);
+
+			GC.SuppressFinalize(this);
+		}
+
+
+		private IStorageFolder _lastFolder;
+
+		[ObservableProperty]
+		private Func<Control, ViewModelBase, string, bool, Task>? _openWindowAsync;
+
+
+		public async Task UpdateSession(MarkdownDocument value)
+		{
+			if (_loadingSession) return;
+
+
+			if (value?.File != null)
+			{
+				var recent = Session.Recents.FirstOrDefault(x => (Equals(x.FullPath, value.FullFileName)));
+				if (recent != null)
+				{
+					Session.Recents.Remove(recent);
+				}
+
+				Session.Recents.Insert(0, new RecentFile { LastAccessTime = DateTime.Now, FullPath = value.FullFileName });
+			}
+
+			Session.OpenFiles.Clear();
+			foreach (var doc in Documents.Where(x => x.File != null))
+			{
+				Session.OpenFiles.Add(doc.FullFileName);
+			}
+
+			await Session.SaveAsync(this);
+		}
+
+		private void DocumentsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+		{
+			if (e.Action == NotifyCollectionChangedAction.Add &&
+				e.NewItems?.Count > 0 &&
+				SelectedDocument == null)
+			{
+				SelectedDocument = e.NewItems[e.NewItems.Count - 1] as MarkdownDocument;
+			}
+
+			if (e.Action == NotifyCollectionChangedAction.Remove &&
+				e.OldItems?.Count > 0 &&
+				e.OldItems.Contains(SelectedDocument))
+			{
+				SelectedDocument = Documents.Count > 0
+					? Documents[Math.Min(e.OldStartingIndex, Documents.Count - 1)]
+					: null;
+			}
+		}
+
+		private void SelectedDocumentTextChanged(object? sender, EventArgs e)
+		{
+			_updateDue = DateTime.Now.AddSeconds(1);
+		}
+
+		bool _loadingSession;
+
+		[RelayCommand]
+		private void SelectDocument(MarkdownDocument value)
+		{
+			SelectedDocument = value;
+		}
+
+		private void LogSelectedOutlineNode(DocumentNode? node)
+		{
+			var source = _updatingOutlineFromEditor ? "editor scroll"
+				: _updatingEditorFromOutline ? "outline selection"
+				: "tree selection";
+			if (node == null)
+			{
+				Console.WriteLine($"DocumentOutline selected node cleared ({source})");
+				return;
+			}
+
+			Console.WriteLine($"DocumentOutline selected node ({source}): line {node.LineNumber}, level {node.Level}, header \"{node.Name}\"");
+		}
+
+		private static DocumentNode? FindOutlineNodeForLine(IEnumerable<DocumentNode> nodes, int lineNumber)
+		{
+			DocumentNode? match = null;
+			foreach (var node in FlattenOutline(nodes))
+			{
+				if (node.LineNumber <= 0 || node.LineNumber > lineNumber)
+					continue;
+
+				if (match == null || node.LineNumber >= match.LineNumber)
+				{
+					match = node;
+				}
+			}
+
+			return match;
+		}
+
+		private static IEnumerable<DocumentNode> FlattenOutline(IEnumerable<DocumentNode> nodes)
+		{
+			foreach (var node in nodes)
+			{
+				yield return node;
+				foreach (var child in FlattenOutline(node.Children))
+				{
+					yield return child;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Weave.ViewModels;
+
+namespace Weave.Views;
+
+public partial class ProfileEditorView : UserControl
+{
+    public ProfileEditorView()
+    {
+        InitializeComponent();
+    }
+}

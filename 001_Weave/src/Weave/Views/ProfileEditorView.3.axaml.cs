@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
+
+namespace Weave.Views;
+
+public partial class ProfileEditorView : UserControl
+{
+    public ProfileEditorView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,28 @@
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Weave.ViewModels;
+
+namespace Weave.Views;
+
+public partial class ProfileEditorView : UserControl
+{
+    public ProfileEditorView()
+    {
+        InitializeComponent();
+    }
+    
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+
+        if (DataContext is ProfileEditorViewModel vm)
+        {
+            Task.WaitAll(
+            [
+                Task.Run(vm.CheckTranslations),
+                Task.Run(vm.CheckPresentations)
+            ]);
+        }
+    }
+}

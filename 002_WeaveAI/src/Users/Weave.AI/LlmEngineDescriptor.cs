@@ -1,0 +1,9 @@
+using System;
+using System.Text.Json;
+
+namespace Weave.AI;
+
+public sealed record LlmEngineDescriptor(string Name, Func<ILlmEngine> Factory)
+{
+    public override string ToString() => Name;
+}
