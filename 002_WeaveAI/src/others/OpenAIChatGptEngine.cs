@@ -334,8 +334,10 @@ namespace Weave.AI
                 // after each call.
                 foreach (CompletedFunctionCall call in completedCalls)
                 {
-                    var toolCall = new ChatToolCall(call.CallId, call.Name, EngineHelpers.ParseArgs(call.Arguments));
-                    toolCall.DisplayFormatter = toolMap.TryGetValue(call.Name, out var tool) ? tool.Display : null;
+                    var toolCall = new ChatToolCall(call.CallId, call.Name, EngineHelpers.ParseArgs(call.Arguments))
+                    {
+                        DisplayFormatter = toolMap.TryGetValue(call.Name, out var tool) ? tool.Display : null
+                    };
 
                     yield return toolCall;
 

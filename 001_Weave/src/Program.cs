@@ -1,0 +1,9 @@
+namespace Weave;
+
+internal static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+    }
+}
