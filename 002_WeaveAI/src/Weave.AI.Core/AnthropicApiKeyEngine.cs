@@ -39,6 +39,7 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 	private readonly HttpClient _http;
 	private readonly bool _ownsHttp;
 	private readonly int _maxTokens;
+	private readonly Func<HttpRequestMessage, CancellationToken, Task>? _authorize;
 
 	public string DisplayName => "Anthropic Claude (API Key)";
 	public string Model { get; set; }
@@ -58,6 +59,12 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 		_ownsHttp = http is null;
 		_maxTokens = maxTokens;
 		Model = model;
+	}
+
+	internal AnthropicApiKeyEngine(Func<HttpRequestMessage, CancellationToken, Task> authorize, string model, string apiBaseUrl, HttpClient? http)
+		: this("oauth", model, apiBaseUrl, DefaultMaxTokens, http)
+	{
+		_authorize = authorize;
 	}
 
 	public void Dispose()
@@ -234,7 +241,10 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 			Content = new StringContent(request.ToJsonString(), Encoding.UTF8, "application/json")
 		};
 		using var _ = requestMessage;
-		requestMessage.Headers.TryAddWithoutValidation("x-api-key", _apiKey);
+		if (_authorize is null)
+			requestMessage.Headers.TryAddWithoutValidation("x-api-key", _apiKey);
+		else
+			await _authorize(requestMessage, ct).ConfigureAwait(false);
 		requestMessage.Headers.TryAddWithoutValidation("anthropic-version", AnthropicVersion);
 		requestMessage.Headers.TryAddWithoutValidation("Accept", "text/event-stream");
 
