@@ -46,7 +46,6 @@ using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Options;
 using Microsoft.CodeAnalysis.Recommendations;
-using MsBox.Avalonia;
 using TextMateSharp.Registry;
 using AvaloniaEdit.TextMate;
 using RegistryOptions = TextMateSharp.Grammars.RegistryOptions;
@@ -536,7 +535,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     }
 
     public static readonly StyledProperty<string> DictionaryPathProperty = 
-        AvaloniaProperty.Register<AvaloniaEditMvvm, string>(nameof(DictionaryPath), defaultBindingMode: BindingMode.OneWay);
+        AvaloniaProperty.Register<BindableTextEditor, string>(nameof(DictionaryPath), defaultBindingMode: BindingMode.OneWay);
     
     private SpellEngine? _engine;
     private static SpellColorizer? _colorizer;
@@ -698,7 +697,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     }
 
     public static readonly StyledProperty<string> GrammarProperty =
-        AvaloniaProperty.Register<AvaloniaEditMvvm, string?>(nameof(Grammar), defaultBindingMode: BindingMode.OneWay);
+        AvaloniaProperty.Register<BindableTextEditor, string?>(nameof(Grammar), defaultBindingMode: BindingMode.OneWay);
 
     private RegistryOptions _registryOptions ;
     private TextMate.Installation _textMateInstallation ;
@@ -715,7 +714,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
         _textMateInstallation=Editor.InstallTextMate(_registryOptions);
     }
 
-    private bool IsCSharpMode => string.Equals(Grammar, ".cs", StringComparison.OrdinalIgnoreCase);
+    internal bool IsCSharpMode => string.Equals(Grammar, ".cs", StringComparison.OrdinalIgnoreCase);
     private AvaloniaEdit.TextEditor Editor { get; }
 
     private void OnGrammarChanged(PropertyChangedArgs<string?> args)
@@ -1347,7 +1346,6 @@ public partial class BindableTextEditor : UserControl, IDisposable
     private void SetupLinkHandlers()
     {
         LinkHandlers = [];
-        LinkHandlers.CollectionChanged += LinkHandlers_CollectionChanged; 
     }
     
     #region LinkHandlers
@@ -1422,6 +1420,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
     static BindableTextEditor()
     {
+        LinkHandlersProperty.Changed.AddClassHandler<BindableTextEditor>((x, e) => x.OnLinkHandlersChanged(e));
         DocumentProperty.Changed.AddClassHandler<BindableTextEditor, BindableText>((x, e) =>
             x.OnDocumentChanged(new PropertyChangedArgs<BindableText>(e)));
         SpellingActiveProperty.Changed.AddClassHandler<BindableTextEditor, bool>((x, e) =>
@@ -1471,6 +1470,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
             // Focus stability: push selection/caret, don’t rebuild text
             Push(Document, BindableProperties.Selection | BindableProperties.Caret);
             UpdateScrollAnchorFromTopVisibleLine();
+            _updateFoldsRequired = DateTime.Now;
 
             // Force a repaint after the text changes.
             Dispatcher.UIThread.Post(async () =>

@@ -157,6 +157,8 @@ public class LiveTokenizer : LinkTokenizer, IBaseLinkHandler
 
     protected override void TokeniseAroundChange(DocumentChangeEventArgs e)
     {
+        if (_owner?.IsCSharpMode == true)
+            return;
         using (_owner?.BeginTokenizerUpdate())
         {
             base.TokeniseAroundChange(e);

@@ -114,7 +114,7 @@ public sealed class LinkTokenStore : IDisposable
             _document.Insert(offset, tokenChar.ToString());
 
             TextAnchor anchor = _document.CreateAnchor(offset);
-            anchor.MovementType = AnchorMovementType.BeforeInsertion;
+            anchor.MovementType = AnchorMovementType.AfterInsertion;
 
             _byToken[tokenChar]   = new Entry(anchor, link);
             _byAnchor[anchor]     = tokenChar;
@@ -280,6 +280,9 @@ public sealed class LinkTokenStore : IDisposable
             {
                 int extra = sentinelLen - 1;
                 
+                if (remaining <= tok)
+                    break;
+
                 if (remaining <= tok + extra)
                     return tok;
                 

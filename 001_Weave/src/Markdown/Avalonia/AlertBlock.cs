@@ -4,5 +4,5 @@ namespace Weave.Markdown.Avalonia;
 
 public class AlertBlock
 {
-	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("alert");
+	public static Regex Regex = Weave.RegexDefinitions.BlockRegex("alert");
 }

@@ -4,5 +4,5 @@ namespace Weave.Markdown.Avalonia;
 
 public class NoteBlock
 {
-	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("note");
+	public static Regex Regex = Weave.RegexDefinitions.BlockRegex("note");
 }

@@ -4,6 +4,6 @@ namespace Weave.Markdown.Avalonia;
 
 public class SlideBlock
 {
-	public static Regex Regex = Weave.Markdown.RegexDefinitions.BlockRegex("slide");
+	public static Regex Regex = Weave.RegexDefinitions.BlockRegex("slide");
 		
 }

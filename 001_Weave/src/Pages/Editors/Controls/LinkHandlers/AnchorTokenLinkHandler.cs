@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Weave.ViewModels.Buildables;
 
 namespace Weave.Controls;
 
@@ -11,15 +10,17 @@ public class AnchorLink : Link
 
     public string? Label { get; set; }
     public string? Anchor { get; set; }
+    public bool Inline { get; set; }
 
     public override string Display() => Label!;
 
-    public override string AsMarkdown() => $"[{Label}](#{Anchor})";
+    public override string AsMarkdown() => $"{(Inline ? "!" : "")}[{Label}](#{Anchor})";
 
     public override AnchorLink Init(Match match)
     {
         Label = match.Groups["label"].Value;
         Anchor = match.Groups["inner"].Value;
+        Inline = match.Groups["bang"].Success;
         return this;
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Weave.ViewModels.Buildables;
 
 namespace Weave.Controls;
 

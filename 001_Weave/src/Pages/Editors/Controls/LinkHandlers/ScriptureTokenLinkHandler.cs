@@ -1,7 +1,6 @@
 using DocumentFormat.OpenXml.Bibliography;
 using System;
 using System.Text.RegularExpressions;
-using Weave.ViewModels.Buildables;
 
 namespace Weave.Controls;
 

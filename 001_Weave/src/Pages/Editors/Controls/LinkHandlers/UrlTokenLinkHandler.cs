@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Weave.ViewModels.Buildables;
 
 namespace Weave.Controls;
 
@@ -16,15 +15,23 @@ public class UrlLink : Link
 
     public string? Label { get; set; }
     public string? Url { get; set; }
+    public bool Inline { get; set; }
 
     public override string Display() => Label!;
 
-    public override string AsMarkdown() => $"[{Label}]({Url})";
+    public override string AsMarkdown() => $"{(Inline ? "!" : "")}[{Label}]({Url})";
 
     public override UrlLink Init(Match match)
     {
         Label = match.Groups["label"].Value;
         Url = match.Groups["inner"].Value;
+        Inline = match.Groups["bang"].Success;
         return this;
     }
+}
+
+public class UrlTokenLinkHandler : LinkTokenHandler<UrlLink, UrlTokenLinkHandler,
+    LinkTokenGenerator<UrlLink>, LinkClickArguments<UrlLink>, LinkPreviewArguments<UrlLink>>
+{
+    public override Regex Regex => UrlLink.Regex;
 }
