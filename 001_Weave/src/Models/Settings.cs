@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
+using Weave.Services;
 
 namespace Weave.Models;
 
@@ -77,6 +79,17 @@ public partial class Settings : ObservableObject
 		if (File.Exists(settingsFile)) {
 			string json = await File.ReadAllTextAsync(settingsFile);
 			Deserialize(json);
+		}
+
+		var provider = DialogManager.GetTopLevelForContext(context)?.StorageProvider;
+		string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
+		foreach (var property in GetType().GetProperties().Where(x => x.PropertyType == typeof(BookmarkFolder))) {
+			if (property.GetValue(this) is BookmarkFolder { Bookmark.Length: > 0 })
+				continue;
+			string path = Path.Combine(documents, "Weave", property.Name);
+			Directory.CreateDirectory(path);
+			var folder = provider == null ? null : await provider.TryGetFolderFromPathAsync(path);
+			property.SetValue(this, new BookmarkFolder(folder == null ? "" : await folder.SaveBookmarkAsync() ?? "", path));
 		}
 	}
 

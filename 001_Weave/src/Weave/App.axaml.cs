@@ -1,3 +1,4 @@
+using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Avalonia;
@@ -38,6 +39,20 @@ public partial class App : Application
     static int _storeKitInitialized;
 
     public static IServiceProvider? Services { get; set; }
+
+    public static IServiceProvider CreateServices()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Weave");
+        Directory.CreateDirectory(folder);
+        var store = new AppStoreSubscriptionService();
+        var cache = new SubscriptionCache(Path.Combine(folder, "subscription.json"));
+        var services = new ServiceContainer();
+        services.AddService(typeof(ILogger), new FileLogger(Path.Combine(folder, "weave.log")));
+        services.AddService(typeof(ISubscriptionService), store);
+        services.AddService(typeof(ISubscriptionCache), cache);
+        services.AddService(typeof(ISubscriptionCoordinator), new SubscriptionCoordinator(store, cache));
+        return services;
+    }
 
     public override void OnFrameworkInitializationCompleted()
     {

@@ -64,6 +64,7 @@ namespace Weave.Models
 
                 ["ChatVisible"] = ChatVisible,
                 ["ChatHeight"] = _storedChatHeight.Value,
+                ["ChatOutlineWidth"] = ChatOutlineWidth.Value,
 
                 ["ChatEngineName"] = ChatEngineName,
                 ["ChatModel"] = ChatModel,
@@ -98,6 +99,48 @@ namespace Weave.Models
             };
 
             return JsonConvert.SerializeObject(dict);
+        }
+
+        private void Deserialize(string contents)
+        {
+            var json = JObject.Parse(contents);
+            T Get<T>(string key, T value) =>
+                json.TryGetValue(key, out var token) && token.Type != JTokenType.Null ? token.ToObject<T>()! : value;
+
+            Recents = Get("Recents", Recents);
+            OpenFiles = Get("OpenFiles", OpenFiles);
+
+            OutlineVisible = Get("OutlineVisible", OutlineVisible);
+            _storedOutlineWidth = new GridLength(Get("OutlineWidth", _storedOutlineWidth.Value));
+            OutlineWidth = OutlineVisible ? _storedOutlineWidth : new GridLength(0);
+
+            PreviewVisible = Get("PreviewVisible", PreviewVisible);
+            _storedPreviewWidth = new GridLength(Get("PreviewWidth", _storedPreviewWidth.Value));
+            PreviewWidth = PreviewVisible ? _storedPreviewWidth : new GridLength(0);
+
+            ChatVisible = Get("ChatVisible", ChatVisible);
+            _storedChatHeight = new GridLength(Get("ChatHeight", _storedChatHeight.Value));
+            ChatHeight = ChatVisible ? _storedChatHeight : new GridLength(0);
+            ChatOutlineWidth = new GridLength(Get("ChatOutlineWidth", ChatOutlineWidth.Value));
+
+            ChatEngineName = Get("ChatEngineName", ChatEngineName);
+            ChatModel = Get("ChatModel", ChatModel);
+            ActiveRuleSetName = Get("ActiveRuleSetName", ActiveRuleSetName);
+            OutlineLevel = Get("OutlineLevel", OutlineLevel);
+            CountVisible = Get("CountVisible", CountVisible);
+            TargetVisible = Get("TargetVisible", TargetVisible);
+            PercentageVisible = Get("PercentageVisible", PercentageVisible);
+            IncludeLinkedContent = Get("IncludeLinkedContent", IncludeLinkedContent);
+            IncludeText = Get("IncludeText", IncludeText);
+            ImplicitLineBreaks = Get("ImplicitLineBreaks", ImplicitLineBreaks);
+            NotesVisible = Get("NotesVisible", NotesVisible);
+            AlertsVisible = Get("AlertsVisible", AlertsVisible);
+            SlidesVisible = Get("SlidesVisible", SlidesVisible);
+            SpellingActive = Get("SpellingActive", SpellingActive);
+            ThemeName = Get("Theme", ThemeName);
+            AppTheme = Get("AppTheme", AppTheme);
+            Translation = Get("Translation", Translation);
+            PresentationTemplate = Get("PresentationTemplate", PresentationTemplate);
         }
 
         [ObservableProperty]

@@ -287,7 +287,7 @@ public static class DialogHelper
     public static async Task<IEnumerable<IStorageFile>?> OpenFileDialogAsync(
         this object context,
         string title,
-        bool selectMany,
+        bool allowMultiple,
         IStorageFolder? location,
         params FilePickerFileType[] types)
     {
@@ -303,7 +303,7 @@ public static class DialogHelper
             var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions()
             {
                 SuggestedStartLocation = location,
-                AllowMultiple = selectMany,
+                AllowMultiple = allowMultiple,
                 FileTypeFilter = types,
                 Title = title
             });
@@ -560,7 +560,8 @@ public static class DialogHelper
         this object? context,
         ViewModelBase viewModel,
         string title,
-        bool sizetofit)
+        bool sizetofit = false,
+        bool showFooter = true)
     {
         var result = false;
         var topLevel = DialogManager.GetTopLevelForContext(context) as Window;

@@ -28,7 +28,7 @@ public static class MarkdownOutlineBuilder
     /// <returns></returns>
     public static ObservableCollection<DocumentNode> BuildOutline(string markdown, int level)
     {
-        var doc = Markdown.Parse(markdown, _pipeline);
+        var doc = Markdig.Markdown.Parse(markdown, _pipeline);
         var roots = new ObservableCollection<DocumentNode>();
         var stack = new Stack<DocumentNode>();
         DocumentNode? currentParent = null;     

@@ -30,3 +30,21 @@ public interface ISubscriptionService
     Task<IReadOnlyList<ActiveEntitlement>> GetActiveEntitlementsAsync(CancellationToken ct = default);
     Task RestorePurchasesAsync(CancellationToken ct = default);
 }
+
+public static class ProductIds
+{
+    public const string Monthly = "com.evtenia.weave.monthly";
+    public const string Yearly = "com.evtenia.weave.yearly";
+    public static readonly IReadOnlyList<string> All = [Monthly, Yearly];
+}
+
+public sealed record SubscriptionProduct(string Id, string Title, string Price);
+
+public sealed record PurchaseResult(bool Success, string? Error = null);
+
+public sealed record ActiveEntitlement(string ProductId, DateTimeOffset? ExpiresAt);
+
+public sealed record SubscriptionSnapshot(IReadOnlyList<ActiveEntitlement> Entitlements, string? LastError = null)
+{
+    public static SubscriptionSnapshot Empty { get; } = new([]);
+}

@@ -307,7 +307,7 @@ public static class ImageUtils
 
             try
             {
-                proc.ProcessSynchronously(ffOptions: new FFOptions { LogLevel = FFMpegCore.Enums.FFMpegLogLevel.Verbose });
+                proc.ProcessSynchronously(ffMpegOptions: new FFOptions { LogLevel = FFMpegCore.Enums.FFMpegLogLevel.Verbose });
                 FFMpeg.Snapshot(outputFile, posterFile, new Size(width, height), TimeSpan.Zero);
                 success = true;
             }
@@ -359,7 +359,7 @@ public static class ImageUtils
     }
 
 
-    public static string ImageFileToBase64Jpeg(Stream stream, int maxWidth, int maxHeight, int jpegQuality = 75)
+    public static string ImageFileToBase64Jpeg(Stream stream, int maxWidth = 1920, int maxHeight = 1080, int jpegQuality = 75)
     {
         using var image = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(stream);
 

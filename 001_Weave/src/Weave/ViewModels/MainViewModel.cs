@@ -138,7 +138,7 @@ namespace Weave.ViewModels
 		{
 			var before = DateTime.Now;
 
-			var plain = SelectedDocument != null ? await SelectedDocument.Compile(new CompileOptions(embedImages: true)) : "";
+			var plain = SelectedDocument != null ? await SelectedDocument.Compile(new CompileOptions(InlineImages: true)) : "";
 
 			var markdown = SelectedDocument?.GetMarkdown() ?? "";
 

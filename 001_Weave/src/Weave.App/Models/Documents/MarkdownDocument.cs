@@ -84,7 +84,7 @@ namespace Weave.Models
 
             if (ViewModel.Session.IncludeLinkedContent || options.InlineImages)
             {
-                s = await MarkdownUtils.ReplaceMarkdownLinksWithFileContents(ViewModel, s, Path.GetDirectoryName(FullFileName), recursive: false, options.InlineImages, 
+                s = await MarkdownUtils.ReplaceMarkdownLinksWithFileContents(ViewModel, s, Path.GetDirectoryName(FullFileName), retainHeader: false, options.InlineImages, 
                     ViewModel.Session.IncludeLinkedContent);
             }
 

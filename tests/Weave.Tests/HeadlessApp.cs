@@ -1,0 +1,23 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(Weave.Tests.HeadlessApp))]
+
+namespace Weave.Tests;
+
+/// <summary>The headless Avalonia application of the view tests; the user's folders point into a temp folder.</summary>
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    [ModuleInitializer]
+    internal static void UseTempUserFolders()
+    {
+        var config = Directory.CreateTempSubdirectory("weave-tests-config-").FullName;
+        File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), $"XDG_DOCUMENTS_DIR=\"{config}/Documents\"\n");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(config, recursive: true);
+    }
+}

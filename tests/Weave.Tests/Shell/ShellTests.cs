@@ -1,0 +1,73 @@
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Headless.XUnit;
+using Avalonia.Platform.Storage;
+using Weave.Models;
+using Weave.Services;
+using Weave.Subscription;
+
+namespace Weave.Tests.Shell;
+
+public class ShellTests
+{
+    private static Window ShowRegistered(object context)
+    {
+        var view = new UserControl { DataContext = context };
+        view.Bind(DialogManager.RegisterProperty, new Binding());
+        var window = new Window { Content = view };
+        window.Show();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public void DialogManager_FindsTheWindowOfTheViewModelAViewIsBoundTo()
+    {
+        object first = new(), second = new();
+        var window = ShowRegistered(first);
+
+        Assert.Same(window, DialogManager.GetTopLevelForContext(first));
+        Assert.Null(DialogManager.GetTopLevelForContext(second));
+
+        ((Control)window.Content!).DataContext = second;
+        Assert.Same(window, DialogManager.GetTopLevelForContext(second));
+        Assert.Null(DialogManager.GetTopLevelForContext(first));
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_GiveEveryFolderAUsableDefault_AndSurviveASaveAndLoad()
+    {
+        var context = new object();
+        var window = ShowRegistered(context);
+
+        var settings = new Settings();
+        await settings.LoadAsync(context);
+        var scripts = await window.StorageProvider.OpenFolderBookmarkAsync(settings.Scripts!.Bookmark);
+        Assert.Equal(settings.Scripts.Path, scripts!.TryGetLocalPath()!.TrimEnd('/'));
+        Assert.True(Directory.Exists(settings.Chats!.Path));
+
+        settings.Themes = new BookmarkFolder(settings.Documents!.Bookmark, settings.Documents.Path);
+        await settings.SaveAsync(context);
+        var loaded = new Settings();
+        await loaded.LoadAsync(context);
+        Assert.Equal(settings.Documents.Path, loaded.Themes!.Path);
+        Assert.Equal(settings.Translations!.Bookmark, loaded.Translations!.Bookmark);
+    }
+
+    [Fact]
+    public async Task TheAppStoreStandIn_LeavesTheUserOnTheFreeTier_WhateverTheCacheSays()
+    {
+        using var temp = new TempFolder();
+        var cache = new SubscriptionCache(temp.File("subscription.json"));
+        cache.Save(new SubscriptionSnapshot([new ActiveEntitlement(ProductIds.Yearly, null)]));
+        var coordinator = new SubscriptionCoordinator(new AppStoreSubscriptionService(), cache);
+
+        await coordinator.InitializeAsync();
+        Assert.False(coordinator.IsEntitledTo(Entitlement.Subscribed));
+        Assert.Null(coordinator.Current.LastError);
+        Assert.Empty(cache.Load().Entitlements);
+
+        Assert.False(await coordinator.PurchaseAsync(ProductIds.Monthly));
+        Assert.False(coordinator.IsEntitledTo(Entitlement.Subscribed));
+        Assert.NotNull(coordinator.Current.LastError);
+    }
+}
