@@ -12,7 +12,7 @@ namespace Weave.Converters
             if (value is AppTheme value1 && parameter is AppTheme value2)
                 return value1 == value2 ? 1.0 : 0.2;
             
-            return false;
+            return 0.2;
         }
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
