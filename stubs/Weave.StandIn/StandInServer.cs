@@ -1,5 +1,5 @@
-// Stand-in server for the hosts the Weave AI library calls and that cannot be had here: the LLM services
-// (Ollama, OpenAI, the ChatGPT backend, Anthropic) and the two OAuth sign-in services. It listens where it is
+// Stand-in server for the hosts Weave calls and that cannot be had here: the LLM services (Ollama, OpenAI, the
+// ChatGPT backend, Anthropic), the two OAuth sign-in services and Mailchimp. It listens where it is
 // told (--urls http://127.0.0.1:PORT); one base URL B serves all, given to the engines as:
 //
 //   OllamaEngine(baseUrl: B)                              GET /api/tags, POST /api/chat (NDJSON)
@@ -10,6 +10,7 @@
 //   AnthropicClaudeEngine(clientId: ClaudeClientId, authorizeEndpoint: B + "/oauth/authorize",
 //       tokenEndpoint: B + "/v1/oauth/token", apiBaseUrl: B)   POST /v1/messages with the access token
 //   sign-in                                               GET /oauth/authorize, POST /oauth/token (also /v1/oauth/token)
+//   MailChimpManager(MailchimpApiKey, B + "/3.0/")        Mailchimp Marketing API v3 (below)
 //
 // CONTRACT of the model (other code relies on it). No reply is canned; each is computed from the request:
 //   - last user message "/tool <name> <json-object>": the model calls tool <name> with that object as its arguments
@@ -25,6 +26,12 @@
 // "https://api.openai.com/auth": {"chatgpt_account_id": AccountId}. /v1/models and /v1/responses take ApiKey as
 // Bearer; /v1/messages takes ApiKey as x-api-key or a live access token as Bearer; /backend-api/* takes a live
 // access token and the chatgpt-account-id header.
+// Mailchimp (/3.0, HTTP Basic auth with MailchimpApiKey as password, else 401 problem+json) keeps what it is given:
+// POST /lists {name} and POST /lists/{id}/segments {name} add an audience (string id) and a saved segment (int id);
+// GET /lists and GET /lists/{id}/segments page them (count, default 10; offset). POST /campaigns needs a known
+// recipients.list_id and answers the campaign with its id and status "save"; GET /campaigns/{id}; PUT and GET
+// /campaigns/{id}/content keep and give back {html}; POST /campaigns/{id}/actions/send needs content, sets status
+// "sent" and answers 204. Unknown ids answer 404.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -41,6 +48,7 @@ public static class StandInServer
     public const string ChatGptClientId = "weave-chatgpt";
     public const string ClaudeClientId = "weave-claude";
     public const string AccountId = "acct-standin";
+    public const string MailchimpApiKey = "standin-us1";
 
     private sealed record Grant(string ClientId, string RedirectUri, string Challenge);
 
@@ -128,7 +136,92 @@ public static class StandInServer
             ? c.Response.WriteAsJsonAsync(new { models = new[] { "gpt-5.5", "gpt-5.4", "o3" }.Select(slug => new { slug }) })
             : Fail(c, 401, "Not signed in."));
         app.MapPost("/backend-api/codex/responses", c => ChatGpt(c.Request) ? Responses(c) : Fail(c, 401, "Not signed in."));
+        MapMailchimp(app);
         return app;
+    }
+
+    private static void MapMailchimp(WebApplication app)
+    {
+        var lists = new ConcurrentDictionary<string, JsonObject>();
+        var segments = new ConcurrentDictionary<string, List<JsonObject>>();
+        var campaigns = new ConcurrentDictionary<string, JsonObject>();
+        var contents = new ConcurrentDictionary<string, JsonObject>();
+        int segmentIds = 0;
+        static IResult Problem(int status, string title, string detail) => Results.Problem(detail, null, status, title);
+        static IResult NotFound() => Problem(404, "Resource Not Found", "The requested resource could not be found.");
+        static IResult Page(string name, IEnumerable<JsonObject> items, HttpRequest r)
+        {
+            var all = items.ToList();
+            int offset = int.TryParse(r.Query["offset"], out var o) ? o : 0, count = int.TryParse(r.Query["count"], out var n) ? n : 10;
+            return Results.Json(new Dictionary<string, object> { [name] = all.Skip(offset).Take(count), ["total_items"] = all.Count });
+        }
+
+        var api = app.MapGroup("/3.0").AddEndpointFilter(async (context, next) =>
+            BasicPassword(context.HttpContext.Request) == MailchimpApiKey
+                ? await next(context)
+                : Problem(401, "API Key Invalid", "Your API key may be invalid, or you've attempted to access the wrong datacenter."));
+
+        api.MapGet("/lists", (HttpRequest r) => Page("lists", lists.Values, r));
+        api.MapPost("/lists", async (HttpContext c) =>
+        {
+            var list = await ReadAsync(c);
+            var id = Guid.NewGuid().ToString("N")[..10];
+            list["id"] = id;
+            segments[id] = [];
+            lists[id] = list;
+            return Results.Json(list);
+        });
+        api.MapGet("/lists/{id}/segments", (string id, HttpRequest r) =>
+            segments.TryGetValue(id, out var s) ? Page("segments", s.ToArray(), r) : NotFound());
+        api.MapPost("/lists/{id}/segments", async (string id, HttpContext c) =>
+        {
+            if (!segments.TryGetValue(id, out var s))
+                return NotFound();
+            var segment = await ReadAsync(c);
+            segment["id"] = Interlocked.Increment(ref segmentIds);
+            segment["list_id"] = id;
+            lock (s)
+                s.Add(segment);
+            return Results.Json(segment);
+        });
+
+        api.MapPost("/campaigns", async (HttpContext c) =>
+        {
+            var campaign = await ReadAsync(c);
+            if (!lists.ContainsKey(campaign["recipients"]?["list_id"]?.ToString() ?? ""))
+                return Problem(400, "Invalid Resource", "The resource submitted could not be validated: unknown recipients.list_id.");
+            var id = Guid.NewGuid().ToString("N")[..10];
+            campaign["id"] = id;
+            campaign["status"] = "save";
+            campaigns[id] = campaign;
+            return Results.Json(campaign);
+        });
+        api.MapGet("/campaigns/{id}", (string id) => campaigns.TryGetValue(id, out var campaign) ? Results.Json(campaign) : NotFound());
+        api.MapPut("/campaigns/{id}/content", async (string id, HttpContext c) =>
+        {
+            if (!campaigns.ContainsKey(id))
+                return NotFound();
+            var content = new JsonObject { ["html"] = (await ReadAsync(c))["html"]?.ToString() };
+            contents[id] = content;
+            return Results.Json(content);
+        });
+        api.MapGet("/campaigns/{id}/content", (string id) => contents.TryGetValue(id, out var content) ? Results.Json(content) : NotFound());
+        api.MapPost("/campaigns/{id}/actions/send", (string id) =>
+        {
+            if (!campaigns.TryGetValue(id, out var campaign))
+                return NotFound();
+            if (!contents.ContainsKey(id))
+                return Problem(400, "Bad Request", "Your Campaign is not ready to send.");
+            campaign["status"] = "sent";
+            return Results.NoContent();
+        });
+    }
+
+    private static string? BasicPassword(HttpRequest r)
+    {
+        var auth = r.Headers.Authorization.ToString();
+        try { return auth.StartsWith("Basic ") ? Encoding.UTF8.GetString(Convert.FromBase64String(auth[6..])).Split(':', 2).ElementAtOrDefault(1) : null; }
+        catch (FormatException) { return null; }
     }
 
     private static async Task OllamaChat(HttpContext c)

@@ -8,6 +8,11 @@ public partial class PresentationProfileProperties : PublishingProfileProperties
     [ObservableProperty] string _outputFile = "{auto}.pptx";
     [ObservableProperty] string _template = "(Auto)";
 
+	public PresentationProfileProperties()
+	{
+		IncludeSlides = true;
+	}
+
 	partial void OnTemplateChanging(string oldValue, string newValue)
 	{
         _template = newValue;
@@ -23,6 +28,7 @@ public partial class PresentationProfileProperties : PublishingProfileProperties
 	{
 		OutputFile = dict.TryGetValue("OutputFile", out string outputFile) ? outputFile : "{auto}.pdf";
 		Template = dict.TryGetValue("Template", out string template) ? template : "(Auto)";
+		IncludeSlides = !dict.TryGetValue("IncludeSlides", out string includeslides) || !bool.TryParse(includeslides, out bool boolincludeslides) || boolincludeslides;
 
     }
 }

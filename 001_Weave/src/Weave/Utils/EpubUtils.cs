@@ -58,7 +58,7 @@ namespace Weave.Utils
                                                         .ConvertAnchorsToLinks()
                                                         .Build();
 
-            var html = Markdown.ToHtml(markdown, pipeline);
+            var html = Markdig.Markdown.ToHtml(markdown, pipeline);
             var (promotedTitle, xhtml) =  WrapXhtmlDocument(title, html, css);
 
             var builder = EpubCore.Fluent.EpubBookBuilder.Create();
