@@ -53,11 +53,11 @@ public sealed partial class SlideRenderer
 
         _geometry = template.Aspect switch
         {
-            AspectRatio.Standard_4_3 => SlideGeometry.Standard(premultiplyPixels: true),
-            _ => SlideGeometry.Widescreen(premultiplyPixels: true),
+            AspectRatio.Ratio4x3 => SlideGeometry.Standard(preview: true),
+            _ => SlideGeometry.Widescreen(preview: true),
         };
 
-        _padding = SlideGeometry.Padding(usePixels: true);
+        _padding = SlideGeometry.Padding(preview: true);
     }
 
     public async Task<string[]> RenderToDataUri(string text)
@@ -208,7 +208,7 @@ public sealed partial class SlideRenderer
         }
         else
         {
-            var fillColor = color is not null ? new Rgba32(color.R, color.G, color.B) : Color.White;
+            var fillColor = color is not null ? (Color)new Rgba32(color.R, color.G, color.B) : Color.White;
             canvas.Mutate(ctx => ctx.Fill(fillColor));
         }
     }
@@ -292,7 +292,7 @@ public sealed partial class SlideRenderer
         // Black background for movie files
         canvas.Mutate(ctx => ctx.Fill(Color.Black, r));
         fontSpec.Color = new RgbColor { R = 255, G = 255, B = 255 };
-        DrawBlockText(canvas, blockDef, fontSpec, r, text, _movie, Colors.White);
+        DrawBlockText(canvas, blockDef, fontSpec, r, text);
     }
 
     private static float MeasureWrappedTextHeight(string text, SixLabors.Fonts.Font font, float wrappingLength, float lineSpacing)

@@ -13,7 +13,6 @@ using TextMateSharp.Grammars;
 using Weave.AI;
 using Weave.AI.Storage;
 using Weave.Models;
-using Weave.Presentations;
 using Avalonia.Threading;
 using Weave.Services;
 using Weave.Utils;
@@ -77,9 +76,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async Task InsertBlock()
+    private async Task InsertBlock(MarkdownBlock? block)
     {
         if (SelectedDocument == null) { return; }
+        if (block?.Text != null)
+        {
+            SelectedDocument.Document.Set(null, null, null, block.Text);
+            return;
+        }
 
         var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Blocks?.Bookmark);
         var files = await DialogHelper.OpenFileDialogAsync(this, "Insert Block", false, folder);
@@ -157,7 +161,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private Task ProgramInformation()
     {
-        return Task.CompletedTask;
+        var name = typeof(App).Assembly.GetName();
+        return DialogHelper.ShowMessageAsync($"{name.Name} {name.Version}", "App Information");
     }
 
 
@@ -215,6 +220,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             }
         }
         _loadingSession = false;
+        OnPropertyChanged(nameof(Session));
     }
 
     [RelayCommand]
@@ -318,7 +324,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     {
         if (SelectedDocument == null || args.Link == null) { return; }
 
-        await SelectAnchor(args.Link.Label, args.Link.Anchor, (l, a) =>
+        await EditAnchor(args.Link.Label, args.Link.Anchor, (l, a) =>
         {
             args.Link.Anchor = a;
             args.Link.Label = l;
@@ -326,11 +332,19 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         });
     }
 
+    public async Task EditAnchor(string? text, string? anchor, Action<string, string> action)
+    {
+        var headers = SelectedDocument?.GetMarkdown().Split("\n")
+            .Where(x => x.StartsWith("#")).Select(x => string.Join(' ', x.Split(' ').Skip(1))).ToArray() ?? [];
+        var view = new AnchorEditorViewModel(headers, text, anchor, action);
+        await DialogHelper.ShowWindowAsync(this, view, "Select Item", true);
+    }
+
     [RelayCommand]
     private async Task InsertAnchor()
     {
         if (SelectedDocument == null) { return; }
-        await SelectAnchor(SelectedDocument.Document.SelectedText, "", (text, anchor) =>
+        await EditAnchor(SelectedDocument.Document.SelectedText, "", (text, anchor) =>
         {
             SelectedDocument.Document.Set(null, null, null, $"[{text}](#{anchor})");
         });
@@ -384,7 +398,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         var target = "[^" + args.Link.Number + "]";
         var position = SelectedDocument?.GetMarkdown().IndexOf(target, StringComparison.Ordinal);
         if (position > -1)
-            SelectedDocument.Document.Caret = position.Value + target.Length;
+            SelectedDocument.Document.Set(caret: position.Value + target.Length);
         return Task.CompletedTask;
     }
 
@@ -394,7 +408,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         var target = "[^" + args.Link.Number + "]:";
         var position = SelectedDocument?.GetMarkdown().IndexOf(target, StringComparison.Ordinal);
         if (position > -1)
-            SelectedDocument.Document.Caret = position.Value + target.Length + 1;
+            SelectedDocument.Document.Set(caret: position.Value + target.Length + 1);
         return Task.CompletedTask;
     }
 

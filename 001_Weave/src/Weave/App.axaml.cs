@@ -23,7 +23,7 @@ public partial class App : Application
 
     public override void Initialize()
     {
-        InitializeComponent();
+        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
     }
 
     public void SetTheme(AppTheme theme)

@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Reactive.Concurrency;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -17,28 +16,14 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DialogHostAvalonia;
-using MailChimp.Net;
-using MailChimp.Net.Interfaces;
-using MailChimp.Net.Models;
 using Microsoft.CodeAnalysis;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Dto;
-using MsBox.Avalonia.Enums;
-using MsBox.Avalonia.Models;
 using Weave.AI;
-using Weave.AI.Helpers;
-using Weave.AI.LLMs;
 using Weave.AI.Tools;
 using Weave.Controls;
 using Weave.Models;
-using Weave.Parsers;
-using Weave.Properties;
 using Weave.Services;
 using Weave.Utils;
-using Weave.ViewModels.Chat;
 using Weave.Views;
-using Document = Weave.Models.Document;
 
 namespace Weave.ViewModels;
 
@@ -379,22 +364,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
   private void SelectDocument(MarkdownDocument? value)
   {
     SelectedDocument = value;
-  }
-
-  [RelayCommand]
-  private async Task ManageChatTemplates()
-  {
-    var dlg = new ManageChatTemplatesView();
-    _ = await DialogHost.Show(dlg, Session);
-    ReloadChatTemplatesAsync();
-  }
-
-  [RelayCommand]
-  private async Task EditChatTemplate(ChatTemplate? template)
-  {
-    var dlg = new ChatTemplateView(template);
-    _ = await DialogHost.Show(dlg, Session);
-    ReloadChatTemplatesAsync();
   }
   #endregion
 }

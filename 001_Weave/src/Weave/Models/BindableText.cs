@@ -88,9 +88,11 @@ public partial class BindableText : ObservableObject
         return Task.CompletedTask;
     }
 
+    public void SynchronizeWithEditor() => SynchronizationRequested?.Invoke(this, EventArgs.Empty);
+
     public async Task SaveAsync(StreamWriter writer)
     {
-        SynchronizationRequested?.Invoke(this, EventArgs.Empty);
+        SynchronizeWithEditor();
         await writer.WriteAsync(Text);
         await writer.FlushAsync();
     }

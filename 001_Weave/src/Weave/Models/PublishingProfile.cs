@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Weave.Attributes;
 using Weave.Controls;
 using Weave.Markdown.Avalonia;
 using Weave.Scripting;
@@ -20,13 +19,6 @@ using Newtonsoft.Json;
 using PowerpointGen;
 
 namespace Weave.Models;
-
-public interface IPublishingProfile : IBaseDocument
-{
-	PublishingProfileProperties Properties { get; }
-	bool Compile();
-	Task<string> ExecuteAsync(ViewModelBase context, MarkdownDocument document,Func<string,int,int, Task>? reportProgress);
-}
 
 public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPublishingProfile where TProperties : PublishingProfileProperties,new()
 {
@@ -145,7 +137,7 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 			? context.Session.Translation : Properties.Translation;
 
 		var trfile = Path.Combine(context.Settings.Translations?.Path ?? "", Path.ChangeExtension(trans, "xml"));
-		if (File.Exists(trfile))
+		if (System.IO.File.Exists(trfile))
 		{
 			text = SlideBlock.Regex.Replace(text,  m =>
 			{

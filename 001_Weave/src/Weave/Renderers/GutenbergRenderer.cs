@@ -1,6 +1,6 @@
+using Markdig;
 using Markdig.Extensions.Tables;
 using Markdig.Renderers;
-using Markdig.Renderers.Helpers;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using System.Collections.Generic;
@@ -44,7 +44,7 @@ public sealed class GbListRenderer : MarkdownObjectRenderer<GutenbergRenderer, L
         renderer.AddBlock(new WpBlock(
           "core/list",
           new { ordered },
-          innerHtml: sb.ToString()
+          InnerHtml: sb.ToString()
         ));
     }
 
@@ -83,7 +83,7 @@ public sealed class GutenbergParagraphRenderer
         renderer.AddBlock(new WpBlock(
             "core/paragraph",
             null,
-            innerHtml: $"<p>{inlineHtml}</p>"));
+            InnerHtml: $"<p>{inlineHtml}</p>"));
     }
 }
 
@@ -115,8 +115,8 @@ public sealed class GbQuoteRenderer : MarkdownObjectRenderer<GutenbergRenderer, 
         var html = $"<blockquote class=\"wp-block-quote\">\n{content}</blockquote>";
         renderer.AddBlock(new WpBlock(
             "core/quote",
-            attrs: null,
-            innerHtml: html));
+            Attrs: null,
+            InnerHtml: html));
     }
 }
 

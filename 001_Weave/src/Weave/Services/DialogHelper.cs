@@ -288,7 +288,7 @@ public static class DialogHelper
         this object context,
         string title,
         bool allowMultiple,
-        IStorageFolder? location,
+        IStorageFolder? location = null,
         params FilePickerFileType[] types)
     {
         if (context == null)

@@ -192,7 +192,7 @@ namespace Weave.ViewModels
             }
 
             List<ChatMessage> messages = [new ChatMessage(ChatRole.User, template.Prompt ?? string.Empty)];
-            ChatRunTaskViewModel task = new(engine, messages, Chat.Tools);
+            ChatRunTaskViewModel task = new(engine, messages, [.. Chat.Tools]);
             await DialogHelper.ShowWindowAsync(this, task, template.Caption, false);
             if (task.Error is not null && string.IsNullOrEmpty(task.Result))
             {
@@ -227,8 +227,8 @@ namespace Weave.ViewModels
             }
 
             var folder = _lastFolder ?? await DialogHelper.GetFolderAsync(this, Settings.Documents.Path);
-            var files = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, null, FileUtils.MarkdownFiles);
-            var storageFiles = files as IStorageFile[] ?? files.ToArray();
+            var files = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, folder, FileUtils.MarkdownFiles);
+            var storageFiles = files as IStorageFile[] ?? files?.ToArray();
             if (files is null || !storageFiles.Any())
             {
                 return;
@@ -413,6 +413,7 @@ namespace Weave.ViewModels
         async Task Exit()
         {
             await UpdateSession(null);
+            (DialogManager.GetTopLevelForContext(this) as Avalonia.Controls.Window)?.Close();
         }
 
         [RelayCommand]

@@ -1,25 +1,21 @@
 #pragma warning disable CA1416 // Validate platform compatibility
 
 using Avalonia.Controls;
-using Avalonia.HtmlRenderer;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HtmlAgilityPack;
-using MailChimp.Net.Models;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.Scripting;
 using Svg.Skia;
 using Weave;
 using Weave.AI;
-using Weave.ChatTools;
 using Weave.Controls;
 using Weave.Models;
-using Weave.Models.Kindle;
-using Weave.Properties;
 using Weave.Scripting;
+using Weave.Services;
 using Weave.ViewModels;
 using Weave.Views;
 using WeCantSpell.Hunspell;
@@ -34,59 +30,20 @@ using System.Text.Json;
 using System.Web;
 using System.Text.Encodings.Web;
 using Avalonia.Styling;
-using Weave.Models.Exports;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using UICompiler;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Xml.Linq;
 using Avalonia.Media;
 using SixLabors.Fonts;
-using SixLabors.ImageSharp.Drawing.Processing;
 
 namespace Weave.ViewModels
 {
 	public partial class MainViewModel : ViewModelBase, IDisposable
 	{
-		[ObservableProperty]
-		private ObservableCollection<MarkdownBlock> _blocks = new ObservableCollection<MarkdownBlock>();
-
-		[ObservableProperty]
-		private ObservableCollection<Weave.Models.Script> _scripts = new ObservableCollection<Weave.Models.Script>();
-
-		[ObservableProperty]
-		private ObservableCollection<IPublishingProfile> _exports = new ObservableCollection<IPublishingProfile>();
-
-		[ObservableProperty]
-		private ObservableCollection<MarkdownDocument> _documents = new ObservableCollection<MarkdownDocument>();
-
-		[ObservableProperty]
-		private ChatViewModel _chat = new ChatViewModel();
-
-		[ObservableProperty]
-		private ObservableCollection<ChatTemplate> _chatTemplates = new ObservableCollection<ChatTemplate>();
-
-		[ObservableProperty]
-		private Action _onDocumentSelected;
-
-		[ObservableProperty]
-		private int _currentWordCount;
-
-		[ObservableProperty]
-		private ObservableCollection<DocumentNode> _outlineRoot = new ObservableCollection<DocumentNode>();
-
-		[ObservableProperty]
-		private MarkdownDocument _selectedDocument;
-
-		[ObservableProperty]
-		private string _preview;
-
-		[ObservableProperty]
-		private string _css;
-
 		private const int AttachmentReadByteLimit = 262144;
 
 		private Dictionary<string, string[]> _imagecache = new Dictionary<string, string[]>();
@@ -95,17 +52,18 @@ namespace Weave.ViewModels
 		private bool _updatingOutlineFromEditor;
 		private bool _updatingEditorFromOutline;
 
-		[ObservableProperty]
-		private DocumentNode _selectedOutlineNode;
-
-		[ObservableProperty]
-		private int _editorTopVisibleLine;
-
 		private DateTime _updateDue = DateTime.MaxValue;
 		private readonly Task _updateTask;
 
 		public MainViewModel()
 		{
+			Blocks = [];
+			Scripts = [];
+			Exports = [];
+			Documents = [];
+			Chat = new ChatViewModel();
+			ChatTemplates = [];
+			OutlineRoot = [];
 			RegisterLlmTools();
 
 			_updateTask = Task.Run(async () =>
@@ -219,9 +177,6 @@ namespace Weave.ViewModels
 
 		private IStorageFolder _lastFolder;
 
-		[ObservableProperty]
-		private Func<Control, ViewModelBase, string, bool, Task>? _openWindowAsync;
-
 
 		public async Task UpdateSession(MarkdownDocument value)
 		{
@@ -273,12 +228,6 @@ namespace Weave.ViewModels
 		}
 
 		bool _loadingSession;
-
-		[RelayCommand]
-		private void SelectDocument(MarkdownDocument value)
-		{
-			SelectedDocument = value;
-		}
 
 		private void LogSelectedOutlineNode(DocumentNode? node)
 		{

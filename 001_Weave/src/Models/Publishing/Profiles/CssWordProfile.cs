@@ -11,7 +11,7 @@ public class CssWordProfile : WordProfileBase<CssWordProfileProperties>
         var html = await CreateHtmlAsync(context, document, report);
         await report.Invoke("Writing to File", 3, 3);
         await using var stream = await outputfile.OpenWriteAsync();
-        var css = Properties.CssFile.Equals("{auto}.css", StringComparison.OrdinalIgnoreCase) ? ViewModelBase.Theme.Css.Text : await File.ReadAllTextAsync(Path.Combine(context.Settings.Themes?.Path ?? "", Properties.CssFile));
+        var css = Properties.CssFile.Equals("{auto}.css", StringComparison.OrdinalIgnoreCase) ? ViewModelBase.Theme.Css.Text : await System.IO.File.ReadAllTextAsync(Path.Combine(context.Settings.Themes?.Path ?? "", Properties.CssFile));
         WordDocumentGenerator.ExportFromStrings(html, css, new WordDocumentProperties
         {
             PageSize = Properties.PageSize,

@@ -18,7 +18,7 @@ public class WordProfile : WordProfileBase<WordProfileProperties>
         }
         else
         {
-            var css = Properties.CssFile.Equals("{auto}.css", StringComparison.OrdinalIgnoreCase) ? ViewModelBase.Theme.Css.Text : await File.ReadAllTextAsync(Path.Combine(context.Settings.Themes?.Path ?? "", Properties.CssFile));
+            var css = Properties.CssFile.Equals("{auto}.css", StringComparison.OrdinalIgnoreCase) ? ViewModelBase.Theme.Css.Text : await System.IO.File.ReadAllTextAsync(Path.Combine(context.Settings.Themes?.Path ?? "", Properties.CssFile));
             WordDocumentGenerator.ExportFromStrings(html, css, new WordDocumentProperties
             {
                 PageSize = Properties.PageSize,

@@ -31,6 +31,7 @@ namespace Weave.Models
                 {
                     case nameof(BindableText.Text):
                         IsChanged = true;
+                        Changed?.Invoke(this, EventArgs.Empty);
                         break;
                 }
             };
@@ -51,7 +52,7 @@ namespace Weave.Models
 
         public string GetMarkdown() => Document.Text;
 
-        public void SetMarkdown(string markdown) => Document.Set(markdown);
+        public void SetMarkdown(string markdown) => Document.Set(selection: new(0, Document.Text.Length), text: markdown);
 
         // Variables code
 
@@ -59,6 +60,15 @@ namespace Weave.Models
         {
             var mi = GetType().GetMethods().FirstOrDefault(x => Equals(x.Name, "GetVariable") && x.IsGenericMethod)?.MakeGenericMethod(t);
             return mi?.Invoke(this, [name]);
+        }
+
+        public T? GetVariable<T>(string name)
+        {
+            var match = VariableLink.Regex.Matches(Document.Text).FirstOrDefault(x => x.Groups["name"].Value == name);
+            var value = match == null ? "" : new VariableLink().Init(match).Value;
+            if (string.IsNullOrEmpty(value))
+                return default;
+            return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public string[] GetVariables()
@@ -241,7 +251,7 @@ namespace Weave.Models
 
             // replace selected region with transformed lines
             var newText = string.Join("\n", lines);
-            Document.Set(text: newText);
+            Document.Set(selection: new(startBounds.start, endBounds.end), text: newText);
         }
 
         private string PrefixLine(string text, string prefix, int level)
@@ -317,34 +327,52 @@ namespace Weave.Models
         [RelayCommand]
         private void StrikeThrough() => Document.Set(text: WrapText(Document.SelectedText, "~~"));
 
+        private static readonly Regex ListPrefix = new(@"^\s*(?:[-*+]|\d+\.|[a-zA-Z]\.|[ivxlcdm]+\.)\s+");
+
+        private Task ListLines(Func<int, string>? prefix)
+        {
+            var number = 0;
+            TransformLines(x => prefix == null ? ListPrefix.Replace(x, "") : $"{prefix(++number)} {ListPrefix.Replace(x, "")}", true);
+            return Task.CompletedTask;
+        }
+
+        private static string ToRoman(int number)
+        {
+            var result = "";
+            foreach (var (value, digits) in new[] { (1000, "m"), (900, "cm"), (500, "d"), (400, "cd"), (100, "c"), (90, "xc"), (50, "l"), (40, "xl"), (10, "x"), (9, "ix"), (5, "v"), (4, "iv"), (1, "i") })
+                for (; number >= value; number -= value)
+                    result += digits;
+            return result;
+        }
+
         [RelayCommand]
         private Task NoList()
         {
-            return Task.CompletedTask;
+            return ListLines(null);
         }
 
         [RelayCommand]
         private Task UnorderedList()
         {
-            return Task.CompletedTask;
+            return ListLines(_ => ListDashChar);
         }
 
         [RelayCommand]
         private Task NumericList()
         {
-            return Task.CompletedTask;
+            return ListLines(i => $"{i}.");
         }
 
         [RelayCommand]
         private Task AlphabeticList()
         {
-            return Task.CompletedTask;
+            return ListLines(i => $"{(char)('a' + (i - 1) % 26)}.");
         }
 
         [RelayCommand]
         private Task RomanList()
         {
-            return Task.CompletedTask;
+            return ListLines(i => $"{ToRoman(i)}.");
         }
 
         private string Blockify(string text, string tag)
@@ -388,6 +416,11 @@ namespace Weave.Models
         [RelayCommand]
         private Task InsertFootnote()
         {
+            var text = Document.Text;
+            var caret = Math.Clamp(Document.Caret, 0, text.Length);
+            var number = Regex.Matches(text, @"\[\^(\d+)\]").Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(0).Max() + 1;
+            Document.Set(selection: new(text.Length, text.Length), caret: text.Length, text: $"{(text.EndsWith('\n') ? "" : "\n")}\n[^{number}]: ");
+            Document.Set(selection: new(caret, caret), caret: caret, text: $"[^{number}]");
             return Task.CompletedTask;
         }
     }

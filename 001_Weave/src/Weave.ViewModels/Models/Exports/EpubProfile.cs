@@ -38,7 +38,7 @@ public class EpubProfile : PublishingProfile<EpubProfileProperties>
     }
     else
     {
-      css = await File.ReadAllTextAsync(
+      css = await System.IO.File.ReadAllTextAsync(
         Path.Combine(
           context.Settings.Themes?.Path ?? "",
           Properties.CssFile

@@ -36,7 +36,7 @@ public class HtmlProfile : PublishingProfile<HtmlProfileProperties>
     }
     else
     {
-      css = await File.ReadAllTextAsync(
+      css = await System.IO.File.ReadAllTextAsync(
         Path.Combine(
           context.Settings.Themes?.Path ?? "", 
           Properties.CssFile

@@ -23,7 +23,7 @@ public class MailchimpProfile : PublishingProfile<MailchimpProfileProperties>
     }
     else
     {
-      css = await File.ReadAllTextAsync(
+      css = await System.IO.File.ReadAllTextAsync(
         Path.Combine(
           context.Settings.Themes?.Path ?? "",
           Properties.CssFile

@@ -54,7 +54,7 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
     // Build the Pandoc parameters
     await report("Executing external program", 2, 3);
     var markdownfilename = Path.ChangeExtension(Path.GetTempFileName(), ".md");
-    await File.WriteAllTextAsync(markdownfilename, text);
+    await System.IO.File.WriteAllTextAsync(markdownfilename, text);
     parameters["-i"] = "\"" + markdownfilename + "\"";
     var pandocParams = string.Join(" ", parameters.Select(p => p.Key + (p.Key.StartsWith("--") ? "=" : " ") + p.Value));
 
@@ -66,7 +66,7 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
     if (string.IsNullOrWhiteSpace(result))
     {
       // Delete the temporary markdown file
-      File.Delete(markdownfilename);
+      System.IO.File.Delete(markdownfilename);
       // Open the folder
       var dir = (await outputfile2.GetParentAsync())?.TryGetLocalPath();
       if (dir != null)

@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Interactivity;
-
-namespace Weave.Views;
-
-public partial class MainView : UserControl
-{
-}

@@ -1,0 +1,284 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Weave.Controls;
+using Weave.Models;
+using Weave.Services;
+using Weave.ViewModels;
+using Weave.Views;
+
+namespace Weave.Tests.Shell;
+
+/// <summary>The documents, scripts, formulae and the main window over the one static session of the view models.</summary>
+public class ProgramTests
+{
+    private static void WaitFor(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+        Assert.True(condition());
+    }
+
+    private static async Task<T> Run<T>(Task<T> task)
+    {
+        WaitFor(() => task.IsCompleted);
+        return await task;
+    }
+
+    private static async Task Run(Task task)
+    {
+        WaitFor(() => task.IsCompleted);
+        await task;
+    }
+
+    private static ViewModelBase Registered()
+    {
+        var vm = new ViewModelBase();
+        var window = new Window();
+        DialogManager.RegisterMapping(vm, window);
+        window.Show();
+        return vm;
+    }
+
+    private static async Task<IStorageFile> FileIn(ViewModelBase vm, string path)
+    {
+        await System.IO.File.AppendAllTextAsync(path, "");
+        return (await DialogHelper.GetFileAsync(vm, path))!;
+    }
+
+    private static async Task<Formula> SaveFormula(ViewModelBase vm, string name)
+    {
+        var formula = new Formula { ViewModel = vm };
+        formula.Code.Text = """
+            using System.Threading.Tasks;
+            using Weave.Models;
+            using Weave.Scripting;
+
+            public class Module {
+                public MarkdownDocument Document { get; set; }
+                public object? Context { get; set; }
+                [ScriptConstant(Sequence = 1)] public int Factor { get; set; }
+                [ScriptVariable(Sequence = 2)] public int Count { get; set; }
+                public async Task<string> Execute() => (Factor * Count).ToString();
+            }
+            """;
+        Assert.True(formula.Compile(), formula.Result);
+        formula.File = await FileIn(vm, Path.Combine(vm.Settings.Formulae!.Path, name + ".json"));
+        await formula.SaveAsync();
+        vm.ResetFormulae();
+        return formula;
+    }
+
+    [AvaloniaFact]
+    public async Task A_markdown_document_saved_and_loaded_keeps_its_text_and_clears_IsChanged()
+    {
+        var vm = Registered();
+        var path = Path.Combine(vm.Settings.Documents!.Path, "keep.md");
+        await System.IO.File.WriteAllTextAsync(path, "# A longer first version\n");
+        var doc = new MarkdownDocument { ViewModel = vm, File = await FileIn(vm, path) };
+        await Run(doc.LoadAsync());
+        doc.SetMarkdown("# Title\nBody");
+        Assert.True(doc.IsChanged);
+        await Run(doc.SaveAsync());
+        Assert.False(doc.IsChanged);
+
+        var loaded = new MarkdownDocument { ViewModel = vm, File = doc.File };
+        await Run(loaded.LoadAsync());
+        Assert.Equal("# Title\nBody", loaded.GetMarkdown());
+        Assert.False(loaded.IsChanged);
+        Assert.Equal("keep", loaded.FileName);
+    }
+
+    [AvaloniaFact]
+    public void The_list_and_footnote_commands_rewrite_the_selected_lines()
+    {
+        var doc = new MarkdownDocument { ViewModel = Registered() };
+        doc.SetMarkdown("intro\none\n- two\nthree");
+        doc.Document.Set(selection: new BindableSelection(8, 18));
+        doc.RomanListCommand.Execute(null);
+        Assert.Equal("intro\ni. one\nii. two\niii. three", doc.GetMarkdown());
+        doc.Document.Set(selection: new BindableSelection(6, 14));
+        doc.NoListCommand.Execute(null);
+        Assert.Equal("intro\none\ntwo\niii. three", doc.GetMarkdown());
+
+        doc.SetMarkdown("See this.[^1]\n\n[^1]: first");
+        doc.Document.Set(selection: new BindableSelection(3, 3), caret: 3);
+        doc.InsertFootnoteCommand.Execute(null);
+        Assert.Equal("See[^2] this.[^1]\n\n[^1]: first\n\n[^2]: ", doc.GetMarkdown());
+    }
+
+    [AvaloniaFact]
+    public async Task A_formula_saved_loaded_and_executed_returns_its_value()
+    {
+        var vm = Registered();
+        var saved = await Run(SaveFormula(vm, "Product"));
+
+        var formula = new Formula { ViewModel = vm, File = saved.File };
+        await Run(formula.LoadAsync());
+        Assert.Equal(["Factor", "Count"], formula.Parameters.Select(x => x.Name));
+
+        var doc = new MarkdownDocument { ViewModel = vm };
+        doc.SetMarkdown("[variable name=\"Items\" type=\"Number\" format=\"\" value=\"7\"]");
+        var link = new FormulaLink { Name = "Product", Values = ["6", "Items"] };
+        Assert.Equal("42", await Run(formula.ExecuteAsync(vm, doc, formula, link)));
+    }
+
+    [AvaloniaFact]
+    public async Task A_script_compiles_reports_bad_code_and_runs_against_a_document()
+    {
+        var doc = new MarkdownDocument { ViewModel = Registered() };
+        doc.SetMarkdown("hello");
+        var script = new Script();
+        script.Code.Text = Script.DefaultCode.Replace("return true;", "Document.SetMarkdown(Document.GetMarkdown().ToUpper()); return true;");
+        Assert.True(script.Compile(), script.Result);
+        Assert.True(await Run(script.ExecuteAsync(null, doc)));
+        Assert.Equal("HELLO", doc.GetMarkdown());
+
+        script.Code.Text = "public class Module { int x = ; }";
+        Assert.False(script.Compile());
+        Assert.NotEqual("Compiled OK", script.Result);
+    }
+
+    [AvaloniaFact]
+    public async Task Compile_replaces_variables_formulae_and_scripture_and_drops_what_the_session_hides()
+    {
+        var vm = Registered();
+        await Run(SaveFormula(vm, "Product"));
+        vm.Session!.Translation = "TEST";
+        await System.IO.File.WriteAllTextAsync(Path.Combine(vm.Settings.Translations!.Path, "TEST.xml"),
+            "<XMLBIBLE><BIBLEBOOK bname=\"John\"><CHAPTER cnumber=\"3\"><VERS vnumber=\"16\">For God so loved</VERS></CHAPTER></BIBLEBOOK></XMLBIBLE>");
+        (vm.Session.IncludeLinkedContent, vm.Session.ImplicitLineBreaks) = (false, false);
+        (vm.Session.NotesVisible, vm.Session.AlertsVisible, vm.Session.SlidesVisible) = (false, true, false);
+
+        var doc = new MarkdownDocument { ViewModel = vm };
+        doc.SetMarkdown("""
+            # Title [120/500]
+            Dear [variable name="Who" type="String" format="" value="Ann"], [formula name="Product" values="2,Count"] [variable name="Count" type="Number" format="" value="5"].
+            [scripture John 3:16]
+            ::: note
+            hidden note
+            :::
+            ::: alert
+            shown alert
+            :::
+            ::: slide
+            hidden slide
+            :::
+            """);
+        var text = await Run(doc.Compile());
+
+        Assert.StartsWith("# Title \nDear Ann, 10 5.", text);
+        Assert.Contains("For God so loved", text);
+        Assert.Contains("shown alert", text);
+        Assert.DoesNotContain("hidden", text);
+        Assert.DoesNotContain("[", text);
+    }
+
+    [Fact]
+    public void The_outline_counts_words_per_heading_with_targets_and_totals()
+    {
+        var outline = MarkdownOutlineBuilder.BuildOutline("""
+            # Book [0/1000]
+            one two
+            ## Chapter [0/300]
+            three four five
+            ### Deep
+            six
+            ## Other
+            seven
+            """, 2);
+
+        var book = Assert.Single(outline);
+        Assert.Equal(("Book", 2, 1000), (book.Name, book.WordCount, book.Target));
+        Assert.Equal(["Chapter", "Other"], book.Children.Select(x => x.Name));
+        Assert.Equal((4, 300), (book.Children[0].WordCount, book.Children[0].TotalTarget));
+        Assert.Equal((7, 1300), (book.TotalWordCount, book.TotalTarget));
+        Assert.Equal(7, MarkdownOutlineBuilder.CountTotalWords("# Book [0/1000]\none two\n## Chapter\nthree four five\n## Other\nsix seven", 2));
+    }
+
+    [Fact]
+    public async Task The_session_survives_a_save_and_load()
+    {
+        var session = new Session { ThemeName = "Dark Paper", AppTheme = AppTheme.Dark, OutlineLevel = 5, ChatVisible = true };
+        session.OpenFiles.Add("/docs/a.md");
+        session.ChatOutlineWidth = new GridLength(123);
+        session.PreviewVisible = false;
+        await session.SaveAsync(new object());
+
+        var loaded = new Session();
+        await loaded.LoadAsync(new ViewModelBase());
+        Assert.Equal(("Dark Paper", AppTheme.Dark, 5), (loaded.ThemeName, loaded.AppTheme, loaded.OutlineLevel));
+        Assert.Equal(["/docs/a.md"], loaded.OpenFiles);
+        Assert.Equal(123, loaded.ChatOutlineWidth.Value);
+        Assert.Equal((true, 220d), (loaded.ChatVisible, loaded.ChatHeight.Value));
+        Assert.Equal((false, 0d), (loaded.PreviewVisible, loaded.PreviewWidth.Value));
+    }
+
+    private static MainViewModel OpenWindow(out MainWindow window)
+    {
+        var shown = window = new MainWindow();
+        var loaded = false;
+        window.DataContextChanged += (_, _) =>
+            ((MainViewModel)shown.DataContext!).PropertyChanged += (_, e) => loaded |= e.PropertyName == "Session";
+        window.Show();
+        WaitFor(() => loaded);
+        Assert.IsType<MainView>(window.Content);
+        return Assert.IsType<MainViewModel>(window.DataContext);
+    }
+
+    [AvaloniaFact]
+    public async Task The_main_window_opens_new_and_saved_documents_and_a_restart_reopens_them()
+    {
+        var vm = OpenWindow(out var window);
+        vm.NewMarkdownDocumentCommand.Execute(null);
+        Assert.Same(vm.SelectedDocument, Assert.Single(vm.Documents));
+
+        var path = Path.Combine(vm.Settings.Documents!.Path, "story.md");
+        await System.IO.File.WriteAllTextAsync(path, "# Story\nOnce.");
+        await Run(vm.OpenFromPathAsync(path));
+        var story = vm.SelectedDocument!;
+        Assert.Equal(2, vm.Documents.Count);
+        story.Document.Set(selection: new BindableSelection(13, 13), caret: 13, text: " Twice.");
+        Assert.True(story.IsChanged);
+        await Run(vm.SaveCommand.ExecuteAsync(null));
+        Assert.False(story.IsChanged);
+        Assert.Equal("# Story\nOnce. Twice.", await System.IO.File.ReadAllTextAsync(path));
+        window.Close();
+
+        vm = OpenWindow(out window);
+        WaitFor(() => vm.Documents.Count == 1);
+        Assert.Equal(path, vm.SelectedDocument!.FullFileName);
+        Assert.Equal("# Story\nOnce. Twice.", vm.SelectedDocument.GetMarkdown());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_a_changed_document_asks_and_keeps_it_on_cancel()
+    {
+        var vm = OpenWindow(out var window);
+        vm.NewMarkdownDocumentCommand.Execute(null);
+        var doc = vm.SelectedDocument!;
+        doc.SetMarkdown("unsaved");
+
+        Window? box = null;
+        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => box ??= w.Title == "Confirm" ? w : null))
+        {
+            var closing = vm.CloseCommand.ExecuteAsync(null);
+            WaitFor(() => box != null);
+            box!.Close();
+            await Run(closing);
+        }
+
+        Assert.Contains(doc, vm.Documents);
+        Assert.Same(doc, vm.SelectedDocument);
+        window.Close();
+    }
+}
