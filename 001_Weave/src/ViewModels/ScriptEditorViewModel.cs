@@ -50,7 +50,7 @@ namespace Weave.ViewModels
             if (Script.File == null)
             {
                 var scriptsFolder = await DialogHelper.GetBookmarkFolderAsync(
-                    this, Settings.Scripts?.Path);
+                    this, Settings.Scripts?.Bookmark);
 
                 var file = await DialogHelper.SaveFileDialogAsync(
                     this,
