@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
+using Weave.AI;
 using Weave.Services;
 
 namespace Weave.Models;
@@ -58,6 +59,34 @@ public partial class Settings : ObservableObject
 	[JsonProperty]
 	[ObservableProperty]
 	private BookmarkFolder? _chats;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _chatGptApiBaseUrl = OpenAIChatGptEngine.DefaultApiBaseUrl;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _chatGptIssuer = OpenAIChatGptEngine.DefaultIssuer;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _chatGptClientId = OpenAIChatGptEngine.DefaultClientId;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _claudeAuthorizeEndpoint = AnthropicClaudeEngine.DefaultAuthorizeEndpoint;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _claudeTokenEndpoint = AnthropicClaudeEngine.DefaultTokenEndpoint;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _claudeApiBaseUrl = AnthropicApiKeyEngine.DefaultApiBaseUrl;
+
+	[JsonProperty]
+	[ObservableProperty]
+	private string _claudeClientId = AnthropicClaudeEngine.DefaultClientId;
 
 	private string GetSettingsFile(object? context) {
 		string folder = Path.Combine(

@@ -65,12 +65,19 @@ public partial class ChatViewModel : ViewModelBase
                 () => new OpenAIChatGptEngine(
                     authenticator: auth,
                     tokenStore: store,
-                    model: "gpt-5.5")),
+                    model: "gpt-5.5",
+                    clientId: Settings.ChatGptClientId,
+                    issuer: Settings.ChatGptIssuer,
+                    apiBaseUrl: Settings.ChatGptApiBaseUrl)),
             new(
                 "Anthropic Claude",
                 () => new AnthropicClaudeEngine(
                     tokenStore: store,
-                    prompt: claudePrompt))
+                    prompt: claudePrompt,
+                    clientId: Settings.ClaudeClientId,
+                    authorizeEndpoint: Settings.ClaudeAuthorizeEndpoint,
+                    tokenEndpoint: Settings.ClaudeTokenEndpoint,
+                    apiBaseUrl: Settings.ClaudeApiBaseUrl))
         };
 
         SelectedEngineDescriptor = AvailableEngines[0];
@@ -416,10 +423,8 @@ public partial class ChatViewModel : ViewModelBase
                 ? l
                 : new List<LlmTool>(Tools);
 
-            // ConfigureAwait(false) — the foreach body marshals UI work via
-            // Dispatcher.UIThread, no need to bounce back to the UI context for every delta.
             await foreach (ChatStreamEvent evt in Engine.StreamCompletionAsync(
-                               messages, toolList, _cts.Token).ConfigureAwait(false))
+                               messages, toolList, _cts.Token))
             {
                 switch (evt)
                 {

@@ -132,7 +132,7 @@ public partial class MainViewModel
                 if (entry == null)
                     return new { success = false, error = string.IsNullOrWhiteSpace(requested) ? "No active rule set to update." : $"No rule set named '{requested}'." };
 
-                entry.Content = content;
+                await Dispatcher.UIThread.InvokeAsync(() => entry.Content = content);
                 await Chat.RuleSetStore.SaveAsync(entry);
                 return new { success = true, name = entry.Name, newLength = content.Length };
             }
