@@ -1,26 +1,21 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Weave.Tests.HeadlessApp))]
 
 namespace Weave.Tests;
 
 /// <summary>
-/// The headless application the view tests run in: the Fluent theme and the AvaloniaEdit style, as the program has;
+/// The view tests run in the program's own App (its styles, view locator, services and theme switching), headless;
 /// the user's folders point into a temp folder.
 /// </summary>
-public class HeadlessApp : Application
+public static class HeadlessApp
 {
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    public override void Initialize()
+    public static AppBuilder BuildAvaloniaApp()
     {
-        Styles.Add(new FluentTheme());
-        Styles.Add(new StyleInclude(new Uri("avares://Weave/")) { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
+        App.Services = App.CreateServices();
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
     [ModuleInitializer]

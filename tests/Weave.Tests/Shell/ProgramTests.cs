@@ -4,7 +4,10 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TheArtOfDev.HtmlRenderer.Avalonia;
 using Weave.Controls;
 using Weave.Models;
 using Weave.Services;
@@ -279,6 +282,110 @@ public class ProgramTests
 
         Assert.Contains(doc, vm.Documents);
         Assert.Same(doc, vm.SelectedDocument);
+        window.Close();
+    }
+
+    private static string Shown(Control control, Func<Visual, bool> where)
+    {
+        control.UpdateLayout();
+        return string.Join(" | ", control.GetVisualDescendants().Where(where).Select(v =>
+            string.Join(" ", v.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text))));
+    }
+
+    [AvaloniaFact]
+    public async Task The_outline_shows_headings_to_the_chosen_level_through_linked_files_and_follows_the_editor()
+    {
+        var vm = OpenWindow(out var window);
+        (vm.Session!.IncludeLinkedContent, vm.Session.OutlineLevel) = (true, 3);
+        (vm.Session.CountVisible, vm.Session.TargetVisible, vm.Session.PercentageVisible) = (true, false, false);
+        var folder = vm.Settings.Documents!.Path;
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "part.md"), "### Linked\nsix seven\n");
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "book.md"),
+            "# Book\none two\n## Chapter [0/200]\nthree four five\n[Part]({documents}/part.md)\n## Other\neight\n");
+        await Run(vm.OpenFromPathAsync(Path.Combine(folder, "book.md")));
+        await Run(vm.ToggleTargetVisibleCommand.ExecuteAsync(null));
+        await Run(vm.TogglePercentageVisibleCommand.ExecuteAsync(null));
+
+        var tree = window.GetVisualDescendants().OfType<TreeView>().Single();
+        Func<Visual, bool> headers = v => v.Name == "PART_HeaderPresenter";
+        WaitFor(() => Shown(tree, headers) == "Book 8 / 200 4% | Chapter 5 / 200 2% | Linked 2 | Other 1");
+        await Run(vm.SetOutlineLevelCommand.ExecuteAsync("2"));
+        WaitFor(() => Shown(tree, headers) == "Book 8 / 200 4% | Chapter 5 / 200 2% | Other 1");
+
+        vm.SelectedOutlineNode = vm.OutlineRoot![0].Children[1];
+        Assert.Equal((6, "# Book\none two\n## Chapter [0/200]\nthree four five\n[Part]({documents}/part.md)\n".Length),
+            (vm.EditorTopVisibleLine, vm.SelectedDocument!.Document.Caret));
+        vm.EditorTopVisibleLine = 4;
+        Assert.Equal("Chapter", vm.SelectedOutlineNode!.Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_preview_shows_the_compiled_document_and_a_toggle_changes_it_and_is_kept_in_the_session()
+    {
+        var vm = OpenWindow(out var window);
+        (vm.Session!.PreviewVisible, vm.Session.NotesVisible, vm.Session.IncludeText) = (true, true, true);
+        vm.NewMarkdownDocumentCommand.Execute(null);
+        vm.SelectedDocument!.SetMarkdown("Dear [variable name=\"Who\" type=\"String\" format=\"\" value=\"Ann\"].\n\n::: note\nA note\n:::\n");
+
+        Func<Visual, bool> preview = v => v is HtmlPanel;
+        WaitFor(() => Shown(window, preview) == "Dear Ann. A note");
+        await Run(vm.ToggleNotesVisibleCommand.ExecuteAsync(null));
+        WaitFor(() => Shown(window, preview) == "Dear Ann.");
+
+        var saved = new Session();
+        await saved.LoadAsync(vm);
+        Assert.False(saved.NotesVisible);
+        await Run(vm.ToggleNotesVisibleCommand.ExecuteAsync(null));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Light_and_dark_set_the_theme_variant_and_the_icon_stroke()
+    {
+        var vm = OpenWindow(out var window);
+        string IconCss() => (string)((Setter)Application.Current!.Styles.OfType<Style>().Single(x => x.ToString() == "Svg").Setters[0]).Value!;
+
+        await Run(vm.SetThemeCommand.ExecuteAsync(AppTheme.Dark));
+        Assert.Equal((ThemeVariant.Dark, AppTheme.Dark), (window.ActualThemeVariant, vm.Session!.AppTheme));
+        Assert.Contains("stroke: #FFFFFF", IconCss());
+        await Run(vm.SetThemeCommand.ExecuteAsync(AppTheme.Light));
+        Assert.Equal(ThemeVariant.Light, window.ActualThemeVariant);
+        Assert.Contains("stroke: #000000", IconCss());
+        await Run(vm.SetThemeCommand.ExecuteAsync(AppTheme.System));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Preferences_Cancel_restores_the_settings_and_OK_saves_the_chosen_folder()
+    {
+        var vm = OpenWindow(out var window);
+        var settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Weave", "settings.json");
+        var original = vm.Settings.Themes!;
+        var chosen = Directory.CreateDirectory(Path.Combine(original.Path, "chosen")).FullName;
+
+        async Task Choose(string button)
+        {
+            Window? dialog = null;
+            using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => dialog ??= w.Title == "Preferences" ? w : null))
+            {
+                var editing = vm.EditPreferencesCommand.ExecuteAsync(null);
+                WaitFor(() => dialog != null);
+                vm.Settings.Themes = new BookmarkFolder("", chosen);
+                WaitFor(() => dialog!.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == chosen));
+                dialog!.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == button).Command!.Execute(null);
+                await Run(editing);
+            }
+        }
+
+        string Saved() => System.IO.File.Exists(settingsFile) ? System.IO.File.ReadAllText(settingsFile) : "";
+        await Choose("Cancel");
+        Assert.Equal(original.Path, vm.Settings.Themes!.Path);
+        Assert.DoesNotContain(chosen, Saved());
+        await Choose("OK");
+        Assert.Contains(chosen, Saved());
+        vm.Settings.Themes = original;
+        await vm.Settings.SaveAsync(vm);
         window.Close();
     }
 }

@@ -11,5 +11,6 @@ public class DocumentNode
     public int Target { get; set; }
     public int TotalWordCount { get; set; }
     public int TotalTarget { get; set; }
+    public int Percentage => TotalTarget > 0 ? TotalWordCount * 100 / TotalTarget : 0;
     public ObservableCollection<DocumentNode> Children { get; } = [];
 }

@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
+using Newtonsoft.Json;
 using Weave.Models;
 using Weave.Services;
 using Weave.Utils;
@@ -17,13 +18,21 @@ public partial class PreferencesViewModel : ViewModelBase, IDialogViewModel
 {
     [ObservableProperty] private Action? _onClose;
 
+    private readonly string _saved;
+
+    public PreferencesViewModel() => _saved = JsonConvert.SerializeObject(Settings);
+
     public async Task<bool> Ok()
     {
         await Save();
         return true;
     }
 
-    public Task<bool> Cancel() => Task.FromResult(true);
+    public Task<bool> Cancel()
+    {
+        JsonConvert.PopulateObject(_saved, Settings, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+        return Task.FromResult(true);
+    }
 
     [RelayCommand]
     private async Task Save()
