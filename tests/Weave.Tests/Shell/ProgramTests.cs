@@ -260,6 +260,7 @@ public class ProgramTests
         WaitFor(() => vm.Documents.Count == 1);
         Assert.Equal(path, vm.SelectedDocument!.FullFileName);
         Assert.Equal("# Story\nOnce. Twice.", vm.SelectedDocument.GetMarkdown());
+        await Run(vm.CloseCommand.ExecuteAsync(null));
         window.Close();
     }
 
@@ -317,6 +318,7 @@ public class ProgramTests
             (vm.EditorTopVisibleLine, vm.SelectedDocument!.Document.Caret));
         vm.EditorTopVisibleLine = 4;
         Assert.Equal("Chapter", vm.SelectedOutlineNode!.Name);
+        await Run(vm.CloseCommand.ExecuteAsync(null));
         window.Close();
     }
 
