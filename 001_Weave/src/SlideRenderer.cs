@@ -292,7 +292,15 @@ public sealed partial class SlideRenderer
         // Black background for movie files
         canvas.Mutate(ctx => ctx.Fill(Color.Black, r));
         fontSpec.Color = new RgbColor { R = 255, G = 255, B = 255 };
-        DrawBlockText(canvas, blockDef, fontSpec, r, text);
+        DrawBlockText(canvas, blockDef, fontSpec, r, text, _movie, Colors.White);
+    }
+
+    private void DrawBlockText(Image<Rgba32> canvas, BlockDefinition blockDef, FontSpec fontSpec, Rectangle rect, string text, SKSvg icon, Avalonia.Media.Color tint)
+    {
+        var size = Math.Min(rect.Width, rect.Height) / 4;
+        using (var image = ImageUtils.RenderSvg(icon, size, size, tint))
+            canvas.Mutate(ctx => ctx.DrawImage(image, new Point(rect.X + (rect.Width - size) / 2, rect.Y + size / 2), 1f));
+        DrawBlockText(canvas, blockDef, fontSpec, new Rectangle(rect.X, rect.Y + size * 3 / 2, rect.Width, rect.Height - size * 3 / 2), text);
     }
 
     private static float MeasureWrappedTextHeight(string text, SixLabors.Fonts.Font font, float wrappingLength, float lineSpacing)

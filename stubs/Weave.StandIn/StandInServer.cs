@@ -28,8 +28,8 @@
 // access token and the chatgpt-account-id header.
 // Mailchimp (/3.0, HTTP Basic auth with MailchimpApiKey as password, else 401 problem+json) keeps what it is given:
 // POST /lists {name} and POST /lists/{id}/segments {name} add an audience (string id) and a saved segment (int id);
-// GET /lists and GET /lists/{id}/segments page them (count, default 10; offset). POST /campaigns needs a known
-// recipients.list_id and answers the campaign with its id and status "save"; GET /campaigns/{id}; PUT and GET
+// GET /lists, GET /lists/{id}/segments and GET /campaigns page them (count, default 10; offset). POST /campaigns needs
+// a known recipients.list_id and answers the campaign with its id and status "save"; GET /campaigns/{id}; PUT and GET
 // /campaigns/{id}/content keep and give back {html}; POST /campaigns/{id}/actions/send needs content, sets status
 // "sent" and answers 204. Unknown ids answer 404.
 using System.Buffers.Text;
@@ -196,6 +196,7 @@ public static class StandInServer
             campaigns[id] = campaign;
             return Results.Json(campaign);
         });
+        api.MapGet("/campaigns", (HttpRequest r) => Page("campaigns", campaigns.Values, r));
         api.MapGet("/campaigns/{id}", (string id) => campaigns.TryGetValue(id, out var campaign) ? Results.Json(campaign) : NotFound());
         api.MapPut("/campaigns/{id}/content", async (string id, HttpContext c) =>
         {

@@ -17,14 +17,14 @@ public sealed class GutenbergExtension : IMarkdownExtension
     {
         if (renderer is GutenbergRenderer gb)
         {
+            gb.ObjectRenderers.AddIfNotAlready<GbParagraphOrImageRenderer>(new GbParagraphOrImageRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GutenbergParagraphRenderer>(new GutenbergParagraphRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GbHeadingRenderer>(new GbHeadingRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GbQuoteRenderer>(new GbQuoteRenderer());
-            gb.ObjectRenderers.AddIfNotAlready<GbCodeBlockRenderer>(new GbCodeBlockRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GbFencedCodeBlockRenderer>(new GbFencedCodeBlockRenderer());
+            gb.ObjectRenderers.AddIfNotAlready<GbCodeBlockRenderer>(new GbCodeBlockRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GbThematicBreakRenderer>(new GbThematicBreakRenderer());
             gb.ObjectRenderers.AddIfNotAlready<GbListRenderer>(new GbListRenderer());
-            gb.ObjectRenderers.AddIfNotAlready<GbParagraphOrImageRenderer>(new GbParagraphOrImageRenderer());
         }
     }
 }

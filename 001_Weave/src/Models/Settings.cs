@@ -59,6 +59,10 @@ public partial class Settings : ObservableObject
 	[ObservableProperty]
 	private BookmarkFolder? _chats;
 
+	[JsonProperty]
+	[ObservableProperty]
+	private string _mailchimpApiUrl = "https://{dc}.api.mailchimp.com/3.0/";
+
 	private string GetSettingsFile(object? context) {
 		string folder = Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

@@ -826,6 +826,7 @@ public static class WordDocumentGenerator
                 if (mainPart.Document.Body == null)
                     mainPart.Document.Body = new Body();
 
+                var sectPr = mainPart.Document.Body.Elements<SectionProperties>().LastOrDefault();
                 mainPart.Document.Body.RemoveAllChildren();
 
                 var body = mainPart.Document.Body;
@@ -845,6 +846,8 @@ public static class WordDocumentGenerator
                 foreach (var node in doc.DocumentNode.ChildNodes)
                     RenderBlockNode(node, body, ctx);
 
+                if (sectPr != null)
+                    body.Append(sectPr);
                 mainPart.Document.Save();
             }
         }

@@ -215,11 +215,11 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 		}
 
 // Handle implicit line breaks
-		if( Properties.ImplicitLineBreaks)
+		if( individuallines)
 			text = Regex.Replace(text, @"(?<!\n)\n(?!\n)", "  \n");
 		
 		//Strip heading metadata tags
-		text = Regex.Replace(text,@"(?m)^(?=#).*?\{[^}]*\}","", RegexOptions.Multiline);
+		text = Regex.Replace(text,@"(?m)(?<=^#.*?)[ \t]*\{[^}]*\}","", RegexOptions.Multiline);
 			
 		_cSharpScript.Code = Code.Text;
 		_cSharpScript.SetValue("Markdown", text);

@@ -11,7 +11,7 @@ public class TemplateWordProfile : WordProfileBase<TemplateWordProfileProperties
         var html = await CreateHtmlAsync(context, document, report);
         await report.Invoke("Writing to File", 3, 3);
         await using var stream = await outputfile.OpenWriteAsync();
-        var template = Properties.TemplateFile.Equals("{default}", StringComparison.OrdinalIgnoreCase) ? null : Properties.TemplateFile;
+        var template = Properties.TemplateFile.Equals("{default}", StringComparison.OrdinalIgnoreCase) ? null : Path.Combine(context.Settings.Themes?.Path ?? "", Properties.TemplateFile);
         WordDocumentGenerator.ExportFromTemplate(html, template, stream);
         await OpenParentFolderAsync(outputfile);
         return "Successfully Created Word Document";

@@ -13,7 +13,7 @@ public class WordProfile : WordProfileBase<WordProfileProperties>
         await using var stream = await outputfile.OpenWriteAsync();
         if (Properties.Mode == WordProfileMode.Template)
         {
-            var template = Properties.TemplateFile.Equals("{default}", StringComparison.OrdinalIgnoreCase) ? null : Properties.TemplateFile;
+            var template = Properties.TemplateFile.Equals("{default}", StringComparison.OrdinalIgnoreCase) ? null : Path.Combine(context.Settings.Themes?.Path ?? "", Properties.TemplateFile);
             WordDocumentGenerator.ExportFromTemplate(html, template, stream);
         }
         else

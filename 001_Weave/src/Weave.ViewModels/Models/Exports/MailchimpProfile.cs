@@ -61,7 +61,7 @@ public class MailchimpProfile : PublishingProfile<MailchimpProfileProperties>
     try
     {
 
-      var manager = new MailChimpManager(Properties.ApiKey);
+      var manager = new MailChimpManager(Properties.ApiKey, context.Settings.MailchimpApiUrl);
 
       // Find the audience
       var lists = await manager.Lists.GetAllAsync();
