@@ -63,6 +63,7 @@ namespace Weave.ViewModels
 			}
 
 			await Theme.SaveAsync();
+			await ApplyIfSelected();
 		}
 
 		[RelayCommand]
@@ -77,6 +78,15 @@ namespace Weave.ViewModels
 			Theme.File = file;
 
 			await Theme.SaveAsync();
+			await ApplyIfSelected();
+		}
+
+		private async Task ApplyIfSelected()
+		{
+			if (Theme!.FileName != Session?.ThemeName) return;
+			ViewModelBase.Theme.File = Theme.File;
+			await ViewModelBase.Theme.LoadAsync();
+			ParentViewModel.Css = ViewModelBase.Theme.Css.Text;
 		}
 
 		[RelayCommand]

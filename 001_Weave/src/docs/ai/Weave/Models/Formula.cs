@@ -29,6 +29,7 @@ public partial class Formula : BaseDocument
 		using System.Threading.Tasks;
 		using Weave.Models;
 		using Weave.Services;
+		using Weave.Scripting;
 		
 		public class Module {
 		   
@@ -37,10 +38,10 @@ public partial class Formula : BaseDocument
 		
 		    public string Result { get; private set; } 
 		
-		    // [FormulaConstant(Sequence=0)]
+		    // [ScriptConstant(Sequence=0)]
 		    // public DateTime SampleConstant { get; set; }
 		
-		    // [FormulaVariable(Sequence=1)]
+		    // [ScriptVariable(Sequence=1)]
 		    // public string SampleVariable { get; set; }
 		
 		   
