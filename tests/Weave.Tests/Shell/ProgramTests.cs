@@ -16,7 +16,7 @@ namespace Weave.Tests.Shell;
 /// <summary>The documents, scripts, formulae and the main window over the one static session of the view models.</summary>
 public class ProgramTests
 {
-    private static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition)
     {
         var watch = Stopwatch.StartNew();
         while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
@@ -27,13 +27,13 @@ public class ProgramTests
         Assert.True(condition());
     }
 
-    private static async Task<T> Run<T>(Task<T> task)
+    internal static async Task<T> Run<T>(Task<T> task)
     {
         WaitFor(() => task.IsCompleted);
         return await task;
     }
 
-    private static async Task Run(Task task)
+    internal static async Task Run(Task task)
     {
         WaitFor(() => task.IsCompleted);
         await task;
@@ -222,7 +222,7 @@ public class ProgramTests
         Assert.Equal((false, 0d), (loaded.PreviewVisible, loaded.PreviewWidth.Value));
     }
 
-    private static MainViewModel OpenWindow(out MainWindow window)
+    internal static MainViewModel OpenWindow(out MainWindow window)
     {
         var shown = window = new MainWindow();
         var loaded = false;

@@ -154,6 +154,7 @@ public partial class ChatEditorViewModel : ViewModelBase
             _suppressTemplateSync = false;
         }
 
+        value.EngineName = matchingEngine?.Name ?? string.Empty;
         _ = RefreshAvailableModelsAsync(value.ModelName);
     }
 

@@ -191,12 +191,16 @@ namespace Weave.ViewModels
                 return;
             }
 
-            List<ChatMessage> messages = [new ChatMessage(ChatRole.User, template.Prompt ?? string.Empty)];
+            List<ChatMessage> messages = [new ChatMessage(ChatRole.User, (template.Prompt ?? string.Empty).Replace("[DOCUMENTTEXT]", SelectedDocument.GetMarkdown()))];
             ChatRunTaskViewModel task = new(engine, messages, [.. Chat.Tools]);
             await DialogHelper.ShowWindowAsync(this, task, template.Caption, false);
             if (task.Error is not null && string.IsNullOrEmpty(task.Result))
             {
                 await DialogHelper.ShowMessageAsync(task.Error, template.Caption);
+            }
+            else
+            {
+                await DialogHelper.ShowMessageAsync(task.Result, template.Caption);
             }
         }
 

@@ -14,13 +14,6 @@ public partial class ChatView : UserControl
 {
     private static readonly FontFamily MonospaceFont = new("Cascadia Code,Consolas,Menlo,Monospace");
 
-    private void RuleSetRow_DoubleTapped(object? sender, TappedEventArgs e)
-    {
-        if (e.Source is CheckBox) return; // let the checkbox handle its own clicks
-        if (sender is Control { Tag: RuleSetEditorViewModel row })
-            row.ToggleActiveCommand.Execute(null);
-    }
-
     private Control BuildRuleSetRow()
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };

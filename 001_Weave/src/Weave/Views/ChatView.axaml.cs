@@ -93,8 +93,8 @@ public partial class ChatView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             FontWeight = FontWeight.SemiBold
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
-        nameText.Bind(ToolTip.TipProperty, new Binding("FilePath"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(ToolTip.TipProperty, new Binding("Path"));
         textPanel.Children.Add(nameText);
 
         var pathText = new TextBlock
@@ -103,7 +103,7 @@ public partial class ChatView : UserControl
             Opacity = 0.6,
             TextTrimming = TextTrimming.PathSegmentEllipsis
         };
-        pathText.Bind(TextBlock.TextProperty, new Binding("FilePath"));
+        pathText.Bind(TextBlock.TextProperty, new Binding("Path"));
         textPanel.Children.Add(pathText);
 
         grid.Children.Add(textPanel);

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -22,6 +23,9 @@ public partial class ChatView : UserControl
     public ChatView()
     {
         InitializeComponent();
+        ChatList.ItemTemplate = new FuncDataTemplate<ChatHistoryEntry>((_, _) => BuildChatItem());
+        AttachmentList.ItemTemplate = new FuncDataTemplate<ChatAttachment>((_, _) => BuildAttachmentItem());
+        RuleSetList.ItemTemplate = new FuncDataTemplate<RuleSet>((_, _) => BuildRuleSetRow());
         // Tunnelled handler on the TextBox so we catch Enter and the
         // history-recall arrows before the multi-line TextBox eats the key.
         InputBox.AddHandler(
@@ -126,7 +130,7 @@ public partial class ChatView : UserControl
 
     private void TranscriptScroll_OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
-        if (sender is not ScrollViewer sv) return;
+        if (sender is not ScrollViewer sv || e.OffsetDelta.Y == 0) return;
         // If we're near the bottom, stick to following new content; if the
         // user scrolled away, honor that until they return to the end.
         var atBottom = sv.Offset.Y >= (sv.Extent.Height - sv.Viewport.Height - 4);
