@@ -92,6 +92,7 @@ public class ChatViewModelTests
         Assert.Contains(reply, view.FindControl<ScrollViewer>("TranscriptScroll")!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
         Assert.Empty(changedOffTheUiThread);
 
+        Assert.True(view.FindControl<TextBox>("InputBox")!.IsFocused);
         window.KeyPress(Key.Up, RawInputModifiers.None, PhysicalKey.ArrowUp, null);
         Assert.Equal("Weave  this thread", chat.Input);
         window.Close();
@@ -111,9 +112,9 @@ public class ChatViewModelTests
 
         chat.BeginRenameCommand.Execute(entry);
         var list = view.FindControl<ListBox>("ChatList")!;
-        var box = Find<TextBox>(list, x => x.DataContext == entry);
-        box.Text = "Garden plans";
-        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.True(Find<TextBox>(list, x => x.DataContext == entry).IsFocused);
+        window.KeyTextInput("Garden plans");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         WaitFor(() => File.ReadAllText(file).Contains("\"Garden plans\""));
 
         var delete = Find<Button>(list, x => x.DataContext == entry);

@@ -42,7 +42,7 @@ public partial class ChatView : UserControl
         renameBox.Bind(TextBox.TextProperty, new Binding("Title") { Mode = BindingMode.TwoWay });
         renameBox.Bind(IsVisibleProperty, new Binding("IsRenaming"));
         renameBox.Bind(TagProperty, new Binding());
-        renameBox.AttachedToVisualTree += RenameTextBox_AttachedToVisualTree;
+        renameBox.PropertyChanged += RenameTextBox_PropertyChanged;
         renameBox.AddHandler(InputElement.KeyDownEvent, RenameTextBox_KeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         renameBox.AddHandler(InputElement.LostFocusEvent, RenameTextBox_LostFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         grid.Children.Add(renameBox);

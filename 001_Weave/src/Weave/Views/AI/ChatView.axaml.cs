@@ -201,13 +201,13 @@ public partial class ChatView : UserControl
         await main.OpenFromPathAsync(att.Path);
     }
 
-    // Focus the inline rename editor the instant it's attached to the
-    // visual tree, so the user can start typing without an extra click.
+    // Focus the inline rename editor the instant it's shown, so the user
+    // can start typing without an extra click.
     // CommitRename-on-focus-loss is intentional (clicking elsewhere
     // commits the draft rather than discarding it).
-    private void RenameTextBox_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
+    private void RenameTextBox_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        if (sender is not TextBox tb) return;
+        if (e.Property != IsVisibleProperty || sender is not TextBox { IsVisible: true } tb) return;
         tb.Focus();
         tb.SelectAll();
     }
