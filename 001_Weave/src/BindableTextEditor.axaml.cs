@@ -558,15 +558,16 @@ public partial class BindableTextEditor : UserControl, IDisposable
         _engine    = null;
         string? path = args.NewValue;
         if (path == null) return;
-        if (!Directory.Exists(path)) return;
+        if (!File.Exists(Path.Combine(path, "index.dic"))) return;
 
         TextDecorations.Underline[0].Stroke = Brushes.Red;
         _engine = new SpellEngine(path);
         if(_colorizer == null)
             _colorizer = new SpellColorizer(Editor.Document, _engine, () =>
             {
-                Editor?.TextArea?.TextView?.InvalidateVisual();
+                Editor?.TextArea?.TextView?.Redraw();
             });
+        _colorizer.Active = SpellingActive;
         Editor.TextArea.TextView.LineTransformers.Add(_colorizer);
     }
 
@@ -615,7 +616,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     private void PopulateSpellCheck(PointerReleasedEventArgs e,
         ContextMenu menu)
     {
-        if (!_colorizer?.Active ?? true)
+        if (_engine == null || (!_colorizer?.Active ?? true))
             return;
 
         var textView = Editor.TextArea.TextView;
@@ -1659,7 +1660,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
     private async void OnPointerReleased(object? s, PointerReleasedEventArgs e)
     {
-        if (e.InitialPressMouseButton == MouseButton.Right && _engine != null && Document != null)
+        if (e.InitialPressMouseButton == MouseButton.Right && Document != null)
         {
             var menu = new ContextMenu();
             PopulateSpellCheck(e, menu);

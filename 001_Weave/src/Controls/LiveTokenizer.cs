@@ -163,5 +163,6 @@ public class LiveTokenizer : LinkTokenizer, IBaseLinkHandler
         {
             base.TokeniseAroundChange(e);
         }
+        _owner?.TextView?.Redraw();
     }
 }

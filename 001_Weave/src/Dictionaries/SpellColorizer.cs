@@ -25,6 +25,7 @@ public sealed class SpellColorizer : DocumentColorizingTransformer, IDisposable
                          set { _active = value; 
                             _doc.BeginUpdate();
                             _doc.EndUpdate();
+                            _ = RecomputeAsync();
                          } }
 
     public SpellColorizer(TextDocument doc, SpellEngine engine, Action invalidate)

@@ -152,6 +152,13 @@ public static class ScriptureUtils {
         }
     }
     
+    public static XElement FindBook(XDocument document, string name) {
+        return document.Descendants("BIBLEBOOK")
+            .FirstOrDefault(b => b.Attribute("bname")?.Value.Equals(name, StringComparison.OrdinalIgnoreCase) == true)
+            ?? document.Descendants("BIBLEBOOK")
+            .FirstOrDefault(b => b.Attribute("bname")?.Value.Equals(BookNameMap.GetValueOrDefault(name), StringComparison.OrdinalIgnoreCase) == true);
+    }
+
     public static (bool success, string message) GetVerses(XDocument document, ScriptureLink link, out List<XElement> verses) {
         verses = null;
         if (string.IsNullOrWhiteSpace(link.Book)) return (false, "Book must not be null or empty.");
@@ -173,8 +180,7 @@ public static class ScriptureUtils {
                 return (false, "verseTo must be provided and be an integer when spanning chapters.");
         }
 
-        var book = document.Descendants("BIBLEBOOK")
-            .FirstOrDefault(b => b.Attribute("bname")?.Value.Equals(link.Book, StringComparison.OrdinalIgnoreCase) == true);
+        var book = FindBook(document, link.Book);
         if (book == null) return (false, $"Book '{link.Book}' not found in document.");
 
         verses = new List<XElement>();

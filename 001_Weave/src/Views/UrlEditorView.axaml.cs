@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Weave.Views
 {
-  public class UrlEditorView : UserControl
+  public partial class UrlEditorView : UserControl
   {
 
     public UrlEditorView()

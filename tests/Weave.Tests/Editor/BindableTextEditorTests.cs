@@ -6,8 +6,11 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Rendering;
 using CommunityToolkit.Mvvm.Input;
 using Weave.Controls;
 using Weave.Models;
@@ -92,5 +95,51 @@ public class BindableTextEditorTests
 
         WaitFor(() => doc.Text == " var last = items[^1];");
         Assert.Equal(doc.Text, textEditor.Text);
+    }
+
+    private static MenuItem[] RightClick(Window window, TextEditor textEditor, string word)
+    {
+        var textView = textEditor.TextArea.TextView;
+        textView.EnsureVisualLines();
+        var location = textEditor.Document.GetLocation(textEditor.Text.IndexOf(word, StringComparison.Ordinal) + 1);
+        var point = textView.TranslatePoint(
+            textView.GetVisualPosition(new TextViewPosition(location), VisualYPosition.LineMiddle) - textView.ScrollOffset, window)!.Value;
+        ContextMenu? menu = null;
+        using (Control.LoadedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m))
+        {
+            window.MouseDown(point, MouseButton.Right);
+            window.MouseUp(point, MouseButton.Right);
+            WaitFor(() => menu != null);
+        }
+        menu!.Close();
+        return menu.Items.OfType<MenuItem>().ToArray();
+    }
+
+    [AvaloniaFact]
+    public void Right_click_suggests_spellings_adds_to_the_user_dictionary_and_always_offers_the_clipboard()
+    {
+        using var folder = new TempFolder();
+        File.WriteAllText(folder.File("index.aff"), "SET UTF-8\nTRY esianrtolcdugmphbyfvkwz\n");
+        File.WriteAllText(folder.File("index.dic"), "2\nhello\nworld\n");
+        var doc = new BindableText { Text = "hello wrold Weavr" };
+        var editor = new BindableTextEditor { Document = doc, SpellingActive = true, DictionaryPath = folder.Path };
+        var (window, textEditor) = Show(editor);
+
+        var items = RightClick(window, textEditor, "wrold");
+        Assert.Equal(["world", "Add to dictionary", "Cut", "Copy", "Paste"], items.Select(i => (string)i.Header!));
+        items[0].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        WaitFor(() => doc.Text == "hello world Weavr");
+
+        RightClick(window, textEditor, "Weavr").Single(i => "Add to dictionary".Equals(i.Header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(["Weavr"], File.ReadAllLines(folder.File("user.dic")));
+        Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "Weavr").Select(i => (string)i.Header!));
+
+        doc.Set(text: " helo");
+        editor.SpellingActive = false;
+        Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "helo").Select(i => (string)i.Header!));
+        editor.SpellingActive = true;
+        using var empty = new TempFolder();
+        editor.DictionaryPath = empty.Path;
+        Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "helo").Select(i => (string)i.Header!));
     }
 }

@@ -89,7 +89,7 @@ namespace Weave.ViewModels
 
         public string Formatted()
         {
-            if (IsNumber) return $"{Value:F2}";
+            if (IsNumber) return FormattableString.Invariant($"{Value:G29}");
             if (IsDateTime) return $"{Value:O}";
             return $"{Value}";
         }

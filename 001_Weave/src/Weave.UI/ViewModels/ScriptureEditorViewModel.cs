@@ -88,7 +88,7 @@ public partial class ScriptureEditorViewModel : ViewModelBase, IDialogViewModel
         Translation = translation;
         if (link is not null)
         {
-            Book = Translation.Descendants("BIBLEBOOK").FirstOrDefault(x => string.Equals(link.Book, x.Attribute("bname")?.Value));
+            Book = ScriptureUtils.FindBook(Translation, link.Book);
             Chapters = Book != null ? new ObservableCollection<XElement>(Book.Descendants("CHAPTER")) : null;
             Chapter = Book?.Descendants("CHAPTER").FirstOrDefault(x => string.Equals(link.ChapterFrom, x.Attribute("cnumber")?.Value));
             VersesFrom = Chapter != null ? new ObservableCollection<XElement>(Chapter.Descendants("VERS")) : null;
@@ -179,6 +179,7 @@ public partial class ScriptureEditorViewModel : ViewModelBase, IDialogViewModel
         Link.ChapterFrom = Chapter?.Attribute("cnumber")?.Value ?? "";
         Link.VerseFrom = VerseFrom?.Attribute("vnumber")?.Value ?? "";
         Link.VerseTo = VerseTo?.Attribute("vnumber")?.Value ?? "";
+        Link.ChapterTo = Chapter?.Attribute("cnumber")?.Value ?? "";
         Link.IndividualLines = IndividualLines;
         Link.ShowVerses = ShowVerses;
         Link.ShowReference = ShowReference;

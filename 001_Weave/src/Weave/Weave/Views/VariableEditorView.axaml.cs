@@ -4,7 +4,6 @@ using Avalonia.Metadata;
 using CommunityToolkit.Mvvm.Input;
 using Weave.Controls;
 using Weave.ViewModels;
-using Weave.Views.AssetSelectors;
 
 namespace Weave.Views;
 

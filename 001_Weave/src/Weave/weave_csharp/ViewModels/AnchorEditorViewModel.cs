@@ -77,6 +77,7 @@ namespace Weave.ViewModels
 	public partial class VariableEditorViewModel : ViewModelBase, IDialogViewModel
 	{
 		private string[] _othervariablenames;
+		private bool _syncing;
 
 		[ObservableProperty]
 		private VariableLink _link;
@@ -128,6 +129,9 @@ namespace Weave.ViewModels
 
 		partial void OnStringValueChanged(string? value)
 		{
+			if (_syncing)
+				return;
+			_syncing = true;
 			if (!decimal.TryParse(value, out var f))
 				NumberValue = null;
 			else
@@ -138,6 +142,7 @@ namespace Weave.ViewModels
 			else
 				DateValue = d;
 
+			_syncing = false;
 			UpdatePreview();
 		}
 
@@ -146,8 +151,12 @@ namespace Weave.ViewModels
 
 		partial void OnNumberValueChanged(decimal? value)
 		{
+			if (_syncing)
+				return;
+			_syncing = true;
 			StringValue = value?.ToString() ?? "";
 			DateValue = null;
+			_syncing = false;
 			UpdatePreview();
 		}
 
@@ -156,8 +165,12 @@ namespace Weave.ViewModels
 
 		partial void OnDateValueChanged(DateTime? value)
 		{
+			if (_syncing)
+				return;
+			_syncing = true;
 			StringValue = value?.ToString("O") ?? "";
 			NumberValue = null;
+			_syncing = false;
 			UpdatePreview();
 		}
 

@@ -12,7 +12,7 @@ public class ScriptureLink : Link
     
        // ── comma-separated alternative ─────────────────────────────
        @"(?:" +
-           @"(?<book>[^,]*)\s*,\s*" +
+           @"(?<book>[^,\]]*)\s*,\s*" +
            @"(?<chapterfrom>[^,]*)\s*,\s*" +
            @"(?<versefrom>[^,]*)\s*,\s*" +
            @"(?<chapterto>[^,]*)\s*,\s*" +

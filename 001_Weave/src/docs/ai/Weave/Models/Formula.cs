@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Weave.Scripting;
@@ -98,7 +99,7 @@ public partial class Formula : BaseDocument
 				var converted = parameters[i] switch
 				{
 					ScriptVariable => document?.GetVariable(parameters[i].Type, link.Values[i]),
-					_ => Convert.ChangeType(link.Values[i], parameters[i].Type)
+					_ => Convert.ChangeType(link.Values[i], parameters[i].Type, CultureInfo.InvariantCulture)
 				};
 				_script.SetValue(name, converted);
 				
