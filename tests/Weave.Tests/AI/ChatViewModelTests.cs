@@ -10,6 +10,7 @@ using Weave.AI.Storage;
 using Weave.AI.Tools;
 using Weave.Controls;
 using Weave.Models;
+using Weave.Services;
 using Weave.ViewModels;
 using Weave.Views;
 using static Weave.Tests.Shell.ProgramTests;
@@ -53,9 +54,11 @@ public class ChatViewModelTests
 
     private static ChatView Show(ChatViewModel chat, out Window window)
     {
-        var view = new ChatView { DataContext = chat };
+        var view = new ChatView();
         window = new Window { Content = view };
         window.Show();
+        DialogManager.RegisterMapping(chat, view);
+        view.DataContext = chat;
         return view;
     }
 
