@@ -62,7 +62,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
     private async Task New()
     {
         var fsvm = new ProfileSelectionViewModel();
-        if (await DialogHelper.ShowWindowAsync(this, fsvm, "Select Formula"))
+        if (await DialogHelper.ShowWindowAsync(this, fsvm, "Select Profile Type"))
         {
             Profile = PublishingProfileCache.Create(e => e.Description.Equals(fsvm.Text, StringComparison.OrdinalIgnoreCase), this);
         }
@@ -143,6 +143,8 @@ public partial class ProfileEditorViewModel : ViewModelBase
             return;
         var location = await DialogHelper.GetFolderAsync(this, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
         var file = (await DialogHelper.OpenFileDialogAsync(this, "Select Program", true, location, FilePickerFileTypes.All))?.FirstOrDefault();
+        if (file?.TryGetLocalPath() is { } path && Profile is PandocProfile pandoc)
+            pandoc.Properties.CommandLine = path;
     }
 
     [RelayCommand]

@@ -225,7 +225,7 @@ public class ProgramTests
         Assert.Equal((false, 0d), (loaded.PreviewVisible, loaded.PreviewWidth.Value));
     }
 
-    private static MainViewModel OpenWindow(out MainWindow window)
+    internal static MainViewModel OpenWindow(out MainWindow window)
     {
         var shown = window = new MainWindow();
         var loaded = false;

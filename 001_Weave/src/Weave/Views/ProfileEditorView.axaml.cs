@@ -12,16 +12,16 @@ public partial class ProfileEditorView : UserControl
         InitializeComponent();
     }
     
-    protected override void OnLoaded(RoutedEventArgs e)
+    protected override async void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
 
         if (DataContext is ProfileEditorViewModel vm)
         {
-            Task.WaitAll(
+            await Task.WhenAll(
             [
-                Task.Run(vm.CheckTranslations),
-                Task.Run(vm.CheckPresentations)
+                vm.CheckTranslations(),
+                vm.CheckPresentations()
             ]);
         }
     }

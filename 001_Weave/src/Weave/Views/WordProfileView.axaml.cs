@@ -4,9 +4,9 @@ using Avalonia.Styling;
 
 namespace Weave.Views;
 
-public partial class ProfileEditorView : UserControl
+public partial class WordProfileView : UserControl
 {
-    public ProfileEditorView()
+    public WordProfileView()
     {
         InitializeComponent();
     }

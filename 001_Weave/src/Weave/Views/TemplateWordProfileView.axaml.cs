@@ -5,9 +5,9 @@ using Weave.ViewModels;
 
 namespace Weave.Views;
 
-public partial class ProfileEditorView : UserControl
+public partial class TemplateWordProfileView : UserControl
 {
-    public ProfileEditorView()
+    public TemplateWordProfileView()
     {
         InitializeComponent();
     }

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Weave.Views;
+
+public partial class PandocProfileView : UserControl
+{
+    public PandocProfileView()
+    {
+        InitializeComponent();
+    }
+}
