@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -14,6 +13,7 @@ using AvaloniaEdit.Rendering;
 using CommunityToolkit.Mvvm.Input;
 using Weave.Controls;
 using Weave.Models;
+using static Weave.Tests.Shell.ProgramTests;
 
 namespace Weave.Tests.Editor;
 
@@ -28,16 +28,6 @@ public class BindableTextEditorTests
         return (window, textEditor);
     }
 
-    private static void WaitFor(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(5))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-        Assert.True(condition());
-    }
 
     [AvaloniaFact]
     public void Typing_reaches_the_model_and_a_model_side_Set_reaches_the_editor()

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
@@ -11,22 +10,13 @@ using Weave.Controls;
 using Weave.Models;
 using Weave.ViewModels;
 using Weave.Views;
+using static Weave.Tests.Shell.ProgramTests;
 
 namespace Weave.Tests.Shell;
 
 /// <summary>The Insert and Blocks menus and the chip clicks of the main window, each dialog answered in its own window.</summary>
 public class InsertTests
 {
-    private static void WaitFor(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-        Assert.True(condition());
-    }
 
     private static (MainViewModel, MarkdownDocument, Window) OpenWindow(string name, string text)
     {
