@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using Weave.AI;
@@ -114,14 +113,13 @@ public partial class Settings : ObservableObject
 			Deserialize(json);
 		}
 
-		var provider = DialogManager.GetTopLevelForContext(context)?.StorageProvider;
 		string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
 		foreach (var property in GetType().GetProperties().Where(x => x.PropertyType == typeof(BookmarkFolder))) {
 			if (property.GetValue(this) is BookmarkFolder { Bookmark.Length: > 0 })
 				continue;
 			string path = Path.Combine(documents, "Weave", property.Name);
 			Directory.CreateDirectory(path);
-			var folder = provider == null ? null : await provider.TryGetFolderFromPathAsync(path);
+			var folder = await DialogHelper.GetFolderAsync(context, path, create: false);
 			property.SetValue(this, new BookmarkFolder(folder == null ? "" : await folder.SaveBookmarkAsync() ?? "", path));
 		}
 	}
