@@ -31,7 +31,6 @@ namespace Weave.Models
                 {
                     case nameof(BindableText.Text):
                         IsChanged = true;
-                        Changed?.Invoke(this, EventArgs.Empty);
                         break;
                 }
             };
