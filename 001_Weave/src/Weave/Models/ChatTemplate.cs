@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 
@@ -9,6 +10,15 @@ public partial class ChatTemplate : BaseDocument
     [ObservableProperty] private string _engineName = "";
     [ObservableProperty] private string? _modelName;
     [ObservableProperty] private string? _prompt;
+
+    public string FilePath => FullFileName;
+
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName == nameof(FullFileName))
+            OnPropertyChanged(nameof(FilePath));
+    }
 
     protected override async Task DoLoadAsync(StreamReader reader)
     {

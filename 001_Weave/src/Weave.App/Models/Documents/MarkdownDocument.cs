@@ -31,6 +31,7 @@ namespace Weave.Models
                 {
                     case nameof(BindableText.Text):
                         IsChanged = true;
+                        Changed?.Invoke(this, EventArgs.Empty);
                         break;
                 }
             };
