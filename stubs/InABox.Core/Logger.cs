@@ -4,8 +4,7 @@ namespace InABox.Core;
 
 public enum LogType
 {
-    Information,
-    Info = Information,
+    Info,
     Warning,
     Error
 }
@@ -14,7 +13,7 @@ public static class Logger
 {
     private static readonly object Gate = new();
 
-    public static string Folder { get; set; } = Path.Combine(
+    private static readonly string Folder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InABox", "Logs");
 
     public static void Send(LogType type, string user, string message)

@@ -11,12 +11,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using MailChimp.Net.Core;
-using MailChimp.Net.Interfaces;
 using MailChimp.Net.Models;
 
 namespace MailChimp.Net
 {
-    public class MailChimpManager : IMailChimpManager
+    public class MailChimpManager
     {
         public const string DefaultBaseUrl = "https://{dc}.api.mailchimp.com/3.0/";
 
@@ -104,17 +103,6 @@ namespace MailChimp.Net
                 throw new MailChimpException($"{node?["title"] ?? response.ReasonPhrase}: {node?["detail"] ?? text}");
             return node;
         }
-    }
-}
-
-namespace MailChimp.Net.Interfaces
-{
-    public interface IMailChimpManager
-    {
-        ListLogic Lists { get; }
-        ListSegmentLogic ListSegments { get; }
-        CampaignLogic Campaigns { get; }
-        ContentLogic Content { get; }
     }
 }
 
