@@ -133,15 +133,11 @@ public class ChatViewModelTests
         var chat = Loaded();
         var sent = await UseStandIn(chat);
         var view = Show(chat, out var window);
-        Window? editor = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => editor ??= w.Content is Grid ? w : null))
-        {
-            var creating = chat.CreateRuleSetCommand.ExecuteAsync(null);
-            WaitFor(() => editor != null);
-            Find<TextBox>(Find<RuleSetEditorView>(editor!), x => x.AcceptsReturn).Text = "Answer like a pirate.";
-            Find<Button>(editor!, x => x.Content is "OK").Command!.Execute(null);
-            await Run(creating);
-        }
+        var creating = Task.CompletedTask;
+        var editor = Opened<Window>(() => creating = chat.CreateRuleSetCommand.ExecuteAsync(null), w => w.Content is Grid);
+        Find<TextBox>(Find<RuleSetEditorView>(editor), x => x.AcceptsReturn).Text = "Answer like a pirate.";
+        Find<Button>(editor, x => x.Content is "OK").Command!.Execute(null);
+        await Run(creating);
 
         Find<TabControl>(view).SelectedIndex = 2;
         Find<CheckBox>(view.FindControl<ListBox>("RuleSetList")!).IsChecked = true;
@@ -179,16 +175,12 @@ public class ChatViewModelTests
         await Send(vm.Chat, """/tool replace_selection {"text":"swift"}""");
         Assert.Equal("The swift fox jumps over teh dog.", doc.GetMarkdown());
 
-        Window? review = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => review ??= w.Content is ProgressiveDiffReviewView ? w : null))
-        {
-            vm.Chat.Input = """/tool progressive_diff_review {"revised":"The swift fox leaps over the dog.","group_within_words":0}""";
-            var sending = vm.Chat.SendCommand.ExecuteAsync(null);
-            WaitFor(() => review != null);
-            Find<Button>(review!, x => x.Content is "_Skip").Command!.Execute(null);
-            Find<Button>(review!, x => x.Content is "_Accept").Command!.Execute(null);
-            await Run(sending);
-        }
+        vm.Chat.Input = """/tool progressive_diff_review {"revised":"The swift fox leaps over the dog.","group_within_words":0}""";
+        var sending = Task.CompletedTask;
+        var review = Opened<Window>(() => sending = vm.Chat.SendCommand.ExecuteAsync(null), w => w.Content is ProgressiveDiffReviewView);
+        Find<Button>(review, x => x.Content is "_Skip").Command!.Execute(null);
+        Find<Button>(review, x => x.Content is "_Accept").Command!.Execute(null);
+        await Run(sending);
         Assert.Contains("\"accepted\":1,\"skipped\":1", vm.Chat.Turns[^1].Content);
         Assert.Equal("The swift fox jumps over the dog.", doc.GetMarkdown());
         window.Close();

@@ -94,14 +94,12 @@ public class BindableTextEditorTests
         var location = textEditor.Document.GetLocation(textEditor.Text.IndexOf(word, StringComparison.Ordinal) + 1);
         var point = textView.TranslatePoint(
             textView.GetVisualPosition(new TextViewPosition(location), VisualYPosition.LineMiddle) - textView.ScrollOffset, window)!.Value;
-        ContextMenu? menu = null;
-        using (Control.LoadedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m))
+        var menu = Opened<ContextMenu>(() =>
         {
             window.MouseDown(point, MouseButton.Right);
             window.MouseUp(point, MouseButton.Right);
-            WaitFor(() => menu != null);
-        }
-        menu!.Close();
+        }, _ => true);
+        menu.Close();
         return menu.Items.OfType<MenuItem>().ToArray();
     }
 

@@ -43,15 +43,11 @@ public class InsertTests
     /// <summary>Starts a command, waits for the dialog of <typeparamref name="T"/>, fills it in and presses OK.</summary>
     private static void Answer<T>(Func<Task> command, Action<T>? fill = null)
     {
-        Window? dialog = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => dialog ??= w.DataContext is T ? w : null))
-        {
-            var task = command();
-            WaitFor(() => dialog != null);
-            fill?.Invoke((T)dialog!.DataContext!);
-            dialog.GetVisualDescendants().OfType<Button>().Single(b => "OK".Equals(b.Content)).Command!.Execute(null);
-            WaitFor(() => task.IsCompleted);
-        }
+        var task = Task.CompletedTask;
+        var dialog = Opened<Window>(() => task = command(), w => w.DataContext is T);
+        fill?.Invoke((T)dialog.DataContext!);
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => "OK".Equals(b.Content)).Command!.Execute(null);
+        WaitFor(() => task.IsCompleted);
     }
 
     private static void InsertAtEnd<T>(MarkdownDocument doc, IAsyncRelayCommand command, Action<T> fill)

@@ -30,6 +30,18 @@ public class ProgramTests
         Assert.True(condition());
     }
 
+    /// <summary>Runs start and returns the first control of type T loaded meanwhile that matches.</summary>
+    internal static T Opened<T>(Action start, Func<T, bool> match) where T : Control
+    {
+        T? shown = null;
+        using (Control.LoadedEvent.AddClassHandler<T>((c, _) => shown ??= match(c) ? c : null))
+        {
+            start();
+            WaitFor(() => shown != null);
+        }
+        return shown!;
+    }
+
     internal static async Task<T> Run<T>(Task<T> task)
     {
         WaitFor(() => task.IsCompleted);
@@ -272,14 +284,9 @@ public class ProgramTests
         var doc = vm.SelectedDocument!;
         doc.SetMarkdown("unsaved");
 
-        Window? box = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => box ??= w.Title == "Confirm" ? w : null))
-        {
-            var closing = vm.CloseCommand.ExecuteAsync(null);
-            WaitFor(() => box != null);
-            box!.Close();
-            await Run(closing);
-        }
+        var closing = Task.CompletedTask;
+        Opened<Window>(() => closing = vm.CloseCommand.ExecuteAsync(null), w => w.Title == "Confirm").Close();
+        await Run(closing);
 
         Assert.Contains(doc, vm.Documents);
         Assert.Same(doc, vm.SelectedDocument);
@@ -368,16 +375,12 @@ public class ProgramTests
 
         async Task Choose(string button)
         {
-            Window? dialog = null;
-            using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => dialog ??= w.Title == "Preferences" ? w : null))
-            {
-                var editing = vm.EditPreferencesCommand.ExecuteAsync(null);
-                WaitFor(() => dialog != null);
-                vm.Settings.Themes = new BookmarkFolder("", chosen);
-                WaitFor(() => dialog!.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == chosen));
-                dialog!.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == button).Command!.Execute(null);
-                await Run(editing);
-            }
+            var editing = Task.CompletedTask;
+            var dialog = Opened<Window>(() => editing = vm.EditPreferencesCommand.ExecuteAsync(null), w => w.Title == "Preferences");
+            vm.Settings.Themes = new BookmarkFolder("", chosen);
+            WaitFor(() => dialog.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == chosen));
+            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == button).Command!.Execute(null);
+            await Run(editing);
         }
 
         string Saved() => System.IO.File.Exists(settingsFile) ? System.IO.File.ReadAllText(settingsFile) : "";

@@ -14,13 +14,7 @@ public class ToolEditorTests
 {
     private static T Open<T>(IAsyncRelayCommand manage, string title, out Window window)
     {
-        Window? shown = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => shown ??= w.Title == title ? w : null))
-        {
-            manage.Execute(null);
-            WaitFor(() => shown != null);
-        }
-        window = shown!;
+        window = Opened<Window>(() => manage.Execute(null), w => w.Title == title);
         Assert.Contains(window.GetVisualDescendants(), v => v.GetType().Name == typeof(T).Name.Replace("ViewModel", "View"));
         return (T)window.DataContext!;
     }
