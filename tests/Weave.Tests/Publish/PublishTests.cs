@@ -11,7 +11,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using Weave.Models;
-using Weave.Services;
 using Weave.StandIn;
 using Weave.Tests.Shell;
 using Weave.Utils;
@@ -24,14 +23,6 @@ namespace Weave.Tests.Publish;
 public class PublishTests
 {
     private const string Template = "aspect=16x9\n[content].rows=30,70\n[content].[title].position=0,0\n[content].[].position=1,0\n";
-
-    /// <summary>Registers the view model with a shown window, as its view does (DialogManager.Register).</summary>
-    private static void Show(ViewModelBase vm)
-    {
-        var window = new Avalonia.Controls.Window();
-        DialogManager.RegisterMapping(vm, window);
-        window.Show();
-    }
 
     /// <summary>Writes name.md (a heading with metadata, two lines, a list, an image, a slide, a note and an alert)
     /// in the Documents folder, runs a profile of type T on it through ProfileRunnerViewModel and returns the result
@@ -72,8 +63,7 @@ public class PublishTests
         var profile = (T)PublishingProfileCache.Create(x => x.Type == typeof(T), vm)!;
         setup(profile);
         var result = "";
-        var runner = new ProfileRunnerViewModel(profile, doc, r => result = r);
-        Show(runner);
+        var runner = ProgramTests.Registered(new ProfileRunnerViewModel(profile, doc, r => result = r));
         await ProgramTests.Run(Task.Run(runner.Run));
         return (result, Path.Combine(docs, name));
     }

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Weave.Controls;
 using Weave.Models;
 using Weave.ViewModels;
-using Weave.Views;
 using static Weave.Tests.Shell.ProgramTests;
 
 namespace Weave.Tests.Shell;
@@ -20,13 +19,7 @@ public class InsertTests
 
     private static (MainViewModel, MarkdownDocument, Window) OpenWindow(string name, string text)
     {
-        var window = new MainWindow();
-        var loaded = false;
-        window.DataContextChanged += (_, _) =>
-            ((MainViewModel)window.DataContext!).PropertyChanged += (_, e) => loaded |= e.PropertyName == "Session";
-        window.Show();
-        WaitFor(() => loaded);
-        var vm = (MainViewModel)window.DataContext!;
+        var vm = ProgramTests.OpenWindow(out var window);
         var path = Path.Combine(vm.Settings.Documents!.Path, name + ".md");
         File.WriteAllText(path, text);
         var opening = vm.OpenFromPathAsync(path);

@@ -54,9 +54,11 @@ public class ProgramTests
         await task;
     }
 
-    internal static ViewModelBase Registered()
+    internal static ViewModelBase Registered() => Registered(new ViewModelBase());
+
+    /// <summary>Registers the view model with a shown window, as its view does (DialogManager.Register).</summary>
+    internal static T Registered<T>(T vm) where T : ViewModelBase
     {
-        var vm = new ViewModelBase();
         var window = new Window();
         DialogManager.RegisterMapping(vm, window);
         window.Show();
