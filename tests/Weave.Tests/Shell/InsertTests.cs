@@ -5,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
-using Newtonsoft.Json;
 using Weave.Controls;
 using Weave.Models;
 using Weave.ViewModels;
@@ -55,27 +54,6 @@ public class InsertTests
         var args = new LinkClickArguments<TLink> { Link = (TLink)new TLink().Init(regex.Match(markdown)) };
         Answer(() => command.ExecuteAsync(args), fill);
         return (args.Result, args.Link.AsMarkdown());
-    }
-
-    private static void SaveTwiceFormula(ViewModelBase vm)
-    {
-        File.WriteAllText(Path.Combine(vm.Settings.Formulae!.Path, "Twice.json"), JsonConvert.SerializeObject(new Dictionary<string, string>
-        {
-            ["Code"] = """
-                using Weave.Models;
-                public class Module {
-                    public MarkdownDocument Document { get; set; }
-                    public object? Context { get; set; }
-                    public double Factor { get; set; }
-                    public double Count { get; set; }
-                    public async System.Threading.Tasks.Task<string> Execute() => (Factor * Count).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                }
-                """,
-            ["Parameter1"] = "ScriptConstant|Factor|Double",
-            ["Parameter2"] = "ScriptVariable|Count|Double"
-        }));
-        vm.ResetFormulae();
-        vm.CheckFormulae();
     }
 
     [AvaloniaFact]

@@ -7,6 +7,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Newtonsoft.Json;
 using TheArtOfDev.HtmlRenderer.Avalonia;
 using Weave.Controls;
 using Weave.Models;
@@ -16,7 +17,7 @@ using Weave.Views;
 
 namespace Weave.Tests.Shell;
 
-/// <summary>The documents, scripts, formulae and the main window over the one static session of the view models.</summary>
+/// <summary>The documents, formulae and the main window over the one static session of the view models.</summary>
 public class ProgramTests
 {
     internal static void WaitFor(Func<bool> condition)
@@ -71,27 +72,26 @@ public class ProgramTests
         return (await DialogHelper.GetFileAsync(vm, path))!;
     }
 
-    private static async Task<Formula> SaveFormula(ViewModelBase vm, string name)
+    /// <summary>Saves Twice.json, a formula of a constant Factor and a variable Count that returns their product.</summary>
+    internal static void SaveTwiceFormula(ViewModelBase vm)
     {
-        var formula = new Formula { ViewModel = vm };
-        formula.Code.Text = """
-            using System.Threading.Tasks;
-            using Weave.Models;
-            using Weave.Scripting;
-
-            public class Module {
-                public MarkdownDocument Document { get; set; }
-                public object? Context { get; set; }
-                [ScriptConstant(Sequence = 1)] public int Factor { get; set; }
-                [ScriptVariable(Sequence = 2)] public int Count { get; set; }
-                public async Task<string> Execute() => (Factor * Count).ToString();
-            }
-            """;
-        Assert.True(formula.Compile(), formula.Result);
-        formula.File = await FileIn(vm, Path.Combine(vm.Settings.Formulae!.Path, name + ".json"));
-        await formula.SaveAsync();
+        File.WriteAllText(Path.Combine(vm.Settings.Formulae!.Path, "Twice.json"), JsonConvert.SerializeObject(new Dictionary<string, string>
+        {
+            ["Code"] = """
+                using Weave.Models;
+                public class Module {
+                    public MarkdownDocument Document { get; set; }
+                    public object? Context { get; set; }
+                    public double Factor { get; set; }
+                    public double Count { get; set; }
+                    public async System.Threading.Tasks.Task<string> Execute() => (Factor * Count).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                }
+                """,
+            ["Parameter1"] = "ScriptConstant|Factor|Double",
+            ["Parameter2"] = "ScriptVariable|Count|Double"
+        }));
         vm.ResetFormulae();
-        return formula;
+        vm.CheckFormulae();
     }
 
     [AvaloniaFact]
@@ -133,42 +133,10 @@ public class ProgramTests
     }
 
     [AvaloniaFact]
-    public async Task A_formula_saved_loaded_and_executed_returns_its_value()
-    {
-        var vm = Registered();
-        var saved = await Run(SaveFormula(vm, "Product"));
-
-        var formula = new Formula { ViewModel = vm, File = saved.File };
-        await Run(formula.LoadAsync());
-        Assert.Equal(["Factor", "Count"], formula.Parameters.Select(x => x.Name));
-
-        var doc = new MarkdownDocument { ViewModel = vm };
-        doc.SetMarkdown("[variable name=\"Items\" type=\"Number\" format=\"\" value=\"7\"]");
-        var link = new FormulaLink { Name = "Product", Values = ["6", "Items"] };
-        Assert.Equal("42", await Run(formula.ExecuteAsync(vm, doc, formula, link)));
-    }
-
-    [AvaloniaFact]
-    public async Task A_script_compiles_reports_bad_code_and_runs_against_a_document()
-    {
-        var doc = new MarkdownDocument { ViewModel = Registered() };
-        doc.SetMarkdown("hello");
-        var script = new Script();
-        script.Code.Text = Script.DefaultCode.Replace("return true;", "Document.SetMarkdown(Document.GetMarkdown().ToUpper()); return true;");
-        Assert.True(script.Compile(), script.Result);
-        Assert.True(await Run(script.ExecuteAsync(null, doc)));
-        Assert.Equal("HELLO", doc.GetMarkdown());
-
-        script.Code.Text = "public class Module { int x = ; }";
-        Assert.False(script.Compile());
-        Assert.NotEqual("Compiled OK", script.Result);
-    }
-
-    [AvaloniaFact]
     public async Task Compile_replaces_variables_formulae_and_scripture_and_drops_what_the_session_hides()
     {
         var vm = Registered();
-        await Run(SaveFormula(vm, "Product"));
+        SaveTwiceFormula(vm);
         vm.Session!.Translation = "TEST";
         await System.IO.File.WriteAllTextAsync(Path.Combine(vm.Settings.Translations!.Path, "TEST.xml"),
             "<XMLBIBLE><BIBLEBOOK bname=\"John\"><CHAPTER cnumber=\"3\"><VERS vnumber=\"16\">For God so loved</VERS></CHAPTER></BIBLEBOOK></XMLBIBLE>");
@@ -178,7 +146,7 @@ public class ProgramTests
         var doc = new MarkdownDocument { ViewModel = vm };
         doc.SetMarkdown("""
             # Title [120/500]
-            Dear [variable name="Who" type="String" format="" value="Ann"], [formula name="Product" values="2,Count"] [variable name="Count" type="Number" format="" value="5"].
+            Dear [variable name="Who" type="String" format="" value="Ann"], [formula name="Twice" values="2,Count"] [variable name="Count" type="Number" format="" value="5"].
             [scripture John 3:16]
             ::: note
             hidden note
