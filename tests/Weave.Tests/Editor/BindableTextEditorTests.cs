@@ -120,6 +120,7 @@ public class BindableTextEditorTests
 
         RightClick(window, textEditor, "Weavr").Single(i => "Add to dictionary".Equals(i.Header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal(["Weavr"], File.ReadAllLines(folder.File("user.dic")));
+        Assert.True(new SpellEngine(folder.Path).IsCorrect("weavr"));
         Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "Weavr").Select(i => (string)i.Header!));
 
         doc.Set(text: " helo");
