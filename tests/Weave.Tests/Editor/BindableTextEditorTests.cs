@@ -94,14 +94,12 @@ public class BindableTextEditorTests
         var location = textEditor.Document.GetLocation(textEditor.Text.IndexOf(word, StringComparison.Ordinal) + 1);
         var point = textView.TranslatePoint(
             textView.GetVisualPosition(new TextViewPosition(location), VisualYPosition.LineMiddle) - textView.ScrollOffset, window)!.Value;
-        ContextMenu? menu = null;
-        using (Control.LoadedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m))
+        var menu = Opened<ContextMenu>(() =>
         {
             window.MouseDown(point, MouseButton.Right);
             window.MouseUp(point, MouseButton.Right);
-            WaitFor(() => menu != null);
-        }
-        menu!.Close();
+        }, _ => true);
+        menu.Close();
         return menu.Items.OfType<MenuItem>().ToArray();
     }
 
@@ -122,6 +120,7 @@ public class BindableTextEditorTests
 
         RightClick(window, textEditor, "Weavr").Single(i => "Add to dictionary".Equals(i.Header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal(["Weavr"], File.ReadAllLines(folder.File("user.dic")));
+        Assert.True(new SpellEngine(folder.Path).IsCorrect("weavr"));
         Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "Weavr").Select(i => (string)i.Header!));
 
         doc.Set(text: " helo");

@@ -5,11 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
-using Newtonsoft.Json;
 using Weave.Controls;
 using Weave.Models;
 using Weave.ViewModels;
-using Weave.Views;
 using static Weave.Tests.Shell.ProgramTests;
 
 namespace Weave.Tests.Shell;
@@ -20,13 +18,7 @@ public class InsertTests
 
     private static (MainViewModel, MarkdownDocument, Window) OpenWindow(string name, string text)
     {
-        var window = new MainWindow();
-        var loaded = false;
-        window.DataContextChanged += (_, _) =>
-            ((MainViewModel)window.DataContext!).PropertyChanged += (_, e) => loaded |= e.PropertyName == "Session";
-        window.Show();
-        WaitFor(() => loaded);
-        var vm = (MainViewModel)window.DataContext!;
+        var vm = ProgramTests.OpenWindow(out var window);
         var path = Path.Combine(vm.Settings.Documents!.Path, name + ".md");
         File.WriteAllText(path, text);
         var opening = vm.OpenFromPathAsync(path);
@@ -43,15 +35,11 @@ public class InsertTests
     /// <summary>Starts a command, waits for the dialog of <typeparamref name="T"/>, fills it in and presses OK.</summary>
     private static void Answer<T>(Func<Task> command, Action<T>? fill = null)
     {
-        Window? dialog = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => dialog ??= w.DataContext is T ? w : null))
-        {
-            var task = command();
-            WaitFor(() => dialog != null);
-            fill?.Invoke((T)dialog!.DataContext!);
-            dialog.GetVisualDescendants().OfType<Button>().Single(b => "OK".Equals(b.Content)).Command!.Execute(null);
-            WaitFor(() => task.IsCompleted);
-        }
+        var task = Task.CompletedTask;
+        var dialog = Opened<Window>(() => task = command(), w => w.DataContext is T);
+        fill?.Invoke((T)dialog.DataContext!);
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => "OK".Equals(b.Content)).Command!.Execute(null);
+        WaitFor(() => task.IsCompleted);
     }
 
     private static void InsertAtEnd<T>(MarkdownDocument doc, IAsyncRelayCommand command, Action<T> fill)
@@ -66,27 +54,6 @@ public class InsertTests
         var args = new LinkClickArguments<TLink> { Link = (TLink)new TLink().Init(regex.Match(markdown)) };
         Answer(() => command.ExecuteAsync(args), fill);
         return (args.Result, args.Link.AsMarkdown());
-    }
-
-    private static void SaveTwiceFormula(ViewModelBase vm)
-    {
-        File.WriteAllText(Path.Combine(vm.Settings.Formulae!.Path, "Twice.json"), JsonConvert.SerializeObject(new Dictionary<string, string>
-        {
-            ["Code"] = """
-                using Weave.Models;
-                public class Module {
-                    public MarkdownDocument Document { get; set; }
-                    public object? Context { get; set; }
-                    public double Factor { get; set; }
-                    public double Count { get; set; }
-                    public async System.Threading.Tasks.Task<string> Execute() => (Factor * Count).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                }
-                """,
-            ["Parameter1"] = "ScriptConstant|Factor|Double",
-            ["Parameter2"] = "ScriptVariable|Count|Double"
-        }));
-        vm.ResetFormulae();
-        vm.CheckFormulae();
     }
 
     [AvaloniaFact]

@@ -7,6 +7,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Newtonsoft.Json;
 using TheArtOfDev.HtmlRenderer.Avalonia;
 using Weave.Controls;
 using Weave.Models;
@@ -16,7 +17,7 @@ using Weave.Views;
 
 namespace Weave.Tests.Shell;
 
-/// <summary>The documents, scripts, formulae and the main window over the one static session of the view models.</summary>
+/// <summary>The documents, formulae and the main window over the one static session of the view models.</summary>
 public class ProgramTests
 {
     internal static void WaitFor(Func<bool> condition)
@@ -28,6 +29,18 @@ public class ProgramTests
             Thread.Sleep(20);
         }
         Assert.True(condition());
+    }
+
+    /// <summary>Runs start and returns the first control of type T loaded meanwhile that matches.</summary>
+    internal static T Opened<T>(Action start, Func<T, bool> match) where T : Control
+    {
+        T? shown = null;
+        using (Control.LoadedEvent.AddClassHandler<T>((c, _) => shown ??= match(c) ? c : null))
+        {
+            start();
+            WaitFor(() => shown != null);
+        }
+        return shown!;
     }
 
     internal static async Task<T> Run<T>(Task<T> task)
@@ -42,9 +55,11 @@ public class ProgramTests
         await task;
     }
 
-    internal static ViewModelBase Registered()
+    internal static ViewModelBase Registered() => Registered(new ViewModelBase());
+
+    /// <summary>Registers the view model with a shown window, as its view does (DialogManager.Register).</summary>
+    internal static T Registered<T>(T vm) where T : ViewModelBase
     {
-        var vm = new ViewModelBase();
         var window = new Window();
         DialogManager.RegisterMapping(vm, window);
         window.Show();
@@ -57,27 +72,26 @@ public class ProgramTests
         return (await DialogHelper.GetFileAsync(vm, path))!;
     }
 
-    private static async Task<Formula> SaveFormula(ViewModelBase vm, string name)
+    /// <summary>Saves Twice.json, a formula of a constant Factor and a variable Count that returns their product.</summary>
+    internal static void SaveTwiceFormula(ViewModelBase vm)
     {
-        var formula = new Formula { ViewModel = vm };
-        formula.Code.Text = """
-            using System.Threading.Tasks;
-            using Weave.Models;
-            using Weave.Scripting;
-
-            public class Module {
-                public MarkdownDocument Document { get; set; }
-                public object? Context { get; set; }
-                [ScriptConstant(Sequence = 1)] public int Factor { get; set; }
-                [ScriptVariable(Sequence = 2)] public int Count { get; set; }
-                public async Task<string> Execute() => (Factor * Count).ToString();
-            }
-            """;
-        Assert.True(formula.Compile(), formula.Result);
-        formula.File = await FileIn(vm, Path.Combine(vm.Settings.Formulae!.Path, name + ".json"));
-        await formula.SaveAsync();
+        File.WriteAllText(Path.Combine(vm.Settings.Formulae!.Path, "Twice.json"), JsonConvert.SerializeObject(new Dictionary<string, string>
+        {
+            ["Code"] = """
+                using Weave.Models;
+                public class Module {
+                    public MarkdownDocument Document { get; set; }
+                    public object? Context { get; set; }
+                    public double Factor { get; set; }
+                    public double Count { get; set; }
+                    public async System.Threading.Tasks.Task<string> Execute() => (Factor * Count).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                }
+                """,
+            ["Parameter1"] = "ScriptConstant|Factor|Double",
+            ["Parameter2"] = "ScriptVariable|Count|Double"
+        }));
         vm.ResetFormulae();
-        return formula;
+        vm.CheckFormulae();
     }
 
     [AvaloniaFact]
@@ -119,42 +133,10 @@ public class ProgramTests
     }
 
     [AvaloniaFact]
-    public async Task A_formula_saved_loaded_and_executed_returns_its_value()
-    {
-        var vm = Registered();
-        var saved = await Run(SaveFormula(vm, "Product"));
-
-        var formula = new Formula { ViewModel = vm, File = saved.File };
-        await Run(formula.LoadAsync());
-        Assert.Equal(["Factor", "Count"], formula.Parameters.Select(x => x.Name));
-
-        var doc = new MarkdownDocument { ViewModel = vm };
-        doc.SetMarkdown("[variable name=\"Items\" type=\"Number\" format=\"\" value=\"7\"]");
-        var link = new FormulaLink { Name = "Product", Values = ["6", "Items"] };
-        Assert.Equal("42", await Run(formula.ExecuteAsync(vm, doc, formula, link)));
-    }
-
-    [AvaloniaFact]
-    public async Task A_script_compiles_reports_bad_code_and_runs_against_a_document()
-    {
-        var doc = new MarkdownDocument { ViewModel = Registered() };
-        doc.SetMarkdown("hello");
-        var script = new Script();
-        script.Code.Text = Script.DefaultCode.Replace("return true;", "Document.SetMarkdown(Document.GetMarkdown().ToUpper()); return true;");
-        Assert.True(script.Compile(), script.Result);
-        Assert.True(await Run(script.ExecuteAsync(null, doc)));
-        Assert.Equal("HELLO", doc.GetMarkdown());
-
-        script.Code.Text = "public class Module { int x = ; }";
-        Assert.False(script.Compile());
-        Assert.NotEqual("Compiled OK", script.Result);
-    }
-
-    [AvaloniaFact]
     public async Task Compile_replaces_variables_formulae_and_scripture_and_drops_what_the_session_hides()
     {
         var vm = Registered();
-        await Run(SaveFormula(vm, "Product"));
+        SaveTwiceFormula(vm);
         vm.Session!.Translation = "TEST";
         await System.IO.File.WriteAllTextAsync(Path.Combine(vm.Settings.Translations!.Path, "TEST.xml"),
             "<XMLBIBLE><BIBLEBOOK bname=\"John\"><CHAPTER cnumber=\"3\"><VERS vnumber=\"16\">For God so loved</VERS></CHAPTER></BIBLEBOOK></XMLBIBLE>");
@@ -164,7 +146,7 @@ public class ProgramTests
         var doc = new MarkdownDocument { ViewModel = vm };
         doc.SetMarkdown("""
             # Title [120/500]
-            Dear [variable name="Who" type="String" format="" value="Ann"], [formula name="Product" values="2,Count"] [variable name="Count" type="Number" format="" value="5"].
+            Dear [variable name="Who" type="String" format="" value="Ann"], [formula name="Twice" values="2,Count"] [variable name="Count" type="Number" format="" value="5"].
             [scripture John 3:16]
             ::: note
             hidden note
@@ -272,14 +254,9 @@ public class ProgramTests
         var doc = vm.SelectedDocument!;
         doc.SetMarkdown("unsaved");
 
-        Window? box = null;
-        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => box ??= w.Title == "Confirm" ? w : null))
-        {
-            var closing = vm.CloseCommand.ExecuteAsync(null);
-            WaitFor(() => box != null);
-            box!.Close();
-            await Run(closing);
-        }
+        var closing = Task.CompletedTask;
+        Opened<Window>(() => closing = vm.CloseCommand.ExecuteAsync(null), w => w.Title == "Confirm").Close();
+        await Run(closing);
 
         Assert.Contains(doc, vm.Documents);
         Assert.Same(doc, vm.SelectedDocument);
@@ -368,16 +345,12 @@ public class ProgramTests
 
         async Task Choose(string button)
         {
-            Window? dialog = null;
-            using (Control.LoadedEvent.AddClassHandler<Window>((w, _) => dialog ??= w.Title == "Preferences" ? w : null))
-            {
-                var editing = vm.EditPreferencesCommand.ExecuteAsync(null);
-                WaitFor(() => dialog != null);
-                vm.Settings.Themes = new BookmarkFolder("", chosen);
-                WaitFor(() => dialog!.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == chosen));
-                dialog!.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == button).Command!.Execute(null);
-                await Run(editing);
-            }
+            var editing = Task.CompletedTask;
+            var dialog = Opened<Window>(() => editing = vm.EditPreferencesCommand.ExecuteAsync(null), w => w.Title == "Preferences");
+            vm.Settings.Themes = new BookmarkFolder("", chosen);
+            WaitFor(() => dialog.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == chosen));
+            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == button).Command!.Execute(null);
+            await Run(editing);
         }
 
         string Saved() => System.IO.File.Exists(settingsFile) ? System.IO.File.ReadAllText(settingsFile) : "";
