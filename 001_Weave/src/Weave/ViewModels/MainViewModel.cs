@@ -54,6 +54,7 @@ namespace Weave.ViewModels
 
 		private DateTime _updateDue = DateTime.MaxValue;
 		private readonly Task _updateTask;
+		private readonly SemaphoreSlim _updateGate = new(1, 1);
 
 		public MainViewModel()
 		{
@@ -93,6 +94,13 @@ namespace Weave.ViewModels
 		}
 
 		private async Task UpdateAll()
+		{
+			// The editor's change command and the background loop both update; formulae share one script instance.
+			await _updateGate.WaitAsync();
+			try { await UpdateAllOnce(); } finally { _updateGate.Release(); }
+		}
+
+		private async Task UpdateAllOnce()
 		{
 			var before = DateTime.Now;
 
