@@ -289,6 +289,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
         {
             // Initial pull so the Editor reflects the doc
             Pull(doc, BindableProperties.Text | BindableProperties.Selection | BindableProperties.Caret);
+            Editor.Document.UndoStack.ClearAll();
             doc.SynchronizationRequested += SynchronizeDocument;
             doc.EditorRequestRaised += EditorRequestRaised;
         }
@@ -411,7 +412,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
             if (properties.HasFlag(BindableProperties.Text))
             {
                 // Editor shows token-space; map back to Markdown snippet
-                var markdown = _tokenizer.DeTokeniseDocument(Editor.Document.Text, l => l.AsMarkdown());
+                var markdown = _tokenizer.DeTokeniseDocument(Editor.Document.Text, l => l.ToMarkdown());
                 doc.Text = markdown;
             }
             if (properties.HasFlag(BindableProperties.Caret))
@@ -1592,7 +1593,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
         CheckTokenInfrastructure();
 
-        var markdown = _tokenizer?.DeTokeniseDocument(Editor.Document.Text, link => link.AsMarkdown());
+        var markdown = _tokenizer?.DeTokeniseDocument(Editor.Document.Text, link => link.ToMarkdown());
         return markdown ?? Document?.Text ?? string.Empty;
     }
 
@@ -1805,7 +1806,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
         // If this is the editor snapshot, use the live editor text (authoritative) directly
         string src = ReferenceEquals(text, Editor.Text) ? Editor.Document.Text : text;
-        var markdownText = _tokenizer.DeTokeniseDocument(src, l => l.AsMarkdown());
+        var markdownText = _tokenizer.DeTokeniseDocument(src, l => l.ToMarkdown());
 
         var map = BuildStoreBackedMap(markdownText.Length, src.Length);
 

@@ -156,7 +156,7 @@ public class LinkTokenizer
                 if (!exact.Success || exact.Index != 0 || exact.Length != c.Length)
                     continue;
 
-                var link = c.Rule.Create(exact);
+                var link = c.Rule.Create(exact).From(exact);
 
                 _document.Remove(c.Offset, c.Length);
                 _store.InsertToken(c.Offset, link);

@@ -238,7 +238,7 @@ public sealed class LinkTokenStore : IDisposable
     
     private static int GetMarkdownLength(Link link)
     {
-        var md = link.AsMarkdown();
+        var md = link.ToMarkdown();
         return md?.Length ?? 0;
     }
     

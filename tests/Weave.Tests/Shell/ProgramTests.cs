@@ -247,6 +247,30 @@ public class ProgramTests
     }
 
     [AvaloniaFact]
+    public async Task Opening_a_document_with_a_chip_leaves_it_unchanged_and_undo_stays_in_the_selected_document()
+    {
+        var vm = OpenWindow(out var window);
+        var folder = vm.Settings.Documents!.Path;
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "chip.md"), "Dear [variable name=\"x\" type=\"string\" format=\"\" value=\"V\"].");
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "plain.md"), "Plain text");
+        await Run(vm.OpenFromPathAsync(Path.Combine(folder, "chip.md")));
+        var chip = vm.SelectedDocument!;
+        Thread.Sleep(500);
+        Dispatcher.UIThread.RunJobs();
+        await Run(vm.OpenFromPathAsync(Path.Combine(folder, "plain.md")));
+        var plain = vm.SelectedDocument!;
+
+        window.GetVisualDescendants().OfType<BindableTextEditor>().Single().UndoCommand.Execute(null);
+        Thread.Sleep(500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Plain text", plain.GetMarkdown());
+        Assert.False(chip.IsChanged || plain.IsChanged);
+        await Run(vm.CloseCommand.ExecuteAsync(null));
+        await Run(vm.CloseCommand.ExecuteAsync(null));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Closing_a_changed_document_asks_and_keeps_it_on_cancel()
     {
         var vm = OpenWindow(out var window);

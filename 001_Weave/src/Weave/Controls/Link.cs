@@ -48,6 +48,18 @@ public abstract class Link
     public abstract string Display();
     public abstract string AsMarkdown();
     public abstract Link Init(Match match);
+
+    private (string Text, string Markdown)? _source;
+
+    /// <summary>Remembers the Markdown the link was read from, so that an unchanged link writes it back as it was.</summary>
+    public Link From(Match match)
+    {
+        _source = (match.Value, AsMarkdown());
+        return this;
+    }
+
+    /// <summary>The link's Markdown: the text it was read from while the link is unchanged.</summary>
+    public string ToMarkdown() => _source is { } source && source.Markdown == AsMarkdown() ? source.Text : AsMarkdown();
 }
 
 public class LinkTokenGenerator<T> : VisualLineElementGenerator 
