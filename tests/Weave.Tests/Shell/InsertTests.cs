@@ -1,6 +1,9 @@
 using System.Globalization;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -87,6 +90,30 @@ public class InsertTests
         finally
         {
             CultureInfo.CurrentCulture = culture;
+            Close(vm, window);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Insert_Formula_lists_the_saved_formulae_when_the_document_calls_none()
+    {
+        var (vm, _, window) = OpenWindow("plain", "# Plain\n");
+        SaveTwiceFormula(vm);
+        vm.ResetFormulae();
+        // The program runs in the desktop lifetime with this window as its MainWindow; the headless app has none and takes none once set up.
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+        try
+        {
+            var task = Task.CompletedTask;
+            var dialog = Opened<Window>(() => task = vm.InsertFormulaCommand.ExecuteAsync(null), w => w.DataContext is FormulaSelectionViewModel);
+            Assert.Contains(dialog.GetVisualDescendants().OfType<ComboBox>().First().Items, x => ((Formula)x!).FileName == "Twice");
+            dialog.Close();
+            WaitFor(() => task.IsCompleted);
+        }
+        finally
+        {
+            lifetime.SetValue(Application.Current, null);
             Close(vm, window);
         }
     }

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 
 namespace Weave.Services;
 
@@ -29,5 +30,6 @@ public class DialogManager
     public static void RegisterMapping(object context, Control view) => Views.AddOrUpdate(context, view);
 
     public static TopLevel? GetTopLevelForContext(object? context) =>
-        context != null && Views.TryGetValue(context, out var view) ? TopLevel.GetTopLevel(view) : null;
+        context != null && Views.TryGetValue(context, out var view) ? TopLevel.GetTopLevel(view)
+            : (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 }
