@@ -161,7 +161,7 @@ public class PublishTests
     }
 
     [AvaloniaFact]
-    public async Task Epub_export_builds_a_book_with_the_rendered_slide()
+    public async Task Epub_export_builds_a_book_with_the_image_and_the_rendered_slide()
     {
         var (result, output) = await Publish<EpubProfile>("book", p => (p.Properties.IncludeSlides, p.Properties.Author) = (true, "Ann Author"));
 
@@ -171,8 +171,12 @@ public class PublishTests
         var chapter = zip.Entries.Where(e => e.Name.EndsWith(".xhtml")).Select(e => new StreamReader(e.Open()).ReadToEnd())
             .Single(x => x.Contains("first item"));
         Assert.Contains("Report</h1>", chapter);
-        Assert.Single(zip.Entries, e => e.Name.EndsWith(".jpg"));
-        Assert.Contains(zip.Entries, e => e.Name.EndsWith(".opf") && new StreamReader(e.Open()).ReadToEnd().Contains("Ann Author"));
+        Assert.Equal(2, zip.Entries.Count(e => e.Name.EndsWith(".jpg")));
+        var package = new StreamReader(zip.Entries.Single(e => e.Name.EndsWith(".opf")).Open()).ReadToEnd();
+        Assert.Contains("Ann Author", package);
+        var pic = Assert.Single(zip.Entries, e => e.Name.EndsWith(".jpg") && Image.Load(e.Open()).Width == 40);
+        Assert.Contains($"href=\"{pic.Name}\"", package);
+        Assert.Contains($"src=\"{pic.Name}\"", chapter);
     }
 
     [AvaloniaFact]

@@ -47,7 +47,7 @@ public class EpubProfile : PublishingProfile<EpubProfileProperties>
 
     // Preprocess the Markdown
     await report("Preprocessing markdown", 1, 2);
-    var text = await PreprocessMarkdown(document, context, Properties.IncludeSlides, Properties.ImplicitLineBreaks, false, false);
+    var text = await PreprocessMarkdown(document, context, Properties.IncludeSlides, Properties.ImplicitLineBreaks, false, true);
 
     // Generate the ePub file
     await report("Building Epub File", 2, 2);
