@@ -14,7 +14,7 @@ public static class Logger
     private static readonly object Gate = new();
 
     private static readonly string Folder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InABox", "Logs");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "InABox", "Logs");
 
     public static void Send(LogType type, string user, string message)
     {
