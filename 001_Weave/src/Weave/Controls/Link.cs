@@ -59,7 +59,11 @@ public abstract class Link
     }
 
     /// <summary>The link's Markdown: the text it was read from while the link is unchanged.</summary>
-    public string ToMarkdown() => _source is { } source && source.Markdown == AsMarkdown() ? source.Text : AsMarkdown();
+    public string ToMarkdown()
+    {
+        var markdown = AsMarkdown();
+        return _source is { } source && source.Markdown == markdown ? source.Text : markdown;
+    }
 }
 
 public class LinkTokenGenerator<T> : VisualLineElementGenerator 
