@@ -132,8 +132,6 @@ public class InsertTests
             vm.VariableLinkClickedCommand, VariableLink.Regex, "[variable name=\"N\" type=\"Number\" format=\"N2\" value=\"12.5\"]"));
         Assert.Equal((true, "[120/600]"), Click<WordCountLink, WordCountEditorViewModel>(vm.WordCountLinkClickedCommand, WordCountLink.Regex,
             "[120/500]", w => w.Value = 600));
-        Assert.Equal((true, "[formula name=\"Twice\" values=\"2.5,N\"]"), Click<FormulaLink, FormulaSelectionViewModel>(
-            vm.FormulaClickCommand, FormulaLink.Regex, "[formula name=\"Twice\" values=\"2.5,N\"]"));
         Assert.Equal((true, "![other]({documents}/other.md)"), Click<FileLink, FileLinkEditorViewModel>(vm.FileLinkClickedCommand, FileLink.Regex,
             "[notes](notes.md)", l =>
             {
@@ -154,6 +152,8 @@ public class InsertTests
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
+            Assert.Equal((true, "[formula name=\"Twice\" values=\"2.5,N\"]"), Click<FormulaLink, FormulaSelectionViewModel>(
+                vm.FormulaClickCommand, FormulaLink.Regex, "[formula name=\"Twice\" values=\"2.5,N\"]"));
             Assert.Equal("4 10", (await sum.Compile()).Trim());
         }
         finally

@@ -78,6 +78,13 @@ public class ToolEditorTests
             await Run(vm.RunCommand.ExecuteAsync(null));
         Assert.Equal(["2024 Ann", "All Done"], shown);
         Assert.Equal("Ann 2024 Ann", (await Run(doc.Compile())).Trim());
+
+        await vm.Formula.Code.LoadAsync(vm.Formula.Code.Text.Replace("DateTime SampleConstant", "long SampleConstant"));
+        vm.CompileCommand.Execute(null);
+        await Run(vm.SaveCommand.ExecuteAsync(null));
+        var reopened = new Formula { File = vm.Formula.File };
+        await Run(reopened.LoadAsync());
+        Assert.Equal(typeof(long), reopened.Parameters[0].Type);
         editor.Close();
         window.Close();
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Weave.Models;
 using Weave.Controls;
@@ -49,7 +50,7 @@ namespace Weave.ViewModels
                 };
 
                 var v = i > -1 && i < Link.Values.Length ? Link.Values[i] : "";
-                editable.Value = editable.IsDateTime ? DateTime.TryParse(v, out var d) ? d : null : editable.IsNumber ? decimal.TryParse(v, out var n) ? n : null : v;
+                editable.Value = editable.IsDateTime ? DateTime.TryParse(v, CultureInfo.InvariantCulture, out var d) ? d : null : editable.IsNumber ? decimal.TryParse(v, CultureInfo.InvariantCulture, out var n) ? n : null : v;
 
                 parameters.Add(editable);
             }

@@ -119,7 +119,7 @@ public partial class Formula : BaseDocument
 		};
 		
 		foreach (var parameter in _script.Parameters)
-			dict[$"Parameter{parameter.Sequence}"] = $"{parameter.GetType().Name}|{parameter.Name}|{parameter.Type.Name}";
+			dict[$"Parameter{parameter.Sequence}"] = $"{parameter.GetType().Name}|{parameter.Name}|{parameter.Type.FullName}";
 		
 		var raw = JsonConvert.SerializeObject(dict);
 		await writer.WriteAsync(raw);
