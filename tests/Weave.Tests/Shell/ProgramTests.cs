@@ -187,6 +187,7 @@ public class ProgramTests
         Assert.Equal((4, 300), (book.Children[0].WordCount, book.Children[0].TotalTarget));
         Assert.Equal((7, 1300), (book.TotalWordCount, book.TotalTarget));
         Assert.Equal(7, MarkdownOutlineBuilder.CountTotalWords("# Book [0/1000]\none two\n## Chapter\nthree four five\n## Other\nsix seven", 2));
+        Assert.Equal(5, MarkdownOutlineBuilder.CountTotalWords("# Book\none *two three*\n[four five](x.md)", 1));
     }
 
     [Fact]
@@ -301,7 +302,8 @@ public class ProgramTests
         (vm.Session!.IncludeLinkedContent, vm.Session.OutlineLevel) = (true, 3);
         (vm.Session.CountVisible, vm.Session.TargetVisible, vm.Session.PercentageVisible) = (true, false, false);
         var folder = vm.Settings.Documents!.Path;
-        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "part.md"), "### Linked\nsix seven\n");
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "part.md"), "### Linked\nsix seven\n[More](more.md)\n");
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "more.md"), "nine ten\n");
         await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "book.md"),
             "# Book\none two\n## Chapter [0/200]\nthree four five\n[Part]({documents}/part.md)\n## Other\neight\n");
         await Run(vm.OpenFromPathAsync(Path.Combine(folder, "book.md")));
@@ -310,9 +312,9 @@ public class ProgramTests
 
         var tree = window.GetVisualDescendants().OfType<TreeView>().Single();
         Func<Visual, bool> headers = v => v.Name == "PART_HeaderPresenter";
-        WaitFor(() => Shown(tree, headers) == "Book 8 / 200 4% | Chapter 5 / 200 2% | Linked 2 | Other 1");
+        WaitFor(() => Shown(tree, headers) == "Book 10 / 200 5% | Chapter 7 / 200 3% | Linked 4 | Other 1");
         await Run(vm.SetOutlineLevelCommand.ExecuteAsync("2"));
-        WaitFor(() => Shown(tree, headers) == "Book 8 / 200 4% | Chapter 5 / 200 2% | Other 1");
+        WaitFor(() => Shown(tree, headers) == "Book 10 / 200 5% | Chapter 7 / 200 3% | Other 1");
 
         vm.SelectedOutlineNode = vm.OutlineRoot![0].Children[1];
         Assert.Equal((6, "# Book\none two\n## Chapter [0/200]\nthree four five\n[Part]({documents}/part.md)\n".Length),

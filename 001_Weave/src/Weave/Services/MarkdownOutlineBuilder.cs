@@ -2,6 +2,7 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Markdig;
 using Markdig.Syntax;
+using Markdig.Syntax.Inlines;
 using System;
 using System.Collections.ObjectModel;
 using Weave.Controls;
@@ -113,6 +114,8 @@ public static class MarkdownOutlineBuilder
                 if (m.Success && m.Index == 0 && m.Length == trimmed.Length && m.Groups["bang"].Value.Length == 0)
                 {
                     var inner = m.Groups["inner"].Value.Trim();
+                    if (!inner.StartsWith('{') && !string.IsNullOrEmpty(basePath))
+                        inner = System.IO.Path.Combine(basePath, inner);
                     var file = await SafeGetFile(viewModel, inner);
                     if (file is not null && Weave.Utils.FileUtils.LooksLikeTextFile(file.Name))
                     {
@@ -239,7 +242,7 @@ public static class MarkdownOutlineBuilder
     private static string ExtractBlockText(Block block)
     {
         if (block is ParagraphBlock para)
-            return string.Concat(para.Inline!.Select(i => i.ToString()));
+            return string.Concat(para.Inline!.Descendants<LeafInline>().Select(i => i is LineBreakInline ? " " : i.ToString()));
         if (block is QuoteBlock quote)
             return string.Join(" ", quote.Select(ExtractBlockText));
         if (block is ListBlock list)
