@@ -258,4 +258,15 @@ public class PublishTests
         var body = images.Select(i => i.Clone(c => c.Crop(new Rectangle(0, 70, 320, 100)).Resize(1, 1))[0, 0].R).ToArray();
         Assert.True(body[0] < 80 && body[1] > 180, string.Join(",", body));
     }
+
+    [Fact]
+    public void Gutenberg_markup_keeps_code_and_quotes_inside_list_items_and_blockquotes()
+    {
+        var markup = GutenbergSerializer.Serialize(GutenbergPipeline.Render(
+            "- item\n\n  ```\n  listed\n  ```\n\n> quoted\n>\n> - point\n> > inner\n").Blocks);
+
+        Assert.Contains("<code>listed", markup);
+        Assert.Contains("<li>point</li>", markup);
+        Assert.Contains("inner", markup);
+    }
 }

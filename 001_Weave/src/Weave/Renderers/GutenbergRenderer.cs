@@ -33,6 +33,9 @@ public sealed class GbListRenderer : MarkdownObjectRenderer<GutenbergRenderer, L
                         case ListBlock nested: // nested list inside li
                             sb.Append(RenderNested(renderer, nested));
                             break;
+                        default:
+                            sb.Append(renderer.RenderBlockToHtml(child));
+                            break;
                     }
                 }
                 sb.Append("</li>");
@@ -65,6 +68,8 @@ public sealed class GbListRenderer : MarkdownObjectRenderer<GutenbergRenderer, L
                         sb.Append(renderer.RenderInlineToHtml(p.Inline!));
                     else if (child is ListBlock nested2)
                         sb.Append(RenderNested(renderer, nested2));
+                    else
+                        sb.Append(renderer.RenderBlockToHtml(child));
                 }
                 sb.Append("</li>");
             }
@@ -91,7 +96,7 @@ public sealed class GbQuoteRenderer : MarkdownObjectRenderer<GutenbergRenderer, 
 {
     protected override void Write(GutenbergRenderer renderer, QuoteBlock obj)
     {
-        // render children as HTML paragraphs
+        // render children as HTML
         var content = new System.Text.StringBuilder();
         foreach (var b in obj)
         {
@@ -108,6 +113,10 @@ public sealed class GbQuoteRenderer : MarkdownObjectRenderer<GutenbergRenderer, 
                     var tag = $"h{h.Level}";
                     content.Append($"<{tag}>{headingText}</{tag}>\n");
                     break;
+
+                default:
+                    content.Append(renderer.RenderBlockToHtml(b));
+                    break;
             }
         }
 
@@ -122,7 +131,7 @@ public sealed class GbQuoteRenderer : MarkdownObjectRenderer<GutenbergRenderer, 
 
 public sealed class GutenbergRenderer : RendererBase
 {
-    // inline markdig html renderer to turn inlines into sanitized inline HTML
+    // inline markdig html renderer to turn inlines into sanitized inline HTML, and blocks nested in lists and quotes into HTML
     private readonly Markdig.Renderers.HtmlRenderer _inlineHtml;
     private readonly StringWriter _inlineWriter;
 
@@ -148,6 +157,14 @@ public sealed class GutenbergRenderer : RendererBase
         if (inline is null) return string.Empty;
         _inlineWriter.GetStringBuilder().Clear();
         _inlineHtml.Write(inline);
+        _inlineHtml.Writer.Flush();
+        return _inlineWriter.ToString();
+    }
+
+    public string RenderBlockToHtml(Block block)
+    {
+        _inlineWriter.GetStringBuilder().Clear();
+        _inlineHtml.Write(block);
         _inlineHtml.Writer.Flush();
         return _inlineWriter.ToString();
     }
