@@ -73,7 +73,11 @@ namespace Weave.Utils
 		private static DateTime GetFirstOccurrenceOnOrAfter(ParsedRule parsed, DateTime baseDate, DateTime targetDate)
 		{
 			if (targetDate <= baseDate)
-				return baseDateAdjustedForRule(parsed, baseDate, baseDate);
+			{
+				var adjusted = baseDateAdjustedForRule(parsed, baseDate, baseDate);
+				if (adjusted >= targetDate)
+					return adjusted;
+			}
 
 			switch (parsed.Kind)
 			{

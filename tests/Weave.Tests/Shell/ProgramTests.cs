@@ -12,6 +12,7 @@ using TheArtOfDev.HtmlRenderer.Avalonia;
 using Weave.Controls;
 using Weave.Models;
 using Weave.Services;
+using Weave.Utils;
 using Weave.ViewModels;
 using Weave.Views;
 
@@ -188,6 +189,13 @@ public class ProgramTests
         Assert.Equal((7, 1300), (book.TotalWordCount, book.TotalTarget));
         Assert.Equal(7, MarkdownOutlineBuilder.CountTotalWords("# Book [0/1000]\none two\n## Chapter\nthree four five\n## Other\nsix seven", 2));
         Assert.Equal(5, MarkdownOutlineBuilder.CountTotalWords("# Book\none *two three*\n[four five](x.md)", 1));
+    }
+
+    [Fact]
+    public void A_monthly_weekday_rule_gives_only_dates_inside_the_window()
+    {
+        // 2024-01-20 is a Saturday; "1M1" is the first Saturday of each month (2024-01-06, 2024-02-03).
+        Assert.Equal([new DateTime(2024, 2, 3)], DateUtils.GetOccurrences("1M1", new DateTime(2024, 1, 20), new DateTime(2024, 1, 10), new DateTime(2024, 2, 20), []));
     }
 
     [Fact]
