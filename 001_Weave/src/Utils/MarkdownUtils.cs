@@ -56,6 +56,8 @@ public static class MarkdownUtils {
             var bang = m.Groups["bang"].Value; // "!" if image-style
             var label = m.Groups["label"].Value;
             var innerRaw = m.Groups["inner"].Value.Trim();
+            if (!innerRaw.StartsWith('{'))
+                innerRaw = Path.Combine(baseDir, innerRaw);
 
             // 1. Resolve the file link check
             var fileResourceLoader = await DialogHelper.GetRelativeFileAsync(viewModel, innerRaw);

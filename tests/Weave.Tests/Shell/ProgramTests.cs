@@ -315,6 +315,7 @@ public class ProgramTests
         await System.IO.File.WriteAllTextAsync(Path.Combine(folder, "book.md"),
             "# Book\none two\n## Chapter [0/200]\nthree four five\n[Part]({documents}/part.md)\n## Other\neight\n");
         await Run(vm.OpenFromPathAsync(Path.Combine(folder, "book.md")));
+        Assert.Contains("nine ten", await Run(vm.SelectedDocument!.Compile()));
         await Run(vm.ToggleTargetVisibleCommand.ExecuteAsync(null));
         await Run(vm.TogglePercentageVisibleCommand.ExecuteAsync(null));
 
