@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PowerpointGen;
 using SixLabors.ImageSharp;
@@ -25,9 +26,9 @@ public class PublishTests
     private const string Template = "aspect=16x9\n[content].rows=30,70\n[content].[title].position=0,0\n[content].[].position=1,0\n";
 
     /// <summary>Writes name.md (a heading with metadata, two lines, a list, an image, a slide, a note and an alert)
-    /// in the Documents folder, runs a profile of type T on it through ProfileRunnerViewModel and returns the result
-    /// and the output path without its extension.</summary>
-    private static async Task<(string Result, string Output)> Publish<T>(string name, Action<T> setup) where T : IPublishingProfile
+    /// in the Documents folder, followed by more, runs a profile of type T on it through ProfileRunnerViewModel and
+    /// returns the result and the output path without its extension.</summary>
+    private static async Task<(string Result, string Output)> Publish<T>(string name, Action<T> setup, string more = "") where T : IPublishingProfile
     {
         var vm = ProgramTests.Registered();
         var docs = vm.Settings.Documents!.Path;
@@ -56,7 +57,7 @@ public class PublishTests
             ::: alert
             An alert
             :::
-            """);
+            """ + more);
         var doc = new MarkdownDocument { ViewModel = vm, File = await ProgramTests.FileIn(vm, path) };
         await ProgramTests.Run(doc.LoadAsync());
 
@@ -106,13 +107,40 @@ public class PublishTests
     [AvaloniaFact]
     public async Task Word_from_css_writes_the_document_with_its_image_and_page_numbers()
     {
-        var (result, output) = await Publish<CssWordProfile>("css", p => p.Properties.ShowPageNumber = true);
+        var docs = ProgramTests.Registered().Settings.Documents!.Path;
+        await System.IO.File.WriteAllTextAsync(Path.Combine(docs, "shape.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\"/>");
+        var (result, output) = await Publish<CssWordProfile>("css", p => p.Properties.ShowPageNumber = true, $$"""
+
+
+            <style>p { color: red }</style>
+
+            <div>Some <b>bold</b> text<a href="https://example.com/"><img src="{{docs}}/pic.png" /></a></div>
+
+            **Bold *both* [link](https://example.com/)**
+
+            # Title with [a link](https://example.com/)
+
+            <div style="width: 300px"><img src="{{docs}}/pic.png" /></div>
+
+            ![shape]({documents}/shape.svg)
+            """);
 
         Assert.Equal("Successfully Created Word Document", result);
         using var word = WordprocessingDocument.Open(output + ".docx", false);
-        Assert.Equal(["Report", "Line one\nline two.", "• first item", "• second item", "A note", "An alert"], Paragraphs(word));
-        Assert.Single(word.MainDocumentPart!.ImageParts);
+        Assert.Equal(["Report", "Line one\nline two.", "• first item", "• second item", "A note", "An alert", "Some bold text",
+            "Bold both link", "Title with a link"], Paragraphs(word));
+        var body = word.MainDocumentPart!.Document.Body!;
+        var links = body.Descendants<Hyperlink>().ToArray();
+        Assert.Equal(["", "link", "a link"], links.Select(h => h.InnerText));
+        Assert.Single(links[0].Descendants<Drawing>());
+        Assert.NotNull(links[1].Descendants<Bold>().SingleOrDefault());
+        Assert.True(body.Descendants<Run>().Single(r => r.InnerText == "both").RunProperties is { Bold: not null, Italic: not null });
+        Assert.Equal(3, word.MainDocumentPart.ImageParts.Count());
+        var block = body.Elements<Paragraph>().Last(p => p.Descendants<Drawing>().Any());
+        Assert.Equal(40 * 9525, block.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().Single().Cx!.Value);
+        Assert.NotEqual(LineSpacingRuleValues.Exact, block.ParagraphProperties!.SpacingBetweenLines!.LineRule!.Value);
         Assert.Contains("Page", word.MainDocumentPart.FooterParts.Single().Footer.InnerText);
+        Assert.Empty(new OpenXmlValidator().Validate(word, TestContext.Current.CancellationToken));
     }
 
     [AvaloniaFact]
@@ -144,6 +172,10 @@ public class PublishTests
             .ToDictionary(p => p.InnerText, p => p.ParagraphProperties?.ParagraphStyleId?.Val?.Value);
         Assert.Equal(("Heading1", "ListBullet"), (styles["Report"], styles["first item"]));
         Assert.Single(word.MainDocumentPart.ImageParts);
+        var defined = word.MainDocumentPart.StyleDefinitionsPart!.Styles!.Elements<Style>().Select(s => s.StyleId!.Value);
+        Assert.All(styles.Values.OfType<string>(), id => Assert.Contains(id, defined));
+        Assert.Equal("bullet", word.MainDocumentPart.NumberingDefinitionsPart!.Numbering.Descendants<NumberingFormat>().First().Val!.ToString());
+        Assert.Empty(new OpenXmlValidator().Validate(word, TestContext.Current.CancellationToken));
     }
 
     [AvaloniaFact]

@@ -115,6 +115,10 @@ public static class WordDocumentGenerator
                 if (current.NodeType != HtmlNodeType.Element)
                     continue;
 
+                if (current == node)
+                    style.Width = style.Height = style.MaxWidth = style.Float = style.Display =
+                        style.MarginLeft = style.MarginRight = style.MarginTop = style.MarginBottom = null;
+
                 foreach (var rule in _rules)
                 {
                     if (SelectorMatches(rule.Selector, current))
@@ -756,7 +760,7 @@ public static class WordDocumentGenerator
             {
                 string footerId = AddPageNumberFooter(mainPart);
 
-                sectionProps.Append(new FooterReference
+                sectionProps.PrependChild(new FooterReference
                 {
                     Type = HeaderFooterValues.Default,
                     Id = footerId
@@ -790,6 +794,8 @@ public static class WordDocumentGenerator
             {
                 var mainPart = wordDoc.AddMainDocumentPart();
                 mainPart.Document = new Document(new Body());
+
+                AddDefaultTemplateStyles(mainPart);
 
                 var body = mainPart.Document.Body;
 
@@ -977,6 +983,62 @@ public static class WordDocumentGenerator
         stylesPart.Styles.Save();
     }
 
+    /// <summary>
+    /// Gives the blank document of the default template the styles its paragraphs name:
+    /// Heading1..6, Quote, and ListBullet / ListNumber with their bullet and number definitions.
+    /// </summary>
+    private static void AddDefaultTemplateStyles(MainDocumentPart mainPart)
+    {
+        EnsureDefaultStyles(mainPart, new CssRuleSet());
+        Styles styles = mainPart.StyleDefinitionsPart.Styles;
+
+        Style ParagraphStyle(string id, string name, StyleParagraphProperties pPr, StyleRunProperties rPr) =>
+            new Style(new StyleName { Val = name }, new BasedOn { Val = "Normal" }, pPr, rPr)
+            {
+                Type = StyleValues.Paragraph,
+                StyleId = id
+            };
+
+        for (int level = 1; level <= 6; level++)
+        {
+            styles.Append(ParagraphStyle(
+                $"Heading{level}",
+                $"heading {level}",
+                new StyleParagraphProperties(new KeepNext(), new SpacingBetweenLines { Before = "240", After = "60" }, new OutlineLevel { Val = level - 1 }),
+                new StyleRunProperties(new Bold(), new FontSize { Val = level switch { 1 => "48", 2 => "40", 3 => "36", _ => "32" } })));
+        }
+
+        styles.Append(ParagraphStyle("Quote", "Quote",
+            new StyleParagraphProperties(new Indentation { Left = "720" }), new StyleRunProperties(new Italic())));
+        styles.Append(ParagraphStyle("ListBullet", "List Bullet",
+            new StyleParagraphProperties(new NumberingProperties(new NumberingId { Val = 1 })), new StyleRunProperties()));
+        styles.Append(ParagraphStyle("ListNumber", "List Number",
+            new StyleParagraphProperties(new NumberingProperties(new NumberingId { Val = 2 })), new StyleRunProperties()));
+
+        AbstractNum ListLevel(int id, NumberFormatValues format, string text) =>
+            new AbstractNum(
+                new Level(
+                    new StartNumberingValue { Val = 1 },
+                    new NumberingFormat { Val = format },
+                    new LevelText { Val = text },
+                    new PreviousParagraphProperties(new Indentation { Left = "720", Hanging = "360" })
+                )
+                {
+                    LevelIndex = 0
+                }
+            )
+            {
+                AbstractNumberId = id
+            };
+
+        mainPart.AddNewPart<NumberingDefinitionsPart>().Numbering = new Numbering(
+            ListLevel(1, NumberFormatValues.Bullet, "•"),
+            ListLevel(2, NumberFormatValues.Decimal, "%1."),
+            new NumberingInstance(new AbstractNumId { Val = 1 }) { NumberID = 1 },
+            new NumberingInstance(new AbstractNumId { Val = 2 }) { NumberID = 2 }
+        );
+    }
+
     // --------------------------------------------------------------------
     // block-level rendering
     // --------------------------------------------------------------------
@@ -1043,14 +1105,39 @@ public static class WordDocumentGenerator
                 body.Append(RenderHorizontalRule());
                 return;
 
+            case "head":
+            case "title":
+            case "style":
+            case "script":
+                return;
+
             case "div":
             case "section":
             case "article":
             case "main":
             case "body":
             case "html":
+            default:
+                // fallback: recurse into children so unknown wrapper tags still render their contents;
+                // text and inline elements next to each other share one paragraph.
+                Paragraph inlineParagraph = null;
+                EffectiveStyle containerCss = ctx.Css.GetEffectiveStyleForNode(node);
+
                 foreach (var child in node.ChildNodes)
-                    RenderBlockNode(child, body, ctx);
+                {
+                    if (child.NodeType != HtmlNodeType.Text && !InlineTags.Contains(child.Name))
+                    {
+                        inlineParagraph = null;
+                        RenderBlockNode(child, body, ctx);
+                    }
+                    else if (inlineParagraph != null || child.NodeType != HtmlNodeType.Text || !string.IsNullOrWhiteSpace(child.InnerText))
+                    {
+                        if (inlineParagraph == null)
+                            body.Append(inlineParagraph = new Paragraph());
+
+                        RenderInlineNode(child, inlineParagraph, ctx, containerCss);
+                    }
+                }
 
                 return;
 
@@ -1060,15 +1147,13 @@ public static class WordDocumentGenerator
                     body.Append(imgParagraph);
 
                 return;
-
-            default:
-                // fallback: recurse into children so unknown wrapper tags still render their contents.
-                foreach (var child in node.ChildNodes)
-                    RenderBlockNode(child, body, ctx);
-
-                return;
         }
     }
+
+    private static readonly HashSet<string> InlineTags = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "a", "abbr", "b", "br", "code", "del", "em", "i", "ins", "kbd", "mark", "s", "small", "span", "strong", "sub", "sup", "u"
+    };
 
     private static Paragraph RenderHeading(HtmlNode node, RenderContext ctx, string tag)
     {
@@ -1110,19 +1195,7 @@ public static class WordDocumentGenerator
             ApplyParagraphCss(pPr, css);
             p.Append(pPr);
 
-            Run run = new Run();
-
-            RunProperties rPr = new RunProperties();
-            ApplyRunCss(rPr, css);
-
-            run.Append(rPr);
-
-            run.Append(new Text(HtmlEntity.DeEntitize(node.InnerText))
-            {
-                Space = SpaceProcessingModeValues.Preserve
-            });
-
-            p.Append(run);
+            RenderInlineChildren(node, p, ctx, css);
 
             return p;
         }
@@ -1339,19 +1412,22 @@ public static class WordDocumentGenerator
         }
 
         EffectiveStyle css = ctx.Css.GetEffectiveStyleForNode(node);
+        if (inheritedCss.Bold == true) css.Bold = true;
+        if (inheritedCss.Italic == true) css.Italic = true;
+        css.FontSizeHalfPoints ??= inheritedCss.FontSizeHalfPoints;
 
         switch (node.Name.ToLowerInvariant())
         {
             case "strong":
             case "b":
                 css.Bold = true;
-                RenderStyledRun(node, p, css);
+                RenderInlineChildren(node, p, ctx, css);
                 break;
 
             case "em":
             case "i":
                 css.Italic = true;
-                RenderStyledRun(node, p, css);
+                RenderInlineChildren(node, p, ctx, css);
                 break;
 
             case "code":
@@ -1368,7 +1444,7 @@ public static class WordDocumentGenerator
                 break;
 
             case "span":
-                RenderStyledRun(node, p, css);
+                RenderInlineChildren(node, p, ctx, css);
                 break;
 
             case "img":
@@ -1396,7 +1472,7 @@ public static class WordDocumentGenerator
                 Before = "0",
                 After = "0",
                 Line = "1",
-                LineRule = LineSpacingRuleValues.Exact
+                LineRule = css.Float is "left" or "right" ? LineSpacingRuleValues.Exact : LineSpacingRuleValues.AtLeast
             }
         );
 
@@ -1422,6 +1498,16 @@ public static class WordDocumentGenerator
         if (imageBytes == null || imageBytes.Length == 0)
             return false;
 
+        long cx, cy;
+        try
+        {
+            GetImageSizeInEmus(imageBytes, imgNode, css, out cx, out cy);
+        }
+        catch (ImageFormatException)
+        {
+            return false;
+        }
+
         DocumentFormat.OpenXml.Packaging.PartTypeInfo partType = GetImagePartType(src, imageBytes);
 
         ImagePart imagePart = ctx.MainPart.AddImagePart(partType);
@@ -1430,8 +1516,6 @@ public static class WordDocumentGenerator
         {
             imagePart.FeedData(stream);
         }
-
-        GetImageSizeInEmus(imageBytes, imgNode, css, out long cx, out long cy);
 
         string relationshipId = ctx.MainPart.GetIdOfPart(imagePart);
         string name = System.IO.Path.GetFileName(src) ?? "Image";
@@ -1907,7 +1991,6 @@ public static class WordDocumentGenerator
     private static void RenderLinkAsStyledText(HtmlNode node, Paragraph p, EffectiveStyle css, RenderContext ctx)
     {
         string href = node.GetAttributeValue("href", null);
-        string text = HtmlEntity.DeEntitize(node.InnerText);
 
         if (string.IsNullOrWhiteSpace(href))
         {
@@ -1927,21 +2010,14 @@ public static class WordDocumentGenerator
         HyperlinkRelationship hyperlinkRel =
             mainPart.AddHyperlinkRelationship(hrefUri, true);
 
-        Run run = new();
+        Paragraph content = new Paragraph();
+        RenderInlineChildren(node, content, ctx, css);
 
-        // Style the run with underline + CSS so hyperlinks look like links.
-        RunProperties linkRunPr = new RunProperties(
-            new Underline { Val = DocumentFormat.OpenXml.Wordprocessing.UnderlineValues.Single }
-        );
-        ApplyRunCss(linkRunPr, css);
-        run.Append(linkRunPr);
+        // Underline the runs so hyperlinks look like links.
+        foreach (Run run in content.Elements<Run>())
+            (run.RunProperties ??= new RunProperties()).Underline = new Underline { Val = DocumentFormat.OpenXml.Wordprocessing.UnderlineValues.Single };
 
-        run.Append(new Text(text)
-        {
-            Space = SpaceProcessingModeValues.Preserve,
-        });
-
-        Hyperlink hyperlink = new Hyperlink(run)
+        Hyperlink hyperlink = new Hyperlink(content.ChildElements.Select(e => e.CloneNode(true)))
         {
             History = OnOffValue.FromBoolean(true),
             Id = hyperlinkRel.Id,  // ← so Word can resolve the r:id
