@@ -78,7 +78,7 @@ namespace PowerpointGen
                     {
                         if (IsColorString(v))
                         {
-                            try { current.BackgroundColor = RgbColor.FromHex(v); }
+                            try { current.BackgroundColor = RgbColor.FromHex(v.StartsWith("#") ? v : string.Concat(v[4..^1].Split(',').Select(x => byte.Parse(x).ToString("X2")))); }
                             catch { current.BackgroundImagePath = v; }
                         }
                         else

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace PowerpointGen
@@ -23,7 +24,7 @@ namespace PowerpointGen
 
         public bool IsInherited => Name is null && SizePt is null && Color is null && Style is null;
 
-        public override string ToString() => $"{Name},{SizePt},{Color?.ToHex()},{string.Join("|",Enum.GetValues<FontStyle>().Where(x=>x!=FontStyle.Regular && Style?.HasFlag(x) == true).Select(x=>x.ToString().ToLower()))}";
+        public override string ToString() => $"{Name},{SizePt?.ToString(CultureInfo.InvariantCulture)},{Color?.ToHex()},{string.Join("|",Enum.GetValues<FontStyle>().Where(x=>x!=FontStyle.Regular && Style?.HasFlag(x) == true).Select(x=>x.ToString().ToLower()))}";
 
         public static FontSpec Parse(string csv)
         {
@@ -42,7 +43,7 @@ namespace PowerpointGen
 
         public static double? ParseSize(string size)
         {
-            if (!double.TryParse(size, out var v))
+            if (!double.TryParse(size, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
                 return null;
             return v; 
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Avalonia;
@@ -88,9 +89,9 @@ public class PresentationTemplate : BaseDocument
             if (t.BackgroundColor is not null) sb.AppendLine($"[{type}].background={t.BackgroundColor.ToHex()}");
             else if (!string.IsNullOrWhiteSpace(t.BackgroundImagePath)) sb.AppendLine($"[{type}].background={t.BackgroundImagePath}");
 
-            sb.AppendLine($"[{type}].margin={t.Margin.Left},{t.Margin.Top},{t.Margin.Right},{t.Margin.Bottom}");
-            sb.AppendLine($"[{type}].rows={string.Join(",", t.RowPercents.ToArray())}");
-            sb.AppendLine($"[{type}].columns={string.Join(",", t.ColPercents.ToArray())}");
+            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"[{type}].margin={t.Margin.Left},{t.Margin.Top},{t.Margin.Right},{t.Margin.Bottom}"));
+            sb.AppendLine($"[{type}].rows={string.Join(",", t.RowPercents.Select(x => x.ToString(CultureInfo.InvariantCulture)))}");
+            sb.AppendLine($"[{type}].columns={string.Join(",", t.ColPercents.Select(x => x.ToString(CultureInfo.InvariantCulture)))}");
 
             if (!t.Font.IsInherited)
                 sb.AppendLine($"[{type}].font={t.Font}");
@@ -250,7 +251,7 @@ public class PresentationTemplate : BaseDocument
         var margin = new Thickness(0);
         var split = val.Split(",").ToArray();
         if (split.Length == 4)
-            margin = new Thickness(double.TryParse(split[0], out double t) ? t : 0, double.TryParse(split[1], out double l) ? l : 0, double.TryParse(split[2], out double r) ? r : 0, double.TryParse(split[3], out double b) ? b : 0);
+            margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
         return margin;
     }
 
@@ -291,7 +292,7 @@ public class PresentationTemplate : BaseDocument
     private static List<double> ParsePercents(string csv)
     {
         var vals = csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                            .Select(x => double.Parse(x))
+                            .Select(x => double.Parse(x, CultureInfo.InvariantCulture))
                             .ToList();
         var total = vals.Sum();
         return vals;
