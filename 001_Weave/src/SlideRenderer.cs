@@ -338,8 +338,8 @@ public sealed partial class SlideRenderer
             ? new Rgba32(fontSpec.Color.R, fontSpec.Color.G, fontSpec.Color.B)
             : new Rgba32(34, 34, 34); // default dark
 
-        float x = rect.X + rect.Width / 2.0f;
-        float y = rect.Y + rect.Height / 2.0f;
+        float x = MapHorizontalAlignment(blockDef.Alignment) switch { HorizontalAlignment.Left => rect.X, HorizontalAlignment.Right => rect.Right, _ => rect.X + rect.Width / 2.0f };
+        float y = MapVerticalAlignment(blockDef.Alignment) switch { VerticalAlignment.Top => rect.Y, VerticalAlignment.Bottom => rect.Bottom, _ => rect.Y + rect.Height / 2.0f };
 
         var options = new RichTextOptions(font)
         {

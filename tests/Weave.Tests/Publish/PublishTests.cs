@@ -247,7 +247,7 @@ public class PublishTests
     public async Task SlideRenderer_draws_each_part_of_a_slide_and_a_video_as_a_dark_box()
     {
         var template = new PresentationTemplate();
-        template.Text.Text = Template;
+        template.Text.Text = Template + "font=DejaVu Sans,,,\n[content].[title].font.style=bold\n[content].[].alignment=TopLeft\n";
         var renderer = new SlideRenderer(ProgramTests.Registered(), template, 320);
 
         var uris = await ProgramTests.Run(renderer.RenderToDataUri("::: slide\n{title=Clip}\n[the clip](clip.mp4)\n---\nSecond part\n:::"));
@@ -257,5 +257,12 @@ public class PublishTests
         Assert.All(images, i => Assert.Equal((320, 180), (i.Width, i.Height)));
         var body = images.Select(i => i.Clone(c => c.Crop(new Rectangle(0, 70, 320, 100)).Resize(1, 1))[0, 0].R).ToArray();
         Assert.True(body[0] < 80 && body[1] > 180, string.Join(",", body));
+        static (int X, int Y)[] Ink(Image<Rgba32> i) =>
+            [.. from y in Enumerable.Range(2, i.Height - 4) from x in Enumerable.Range(2, i.Width - 4) where i[x, y].R < 128 select (x, y)];
+        Assert.InRange(Ink(images[1]).Min(p => p.X), 0, 20);
+
+        var title = await ProgramTests.Run(renderer.RenderToDataUri("::: slide\n{title=Welcome to this rather long bold heading of the talk}\n:::"));
+        var rows = Ink(Image.Load<Rgba32>(Convert.FromBase64String(title[0].Split(',')[1]))).Select(p => p.Y).ToArray();
+        Assert.True(rows.Min() > 3 && rows.Max() < 54, $"{rows.Min()}..{rows.Max()}");
     }
 }

@@ -81,9 +81,9 @@ public static class FontUtils
         /*------------------------------------------------------------------
          * Helper: measure height at a trial size
          *------------------------------------------------------------------*/
-        double Measure(float size)
+        double Measure(float size, SixLabors.Fonts.FontStyle style)
         {
-            var font = family.CreateFont(size);
+            var font = family.CreateFont(size, style);
             var opts = new TextOptions(font)
             {
                 WrappingLength = (float)adjustedWidth,
@@ -103,12 +103,12 @@ public static class FontUtils
 
         // CHECK FIRST so fonts will get *smaller* as need, but won't get larger initially.
 
-        double hMax = Measure(size);
+        double hMax = Measure(size, styleFlags);
 
         while (size >= minFontSize & hMax > adjustedHeight)
         {
             size--;
-            hMax = Measure(size);
+            hMax = Measure(size, styleFlags);
         }
 
         return size;
