@@ -271,15 +271,15 @@ public static class ImageUtils
             frameStream.Position = 0;
             streams.Add(frameStream);
             filters.Add($"[{i}:v]" +
-                        $"fade=t=in:st=0:d={(xfadeMs * 0.5 / 1000.0):F3}," +
-                        $"fade=t=out:st={((holdMs - (xfadeMs * 0.5)) / 1000.0):F3}:d={(xfadeMs * 0.5 / 1000.0):F3}" +
+                        FormattableString.Invariant($"fade=t=in:st=0:d={(xfadeMs * 0.5 / 1000.0):F3},") +
+                        FormattableString.Invariant($"fade=t=out:st={((holdMs - (xfadeMs * 0.5)) / 1000.0):F3}:d={(xfadeMs * 0.5 / 1000.0):F3}") +
                         $"[v{i}];");
             concatLabels.Add($"[v{i}]");
 
             Action<FFMpegArgumentOptions> inputOptions = opt => opt
                 .WithCustomArgument("-loop 1")
                 .WithFramerate(25)
-                .WithCustomArgument($"-t {(holdMs / 1000.0):F3}");
+                .WithCustomArgument(FormattableString.Invariant($"-t {(holdMs / 1000.0):F3}"));
             args = args == null
                 ? FFMpegArguments.FromFileInput(tmpFile, true, inputOptions)
                 : args.AddFileInput(tmpFile, true, inputOptions);
@@ -308,7 +308,7 @@ public static class ImageUtils
             try
             {
                 proc.ProcessSynchronously(ffMpegOptions: new FFOptions { LogLevel = FFMpegCore.Enums.FFMpegLogLevel.Verbose });
-                FFMpeg.Snapshot(outputFile, posterFile, new Size(width, height), TimeSpan.Zero);
+                FFMpeg.Snapshot(outputFile, posterFile, new Size(width, height), TimeSpan.FromMilliseconds(xfadeMs * 0.5));
                 success = true;
             }
             catch (Exception ex) { Logger.Send(ex); }
@@ -339,7 +339,7 @@ public static class ImageUtils
                 {
                     o.Seek(TimeSpan.FromSeconds(0));
                     o.WithFrameOutputCount(1);
-                    o.WithVideoCodec(VideoCodec.LibX264);
+                    o.WithVideoCodec("png");
                     o.ForceFormat("image2");
                 });
 
