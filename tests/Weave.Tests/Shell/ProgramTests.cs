@@ -167,6 +167,23 @@ public class ProgramTests
         Assert.DoesNotContain("[", text);
     }
 
+    [AvaloniaFact]
+    public async Task Compile_for_the_preview_renders_each_slide_to_an_image_while_the_UI_thread_stays_free()
+    {
+        var vm = Registered();
+        await System.IO.File.WriteAllTextAsync(Path.Combine(vm.Settings.Presentations!.Path, "Deck.txt"),
+            "aspect=16x9\n[content].rows=30,70\n[content].[title].position=0,0\n[content].[].position=1,0\n");
+        (vm.Session!.PresentationTemplate, vm.Session.SlidesVisible, vm.Session.PreviewWidth) = ("Deck", true, new GridLength(350));
+        var doc = new MarkdownDocument { ViewModel = vm };
+        doc.SetMarkdown("::: slide\n{title=One}\nFirst\n:::\n\n::: slide\nSecond\n:::\n");
+
+        var compiling = doc.Compile(new CompileOptions(RenderSlides: true));
+        Assert.False(compiling.IsCompleted);
+        var text = await Run(compiling);
+        Assert.Equal(2, text.Split("](data:image/jpeg;base64,").Length - 1);
+        Assert.DoesNotContain("First", text);
+    }
+
     [Fact]
     public void The_outline_counts_words_per_heading_with_targets_and_totals()
     {
@@ -340,6 +357,28 @@ public class ProgramTests
         await saved.LoadAsync(vm);
         Assert.False(saved.NotesVisible);
         await Run(vm.ToggleNotesVisibleCommand.ExecuteAsync(null));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_preview_shown_again_is_brought_up_to_date_after_a_document_it_could_not_compile()
+    {
+        var vm = OpenWindow(out var window);
+        await System.IO.File.WriteAllTextAsync(Path.Combine(vm.Settings.Presentations!.Path, "Deck.txt"), "aspect=16x9\n");
+        (vm.Session!.PreviewVisible, vm.Session.IncludeText, vm.Session.SlidesVisible, vm.Session.PresentationTemplate) = (true, true, true, "Deck");
+        vm.NewMarkdownDocumentCommand.Execute(null);
+        vm.SelectedDocument!.SetMarkdown("::: slide\n{type=missing}\nA\n:::\n");
+        Thread.Sleep(1500);
+        Dispatcher.UIThread.RunJobs();
+
+        await Run(vm.PreviewVisibleCommand.ExecuteAsync(null));
+        vm.SelectedDocument.SetMarkdown("Fine");
+        Thread.Sleep(1500);
+        Dispatcher.UIThread.RunJobs();
+        await Run(vm.PreviewVisibleCommand.ExecuteAsync(null));
+        WaitFor(() => Shown(window, v => v is HtmlPanel) == "Fine");
+        vm.Session.SlidesVisible = false;
+        vm.Documents.Clear();
         window.Close();
     }
 

@@ -87,7 +87,6 @@ namespace Weave.ViewModels
 					catch (Exception ex)
 					{
 						Logger.Send(ex);
-						throw;
 					}
 				}
 			}, _cts.Token);

@@ -21,7 +21,7 @@ namespace Weave.Models
         [ObservableProperty] private bool _isSelected;
         [ObservableProperty] private string? _scrollAnchorId;
 
-        private Dictionary<string, string> _slidecache = [];
+        private ConcurrentDictionary<string, string> _slidecache = new();
 
         public MarkdownDocument()
         {
@@ -146,7 +146,7 @@ namespace Weave.Models
                 if (options.RenderSlides)
                 {
                     // remove slides that don't exist any more
-                    var slides = new List<string>();
+                    var slides = new ConcurrentBag<string>();
 
                     var f2 = await f.GetItemsAsync().FirstOrDefaultAsync(x => x.Name.Equals($"{ViewModel.Session.PresentationTemplate}.txt", StringComparison.OrdinalIgnoreCase));
                     if (f2 is IStorageFile f3)
@@ -191,7 +191,7 @@ namespace Weave.Models
                                 return g;
                             });
 
-                            Task.WaitAll(renderers);
+                            await Task.WhenAll(renderers);
                             foreach (var task in renderers)
                             {
                                 s = s.Replace(task.Result.Item1, task.Result.Item2);
@@ -203,7 +203,7 @@ namespace Weave.Models
                     {
                         try
                         {
-                            _slidecache.Remove(x);
+                            _slidecache.TryRemove(x, out _);
                         }
                         catch (Exception e)
                         {
