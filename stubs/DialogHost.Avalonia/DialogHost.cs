@@ -1,5 +1,6 @@
 // Stand-in for DialogHost.Avalonia (the package is not served): shows a dialog's content over the single view
-// of a single-view application, in that view's overlay layer, until it is closed.
+// of a single-view application, in that view's overlay layer, until it is closed (Close closes the one shown
+// last); Show's task completes then.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -11,7 +12,9 @@ namespace DialogHostAvalonia;
 
 public static class DialogHost
 {
-    public static object Show(object content)
+    private static readonly Stack<(Control Dialog, TaskCompletionSource<object?> Closed)> Open = new();
+
+    public static Task<object?> Show(object content)
     {
         var view = (Application.Current?.ApplicationLifetime as ISingleViewApplicationLifetime)?.MainView
             ?? throw new InvalidOperationException("There is no single view to show the dialog in.");
@@ -32,12 +35,17 @@ public static class DialogHost
             }
         };
         layer.Children.Add(dialog);
-        return dialog;
+        var closed = new TaskCompletionSource<object?>();
+        Open.Push((dialog, closed));
+        return closed.Task;
     }
 
-    public static void Close(object? dialogIdentifier, object? dialog)
+    public static void Close(string? dialogIdentifier)
     {
-        if (dialog is Control { Parent: Panel layer } control)
-            layer.Children.Remove(control);
+        if (!Open.TryPop(out var open))
+            return;
+        if (open.Dialog.Parent is Panel layer)
+            layer.Children.Remove(open.Dialog);
+        open.Closed.TrySetResult(null);
     }
 }

@@ -59,6 +59,29 @@ public class ProfileEditorTests
     }
 
     [AvaloniaFact]
+    public async Task Publishing_with_a_program_that_cannot_be_started_reports_why_and_closes_the_progress_dialog()
+    {
+        var vm = ProgramTests.OpenWindow(out var main);
+        var docs = vm.Settings.Documents!.Path;
+        await System.IO.File.WriteAllTextAsync(Path.Combine(docs, "notes.md"), "# Notes\nSome text.");
+        await ProgramTests.Run(vm.OpenFromPathAsync(Path.Combine(docs, "notes.md")));
+        var pandoc = (PandocProfile)PublishingProfileCache.Create(x => x.Type == typeof(PandocProfile), vm)!;
+        pandoc.Properties.CommandLine = Path.Combine(docs, "no-such-program");
+
+        var shown = new List<string?>();
+        using (Control.LoadedEvent.AddClassHandler<Window>((w, _) =>
+               {
+                   if (w == main || w.Title!.StartsWith("Executing")) return;
+                   shown.Add(w.Title);
+                   w.Close();
+               }))
+            await ProgramTests.Run(vm.PublishDocumentCommand.ExecuteAsync(pandoc));
+        Assert.Equal("Error", shown[0]);
+        await ProgramTests.Run(vm.CloseCommand.ExecuteAsync(null));
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_profile_made_and_saved_in_the_editor_is_listed_under_Publish_and_runs_from_both_with_progress()
     {
         var vm = ProgramTests.OpenWindow(out var main);

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PowerpointGen;
@@ -84,6 +85,23 @@ public class PublishTests
         Assert.Contains("A note", html);
         Assert.Equal(3, html.Split("src=\"data:image/jpeg;base64,").Length);
         Assert.DoesNotContain("Slide body", html);
+    }
+
+    [AvaloniaFact]
+    public async Task A_profile_script_that_does_not_compile_is_reported_and_the_export_still_runs()
+    {
+        var errors = new List<string>();
+        using (Avalonia.Controls.Control.LoadedEvent.AddClassHandler<Avalonia.Controls.Window>((w, _) =>
+               {
+                   if (w.Title != "Error") return;
+                   errors.Add(w.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().First().Text!);
+                   w.Close();
+               }))
+        {
+            var (result, _) = await Publish<HtmlProfile>("broken", p => p.Code.Text = "not C#");
+            Assert.Equal("Successfully Created HTML File", result);
+        }
+        Assert.StartsWith("Cannot Compile Script!", Assert.Single(errors));
     }
 
     [AvaloniaFact]

@@ -1,10 +1,17 @@
+using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Weave.Controls;
 using Weave.Models;
 using Weave.Services;
 using Weave.Subscription;
+using Weave.ViewModels;
 
 namespace Weave.Tests.Shell;
 
@@ -31,6 +38,39 @@ public class ShellTests
         ((Control)window.Content!).DataContext = second;
         Assert.Same(window, DialogManager.GetTopLevelForContext(second));
         Assert.Null(DialogManager.GetTopLevelForContext(first));
+    }
+
+    /// <summary>A single-view lifetime (Avalonia lets no class implement it) whose MainView is View.</summary>
+    public class SingleView : DispatchProxy
+    {
+        public Control? View;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name == "get_MainView" ? View : null;
+    }
+
+    [AvaloniaFact]
+    public async Task A_dialog_over_the_single_view_of_a_single_view_app_answers_the_button_pressed()
+    {
+        var view = new Border();
+        var window = new Window { Content = view };
+        window.Show();
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var singleView = DispatchProxy.Create<ISingleViewApplicationLifetime, SingleView>();
+        ((SingleView)singleView).View = view;
+        lifetime.SetValue(Application.Current, singleView);
+        try
+        {
+            var editor = new WordCountEditorViewModel(new WordCountLink().Init(WordCountLink.Regex.Match("[0/500]")));
+            var showing = DialogHelper.ShowWindowAsync(new object(), editor, "Edit Word Count", true);
+            Assert.False(showing.IsCompleted);
+            OverlayLayer.GetOverlayLayer(view)!.GetVisualDescendants().OfType<Button>().Single(b => "Cancel".Equals(b.Content)).Command!.Execute(null);
+            Assert.False(await ProgramTests.Run(showing));
+        }
+        finally
+        {
+            lifetime.SetValue(Application.Current, null);
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

@@ -46,6 +46,13 @@ public class ToolEditorTests
         WaitFor(() => main.Scripts.Any(x => x.FileName == "Shout"));
         await Run(main.RunScriptCommand.ExecuteAsync(main.Scripts.Single(x => x.FileName == "Shout")));
         Assert.Equal("again!", main.SelectedDocument.GetMarkdown());
+
+        await vm.Script.Code.LoadAsync(Script.DefaultCode.Replace("return true;", "throw new InvalidOperationException(\"No title\");"));
+        var running = Task.CompletedTask;
+        var error = Opened<Window>(() => running = vm.RunScriptCommand.ExecuteAsync(null), w => w.Title == "Error");
+        Assert.Contains("No title", error.GetVisualDescendants().OfType<TextBlock>().First().Text);
+        error.Close();
+        await Run(running);
         editor.Close();
         window.Close();
     }

@@ -107,7 +107,7 @@ public static class DialogHelper
         if (folder == null)
             return null;
 
-        var components = filename.Split(System.IO.Path.DirectorySeparatorChar).Skip(1).ToArray();
+        var components = filename.Split('/', System.IO.Path.DirectorySeparatorChar).Skip(1).ToArray();
         foreach (var comp in components)
         {
             var child = await folder.GetItemsAsync().FirstOrDefaultAsync(x => x.Name.Equals(comp));
@@ -347,13 +347,13 @@ public static class DialogHelper
 
     public static async Task ShowMessageAsync(string message, string? caption = null)
     {
-        await MessageBoxManager.GetMessageBoxStandard(
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => MessageBoxManager.GetMessageBoxStandard(
             caption ?? "Message",
             $"{message}\n",
             ButtonEnum.Ok,
             Icon.None,
             null,
-            WindowStartupLocation.CenterScreen).ShowAsync();
+            WindowStartupLocation.CenterScreen).ShowAsync());
     }
 
     public static async Task<ButtonResult> ShowYesNoCancelAsync(string message, string? caption = null)
@@ -527,7 +527,14 @@ public static class DialogHelper
         {
             if (Interlocked.Exchange(ref started, 1) == 1)
                 return;
-            await Task.Run(viewModel.Run);
+            try
+            {
+                await Task.Run(viewModel.Run);
+            }
+            catch (Exception e)
+            {
+                await ShowMessageAsync(e.Message, "Error");
+            }
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(doClose);
         };
 
@@ -620,25 +627,25 @@ public static class DialogHelper
         }
         else
         {
-            object? id = null;
             var content = viewModel switch
             {
                 IDialogViewModel dialogViewModel => BuildOkCancelControl(dialogViewModel, title, r =>
                 {
                     result = r;
-                    DialogHost.Close(null, id);
+                    DialogHost.Close(null);
                 }),
                 ISelectionViewModel selectionViewModel => BuildSelectionControl(selectionViewModel, title, r =>
                 {
                     result = r;
-                    DialogHost.Close(null, id);
+                    DialogHost.Close(null);
                 }),
-                ITaskViewModel taskViewModel => BuildTaskControl(taskViewModel, title, () => DialogHost.Close(null, id)),
-                _ => BuildStandardControl(viewModel, title, () => DialogHost.Close(null, id))
+                ITaskViewModel taskViewModel => BuildTaskControl(taskViewModel, title, () => DialogHost.Close(null)),
+                _ => BuildStandardControl(viewModel, title, () => DialogHost.Close(null))
             };
             content.DataContext = viewModel;
 
-            id = DialogHost.Show(content);
+            await DialogHost.Show(content);
+            return result;
         }
         return true;
     }

@@ -254,7 +254,7 @@ public partial class CSharpScript : ObservableObject
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine(ex);
+                        await DialogHelper.ShowMessageAsync("Cannot Run Script!\n\n" + ex.GetBaseException().Message, "Error");
                         return defaultResult;
                     }
                 }
@@ -276,7 +276,7 @@ public partial class CSharpScript : ObservableObject
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex);
+                await DialogHelper.ShowMessageAsync("Cannot Run Script!\n\n" + ex.GetBaseException().Message, "Error");
             }
         }
 
