@@ -539,7 +539,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
         AvaloniaProperty.Register<BindableTextEditor, string>(nameof(DictionaryPath), defaultBindingMode: BindingMode.OneWay);
     
     private SpellEngine? _engine;
-    private static SpellColorizer? _colorizer;
+    private SpellColorizer? _colorizer;
     
     public string DictionaryPath
     {

@@ -112,6 +112,7 @@ public class BindableTextEditorTests
         var doc = new BindableText { Text = "hello wrold Weavr" };
         var editor = new BindableTextEditor { Document = doc, SpellingActive = true, DictionaryPath = folder.Path };
         var (window, textEditor) = Show(editor);
+        _ = new BindableTextEditor { DictionaryPath = folder.Path };
 
         var items = RightClick(window, textEditor, "wrold");
         Assert.Equal(["world", "Add to dictionary", "Cut", "Copy", "Paste"], items.Select(i => (string)i.Header!));
