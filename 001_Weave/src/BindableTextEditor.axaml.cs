@@ -1153,11 +1153,11 @@ public partial class BindableTextEditor : UserControl, IDisposable
                  // Are we at/inside an invocation? (Find "(" to the left...)
                  if (!TryFindArgumentListSpan(text, caretPosEnd, out int openParen, out int closeParen))
                  {
-                     // Not inside parentheses; add the closing one.
+                     // No closing parenthesis yet; add it at the caret.
                      Editor.Document.Replace(caretPosEnd, 0, ")");
-                     openParen = caretPosEnd-1;
+                     if (openParen < 0)
+                         openParen = caretPosEnd-1;
                      closeParen = caretPosEnd;
-                     caretPosEnd  = openParen + 1;
                      Editor.CaretOffset = caretPosEnd;
                  }
 

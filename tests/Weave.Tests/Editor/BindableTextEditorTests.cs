@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -85,6 +86,20 @@ public class BindableTextEditorTests
 
         WaitFor(() => doc.Text == " var last = items[^1];");
         Assert.Equal(doc.Text, textEditor.Text);
+    }
+
+    [AvaloniaFact]
+    public void An_overload_committed_after_typed_arguments_leaves_them_and_closes_the_call()
+    {
+        var editor = new BindableTextEditor { Grammar = ".cs", Document = new BindableText { Text = "class C { void M() { System.Math.Max(1, \n} }" } };
+        var (window, textEditor) = Show(editor);
+        textEditor.CaretOffset = textEditor.Text.IndexOf('\n');
+
+        window.KeyPress(Key.Space, RawInputModifiers.Control, PhysicalKey.Space, null);
+        WaitFor(() => editor.FindControl<Popup>("CompletionPopup")!.IsOpen);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        Assert.Equal("class C { void M() { System.Math.Max(1, )\n} }", textEditor.Text);
     }
 
     private static MenuItem[] RightClick(Window window, TextEditor textEditor, string word)
