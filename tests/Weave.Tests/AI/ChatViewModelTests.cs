@@ -34,6 +34,16 @@ public class ChatViewModelTests
         public void Dispose() => engine.Dispose();
     }
 
+    /// <summary>An engine that only lists the models it is given.</summary>
+    private sealed class Listing(Task<IReadOnlyList<string>> models) : ILlmEngine
+    {
+        public string DisplayName => "Listing";
+        public string Model { get; set; } = "";
+        public Task<IReadOnlyList<string>> GetAvailableModelsAsync(CancellationToken ct = default) => models;
+        public IAsyncEnumerable<ChatStreamEvent> StreamCompletionAsync(IReadOnlyList<ChatMessage> history, IReadOnlyList<LlmTool> tools, CancellationToken ct) => throw new NotSupportedException();
+        public void Dispose() { }
+    }
+
     private static async Task<List<IReadOnlyList<ChatMessage>>> UseStandIn(ChatViewModel chat)
     {
         var url = await StandIn.UrlAsync();
@@ -213,5 +223,22 @@ public class ChatViewModelTests
         Assert.Equal(reply, streamed?.Text);
         Assert.Contains(reply + "\n", shown.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_template_editor_keeps_the_models_of_the_engine_picked_last_when_an_earlier_list_arrives_later()
+    {
+        var slow = new TaskCompletionSource<IReadOnlyList<string>>();
+        var editor = new ChatEditorViewModel();
+        editor.AvailableEngines = [new("Slow", () => new Listing(slow.Task)), new("Fast", () => new Listing(Task.FromResult<IReadOnlyList<string>>(["fast-model"])))];
+        editor.Template = new ChatTemplate { ViewModel = editor, EngineName = "Slow" };
+
+        editor.SelectedEngineDescriptor = editor.AvailableEngines[1];
+        WaitFor(() => editor.Template.ModelName == "fast-model");
+        slow.SetResult(["slow-model"]);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(["fast-model"], editor.AvailableModels);
+        Assert.Equal(("Fast", "fast-model"), (editor.Template.EngineName, editor.Template.ModelName));
     }
 }

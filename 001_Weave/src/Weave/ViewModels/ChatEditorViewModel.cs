@@ -64,12 +64,13 @@ public partial class ChatEditorViewModel : ViewModelBase
     /// is selected when present so that loading a template keeps it highlighted.</summary>
     private async Task RefreshAvailableModelsAsync(string preferModel)
     {
-        if (SelectedEngineDescriptor == null) return;
+        var engine = SelectedEngineDescriptor;
+        if (engine == null) return;
 
         System.Collections.Generic.IReadOnlyList<string> models;
         try
         {
-            models = await SelectedEngineDescriptor.Factory().GetAvailableModelsAsync().ConfigureAwait(false);
+            models = await engine.Factory().GetAvailableModelsAsync().ConfigureAwait(false);
         }
         catch
         {
@@ -78,6 +79,7 @@ public partial class ChatEditorViewModel : ViewModelBase
 
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            if (engine != SelectedEngineDescriptor) return;
             _suppressTemplateSync = true;
             try
             {
