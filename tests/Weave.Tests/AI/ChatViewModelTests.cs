@@ -138,6 +138,23 @@ public class ChatViewModelTests
     }
 
     [AvaloniaFact]
+    public void The_history_panel_width_left_by_the_splitter_is_the_one_kept_in_the_session()
+    {
+        var chat = Loaded();
+        var view = Show(chat, out var window);
+        var splitter = Find<GridSplitter>(view);
+        var from = splitter.TranslatePoint(new Point(2, 10), window)!.Value;
+
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(40, 0));
+        window.MouseUp(from + new Point(40, 0), MouseButton.Left);
+
+        window.UpdateLayout();
+        Assert.Equal(view.FindControl<Grid>("RootGrid")!.ColumnDefinitions[0].ActualWidth, chat.Session.ChatOutlineWidth.Value);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_rule_set_written_in_its_editor_and_ticked_in_the_panel_is_sent_as_a_system_message()
     {
         var chat = Loaded();

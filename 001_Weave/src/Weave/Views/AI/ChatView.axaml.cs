@@ -260,15 +260,14 @@ public partial class ChatView : UserControl
     }
 
     // --- Workspace splitter ------------------------------------------------
-    // GridSplitter's drag-completed event carries the cumulative drag delta
-    // in VectorEventArgs.Vector. Compose the splitter's on-screen left edge
-    // with that delta to get the absolute pixel position the user dropped
-    // the splitter at, and hand it to the model so the width persists with
-    // the session.
+    // By the time the drag-completed event reaches this handler the
+    // GridSplitter has already written the new pixel width into the history
+    // panel's column (its bounds move only at the next layout pass). Hand
+    // that width to the model so it persists with the session.
     private void Splitter_OnDragCompleted(object? sender, VectorEventArgs e)
     {
         if (DataContext is not ChatViewModel vm) return;
-        if (sender is not GridSplitter splitter) return;
-        vm.OutlineSizeChangedCommand.Execute(splitter.Bounds.Left + e.Vector.X);
+        if (sender is not GridSplitter) return;
+        vm.OutlineSizeChangedCommand.Execute(RootGrid.ColumnDefinitions[0].Width.Value);
     }
 }
