@@ -68,29 +68,33 @@ public sealed class SpellColorizer : DocumentColorizingTransformer, IDisposable
 
         if (_active)
         {
-            // ----- actual work -----
+            // ----- actual work: the text is read here, the scan runs in the background -----
             string text = _doc.Text;
-            for (int i = 0; i < text.Length; ++i)
+            await Task.Run(() =>
             {
-                // skip non-letters
-                while (i < text.Length && !IsWordChar(text[i])) ++i;
-                if (i >= text.Length) break;
-
-                int start = i;
-                while (i < text.Length && IsWordChar(text[i])) ++i;
-                int len = i - start;
-
-                string word = text.AsSpan(start, len).ToString();
-                word = TrimWord(word);            // strip ’ or ’s etc.
-                if (word.Length > 0 && !_engine.IsCorrect(word))
+                for (int i = 0; i < text.Length; ++i)
                 {
-                    var (head, tail) = TrimCounts(text.AsSpan(start, len));
-                    newErrors.Add((start + head, len - head - tail));
+                    // skip non-letters
+                    while (i < text.Length && !IsWordChar(text[i])) ++i;
+                    if (i >= text.Length) break;
+
+                    int start = i;
+                    while (i < text.Length && IsWordChar(text[i])) ++i;
+                    int len = i - start;
+
+                    string word = text.AsSpan(start, len).ToString();
+                    word = TrimWord(word);            // strip ’ or ’s etc.
+                    if (word.Length > 0 && !_engine.IsCorrect(word))
+                    {
+                        var (head, tail) = TrimCounts(text.AsSpan(start, len));
+                        newErrors.Add((start + head, len - head - tail));
+                    }
                 }
-            }
+            });
         }
 
-        // ----- swap error list atomically -----
+        // ----- swap error list atomically, unless a later pass has started -----
+        if (token.IsCancellationRequested) return;
         lock (_lock) _errors = newErrors;
 
         // ask UI to recolourise

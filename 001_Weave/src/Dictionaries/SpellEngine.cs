@@ -61,15 +61,18 @@ public sealed class SpellEngine
         
         string w = Normalize(word);
 
-        if (_user.Contains(w)) 
-            return true;
+        lock (_sync)
+        {
+            if (_user.Contains(w)) 
+                return true;
 
-        if (_ok.Contains(w)) 
-            return true;
+            if (_ok.Contains(w)) 
+                return true;
+        }
 
         bool good = _dict.Check(w);     // ← first call is slow (~1 s)
         if (good) 
-            _ok.Add(w);
+            lock (_sync) _ok.Add(w);
             
         return good;
     }

@@ -147,4 +147,26 @@ public class BindableTextEditorTests
         editor.DictionaryPath = empty.Path;
         Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "helo").Select(i => (string)i.Header!));
     }
+
+    [AvaloniaFact]
+    public void A_long_document_is_spell_checked_while_the_UI_thread_stays_free()
+    {
+        using var folder = new TempFolder();
+        File.WriteAllText(folder.File("index.aff"), "SET UTF-8\n");
+        File.WriteAllText(folder.File("index.dic"), "2\nhello\nworld\n");
+        var text = string.Join(" ", Enumerable.Range(0, 200000).Select(i => "w" + i.ToString("x")));
+        var scanned = false;
+        using var colorizer = new SpellColorizer(new TextDocument(text), new SpellEngine(folder.Path), () => scanned = true);
+
+        var (watch, longestJob) = (System.Diagnostics.Stopwatch.StartNew(), TimeSpan.Zero);
+        while (!scanned && watch.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            var job = System.Diagnostics.Stopwatch.StartNew();
+            Dispatcher.UIThread.RunJobs();
+            longestJob = job.Elapsed > longestJob ? job.Elapsed : longestJob;
+            Thread.Sleep(5);
+        }
+        Assert.True(scanned);
+        Assert.True(longestJob < watch.Elapsed / 4, $"the UI thread was held {longestJob} of {watch.Elapsed}");
+    }
 }
