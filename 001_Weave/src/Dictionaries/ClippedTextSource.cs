@@ -17,6 +17,9 @@ public class ClippedTextSource : ITextSource
     {
         if (textSourceIndex >= _start + _length)
             return new TextEndOfParagraph(); // hard stop
-        return _inner.GetTextRun(textSourceIndex);
+        var run = _inner.GetTextRun(textSourceIndex);
+        if (run is TextCharacters && textSourceIndex + run.Length > _start + _length)
+            return new TextCharacters(run.Text.Slice(0, _start + _length - textSourceIndex), run.Properties);
+        return run;
     }
 }

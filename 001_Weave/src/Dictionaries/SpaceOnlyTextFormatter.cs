@@ -61,6 +61,8 @@ public class SpaceOnlyTextFormatter : TextFormatter
                 for (int i = 0; i < span.Length; i++)
                 {
                     var c = span[i];
+                    if (c == ' ')
+                        lastValidIndex = charIndex + i;
                     currentWidth += GetAdvance(glyphTypeface, c, designEmHeight, emSize);
                     if (currentWidth >= paragraphWidth)
                         return lastValidIndex;
