@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -87,6 +88,20 @@ public class BindableTextEditorTests
         Assert.Equal(doc.Text, textEditor.Text);
     }
 
+    [AvaloniaFact]
+    public void An_overload_committed_after_typed_arguments_leaves_them_and_closes_the_call()
+    {
+        var editor = new BindableTextEditor { Grammar = ".cs", Document = new BindableText { Text = "class C { void M() { System.Math.Max(1, \n} }" } };
+        var (window, textEditor) = Show(editor);
+        textEditor.CaretOffset = textEditor.Text.IndexOf('\n');
+
+        window.KeyPress(Key.Space, RawInputModifiers.Control, PhysicalKey.Space, null);
+        WaitFor(() => editor.FindControl<Popup>("CompletionPopup")!.IsOpen);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        Assert.Equal("class C { void M() { System.Math.Max(1, )\n} }", textEditor.Text);
+    }
+
     private static MenuItem[] RightClick(Window window, TextEditor textEditor, string word)
     {
         var textView = textEditor.TextArea.TextView;
@@ -112,6 +127,7 @@ public class BindableTextEditorTests
         var doc = new BindableText { Text = "hello wrold Weavr" };
         var editor = new BindableTextEditor { Document = doc, SpellingActive = true, DictionaryPath = folder.Path };
         var (window, textEditor) = Show(editor);
+        _ = new BindableTextEditor { DictionaryPath = folder.Path };
 
         var items = RightClick(window, textEditor, "wrold");
         Assert.Equal(["world", "Add to dictionary", "Cut", "Copy", "Paste"], items.Select(i => (string)i.Header!));
@@ -130,5 +146,27 @@ public class BindableTextEditorTests
         using var empty = new TempFolder();
         editor.DictionaryPath = empty.Path;
         Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "helo").Select(i => (string)i.Header!));
+    }
+
+    [AvaloniaFact]
+    public void A_long_document_is_spell_checked_while_the_UI_thread_stays_free()
+    {
+        using var folder = new TempFolder();
+        File.WriteAllText(folder.File("index.aff"), "SET UTF-8\n");
+        File.WriteAllText(folder.File("index.dic"), "2\nhello\nworld\n");
+        var text = string.Join(" ", Enumerable.Range(0, 200000).Select(i => "w" + i.ToString("x")));
+        var scanned = false;
+        using var colorizer = new SpellColorizer(new TextDocument(text), new SpellEngine(folder.Path), () => scanned = true);
+
+        var (watch, longestJob) = (System.Diagnostics.Stopwatch.StartNew(), TimeSpan.Zero);
+        while (!scanned && watch.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            var job = System.Diagnostics.Stopwatch.StartNew();
+            Dispatcher.UIThread.RunJobs();
+            longestJob = job.Elapsed > longestJob ? job.Elapsed : longestJob;
+            Thread.Sleep(5);
+        }
+        Assert.True(scanned);
+        Assert.True(longestJob < watch.Elapsed / 4, $"the UI thread was held {longestJob} of {watch.Elapsed}");
     }
 }
