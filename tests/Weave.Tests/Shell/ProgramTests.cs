@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
@@ -231,6 +233,30 @@ public class ProgramTests
         Assert.Equal(123, loaded.ChatOutlineWidth.Value);
         Assert.Equal((true, 220d), (loaded.ChatVisible, loaded.ChatHeight.Value));
         Assert.Equal((false, 0d), (loaded.PreviewVisible, loaded.PreviewWidth.Value));
+    }
+
+    [AvaloniaFact]
+    public void The_panel_sizes_left_by_the_splitters_are_kept_in_the_session()
+    {
+        var vm = OpenWindow(out var window);
+        (vm.Session!.OutlineVisible, vm.Session.PreviewVisible, vm.Session.ChatVisible) = (true, true, true);
+        window.UpdateLayout();
+        var grid = (Grid)window.GetVisualDescendants().OfType<GridSplitter>().First(s => s.ResizeDirection == GridResizeDirection.Rows).Parent!;
+        var before = (vm.Session.OutlineWidth.Value, vm.Session.PreviewWidth.Value, vm.Session.ChatHeight.Value);
+        foreach (var (splitter, move) in grid.Children.OfType<GridSplitter>().Zip([new Point(40, 0), new Point(-40, 0), new Point(0, -30)]))
+        {
+            var from = splitter.TranslatePoint(new Point(2, 2), window)!.Value;
+            window.MouseDown(from, MouseButton.Left);
+            window.MouseMove(from + move);
+            window.MouseUp(from + move, MouseButton.Left);
+            window.UpdateLayout();
+        }
+
+        Assert.Equal((before.Item1 + 40, before.Item2 + 40, before.Item3 + 30),
+            (vm.Session.OutlineWidth.Value, vm.Session.PreviewWidth.Value, vm.Session.ChatHeight.Value));
+        Assert.Equal((grid.ColumnDefinitions[0].ActualWidth, grid.ColumnDefinitions[4].ActualWidth, grid.RowDefinitions[2].ActualHeight),
+            (vm.Session.OutlineWidth.Value, vm.Session.PreviewWidth.Value, vm.Session.ChatHeight.Value));
+        window.Close();
     }
 
     internal static MainViewModel OpenWindow(out MainWindow window)

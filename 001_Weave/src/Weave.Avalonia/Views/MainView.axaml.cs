@@ -187,7 +187,7 @@ public partial class MainView : UserControl
 
         if (sender is GridSplitter splitter)
         {
-            double previewWidth = Bounds.Width - (splitter.Bounds.Left + e.Vector.X);
+            double previewWidth = viewModel.Session.PreviewWidth.Value;
             viewModel.PreviewSizeChangedCommand.Execute(previewWidth);
         }
     }
@@ -201,7 +201,7 @@ public partial class MainView : UserControl
 
         if (sender is GridSplitter splitter)
         {
-            double outlineWidth = splitter.Bounds.Left + e.Vector.X;
+            double outlineWidth = viewModel.Session.OutlineWidth.Value;
             viewModel.OutlineSizeChangedCommand.Execute(outlineWidth);
         }
     }
@@ -219,7 +219,7 @@ public partial class MainView : UserControl
             currentHeight = 220;
         }
 
-        double newHeight = currentHeight - e.Vector.Y;
+        double newHeight = currentHeight;
         newHeight = Math.Max(120, newHeight);
         viewModel.ChatSizeChangedCommand.Execute(newHeight);
     }
