@@ -185,7 +185,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (sender is GridSplitter splitter)
+        if (sender is GridSplitter)
         {
             double previewWidth = viewModel.Session.PreviewWidth.Value;
             viewModel.PreviewSizeChangedCommand.Execute(previewWidth);
@@ -199,7 +199,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (sender is GridSplitter splitter)
+        if (sender is GridSplitter)
         {
             double outlineWidth = viewModel.Session.OutlineWidth.Value;
             viewModel.OutlineSizeChangedCommand.Execute(outlineWidth);
