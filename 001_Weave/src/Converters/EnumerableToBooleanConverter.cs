@@ -21,7 +21,7 @@ namespace Weave.Converters
             // NOTE: Respect the constraint that the option must be an
             // `IEnumerable` object under the assumptions that're indifferent
             // of whether the given enumerable is resettable or not.
-            var enumerator = enumerable.GetEnumerator() as IDisposable is { } ? (IEnumerator)enumerable.GetEnumerator() : enumerable.GetEnumerator();
+            var enumerator = enumerable.GetEnumerator();
             using var disposable = enumerator as IDisposable;
 
             return enumerator.MoveNext() == false
