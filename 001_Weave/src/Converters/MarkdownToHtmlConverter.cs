@@ -34,14 +34,7 @@ public class MarkdownToHtmlConverter : IValueConverter
         
         if (value is string markdown)
         {
-            html = Markdig.Markdown.ToHtml(markdown, _pipeline);
-            
-            #region Fixup
-
-            string str = html?.ToString() ?? string.Empty;
-            html = MarkdownPreviewAnchors.ReplaceMarkersWithAnchors(str);
-
-            #endregion
+            html = MarkdownPreviewAnchors.ReplaceMarkersWithAnchors(Markdig.Markdown.ToHtml(markdown, _pipeline));
         }
         
         return $"<html><body>{html}</body></html>";
