@@ -8,7 +8,7 @@ namespace Weave.Converters
 {
     public partial class StringTruncateByOffsetConverter : ObservableObject, IValueConverter
     {
-        private const string PREFIX = "..";
+        private const string ELLIPSIS = "..";
 
         [ObservableProperty]
         private TruncateMode _mode = TruncateMode.Middle;
@@ -28,26 +28,26 @@ namespace Weave.Converters
                 switch (Mode)
                 {
                     case TruncateMode.Prefix:
-                        if(Offset < 0 || Offset + PREFIX.Length > MaxLength) return input.Substring(0, Math.Max(0, MaxLength));
-                        return PREFIX + input.Substring(0, Offset);
+                        if(Offset < 0 || Offset + ELLIPSIS.Length > MaxLength) return input.Substring(0, Math.Max(0, MaxLength));
+                        return ELLIPSIS + input.Substring(0, Offset);
 
                     case TruncateMode.Suffix:
-                        if (Offset <= 0) Offset = Math.Max(0, MaxLength - PREFIX.Length);
-                        if(Offset + PREFIX.Length > MaxLength) 
+                        if (Offset <= 0) Offset = Math.Max(0, MaxLength - ELLIPSIS.Length);
+                        if(Offset + ELLIPSIS.Length > MaxLength) 
                         {
-                            Offset = Math.Max(0, MaxLength - PREFIX.Length);
+                            Offset = Math.Max(0, MaxLength - ELLIPSIS.Length);
                         }
-                        if (Offset == 0) return PREFIX;
-                        return PREFIX + input.Substring(input.Length - Offset, Offset);
+                        if (Offset == 0) return ELLIPSIS;
+                        return ELLIPSIS + input.Substring(input.Length - Offset, Offset);
 
                     case TruncateMode.Middle:
                         if (Offset < 0) Offset = 0;
 
-                        int available = Offset > 0 ? Offset : Math.Max(0, MaxLength - Offset - PREFIX.Length);
-                        if(Offset + PREFIX.Length > MaxLength) Offset = Math.Max(0, MaxLength - PREFIX.Length);  
+                        int available = Offset > 0 ? Offset : Math.Max(0, MaxLength - Offset - ELLIPSIS.Length);
+                        if(Offset + ELLIPSIS.Length > MaxLength) Offset = Math.Max(0, MaxLength - ELLIPSIS.Length);  
                                   
                         
-                        available = Math.Max(0, Math.Min(available, MaxLength - Offset - PREFIX.Length));
+                        available = Math.Max(0, Math.Min(available, MaxLength - Offset - ELLIPSIS.Length));
 
                         string head = Offset > 0 ? input.Substring(0, Offset) : string.Empty;
                         
@@ -55,7 +55,7 @@ namespace Weave.Converters
                             ? input.Substring(Math.Max(0, input.Length - available), available) 
                             : string.Empty;
 
-                        return head + PREFIX + tail;
+                        return head + ELLIPSIS + tail;
                     default:
                         return input;
                 }
