@@ -187,8 +187,7 @@ public partial class MainView : UserControl
 
         if (sender is GridSplitter)
         {
-            double previewWidth = viewModel.Session.PreviewWidth.Value;
-            viewModel.PreviewSizeChangedCommand.Execute(previewWidth);
+            viewModel.PreviewSizeChangedCommand.Execute(viewModel.Session.PreviewWidth.Value);
         }
     }
 
@@ -201,8 +200,7 @@ public partial class MainView : UserControl
 
         if (sender is GridSplitter)
         {
-            double outlineWidth = viewModel.Session.OutlineWidth.Value;
-            viewModel.OutlineSizeChangedCommand.Execute(outlineWidth);
+            viewModel.OutlineSizeChangedCommand.Execute(viewModel.Session.OutlineWidth.Value);
         }
     }
 
@@ -219,9 +217,7 @@ public partial class MainView : UserControl
             currentHeight = 220;
         }
 
-        double newHeight = currentHeight;
-        newHeight = Math.Max(120, newHeight);
-        viewModel.ChatSizeChangedCommand.Execute(newHeight);
+        viewModel.ChatSizeChangedCommand.Execute(Math.Max(120, currentHeight));
     }
 
     private static readonly Uri ImageBaseUri = new Uri("avares://Weave/");
