@@ -378,9 +378,9 @@ public partial class MainView : UserControl
         return panel;
     }
 
-    private static Avalonia.Svg.Svg CreateIcon(string iconPath)
+    private static SvgControl CreateIcon(string iconPath)
     {
-        return new Avalonia.Svg.Svg(new Uri("avares://Weave/"))
+        return new SvgControl(ImageBaseUri)
         {
             Path = iconPath,
             Height = 20,
