@@ -71,10 +71,10 @@ public partial class Formula : BaseDocument
 
 	private string ListParameters()
 	{
-		var sequences = _script.Parameters
+		var lines = _script.Parameters
 			.Select(x => $"Parameter {x.Sequence}: {x.Name} ({x.Type.Name})");
 
-		return string.Join("\n", sequences);
+		return string.Join("\n", lines);
 	}
 
 	public ScriptParameter[] Parameters => _script.Parameters;

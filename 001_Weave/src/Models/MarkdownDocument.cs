@@ -136,8 +136,8 @@ namespace Weave.Models
                 s = NoteBlock.Regex.Replace(s, "");
             }
 
-            var f = await DialogHelper.GetBookmarkFolderAsync(ViewModel, ViewModel.Settings.Presentations?.Bookmark);
-            if (!ViewModel.Session.SlidesVisible || f == null)
+            var presentationsFolder = await DialogHelper.GetBookmarkFolderAsync(ViewModel, ViewModel.Settings.Presentations?.Bookmark);
+            if (!ViewModel.Session.SlidesVisible || presentationsFolder == null)
             {
                 s = SlideBlock.Regex.Replace(s, "");
             }
@@ -148,10 +148,10 @@ namespace Weave.Models
                     // remove slides that don't exist any more
                     var slides = new ConcurrentBag<string>();
 
-                    var f2 = await f.GetItemsAsync().FirstOrDefaultAsync(x => x.Name.Equals($"{ViewModel.Session.PresentationTemplate}.txt", StringComparison.OrdinalIgnoreCase));
-                    if (f2 is IStorageFile f3)
+                    var templateItem = await presentationsFolder.GetItemsAsync().FirstOrDefaultAsync(x => x.Name.Equals($"{ViewModel.Session.PresentationTemplate}.txt", StringComparison.OrdinalIgnoreCase));
+                    if (templateItem is IStorageFile templateFile)
                     {
-                        await using var stream = await f3.OpenReadAsync();
+                        await using var stream = await templateFile.OpenReadAsync();
                         using var reader = new StreamReader(stream);
                         var content = reader.ReadToEnd();
 
@@ -170,25 +170,25 @@ namespace Weave.Models
                             s = SlideBlock.Regex.Replace(s, m =>
                             {
                                 var orig = m.Groups[0].Value;
-                                var g = Guid.NewGuid().ToString();
+                                var guid = Guid.NewGuid().ToString();
 
                                 renderers.Add(Task.Run(async () =>
                                 {
                                     if (_slidecache.TryGetValue(orig, out var preview))
                                     {
                                         slides.Add(orig);
-                                        return (g, preview);
+                                        return (guid, preview);
                                     }
 
                                     var previews = await renderer.RenderToDataUri(orig);
-                                    var s = string.Join("\n  \n", previews.Select(x => $"![image]({x})"));
-                                    (string, string) tuple = (g, $"::: slide\n{s}\n:::\n  \n");
+                                    var images = string.Join("\n  \n", previews.Select(x => $"![image]({x})"));
+                                    (string, string) tuple = (guid, $"::: slide\n{images}\n:::\n  \n");
                                     _slidecache[orig] = tuple.Item2;
                                     slides.Add(orig);
                                     return tuple;
                                 }));
 
-                                return g;
+                                return guid;
                             });
 
                             await Task.WhenAll(renderers);

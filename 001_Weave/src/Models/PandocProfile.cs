@@ -29,23 +29,23 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
     parameters["--css"] = "\"" + cssfilename + "\"";
 
     // Get the output file type
-    var outputfilename = parameters.TryGetValue("-o", out var outputfile) ? outputfile : Properties.OutputFile;
+    var outputfilename = parameters.TryGetValue("-o", out var output) ? output : Properties.OutputFile;
     if (!FileUtils.TryGetFileType(outputfilename, out var outputfiletype) || outputfiletype == null) {
       return "Unknown File Type";
     }
 
     // Get the output filename
-    var outputfile2 = await ParseOutputFileName(
+    var outputfile = await ParseOutputFileName(
     context,
     document,
     outputfilename,
     outputfiletype
     );
-    if (outputfile2 == null)
+    if (outputfile == null)
     {
       return "Failed to create output file name";
     }
-    parameters["-o"] = "\"" + outputfile2.Path.LocalPath + "\"";
+    parameters["-o"] = "\"" + outputfile.Path.LocalPath + "\"";
 
     // Preprocess the Markdown
     await report("Preprocessing markdown", 1, 3);
@@ -68,7 +68,7 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
       // Delete the temporary markdown file
       System.IO.File.Delete(markdownfilename);
       // Open the folder
-      var dir = (await outputfile2.GetParentAsync())?.TryGetLocalPath();
+      var dir = (await outputfile.GetParentAsync())?.TryGetLocalPath();
       if (dir != null)
       {
         // Run the process

@@ -17,8 +17,8 @@ public class PresentationProfile : PublishingProfile<PresentationProfileProperti
 {
     protected override async Task<string> DoExecuteAsync(ViewModelBase context, MarkdownDocument document, Func<string, int, int, Task> report)
 	{
-		var outfolder = await context.GetBookmarkFolderAsync(context.Settings.Presentations?.Bookmark);
-		if (outfolder == null)
+		var presentationsFolder = await context.GetBookmarkFolderAsync(context.Settings.Presentations?.Bookmark);
+		if (presentationsFolder == null)
 			return "Presentations Folder is not valid";
 		var outfile = await ParseOutputFileName(context, document, Properties.OutputFile, FileUtils.PresentationFiles);
 		if( outfile == null )
@@ -28,7 +28,7 @@ public class PresentationProfile : PublishingProfile<PresentationProfileProperti
 			|| Properties.Template.Equals("(Auto)", StringComparison.OrdinalIgnoreCase))
 			? context.Session.PresentationTemplate : Properties.Template;
 		template = Path.ChangeExtension(template, ".txt");
-		var tfile = await outfolder.GetFileAsync(template);
+		var tfile = await presentationsFolder.GetFileAsync(template);
 		if (tfile == null)
 			return  "Template File does not exist";
 

@@ -94,9 +94,9 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 		{
 			filename = filename.Replace("{auto}", Path.GetFileNameWithoutExtension(document.FullFileName));
 			filename = Path.ChangeExtension(filename,type.Patterns?.FirstOrDefault()?.Replace("*.", "") ?? "");
-			var outfolder = await folderToOpen.GetFileAsync(filename);
-			outfolder ??= await folderToOpen.CreateFileAsync(filename);
-			return outfolder;
+			var outfile = await folderToOpen.GetFileAsync(filename);
+			outfile ??= await folderToOpen.CreateFileAsync(filename);
+			return outfile;
 		}
 		if (filename.Contains("{prompt}"))
 		{
@@ -111,7 +111,7 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 	}
 
 	protected async Task<string> PreprocessMarkdown(MarkdownDocument document, ViewModelBase context,
-		bool renderSlides, bool individuallines, bool retainHeader, bool inlineImages)
+		bool renderSlides, bool implicitLineBreaks, bool retainHeader, bool inlineImages)
 	{
 		var text = document.Document.Text;
 
@@ -215,7 +215,7 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 		}
 
 // Handle implicit line breaks
-		if( individuallines)
+		if( implicitLineBreaks)
 			text = Regex.Replace(text, @"(?<!\n)\n(?!\n)", "  \n");
 		
 		//Strip heading metadata tags

@@ -89,9 +89,9 @@ public partial class CSharpScript : ObservableObject
             .AddImports(Types.Select(x => x.Namespace).Distinct());
 
         Compilation = Microsoft.CodeAnalysis.CSharp.Scripting.CSharpScript.Create(Code, opts);
-        var result = Compilation.GetCompilation();
+        var compilation = Compilation.GetCompilation();
 
-        var hasresult = (bool)(HasSubmissionResult.Invoke(result, null)??false);
+        var hasresult = (bool)(HasSubmissionResult.Invoke(compilation, null)??false);
 
         var diags = Compilation.Compile();
 
