@@ -121,8 +121,7 @@ public partial class Formula : BaseDocument
 		foreach (var parameter in _script.Parameters)
 			dict[$"Parameter{parameter.Sequence}"] = $"{parameter.GetType().Name}|{parameter.Name}|{parameter.Type.FullName}";
 		
-		var raw = JsonConvert.SerializeObject(dict);
-		await writer.WriteAsync(raw);
+		await writer.WriteAsync(JsonConvert.SerializeObject(dict));
 	}
 
 	// ---------------- aliases for primitives ----------------

@@ -195,8 +195,7 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 						{
 							var strs = await renderer.RenderToDataUri(slidetext);
 							var str = string.Join("\n\n", strs.Select(x => "![image](" + x + ")"));
-							var original = "::: slide\n" + str + "\n:::";
-							return (guid, original);
+							return (guid, "::: slide\n" + str + "\n:::");
 						}));
 						return guid;
 					});

@@ -53,13 +53,12 @@ public static class PublishingProfileCache
 		var entry = _cache.FirstOrDefault(x => x.Type == type);
 		if (entry == null)
 			return AllPublishingProfiles;
-		var fp = new FilePickerFileType(entry.Name)
+		return new FilePickerFileType(entry.Name)
 		{
 			Patterns = new[] {"*" + entry.Extension},
 			AppleUniformTypeIdentifiers = ["public.json"],
 			MimeTypes = ["application/json", "text/json"]
 		};
-		return fp;
 
 	}
 

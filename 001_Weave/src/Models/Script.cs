@@ -34,8 +34,7 @@ public partial class Script: BaseDocument {
         _cSharpScript.Code = Code.Text;
         _cSharpScript.SetValue("Document", document);
         _cSharpScript.SetValue("Context", context);
-        var result = await _cSharpScript.ExecuteAsync<bool>();
-        return result;
+        return await _cSharpScript.ExecuteAsync<bool>();
     }
 
     #endregion

@@ -14,8 +14,7 @@ public abstract class WordProfileBase<TProperties> : PublishingProfile<TProperti
     #region Protected
 
     protected async Task<IStorageFile?> CreateOutputFileAsync(ViewModelBase context, MarkdownDocument document) {
-        var result = await ParseOutputFileName(context, document, Properties.OutputFile, FileUtils.WordDocumentFiles);
-        return result;
+        return await ParseOutputFileName(context, document, Properties.OutputFile, FileUtils.WordDocumentFiles);
     }
 
     protected async Task<string> CreateHtmlAsync(ViewModelBase context, MarkdownDocument document, Func<string, int, int, Task> report) {
