@@ -142,14 +142,14 @@ public partial class Formula : BaseDocument
 
 	public static Type? ResolveType(string typeName)
 	{
-		// 1) primitive alias
+		// primitive alias
 		if (Aliases.TryGetValue(typeName, out var t)) return t;
 
-		// 2) try plain Type.GetType
+		// try plain Type.GetType
 		var t1 = Type.GetType(typeName);
 		if (t1 != null) return t1;
 
-		// 3) fall back to scanning loaded assemblies
+		// fall back to scanning loaded assemblies
 		return AppDomain.CurrentDomain.GetAssemblies()
 			.Select(a => a.GetType(typeName))
 			.FirstOrDefault(t => t != null);
@@ -183,7 +183,7 @@ public partial class Formula : BaseDocument
 			if (instance != null)
 			{
 				instance.Name = tokens[1];
-				instance.Type = ResolveType(tokens[2]) ?? typeof(string);  // <— alias‑aware
+				instance.Type = ResolveType(tokens[2]) ?? typeof(string);
 				instance.Sequence = ++i;
 				parameters.Add(instance);
 			}
