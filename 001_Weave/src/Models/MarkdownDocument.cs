@@ -256,7 +256,7 @@ namespace Weave.Models
 
         private string PrefixLine(string text, string prefix, int level)
         {
-            // remove other prefixes as was done before
+            // remove other prefixes
             text = Regex.Replace(text, @"^[#>*-]*\s+", "").TrimStart();
             if (level <= 0) return text;
             var s = string.Join("", Enumerable.Repeat(prefix, level));
