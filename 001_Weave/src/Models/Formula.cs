@@ -71,10 +71,10 @@ public partial class Formula : BaseDocument
 
 	private string ListParameters()
 	{
-		var sequences = _script.Parameters
+		var lines = _script.Parameters
 			.Select(x => $"Parameter {x.Sequence}: {x.Name} ({x.Type.Name})");
 
-		return string.Join("\n", sequences);
+		return string.Join("\n", lines);
 	}
 
 	public ScriptParameter[] Parameters => _script.Parameters;
@@ -121,8 +121,7 @@ public partial class Formula : BaseDocument
 		foreach (var parameter in _script.Parameters)
 			dict[$"Parameter{parameter.Sequence}"] = $"{parameter.GetType().Name}|{parameter.Name}|{parameter.Type.FullName}";
 		
-		var raw = JsonConvert.SerializeObject(dict);
-		await writer.WriteAsync(raw);
+		await writer.WriteAsync(JsonConvert.SerializeObject(dict));
 	}
 
 	// ---------------- aliases for primitives ----------------
@@ -143,14 +142,14 @@ public partial class Formula : BaseDocument
 
 	public static Type? ResolveType(string typeName)
 	{
-		// 1) primitive alias
+		// primitive alias
 		if (Aliases.TryGetValue(typeName, out var t)) return t;
 
-		// 2) try plain Type.GetType
+		// try plain Type.GetType
 		var t1 = Type.GetType(typeName);
 		if (t1 != null) return t1;
 
-		// 3) fall back to scanning loaded assemblies
+		// fall back to scanning loaded assemblies
 		return AppDomain.CurrentDomain.GetAssemblies()
 			.Select(a => a.GetType(typeName))
 			.FirstOrDefault(t => t != null);
@@ -184,7 +183,7 @@ public partial class Formula : BaseDocument
 			if (instance != null)
 			{
 				instance.Name = tokens[1];
-				instance.Type = ResolveType(tokens[2]) ?? typeof(string);  // <— alias‑aware
+				instance.Type = ResolveType(tokens[2]) ?? typeof(string);
 				instance.Sequence = ++i;
 				parameters.Add(instance);
 			}
