@@ -9,7 +9,7 @@ public sealed class LinkTokenStore : IDisposable
     private readonly Dictionary<char, Entry>        _byToken  = new();
     private readonly Dictionary<TextAnchor, char>   _byAnchor = new();
     private readonly Stack<char>                    _free     = new();
-    private int     _next      = 0xE000;   // first char in PUA-A
+    private int     _next      = MinTokenChar;   // first char in PUA-A
     public const char MinTokenChar = '\uE000';
     public const char MaxTokenChar = '\uF8FF';
 
@@ -34,7 +34,7 @@ public sealed class LinkTokenStore : IDisposable
 
     // ─────────────────────────────────────────────────────────────
     //  Public API expected by RichTextEditor
-    public bool IsTokenChar(char c) => c >= '\uE000' && c <= '\uF8FF';
+    public bool IsTokenChar(char c) => c >= MinTokenChar && c <= MaxTokenChar;
 
     public void Clear()
     {
@@ -44,7 +44,7 @@ public sealed class LinkTokenStore : IDisposable
 
         _byToken.Clear();
         _byAnchor.Clear();
-        _next = '\uE000';          // restart from PUA-A
+        _next = MinTokenChar;          // restart from PUA-A
     }
 
     public bool TryGetLinkAtOffset(int offset, out Link link)
@@ -138,7 +138,7 @@ public sealed class LinkTokenStore : IDisposable
         }
 
         // grab the next never-before-used id inside PUA-A
-        while (_next <= '\uF8FF')
+        while (_next <= MaxTokenChar)
         {
             char candidate = (char)_next;
             if (!_byToken.ContainsKey(candidate))

@@ -1708,7 +1708,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     /// </summary>
     /// <param name="c"></param>
     /// <returns></returns>
-    private static bool IsTokenChar(char c) => c >= 0xE000 && c <= 0xF8FF;
+    private static bool IsTokenChar(char c) => c >= LinkTokenStore.MinTokenChar && c <= LinkTokenStore.MaxTokenChar;
     
     private void CheckTokenInfrastructure()
     {
