@@ -252,14 +252,14 @@ public sealed class LinkTokenStore : IDisposable
 
         int accumulated = tokenOffset;
 
-        foreach (var (tok, token, link) in EnumerateLiveTokensOrdered())
+        foreach (var (offset, token, link) in EnumerateLiveTokensOrdered())
         {
-            if (tok >= tokenOffset)
+            if (offset >= tokenOffset)
                 break;
 
-            int sentinelLen = GetMarkdownLength(link);
-            if (sentinelLen > 1)
-                accumulated += (sentinelLen - 1);
+            int markdownLength = GetMarkdownLength(link);
+            if (markdownLength > 1)
+                accumulated += (markdownLength - 1);
         }
 
         return accumulated;
@@ -272,19 +272,19 @@ public sealed class LinkTokenStore : IDisposable
 
         int remaining = markdownOffset;
 
-        foreach (var (tok, token, link) in EnumerateLiveTokensOrdered())
+        foreach (var (offset, token, link) in EnumerateLiveTokensOrdered())
         {
-            int sentinelLen = GetMarkdownLength(link);
+            int markdownLength = GetMarkdownLength(link);
 
-            if (sentinelLen > 1)
+            if (markdownLength > 1)
             {
-                int extra = sentinelLen - 1;
+                int extra = markdownLength - 1;
                 
-                if (remaining <= tok)
+                if (remaining <= offset)
                     break;
 
-                if (remaining <= tok + extra)
-                    return tok;
+                if (remaining <= offset + extra)
+                    return offset;
                 
                 remaining -= extra;                
             }

@@ -32,11 +32,11 @@ public static class SvgUtils
         // - "/Assets/Icons/icon.svg"
         // - "Assets/Icons/icon.svg"
         // - full "/...." resource path with extension
-        var uriPath = resourcePath.StartsWith("/")
+        var uri = resourcePath.StartsWith("/")
             ? new Uri($"avares://{asmName}{resourcePath}")
             : new Uri($"avares://{asmName}/{resourcePath}");
 
-        using var stream = AssetLoader.Open(uriPath);
+        using var stream = AssetLoader.Open(uri);
         using var sr = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
         string svgXml = sr.ReadToEnd();
 

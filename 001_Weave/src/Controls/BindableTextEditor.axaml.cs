@@ -923,7 +923,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
     }
     
-    private async Task<(IReadOnlyList<SignatureDisplay> Overloads, int SelectedIndex, int CandidateCount)?>
+    private async Task<(IReadOnlyList<SignatureDisplay> Overloads, int SelectedIndex, int ArgumentIndex)?>
         GetOverloadsAtCaretAsync(Microsoft.CodeAnalysis.Document doc, int caretPos, CancellationToken ct)
     {
         var root  = await doc.GetSyntaxRootAsync(ct).ConfigureAwait(false);
@@ -1800,7 +1800,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     
     private DetokenizeResult Detokenize(string text)
     {
-        using var token = new Profiler("BindableTextEditor.Detokenize()");
+        using var profiler = new Profiler("BindableTextEditor.Detokenize()");
         CheckTokenInfrastructure();
         if (text == null) text = string.Empty;
 
