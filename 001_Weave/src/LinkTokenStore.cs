@@ -238,8 +238,7 @@ public sealed class LinkTokenStore : IDisposable
     
     private static int GetMarkdownLength(Link link)
     {
-        var md = link.ToMarkdown();
-        return md?.Length ?? 0;
+        return link.ToMarkdown()?.Length ?? 0;
     }
     
     public int TokenOffsetToMarkdownOffset(int tokenOffset)

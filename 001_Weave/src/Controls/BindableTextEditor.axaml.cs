@@ -1092,7 +1092,6 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
         var items = result.Value.Overloads.Take(50).ToList();
 
-        var overloadStrings = items;
         var selectedIndex = result.Value.SelectedIndex;
 
         await Dispatcher.UIThread.InvokeAsync(() =>
@@ -1108,7 +1107,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
             CompletionPopup.HorizontalOffset = X;
             CompletionPopup.VerticalOffset = Y; // lower/raise popup by nudging y here
-            CompletionList.ItemsSource = overloadStrings;
+            CompletionList.ItemsSource = items;
             CompletionList.SelectedIndex = selectedIndex;
             CompletionPopup.IsOpen = true;
         }, DispatcherPriority.Render);
@@ -1686,8 +1685,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
             menu.Items.Add(new Separator());
 
-            MenuItem paste;
-            menu.Items.Add(paste = new MenuItem
+            menu.Items.Add(new MenuItem
             {
                 Header = "Paste",
                 Command = PasteCommand,
