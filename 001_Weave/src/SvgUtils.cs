@@ -234,9 +234,9 @@ public static class SvgUtils
         if (c.R % 0x11 != 0 || c.G % 0x11 != 0 || c.B % 0x11 != 0)
             return null;
 
-        var r = (1 * c.R / 0x11).ToString("X1");
-        var g = (1 * c.G / 0x11).ToString("X1");
-        var b = (1 * c.B / 0x11).ToString("X1");
+        var r = (c.R / 0x11).ToString("X1");
+        var g = (c.G / 0x11).ToString("X1");
+        var b = (c.B / 0x11).ToString("X1");
         return $"#{r}{g}{b}";
     }
 }
