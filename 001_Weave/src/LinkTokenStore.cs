@@ -33,7 +33,7 @@ public sealed class LinkTokenStore : IDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    //  Public API expected by RichTextEditor
+    //  Public API expected by BindableTextEditor
     public bool IsTokenChar(char c) => c >= MinTokenChar && c <= MaxTokenChar;
 
     public void Clear()
@@ -51,16 +51,16 @@ public sealed class LinkTokenStore : IDisposable
     {
         link = null!;
 
-        // 0) Simple range check
+        // Simple range check
         if (offset < 0 || offset >= _document.TextLength)
             return false;
 
-        // 1) Is the character at offset even a token?
+        // Is the character at offset even a token?
         char tok = _document.GetCharAt(offset);
         if (!IsTokenChar(tok))
             return false;
 
-        // 2) Lookup entry & sanity-check
+        // Lookup entry & sanity-check
         if (_byToken.TryGetValue(tok, out var entry))
         {
             // If anchor says deleted → stale → clean up & fail
@@ -73,7 +73,7 @@ public sealed class LinkTokenStore : IDisposable
 
             int pos = entry.Anchor.Offset;
 
-            // 2a) Offset must be inside the doc
+            // Offset must be inside the doc
             if (pos < 0 || pos >= _document.TextLength)
             {
                 Console.WriteLine($"TokenStore.TryGetLinkAtOffset: [{((int)tok).ToString("X4")}] Offset({pos}) is not valid (0..{_document.TextLength}). Removing.");
@@ -81,7 +81,7 @@ public sealed class LinkTokenStore : IDisposable
                 return false;
             }
 
-            // 2b) The code unit at that anchor must be exactly the same token
+            // The code unit at that anchor must be exactly the same token
             char actual = _document.GetCharAt(pos);
             if (actual != tok)
             {
@@ -90,7 +90,7 @@ public sealed class LinkTokenStore : IDisposable
                 return false;
             }
 
-            // 3) All good → hand back
+            // All good → hand back
             link = entry.Link;
             return true;
         }

@@ -107,7 +107,7 @@ public class LinkTokenizer
 
         string slice = _document.GetText(start, end - start);
 
-        // Pass 1: discover candidate matches (pure scanning, no mutation)
+        // Discover candidate matches (pure scanning, no mutation)
 
         bool SpanContainsAnyTokenChar(int absOffset, int length)
         {
