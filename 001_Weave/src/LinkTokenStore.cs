@@ -9,7 +9,7 @@ public sealed class LinkTokenStore : IDisposable
     private readonly Dictionary<char, Entry>        _byToken  = new();
     private readonly Dictionary<TextAnchor, char>   _byAnchor = new();
     private readonly Stack<char>                    _free     = new();
-    private int     _next      = 0xE000;   // first char in PUA-A
+    private int     _next      = MinTokenChar;   // first char in PUA-A
     public const char MinTokenChar = '\uE000';
     public const char MaxTokenChar = '\uF8FF';
 
@@ -33,8 +33,8 @@ public sealed class LinkTokenStore : IDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    //  Public API expected by RichTextEditor
-    public bool IsTokenChar(char c) => c >= '\uE000' && c <= '\uF8FF';
+    //  Public API expected by BindableTextEditor
+    public bool IsTokenChar(char c) => c >= MinTokenChar && c <= MaxTokenChar;
 
     public void Clear()
     {
@@ -44,23 +44,23 @@ public sealed class LinkTokenStore : IDisposable
 
         _byToken.Clear();
         _byAnchor.Clear();
-        _next = '\uE000';          // restart from PUA-A
+        _next = MinTokenChar;          // restart from PUA-A
     }
 
     public bool TryGetLinkAtOffset(int offset, out Link link)
     {
         link = null!;
 
-        // 0) Simple range check
+        // Simple range check
         if (offset < 0 || offset >= _document.TextLength)
             return false;
 
-        // 1) Is the character at offset even a token?
+        // Is the character at offset even a token?
         char tok = _document.GetCharAt(offset);
         if (!IsTokenChar(tok))
             return false;
 
-        // 2) Lookup entry & sanity-check
+        // Lookup entry & sanity-check
         if (_byToken.TryGetValue(tok, out var entry))
         {
             // If anchor says deleted → stale → clean up & fail
@@ -73,7 +73,7 @@ public sealed class LinkTokenStore : IDisposable
 
             int pos = entry.Anchor.Offset;
 
-            // 2a) Offset must be inside the doc
+            // Offset must be inside the doc
             if (pos < 0 || pos >= _document.TextLength)
             {
                 Console.WriteLine($"TokenStore.TryGetLinkAtOffset: [{((int)tok).ToString("X4")}] Offset({pos}) is not valid (0..{_document.TextLength}). Removing.");
@@ -81,7 +81,7 @@ public sealed class LinkTokenStore : IDisposable
                 return false;
             }
 
-            // 2b) The code unit at that anchor must be exactly the same token
+            // The code unit at that anchor must be exactly the same token
             char actual = _document.GetCharAt(pos);
             if (actual != tok)
             {
@@ -90,7 +90,7 @@ public sealed class LinkTokenStore : IDisposable
                 return false;
             }
 
-            // 3) All good → hand back
+            // All good → hand back
             link = entry.Link;
             return true;
         }
@@ -138,7 +138,7 @@ public sealed class LinkTokenStore : IDisposable
         }
 
         // grab the next never-before-used id inside PUA-A
-        while (_next <= '\uF8FF')
+        while (_next <= MaxTokenChar)
         {
             char candidate = (char)_next;
             if (!_byToken.ContainsKey(candidate))
@@ -238,8 +238,7 @@ public sealed class LinkTokenStore : IDisposable
     
     private static int GetMarkdownLength(Link link)
     {
-        var md = link.ToMarkdown();
-        return md?.Length ?? 0;
+        return link.ToMarkdown()?.Length ?? 0;
     }
     
     public int TokenOffsetToMarkdownOffset(int tokenOffset)
@@ -252,14 +251,14 @@ public sealed class LinkTokenStore : IDisposable
 
         int accumulated = tokenOffset;
 
-        foreach (var (tok, token, link) in EnumerateLiveTokensOrdered())
+        foreach (var (offset, token, link) in EnumerateLiveTokensOrdered())
         {
-            if (tok >= tokenOffset)
+            if (offset >= tokenOffset)
                 break;
 
-            int sentinelLen = GetMarkdownLength(link);
-            if (sentinelLen > 1)
-                accumulated += (sentinelLen - 1);
+            int markdownLength = GetMarkdownLength(link);
+            if (markdownLength > 1)
+                accumulated += (markdownLength - 1);
         }
 
         return accumulated;
@@ -272,19 +271,19 @@ public sealed class LinkTokenStore : IDisposable
 
         int remaining = markdownOffset;
 
-        foreach (var (tok, token, link) in EnumerateLiveTokensOrdered())
+        foreach (var (offset, token, link) in EnumerateLiveTokensOrdered())
         {
-            int sentinelLen = GetMarkdownLength(link);
+            int markdownLength = GetMarkdownLength(link);
 
-            if (sentinelLen > 1)
+            if (markdownLength > 1)
             {
-                int extra = sentinelLen - 1;
+                int extra = markdownLength - 1;
                 
-                if (remaining <= tok)
+                if (remaining <= offset)
                     break;
 
-                if (remaining <= tok + extra)
-                    return tok;
+                if (remaining <= offset + extra)
+                    return offset;
                 
                 remaining -= extra;                
             }

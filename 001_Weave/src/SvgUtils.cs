@@ -32,11 +32,11 @@ public static class SvgUtils
         // - "/Assets/Icons/icon.svg"
         // - "Assets/Icons/icon.svg"
         // - full "/...." resource path with extension
-        var uriPath = resourcePath.StartsWith("/")
+        var uri = resourcePath.StartsWith("/")
             ? new Uri($"avares://{asmName}{resourcePath}")
             : new Uri($"avares://{asmName}/{resourcePath}");
 
-        using var stream = AssetLoader.Open(uriPath);
+        using var stream = AssetLoader.Open(uri);
         using var sr = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
         string svgXml = sr.ReadToEnd();
 
@@ -234,9 +234,9 @@ public static class SvgUtils
         if (c.R % 0x11 != 0 || c.G % 0x11 != 0 || c.B % 0x11 != 0)
             return null;
 
-        var r = (1 * c.R / 0x11).ToString("X1");
-        var g = (1 * c.G / 0x11).ToString("X1");
-        var b = (1 * c.B / 0x11).ToString("X1");
+        var r = (c.R / 0x11).ToString("X1");
+        var g = (c.G / 0x11).ToString("X1");
+        var b = (c.B / 0x11).ToString("X1");
         return $"#{r}{g}{b}";
     }
 }

@@ -923,7 +923,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
     }
     
-    private async Task<(IReadOnlyList<SignatureDisplay> Overloads, int SelectedIndex, int CandidateCount)?>
+    private async Task<(IReadOnlyList<SignatureDisplay> Overloads, int SelectedIndex, int ArgumentIndex)?>
         GetOverloadsAtCaretAsync(Microsoft.CodeAnalysis.Document doc, int caretPos, CancellationToken ct)
     {
         var root  = await doc.GetSyntaxRootAsync(ct).ConfigureAwait(false);
@@ -1092,7 +1092,6 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
         var items = result.Value.Overloads.Take(50).ToList();
 
-        var overloadStrings = items;
         var selectedIndex = result.Value.SelectedIndex;
 
         await Dispatcher.UIThread.InvokeAsync(() =>
@@ -1108,7 +1107,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
             CompletionPopup.HorizontalOffset = X;
             CompletionPopup.VerticalOffset = Y; // lower/raise popup by nudging y here
-            CompletionList.ItemsSource = overloadStrings;
+            CompletionList.ItemsSource = items;
             CompletionList.SelectedIndex = selectedIndex;
             CompletionPopup.IsOpen = true;
         }, DispatcherPriority.Render);
@@ -1686,8 +1685,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
             menu.Items.Add(new Separator());
 
-            MenuItem paste;
-            menu.Items.Add(paste = new MenuItem
+            menu.Items.Add(new MenuItem
             {
                 Header = "Paste",
                 Command = PasteCommand,
@@ -1708,7 +1706,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     /// </summary>
     /// <param name="c"></param>
     /// <returns></returns>
-    private static bool IsTokenChar(char c) => c >= 0xE000 && c <= 0xF8FF;
+    private static bool IsTokenChar(char c) => c >= LinkTokenStore.MinTokenChar && c <= LinkTokenStore.MaxTokenChar;
     
     private void CheckTokenInfrastructure()
     {
@@ -1800,7 +1798,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     
     private DetokenizeResult Detokenize(string text)
     {
-        using var token = new Profiler("BindableTextEditor.Detokenize()");
+        using var profiler = new Profiler("BindableTextEditor.Detokenize()");
         CheckTokenInfrastructure();
         if (text == null) text = string.Empty;
 
