@@ -124,7 +124,7 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 		var toolMap = EngineHelpers.BuildToolMap(tools);
 		var toolsArray = EngineHelpers.BuildAnthropicToolsArray(tools);
 		// Single-shot guard: only one tool-result cache_control breakpoint is attached per turn.
-		bool CacheBreakpointAttached = false;
+		bool cacheBreakpointAttached = false;
 
 		for (var iter = 0; iter < MaxToolIterations; iter++)
 		{
@@ -191,12 +191,12 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 
 			// Attach the cache breakpoint to the last tool result of the first
 			// tool-result message; later iterations don't re-stamp it.
-			if (!CacheBreakpointAttached && toolResults.Count > 0)
+			if (!cacheBreakpointAttached && toolResults.Count > 0)
 			{
 				if (toolResults[toolResults.Count - 1] is JsonObject lastResult)
 				{
 					lastResult["cache_control"] = new JsonObject { ["type"] = "ephemeral" };
-					CacheBreakpointAttached = true;
+					cacheBreakpointAttached = true;
 				}
 			}
 		}
@@ -264,7 +264,7 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 		// Per-block scratch state in this pass. Anthropic streams content_block_start
 		// with the type, then content_block_delta*N, then content_block_stop.
 		var tools = new Dictionary<int, ToolAccumulator>();
-		var sawUsage = 0;
+		var inputTokens = 0;
 		int outputTokens = 0;
 
 		while (!reader.EndOfStream)
@@ -291,15 +291,15 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 			switch (type)
 			{
 				case "message_start":
-					var messageJson = chunk["message"]?["usage"] as JsonObject;
-					if (messageJson is not null)
+					var usage = chunk["message"]?["usage"] as JsonObject;
+					if (usage is not null)
 					{
-						var input = messageJson["input_tokens"].AsInt() ?? 0;
-						var cachedRead = messageJson["cache_read_input_tokens"].AsInt() ?? 0;
-						var cacheCreation = messageJson["cache_creation_input_tokens"].AsInt() ?? 0;
+						var input = usage["input_tokens"].AsInt() ?? 0;
+						var cachedRead = usage["cache_read_input_tokens"].AsInt() ?? 0;
+						var cacheCreation = usage["cache_creation_input_tokens"].AsInt() ?? 0;
 						// Sum all input-side token counters into one headline value.
-						sawUsage = input + cachedRead + cacheCreation;
-						outputTokens = messageJson["output_tokens"].AsInt() ?? 0;
+						inputTokens = input + cachedRead + cacheCreation;
+						outputTokens = usage["output_tokens"].AsInt() ?? 0;
 					}
 					break;
 				case "message_delta":
@@ -331,8 +331,8 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 					}
 					else if (dType == "input_json_delta")
 					{
-						var partial = chunk["index"].AsInt() ?? 0;
-						if (tools.TryGetValue(partial, out var acc))
+						var deltaIndex = chunk["index"].AsInt() ?? 0;
+						if (tools.TryGetValue(deltaIndex, out var acc))
 							acc.Json.Append(delta?["partial_json"]?.ToString() ?? string.Empty);
 					}
 					break;
@@ -348,7 +348,7 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 					}
 					break;
 				case "message_stop":
-					yield return new InternalUsage(sawUsage, outputTokens);
+					yield return new InternalUsage(inputTokens, outputTokens);
 					yield break;
 				case "error":
 					var err = chunk["error"]?["message"]?.ToString() ?? payload;

@@ -181,8 +181,8 @@ public sealed class OllamaEngine : ILlmEngine, IDisposable
                     DisplayFormatter = toolMap.TryGetValue(c.Name, out var t) ? t.Display : null
                 };
 
-                var (resultJson, ok, data) = await EngineHelpers.InvokeToolAsync(toolMap, c.Name, c.Arguments).ConfigureAwait(false);
-                yield return new ChatToolResult(c.Id, c.Name, data, ok);
+                var (resultJson, isError, result) = await EngineHelpers.InvokeToolAsync(toolMap, c.Name, c.Arguments).ConfigureAwait(false);
+                yield return new ChatToolResult(c.Id, c.Name, result, isError);
 
                 // Ollama doesn't use tool_call_id; feed back by tool name as a "tool" role message.
                 messagesJson.Add(new JsonObject
@@ -256,10 +256,10 @@ public sealed class OllamaEngine : ILlmEngine, IDisposable
 
             if (evt["message"] is JsonObject message)
             {
-                var contentNode = message["content"]?.ToString();
-                if (!string.IsNullOrEmpty(contentNode))
+                var content = message["content"]?.ToString();
+                if (!string.IsNullOrEmpty(content))
                 {
-                    yield return new InternalText(contentNode);
+                    yield return new InternalText(content);
                 }
 
                 if (message["tool_calls"] is JsonArray toolCalls)

@@ -163,13 +163,13 @@ public sealed class OpenAIApiKeyEngine : ILlmEngine, IDisposable
             {
                 yield return new ChatToolCall(c.CallId, c.Name, EngineHelpers.ParseArgs(c.Arguments))
                 {
-                    DisplayFormatter = toolMap.TryGetValue(c.Name, out var tw) ? tw.Display : null,
+                    DisplayFormatter = toolMap.TryGetValue(c.Name, out var tool) ? tool.Display : null,
                 };
 
-                var (output, isError, display) = await EngineHelpers.InvokeToolAsync(toolMap, c.Name, c.Arguments)
+                var (output, isError, result) = await EngineHelpers.InvokeToolAsync(toolMap, c.Name, c.Arguments)
                     .ConfigureAwait(false);
 
-                yield return new ChatToolResult(c.CallId, c.Name, display, isError);
+                yield return new ChatToolResult(c.CallId, c.Name, result, isError);
 
                 // Function output items are the Responses API mechanism by
                 // which we feed a tool's return value back to the model
