@@ -236,11 +236,10 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 		if (toolsArray is not null)
 			request["tools"] = toolsArray.DeepClone();
 
-		var requestMessage = new HttpRequestMessage(HttpMethod.Post, $"{_apiBaseUrl}/v1/messages")
+		using var requestMessage = new HttpRequestMessage(HttpMethod.Post, $"{_apiBaseUrl}/v1/messages")
 		{
 			Content = new StringContent(request.ToJsonString(), Encoding.UTF8, "application/json")
 		};
-		using var _ = requestMessage;
 		if (_authorize is null)
 			requestMessage.Headers.TryAddWithoutValidation("x-api-key", _apiKey);
 		else
@@ -257,8 +256,7 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 			throw new HttpRequestException($"Anthropic API returned {(int)response.StatusCode}: {body}");
 		}
 
-		var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-		await using var __ = stream;
+		await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
 		using var reader = new StreamReader(stream);
 
 		// Per-block scratch state in this pass. Anthropic streams content_block_start

@@ -334,12 +334,10 @@ namespace Weave.AI
                 // after each call.
                 foreach (CompletedFunctionCall call in completedCalls)
                 {
-                    var toolCall = new ChatToolCall(call.CallId, call.Name, EngineHelpers.ParseArgs(call.Arguments))
+                    yield return new ChatToolCall(call.CallId, call.Name, EngineHelpers.ParseArgs(call.Arguments))
                     {
                         DisplayFormatter = toolMap.TryGetValue(call.Name, out var tool) ? tool.Display : null
                     };
-
-                    yield return toolCall;
 
                     var (resultJson, isError, structured) = await EngineHelpers.InvokeToolAsync(toolMap, call.Name, call.Arguments)
                         .ConfigureAwait(false);
