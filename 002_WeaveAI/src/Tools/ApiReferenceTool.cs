@@ -468,7 +468,7 @@ public static class ApiReferenceTool
             catch (ReflectionTypeLoadException typeLoadException)
             {
                 // Some types in a partially-loaded assembly cannot be materialised.
-                assemblyTypes = typeLoadException.Types.Where(t => t != null).Select(t => t).ToArray();
+                assemblyTypes = typeLoadException.Types.Where(t => t != null).ToArray();
             }
             catch (Exception ex)
             {

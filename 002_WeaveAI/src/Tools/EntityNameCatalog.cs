@@ -55,9 +55,7 @@ public static class EntityNameCatalog
     /// </summary>
     private static IReadOnlyDictionary<string, Type> BuildEntityMap()
     {
-        Func<Type, bool> queryable = IsQueryableEntity;
-
-        var types = CoreUtils.TypeList(queryable);
+        var types = CoreUtils.TypeList(IsQueryableEntity);
         var map = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         foreach (var type in types)
             if (!map.ContainsKey(type.Name))

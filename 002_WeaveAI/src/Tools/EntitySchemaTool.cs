@@ -110,7 +110,7 @@ public static class EntitySchemaTool
         {
             try
             {
-                return (object)Execute(args);
+                return Execute(args);
             }
             catch (Exception exception)
             {
