@@ -53,12 +53,12 @@ public sealed class ChatAttachmentStore
 
     public ChatAttachmentStore(string folder = null)
     {
-        var f = folder ?? Path.Combine(
+        var historyFolder = folder ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Weave",
             "ChatHistory");
 
-        _filePath = Path.Combine(f, FileName);
+        _filePath = Path.Combine(historyFolder, FileName);
     }
 
     private void EnsureFolder()

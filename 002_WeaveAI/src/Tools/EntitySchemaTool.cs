@@ -177,7 +177,7 @@ public static class EntitySchemaTool
         var deprecated = new List<string>();
         var nestedCandidates = new List<IProperty>();
         // Paths deeper than NestedDepth are only counted; the number goes in the result.
-        var dataItems = 0;
+        var tooDeepPaths = 0;
 
         foreach (var property in properties)
         {
@@ -187,7 +187,7 @@ public static class EntitySchemaTool
                 {
                     if (LinkDepth(property) > NestedDepth)
                     {
-                        dataItems++;
+                        tooDeepPaths++;
                     }
                     else
                     {
@@ -243,7 +243,7 @@ public static class EntitySchemaTool
             result["nestedFormat"] = "\"Link\": \"Leaf:Type, ...\" - the full path is Link.Leaf.";
         }
 
-        var nestedPathsOmitted = dataItems + nestedOmitted;
+        var nestedPathsOmitted = tooDeepPaths + nestedOmitted;
         if (nestedPathsOmitted > 0)
         {
             result["nestedOmitted"] = nestedPathsOmitted;
@@ -326,8 +326,8 @@ public static class EntitySchemaTool
             nestedGroups.Add(linkName, columns);
         }
 
-        var type = property.PropertyType?.Name ?? "object";
-        columns.Add($"{leafName}:{type}");
+        var typeName = property.PropertyType?.Name ?? "object";
+        columns.Add($"{leafName}:{typeName}");
     }
 
     private static int CountDepth(string name)
@@ -453,8 +453,8 @@ public static class EntitySchemaTool
             }
 
             var targetType = ResolveLinkTarget(property.PropertyType);
-            var linkName = property.PropertyType?.Name ?? "object";
-            links.Add($"{property.Name}:{linkName} -> {targetType?.Name ?? "?"}");
+            var linkTypeName = property.PropertyType?.Name ?? "object";
+            links.Add($"{property.Name}:{linkTypeName} -> {targetType?.Name ?? "?"}");
         }
 
         links.Sort(StringComparer.OrdinalIgnoreCase);
