@@ -273,13 +273,13 @@ public static class DialogHelper
         if (topLevel != null)
         {
             var provider = topLevel.StorageProvider;
-            var files = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions()
+            var folders = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions()
             {
                 SuggestedStartLocation = location,
                 AllowMultiple = false,
                 Title = title
             });
-            return files.FirstOrDefault();
+            return folders.FirstOrDefault();
         }
         return null;
     }

@@ -34,7 +34,7 @@ namespace Weave.Utils
         /// Embedded images are extracted and added as JPG resources; an existing cover
         /// file gets the title and author rendered on top of it.
         /// </summary>
-        public static async Task BuildEpubFromMarkdown(string markdown, string css, IStorageFile outputPath, string title, string author, string cover)
+        public static async Task BuildEpubFromMarkdown(string markdown, string css, IStorageFile outputFile, string title, string author, string cover)
         {
             Dictionary<string, byte[]> images = new Dictionary<string, byte[]>();
             markdown = FileLink.Regex.Replace(markdown, match =>
@@ -59,13 +59,13 @@ namespace Weave.Utils
                                                         .Build();
 
             var html = Markdig.Markdown.ToHtml(markdown, pipeline);
-            var (promotedTitle, xhtml) =  WrapXhtmlDocument(title, html, css);
+            var (encodedTitle, xhtml) =  WrapXhtmlDocument(title, html, css);
 
             var builder = EpubCore.Fluent.EpubBookBuilder.Create();
 
             builder
                .WithUniqueIdentifier(Guid.NewGuid().ToString())
-               .WithTitle(promotedTitle)
+               .WithTitle(encodedTitle)
                .AddAuthor(author);
             if (File.Exists(cover))
             {
@@ -76,9 +76,9 @@ namespace Weave.Utils
             foreach (var image in images)
                 builder.AddJpg(image.Key, image.Value);
 
-            builder.AddChapter(promotedTitle, xhtml);
+            builder.AddChapter(encodedTitle, xhtml);
 
-            using var stream = await outputPath.OpenWriteAsync();
+            using var stream = await outputFile.OpenWriteAsync();
             builder.Build(stream);
         }
 
@@ -182,7 +182,7 @@ namespace Weave.Utils
             return html;
         }
 
-        static (string Title, string Bodys) WrapXhtmlDocument(string title, string body, string css)
+        static (string Title, string Xhtml) WrapXhtmlDocument(string title, string body, string css)
         {
             var encodedTitle = WebUtility.HtmlEncode(title ?? string.Empty);
             return (encodedTitle, $@"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -240,16 +240,16 @@ namespace Weave.Utils
         {
             if (hb.Inline == null) return null;
 
-            var sb = new List<string>();
+            var parts = new List<string>();
             foreach (var inline in hb.Inline)
             {
                 if (inline is LiteralInline lit)
                 {
-                    sb.Add(lit.Content.ToString());
+                    parts.Add(lit.Content.ToString());
                 }
             }
 
-            var text = string.Join("", sb).Trim();
+            var text = string.Join("", parts).Trim();
             return string.IsNullOrWhiteSpace(text) ? null : text;
         }
 

@@ -60,28 +60,28 @@ public static class MarkdownUtils {
                 innerRaw = Path.Combine(baseDir, innerRaw);
 
             // 1. Resolve the file link check
-            var fileResourceLoader = await DialogHelper.GetRelativeFileAsync(viewModel, innerRaw);
-            if (fileResourceLoader is null) {
+            var file = await DialogHelper.GetRelativeFileAsync(viewModel, innerRaw);
+            if (file is null) {
                 // Not a file link, return the original match from markdown text
                 return m.Value;
             }
             
             // === IMAGE FILE ===
-            if (FileUtils.LooksLikeImageFile(fileResourceLoader.Name) || FileUtils.LooksLikeVideoFile(fileResourceLoader.Name)) {
+            if (FileUtils.LooksLikeImageFile(file.Name) || FileUtils.LooksLikeVideoFile(file.Name)) {
                 if (!inlineImages) {
                     // The images will later be retrieved as binary files like native images
-                    return BuildMediaFileReference(fileResourceLoader.Path.AbsoluteUri, fileResourceLoader.Name, bang, label);
+                    return BuildMediaFileReference(file.Path.AbsoluteUri, file.Name, bang, label);
                 }
             }
 
             // === TEXT FILE === *.md, *.txt
-            if (FileUtils.LooksLikeTextFile(fileResourceLoader.Name) && inlineTextFiles) {
+            if (FileUtils.LooksLikeTextFile(file.Name) && inlineTextFiles) {
                 var canon = CanonicalPath(innerRaw);
                 if (!visited.Add(canon)) {
                     return $"<!-- Skipped circular include: {innerRaw} -->";
                 }
 
-                await using var s = await fileResourceLoader.OpenReadAsync();
+                await using var s = await file.OpenReadAsync();
                 using var reader = new StreamReader(s);
                 var content = await reader.ReadToEndAsync();
 
@@ -96,16 +96,16 @@ public static class MarkdownUtils {
             }
             
             // === IMAGE === *.jpg, *.png, *.gif, *.svg
-            if (FileUtils.LooksLikeImageFile(fileResourceLoader.Name) && inlineImages) {
+            if (FileUtils.LooksLikeImageFile(file.Name) && inlineImages) {
                 // Always render the images as base64 so the exported document can also reference them
-                await using var s = await fileResourceLoader.OpenReadAsync();
+                await using var s = await file.OpenReadAsync();
                 var base64 = ImageUtils.ImageFileToBase64Jpeg(s);
                 return $"![&nbsp;](data:image/jpeg;base64,{base64})";
             }
 
             // === VIDEO === *.mp4
-            if (FileUtils.LooksLikeVideoFile(fileResourceLoader.Name) && inlineImages) {
-                await using var s = await fileResourceLoader.OpenReadAsync();
+            if (FileUtils.LooksLikeVideoFile(file.Name) && inlineImages) {
+                await using var s = await file.OpenReadAsync();
                 using MemoryStream ms = new();
                 await s.CopyToAsync(ms);
                 var video = Convert.ToBase64String(ms.ToArray());

@@ -316,10 +316,10 @@ public sealed partial class SlideRenderer
         return bounds.Height;
     }
 
-    private void DrawBlockText(Image<Rgba32> canvas, BlockDefinition blockDef, FontSpec fontSpec, Rectangle rect, string text2)
+    private void DrawBlockText(Image<Rgba32> canvas, BlockDefinition blockDef, FontSpec fontSpec, Rectangle rect, string rawText)
     {
         // > text formatting
-        var text = string.Join("\n", text2.Split("\n", StringSplitOptions.None)
+        var text = string.Join("\n", rawText.Split("\n", StringSplitOptions.None)
             .Select(x => x.Substring(x.StartsWith("> ") ? 2 : 0)));
 
         // Dynamically reduce to font to fit viewport
