@@ -241,7 +241,7 @@ public static class ImageUtils
         }
     }
 
-    public static bool CreateMp4FromFilesAsync(Dictionary<string, int> imagePaths, string outputFile, string posterFile, int width = 1920, int height = 1080, 
+    public static bool CreateMp4FromFiles(Dictionary<string, int> imagePaths, string outputFile, string posterFile, int width = 1920, int height = 1080, 
                                                double holdMs = 5000, double xfadeMs = 1000, string? errorFile = null)
     {
         bool success = false;
