@@ -84,7 +84,7 @@ namespace Weave.Utils
 				case RepeatKind.Days:
 				{
 					int interval = parsed.DayInterval;
-					int diffDays = (int)(targetDate - baseDate).Days;
+					int diffDays = (targetDate - baseDate).Days;
 					int steps = (diffDays + interval - 1) / interval; // ceil
 					var candidate = baseDate.AddDays(steps * interval);
 					return baseDateAdjustedForRule(parsed, baseDate, candidate);

@@ -358,7 +358,7 @@ public sealed partial class SlideRenderer
     {
         if (image is null) throw new ArgumentNullException(nameof(image));
 
-        double scale = _finalWidth / (double)image.Width;
+        double scale = _finalWidth / image.Width;
         int newHeight = (int)Math.Round(image.Height * scale);
         image.Mutate(ctx => ctx.Resize((int)_finalWidth, newHeight));
 
