@@ -300,14 +300,13 @@ public static class DialogHelper
         if (topLevel != null)
         {
             var provider = topLevel.StorageProvider;
-            var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions()
+            return await provider.OpenFilePickerAsync(new FilePickerOpenOptions()
             {
                 SuggestedStartLocation = location,
                 AllowMultiple = allowMultiple,
                 FileTypeFilter = types,
                 Title = title
             });
-            return files;
         }
         return null;
     }
@@ -339,8 +338,7 @@ public static class DialogHelper
                 ShowOverwritePrompt = true,
                 DefaultExtension = System.IO.Path.GetExtension(filetype.Patterns?.FirstOrDefault() ?? "")
             };
-            var file = await provider.SaveFilePickerAsync(options);
-            return file;
+            return await provider.SaveFilePickerAsync(options);
         }
         return null;
     }

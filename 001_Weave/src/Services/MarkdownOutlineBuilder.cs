@@ -60,8 +60,7 @@ public static class MarkdownOutlineBuilder
             else if (currentParent != null)
             {
                 // Count words only under headings within level
-                int wordCount = CountWords(block);
-                currentParent.WordCount += wordCount;
+                currentParent.WordCount += CountWords(block);
             }
         }
 
@@ -235,8 +234,7 @@ public static class MarkdownOutlineBuilder
     }
     private static int CountWords(Block block)
     {
-        var text = ExtractBlockText(block);
-        return MarkdownUtils.CountWords(text);
+        return MarkdownUtils.CountWords(ExtractBlockText(block));
     }
 
     private static string ExtractBlockText(Block block)
@@ -285,10 +283,8 @@ public static class PathUtils
         // MakeRelativeUri returns a Uri that is the relative from fromUri → toUri.
         // Then UnescapeDataString + Replace('/',…) to restore native separators.
         var relativeUri = fromUri.MakeRelativeUri(toUri);
-        var relativePath = Uri.UnescapeDataString(relativeUri.ToString())
+        return Uri.UnescapeDataString(relativeUri.ToString())
                               .Replace('/', Path.DirectorySeparatorChar);
-
-        return relativePath;
     }
 
     /// <summary>

@@ -76,8 +76,7 @@ public sealed partial class SlideRenderer
             // If the slide is an image/link, split into multiple slides
             if (TryGetImageOnlyPaths(slide, out var imagePaths))
             {
-                var imgSlides = SplitSlides(slide, "\n");
-                foreach (var imgSlide in imgSlides)
+                foreach (var imgSlide in SplitSlides(slide, "\n"))
                 {
                     images.Add(await RenderJpeg(imgSlide, slideDef));
                 }
@@ -381,8 +380,7 @@ public sealed partial class SlideRenderer
 
         if (!string.IsNullOrWhiteSpace(_basePath))
         {
-            var combined = Path.Combine(Path.GetDirectoryName(_basePath) ?? _basePath!, target);
-            return combined;
+            return Path.Combine(Path.GetDirectoryName(_basePath) ?? _basePath!, target);
         }
 
         return target;
