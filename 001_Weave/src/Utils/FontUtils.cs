@@ -92,7 +92,7 @@ public static class FontUtils
             return TextMeasurer.MeasureSize(text, opts).Height;
         }
 
-        // 3a. Compute FontStyle flags
+        // Compute FontStyle flags
         SixLabors.Fonts.FontStyle styleFlags = SixLabors.Fonts.FontStyle.Regular;
         if (baseFont.Style?.HasFlag(PowerpointGen.FontStyle.Italic) == true)
             styleFlags |= SixLabors.Fonts.FontStyle.Italic;

@@ -59,7 +59,7 @@ public static class MarkdownUtils {
             if (!innerRaw.StartsWith('{'))
                 innerRaw = Path.Combine(baseDir, innerRaw);
 
-            // 1. Resolve the file link check
+            // Resolve the file link check
             var file = await DialogHelper.GetRelativeFileAsync(viewModel, innerRaw);
             if (file is null) {
                 // Not a file link, return the original match from markdown text
@@ -112,7 +112,7 @@ public static class MarkdownUtils {
                 return $"![](data:video;base64,{video})";
             }
             
-            // 4. Fallback: normalize path and return rebuilt link
+            // Fallback: normalize path and return rebuilt link
             var normalized = innerRaw
                 .Replace("{blocks}", viewModel.Settings.Blocks?.Path)
                 .Replace("{profiles}", viewModel.Settings.Profiles?.Path)
