@@ -76,8 +76,7 @@ public sealed partial class SlideRenderer
             // If the slide is an image/link, split into multiple slides
             if (TryGetImageOnlyPaths(slide, out var imagePaths))
             {
-                var imgSlides = SplitSlides(slide, "\n");
-                foreach (var imgSlide in imgSlides)
+                foreach (var imgSlide in SplitSlides(slide, "\n"))
                 {
                     images.Add(await RenderJpeg(imgSlide, slideDef));
                 }
@@ -316,10 +315,10 @@ public sealed partial class SlideRenderer
         return bounds.Height;
     }
 
-    private void DrawBlockText(Image<Rgba32> canvas, BlockDefinition blockDef, FontSpec fontSpec, Rectangle rect, string text2)
+    private void DrawBlockText(Image<Rgba32> canvas, BlockDefinition blockDef, FontSpec fontSpec, Rectangle rect, string rawText)
     {
         // > text formatting
-        var text = string.Join("\n", text2.Split("\n", StringSplitOptions.None)
+        var text = string.Join("\n", rawText.Split("\n", StringSplitOptions.None)
             .Select(x => x.Substring(x.StartsWith("> ") ? 2 : 0)));
 
         // Dynamically reduce to font to fit viewport
@@ -358,7 +357,7 @@ public sealed partial class SlideRenderer
     {
         if (image is null) throw new ArgumentNullException(nameof(image));
 
-        double scale = _finalWidth / (double)image.Width;
+        double scale = _finalWidth / image.Width;
         int newHeight = (int)Math.Round(image.Height * scale);
         image.Mutate(ctx => ctx.Resize((int)_finalWidth, newHeight));
 
@@ -381,8 +380,7 @@ public sealed partial class SlideRenderer
 
         if (!string.IsNullOrWhiteSpace(_basePath))
         {
-            var combined = Path.Combine(Path.GetDirectoryName(_basePath) ?? _basePath!, target);
-            return combined;
+            return Path.Combine(Path.GetDirectoryName(_basePath) ?? _basePath!, target);
         }
 
         return target;
