@@ -692,10 +692,10 @@ public static class WordDocumentGenerator
     private static readonly Dictionary<WordDocumentPageSize, (UInt32Value, UInt32Value, UInt16Value)> _pageSizes =
         new()
         {
-            { WordDocumentPageSize.Letter, ((UInt32Value)12240U, (UInt32Value)15840U, (UInt16Value)1) },
-            { WordDocumentPageSize.A3, ((UInt32Value)16838U, (UInt32Value)23811U, (UInt16Value)8) },
-            { WordDocumentPageSize.A4, ((UInt32Value)11906U, (UInt32Value)16838U, (UInt16Value)9) },
-            { WordDocumentPageSize.A5, ((UInt32Value)8391U, (UInt32Value)11906U, (UInt16Value)11) },
+            { WordDocumentPageSize.Letter, (12240U, 15840U, 1) },
+            { WordDocumentPageSize.A3, (16838U, 23811U, 8) },
+            { WordDocumentPageSize.A4, (11906U, 16838U, 9) },
+            { WordDocumentPageSize.A5, (8391U, 11906U, 11) },
         };
 
     // --------------------------------------------------------------------
@@ -752,7 +752,7 @@ public static class WordDocumentGenerator
                     Right = (UInt32Value)CmToTwips(properties.RightMargin),
                     Header = (UInt32Value)CmToTwips(properties.Header),
                     Footer = (UInt32Value)CmToTwips(properties.Footer),
-                    Gutter = (UInt32Value)0U
+                    Gutter = 0U
                 }
             );
 

@@ -25,8 +25,8 @@ namespace PowerpointGen
         public DocumentFormat.OpenXml.Drawing.Transform2D ToNative()
         {
             return new DocumentFormat.OpenXml.Drawing.Transform2D([
-                new Offset { X = (long)Left, Y = (long)Top },
-                new Extents { Cx = (long)Width, Cy = (long)Height }]);
+                new Offset { X = Left, Y = Top },
+                new Extents { Cx = Width, Cy = Height }]);
         }
 
         public BlockGeometry()
