@@ -39,9 +39,7 @@ public sealed class GbParagraphOrImageRenderer : Markdig.Renderers.MarkdownObjec
             var alt = image.FirstChild?.ToString();
 
             // local vs remote
-            bool local = LooksLocal(url);
-
-            if (local)
+            if (LooksLocal(url))
             {
                 renderer.AddAsset(new AssetRequest(
                     LocalPathOrUri: url,

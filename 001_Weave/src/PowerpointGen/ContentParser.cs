@@ -66,34 +66,31 @@ namespace PowerpointGen
                     var key = m.Groups["key"].Value.Trim();
                     var val = m.Groups["val"].Value.Trim();
 
-                    string k = key;
-                    string v = val;
-
-                    if (string.Equals(k, "type", StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(k, "typeid", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(key, "type", StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(key, "typeid", StringComparison.OrdinalIgnoreCase))
                     {
-                        current.TypeId = v;
+                        current.TypeId = val;
                     }
-                    else if (string.Equals(k, "background", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(key, "background", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (IsColorString(v))
+                        if (IsColorString(val))
                         {
-                            try { current.BackgroundColor = RgbColor.FromHex(v.StartsWith("#") ? v : string.Concat(v[4..^1].Split(',').Select(x => byte.Parse(x).ToString("X2")))); }
-                            catch { current.BackgroundImagePath = v; }
+                            try { current.BackgroundColor = RgbColor.FromHex(val.StartsWith("#") ? val : string.Concat(val[4..^1].Split(',').Select(x => byte.Parse(x).ToString("X2")))); }
+                            catch { current.BackgroundImagePath = val; }
                         }
                         else
                         {
-                            current.BackgroundImagePath = v;
+                            current.BackgroundImagePath = val;
                         }
                     }
-                    else if (string.Equals(k, "margin", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(key, "margin", StringComparison.OrdinalIgnoreCase))
                     {
-                        current.Margin = PresentationTemplate.ParseMargin(v);
+                        current.Margin = PresentationTemplate.ParseMargin(val);
                     }
                     else
                     {
                         // Any unknown key is treated as a partial block tag for this slide
-                        current.Blocks.Add(new BlockInstance { BlockId = k, Text = val });
+                        current.Blocks.Add(new BlockInstance { BlockId = key, Text = val });
                     }
                 }
                 else

@@ -98,8 +98,7 @@ public class PresentationTemplate : BaseDocument
 
             foreach (var blockKey in t.Blocks.Keys)
             {
-                var b = t.Blocks[blockKey];
-                SaveBlock(b, sb, type, blockKey); 
+                SaveBlock(t.Blocks[blockKey], sb, type, blockKey);
             }
             SaveBlock(t.DefaultBlock, sb, type, "");
         }
@@ -291,11 +290,9 @@ public class PresentationTemplate : BaseDocument
 
     private static List<double> ParsePercents(string csv)
     {
-        var vals = csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        return csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                             .Select(x => double.Parse(x, CultureInfo.InvariantCulture))
                             .ToList();
-        var total = vals.Sum();
-        return vals;
     }
     private static void ParseBackground(string value, out RgbColor? color, out string? path)
     {

@@ -260,8 +260,7 @@ public static class PresentationValidator
         var all = new List<PresentationValidationIssue>();
 
         all.AddRange(ValidateWithOpenXmlSdk(pptxPath, repairedPath, sdkVersion));
-        var xsdIssues = ValidateWithEcmaXsd(pptxPath, ecmaSchemasFolder);
-        all.AddRange(xsdIssues);
+        all.AddRange(ValidateWithEcmaXsd(pptxPath, ecmaSchemasFolder));
 
         return all.OrderBy(i => i.PartUri)
                   .ThenBy(i => i.Source)
