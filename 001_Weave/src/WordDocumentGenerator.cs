@@ -1440,7 +1440,7 @@ public static class WordDocumentGenerator
                 break;
 
             case "a":
-                RenderLinkAsStyledText(node, p, css, ctx);
+                RenderHyperlink(node, p, css, ctx);
                 break;
 
             case "span":
@@ -1988,7 +1988,7 @@ public static class WordDocumentGenerator
         p.Append(run);
     }
 
-    private static void RenderLinkAsStyledText(HtmlNode node, Paragraph p, EffectiveStyle css, RenderContext ctx)
+    private static void RenderHyperlink(HtmlNode node, Paragraph p, EffectiveStyle css, RenderContext ctx)
     {
         string href = node.GetAttributeValue("href", null);
 

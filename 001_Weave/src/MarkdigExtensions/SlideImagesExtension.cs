@@ -161,14 +161,14 @@ public sealed class SlideImagesExtension : IMarkdownExtension
 					var urlFromLink = link.Url ?? string.Empty;
 					// Reconstruct markdown so we can reuse MarkdownLinkRegex for robust parsing
 					var pseudo = "![x](" + urlFromLink + ")";
-					var m2 = MarkdownLinkRegex.Match(pseudo);
-					if (!m2.Success)
+					var match = MarkdownLinkRegex.Match(pseudo);
+					if (!match.Success)
 					{
 						anyInvalid = true;
 						break;
 					}
 
-					var normalizedUrl = m2.Groups["inner"].Value.Trim();
+					var normalizedUrl = match.Groups["inner"].Value.Trim();
 					if (!IsImageUrl(normalizedUrl))
 					{
 						anyInvalid = true;

@@ -106,15 +106,15 @@ public class PresentationTemplate : BaseDocument
         return sb.ToString();
     }
 
-    static void SaveBlock(BlockDefinition block, StringBuilder sb, string slidetype, string blocktype)
+    static void SaveBlock(BlockDefinition block, StringBuilder sb, string typeId, string blockId)
     {
         if (block.RowSpan > 1 || block.ColSpan > 1)
-            sb.AppendLine($"[{slidetype}].[{blocktype}].position={block.Row},{block.Col},{block.RowSpan},{block.ColSpan}");
+            sb.AppendLine($"[{typeId}].[{blockId}].position={block.Row},{block.Col},{block.RowSpan},{block.ColSpan}");
         else
-            sb.AppendLine($"[{slidetype}].[{blocktype}].position={block.Row},{block.Col}");
-        sb.AppendLine($"[{slidetype}].[{blocktype}].alignment={block.Alignment}");
+            sb.AppendLine($"[{typeId}].[{blockId}].position={block.Row},{block.Col}");
+        sb.AppendLine($"[{typeId}].[{blockId}].alignment={block.Alignment}");
         if (!block.Font.IsInherited)
-            sb.AppendLine($"[{slidetype}].[{blocktype}].font={block.Font}");
+            sb.AppendLine($"[{typeId}].[{blockId}].font={block.Font}");
     }
 
     protected override async Task DoLoadAsync(StreamReader reader)
@@ -250,7 +250,7 @@ public class PresentationTemplate : BaseDocument
         var margin = new Thickness(0);
         var split = val.Split(",").ToArray();
         if (split.Length == 4)
-            margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
+            margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
         return margin;
     }
 

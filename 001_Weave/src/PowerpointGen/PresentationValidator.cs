@@ -91,7 +91,7 @@ public static class PresentationValidator
     /// <param name="version">SDK file-format version to validate against.</param>
     private static IEnumerable<PresentationValidationIssue> ValidateWithOpenXmlSdk(
         string pptxPath,
-        string repairedpath,
+        string repairedPath,
         FileFormatVersions version)
     {
         using var doc = PresentationDocument.Open(pptxPath, isEditable: false);
