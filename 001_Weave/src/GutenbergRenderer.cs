@@ -147,7 +147,7 @@ public sealed class GutenbergRenderer : RendererBase
 
     public override object Render(Markdig.Syntax.MarkdownObject markdownObject)
     {
-        //✅ Required By Markdig: Walk the syntax tree and render each node
+        // Required By Markdig: Walk the syntax tree and render each node
         Write(markdownObject);
 
         return new GutenbergRenderResult(Blocks, Assets);

@@ -699,7 +699,7 @@ public static class WordDocumentGenerator
         };
 
     // --------------------------------------------------------------------
-    // публичный API
+    // public API
     // --------------------------------------------------------------------
     public static void ExportFromStrings(string html, string css, WordDocumentProperties properties, Stream output)
     {

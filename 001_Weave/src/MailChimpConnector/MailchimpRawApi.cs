@@ -35,7 +35,7 @@ namespace Weave.MailChimpConnector
             client.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Basic", credentials);
 
-            // STEP 1: Create a new campaign
+            // Create a new campaign
             // A campaign is the thing that gets sent to subscribers.
             var campaignPayload = JsonSerializer.Serialize(new
             {
@@ -62,7 +62,7 @@ namespace Weave.MailChimpConnector
             string campaignId = campaignDoc.RootElement.GetProperty("id").GetString()
                 ?? throw new Exception("Mailchimp did not return a campaign ID.");
 
-            // STEP 2: Set the HTML content of the campaign
+            // Set the HTML content of the campaign
             var contentPayload = JsonSerializer.Serialize(new
             {
                 html = htmlBody
@@ -73,7 +73,7 @@ namespace Weave.MailChimpConnector
                 new StringContent(contentPayload, Encoding.UTF8, "application/json"));
             contentResponse.EnsureSuccessStatusCode();
 
-            // STEP 3: Send it
+            // Send it
             // This is the irreversible step — after this, it can't be unsent.
             var sendResponse = await client.PostAsync(
                 baseUrl + $"campaigns/{campaignId}/actions/send",
