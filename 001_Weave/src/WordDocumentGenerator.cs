@@ -12,7 +12,6 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using HtmlAgilityPack;
 using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
 using SixLabors.ImageSharp;
-using DString = DocumentFormat.OpenXml.StringValue;
 using Drawing = DocumentFormat.OpenXml.Drawing;
 using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 using Wp = DocumentFormat.OpenXml.Drawing.Wordprocessing;

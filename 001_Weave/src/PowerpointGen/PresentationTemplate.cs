@@ -248,7 +248,7 @@ public class PresentationTemplate : BaseDocument
     public static Thickness ParseMargin(string val)
     {
         var margin = new Thickness(0);
-        var split = val.Split(",").ToArray();
+        var split = val.Split(",");
         if (split.Length == 4)
             margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
         return margin;
