@@ -98,8 +98,7 @@ public class PresentationTemplate : BaseDocument
 
             foreach (var blockKey in t.Blocks.Keys)
             {
-                var b = t.Blocks[blockKey];
-                SaveBlock(b, sb, type, blockKey); 
+                SaveBlock(t.Blocks[blockKey], sb, type, blockKey);
             }
             SaveBlock(t.DefaultBlock, sb, type, "");
         }
@@ -107,15 +106,15 @@ public class PresentationTemplate : BaseDocument
         return sb.ToString();
     }
 
-    static void SaveBlock(BlockDefinition block, StringBuilder sb, string slidetype, string blocktype)
+    static void SaveBlock(BlockDefinition block, StringBuilder sb, string typeId, string blockId)
     {
         if (block.RowSpan > 1 || block.ColSpan > 1)
-            sb.AppendLine($"[{slidetype}].[{blocktype}].position={block.Row},{block.Col},{block.RowSpan},{block.ColSpan}");
+            sb.AppendLine($"[{typeId}].[{blockId}].position={block.Row},{block.Col},{block.RowSpan},{block.ColSpan}");
         else
-            sb.AppendLine($"[{slidetype}].[{blocktype}].position={block.Row},{block.Col}");
-        sb.AppendLine($"[{slidetype}].[{blocktype}].alignment={block.Alignment}");
+            sb.AppendLine($"[{typeId}].[{blockId}].position={block.Row},{block.Col}");
+        sb.AppendLine($"[{typeId}].[{blockId}].alignment={block.Alignment}");
         if (!block.Font.IsInherited)
-            sb.AppendLine($"[{slidetype}].[{blocktype}].font={block.Font}");
+            sb.AppendLine($"[{typeId}].[{blockId}].font={block.Font}");
     }
 
     protected override async Task DoLoadAsync(StreamReader reader)
@@ -249,9 +248,9 @@ public class PresentationTemplate : BaseDocument
     public static Thickness ParseMargin(string val)
     {
         var margin = new Thickness(0);
-        var split = val.Split(",").ToArray();
+        var split = val.Split(",");
         if (split.Length == 4)
-            margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
+            margin = new Thickness(double.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double l) ? l : 0, double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ? t : 0, double.TryParse(split[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) ? r : 0, double.TryParse(split[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double b) ? b : 0);
         return margin;
     }
 
@@ -291,11 +290,9 @@ public class PresentationTemplate : BaseDocument
 
     private static List<double> ParsePercents(string csv)
     {
-        var vals = csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        return csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                             .Select(x => double.Parse(x, CultureInfo.InvariantCulture))
                             .ToList();
-        var total = vals.Sum();
-        return vals;
     }
     private static void ParseBackground(string value, out RgbColor? color, out string? path)
     {

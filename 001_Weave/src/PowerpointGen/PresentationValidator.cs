@@ -91,7 +91,7 @@ public static class PresentationValidator
     /// <param name="version">SDK file-format version to validate against.</param>
     private static IEnumerable<PresentationValidationIssue> ValidateWithOpenXmlSdk(
         string pptxPath,
-        string repairedpath,
+        string repairedPath,
         FileFormatVersions version)
     {
         using var doc = PresentationDocument.Open(pptxPath, isEditable: false);
@@ -260,8 +260,7 @@ public static class PresentationValidator
         var all = new List<PresentationValidationIssue>();
 
         all.AddRange(ValidateWithOpenXmlSdk(pptxPath, repairedPath, sdkVersion));
-        var xsdIssues = ValidateWithEcmaXsd(pptxPath, ecmaSchemasFolder);
-        all.AddRange(xsdIssues);
+        all.AddRange(ValidateWithEcmaXsd(pptxPath, ecmaSchemasFolder));
 
         return all.OrderBy(i => i.PartUri)
                   .ThenBy(i => i.Source)
