@@ -207,8 +207,8 @@ namespace Weave.ViewModels
 		[RelayCommand]
 		private async Task SelectFile()
 		{
-			var sfile = await DialogHelper.OpenFileDialogAsync(this, "Select File", false, null, Array.Empty<FilePickerFileType>());
-			var file = sfile?.FirstOrDefault();
+			var files = await DialogHelper.OpenFileDialogAsync(this, "Select File", false, null, Array.Empty<FilePickerFileType>());
+			var file = files?.FirstOrDefault();
 			if (file == null) return;
 
 			var path = await DialogHelper.GetRelativePathAsync(this, file);

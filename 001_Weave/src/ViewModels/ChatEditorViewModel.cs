@@ -172,8 +172,8 @@ public partial class ChatEditorViewModel : ViewModelBase
     [RelayCommand]
     private async Task Open()
     {
-        var bookmark = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
-        var files = await DialogHelper.OpenFileDialogAsync(this, "Open Chat Template", false, bookmark, new[] { FileUtils.ChatTemplateFiles });
+        var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
+        var files = await DialogHelper.OpenFileDialogAsync(this, "Open Chat Template", false, folder, new[] { FileUtils.ChatTemplateFiles });
         var file = files == null ? null : System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<IStorageFile>(files));
         if (file == null) return;
 
@@ -214,9 +214,9 @@ public partial class ChatEditorViewModel : ViewModelBase
     {
         if (Template == null) return;
 
-        var bookmark = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
+        var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
         var suggested = string.IsNullOrWhiteSpace(Template.Caption) ? "template" : SanitiseFileName(Template.Caption);
-        var file = await DialogHelper.SaveFileDialogAsync(this, "Save Chat Template", bookmark, FileUtils.ChatTemplateFiles, suggested);
+        var file = await DialogHelper.SaveFileDialogAsync(this, "Save Chat Template", folder, FileUtils.ChatTemplateFiles, suggested);
         if (file == null) return;
 
         Template.File = file;

@@ -27,8 +27,8 @@ namespace Weave.ViewModels
         [RelayCommand]
         private async Task Open()
         {
-            var folderUri = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
-            var file = (await DialogHelper.OpenFileDialogAsync(this, "Open File", true, folderUri, FileUtils.JsonFiles))?.LastOrDefault();
+            var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
+            var file = (await DialogHelper.OpenFileDialogAsync(this, "Open File", true, folder, FileUtils.JsonFiles))?.LastOrDefault();
 
             if (file == null) return;
 
@@ -45,8 +45,8 @@ namespace Weave.ViewModels
 
             if (Formula.File == null)
             {
-                var folderUri = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
-                var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folderUri, FileUtils.JsonFiles, Formula.FileName);
+                var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
+                var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folder, FileUtils.JsonFiles, Formula.FileName);
 
                 if (file == null) return;
 
@@ -63,8 +63,8 @@ namespace Weave.ViewModels
         {
             if (Formula == null) return;
 
-            var folderUri = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
-            var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folderUri, FileUtils.JsonFiles, Formula.FileName);
+            var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Formulae?.Bookmark);
+            var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folder, FileUtils.JsonFiles, Formula.FileName);
 
             if (file == null) return;
 

@@ -336,8 +336,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     {
         var headers = SelectedDocument?.GetMarkdown().Split("\n")
             .Where(x => x.StartsWith("#")).Select(x => string.Join(' ', x.Split(' ').Skip(1))).ToArray() ?? [];
-        var view = new AnchorEditorViewModel(headers, text, anchor, action);
-        await DialogHelper.ShowWindowAsync(this, view, "Select Item", true);
+        var editor = new AnchorEditorViewModel(headers, text, anchor, action);
+        await DialogHelper.ShowWindowAsync(this, editor, "Select Item", true);
     }
 
     [RelayCommand]
@@ -451,10 +451,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task SelectTranslation()
     {        
-        var file = await DialogHelper.GetFolderAsync(this, Settings.Translations.Path, true);
-        if (file != null)
+        var folder = await DialogHelper.GetFolderAsync(this, Settings.Translations.Path, true);
+        if (folder != null)
         {
-            var translations = await DialogHelper.OpenFileDialogAsync(this, "Select Translation", false, file, FileUtils.XmlFiles);
+            var translations = await DialogHelper.OpenFileDialogAsync(this, "Select Translation", false, folder, FileUtils.XmlFiles);
             if (translations != null && translations.Any())
             {
                 var filename = Path.GetFileNameWithoutExtension(translations.First().TryGetLocalPath());
@@ -468,10 +468,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task SelectPresentationTemplate()
     {     
-        var file = await DialogHelper.GetFolderAsync(this, Settings.Presentations.Path, true);
-        if (file != null)
+        var folder = await DialogHelper.GetFolderAsync(this, Settings.Presentations.Path, true);
+        if (folder != null)
         {
-            var templates = await DialogHelper.OpenFileDialogAsync(this, "Select Presentation Template", false, file, FileUtils.TextFiles);
+            var templates = await DialogHelper.OpenFileDialogAsync(this, "Select Presentation Template", false, folder, FileUtils.TextFiles);
             if (templates?.FirstOrDefault()?.TryGetLocalPath() is string filename)
             {
                 Session.PresentationTemplate = Path.GetFileNameWithoutExtension(filename);

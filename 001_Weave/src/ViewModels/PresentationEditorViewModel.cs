@@ -32,9 +32,9 @@ namespace Weave.ViewModels
         [RelayCommand]
         private async Task Open()
         {
-            var in_folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Presentations?.Bookmark);
-            var in_files = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, in_folder, FileUtils.TextFiles);
-            var file = in_files?.LastOrDefault();
+            var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Presentations?.Bookmark);
+            var files = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, folder, FileUtils.TextFiles);
+            var file = files?.LastOrDefault();
             if (file is null) return;
             var document = new PresentationTemplate() { File = file, ViewModel = this };
             await document.LoadAsync();

@@ -61,10 +61,10 @@ public partial class ProfileEditorViewModel : ViewModelBase
     [RelayCommand]
     private async Task New()
     {
-        var fsvm = new ProfileSelectionViewModel();
-        if (await DialogHelper.ShowWindowAsync(this, fsvm, "Select Profile Type"))
+        var selection = new ProfileSelectionViewModel();
+        if (await DialogHelper.ShowWindowAsync(this, selection, "Select Profile Type"))
         {
-            Profile = PublishingProfileCache.Create(e => e.Description.Equals(fsvm.Text, StringComparison.OrdinalIgnoreCase), this);
+            Profile = PublishingProfileCache.Create(e => e.Description.Equals(selection.Text, StringComparison.OrdinalIgnoreCase), this);
         }
     }
 

@@ -35,9 +35,9 @@ namespace Weave.ViewModels
 		[RelayCommand]
 		private async Task Open()
 		{
-			var sfolder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
-			var sfile = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, sfolder, new FilePickerFileType[] { FileUtils.CssFiles });
-			var file = sfile?.LastOrDefault();
+			var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
+			var files = await DialogHelper.OpenFileDialogAsync(this, "Open File", true, folder, new FilePickerFileType[] { FileUtils.CssFiles });
+			var file = files?.LastOrDefault();
 			if (file == null) return;
 
 			var theme = new Theme()
@@ -55,8 +55,8 @@ namespace Weave.ViewModels
 			if (Theme == null) return;
 			if (Theme.File == null)
 			{
-				var sfolder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
-				var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", sfolder, FileUtils.CssFiles, Theme.FileName);
+				var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
+				var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folder, FileUtils.CssFiles, Theme.FileName);
 				if (file == null)
 					return;
 				Theme.File = file;
@@ -71,8 +71,8 @@ namespace Weave.ViewModels
 		{
 			if (Theme == null) return;
 
-			var sfolder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
-			var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", sfolder, FileUtils.CssFiles, Theme.FileName);
+			var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Themes?.Bookmark);
+			var file = await DialogHelper.SaveFileDialogAsync(this, "Save File", folder, FileUtils.CssFiles, Theme.FileName);
 			if (file == null)
 				return;
 			Theme.File = file;
