@@ -76,7 +76,7 @@ namespace Weave.ViewModels
 
 	public partial class VariableEditorViewModel : ViewModelBase, IDialogViewModel
 	{
-		private string[] _othervariablenames;
+		private string[] _otherVariableNames;
 		private bool _syncing;
 
 		[ObservableProperty]
@@ -187,9 +187,9 @@ namespace Weave.ViewModels
 
 		public Array VariableTypes { get; } = Enum.GetValues(typeof(VariableType));
 
-		public VariableEditorViewModel(VariableLink link, IEnumerable<string> othervariablenames, bool creating)
+		public VariableEditorViewModel(VariableLink link, IEnumerable<string> otherVariableNames, bool creating)
 		{
-			_othervariablenames = othervariablenames.ToArray();
+			_otherVariableNames = otherVariableNames.ToArray();
 
 			Link = link;
 
@@ -222,7 +222,7 @@ namespace Weave.ViewModels
 		public Task<bool> Ok()
 		{
 			if (Creating)
-				if (_othervariablenames.Contains(Name))
+				if (_otherVariableNames.Contains(Name))
 					return Task.FromResult(false);
 
 			Link.Name = Name;
