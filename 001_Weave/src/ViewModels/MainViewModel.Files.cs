@@ -454,8 +454,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await EditVariable(args.Link, [], false);
-            args.Result = navigated;
+            args.Result = await EditVariable(args.Link, [], false);
         }
 
         Task<bool> EditVariable(VariableLink link, IEnumerable<string> others, bool creating)
@@ -494,8 +493,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await EditWordCount(args.Link);
-            args.Result = navigated;
+            args.Result = await EditWordCount(args.Link);
         }
 
         Task<bool> EditWordCount(WordCountLink link)
@@ -535,8 +533,7 @@ namespace Weave.ViewModels
                 return;
 
             FormulaSelectionViewModel selection = new(args.Link, SelectedDocument?.GetVariables() ?? []);
-            var func_err = await DialogHelper.ShowWindowAsync(this, selection, "Select Formula", true);
-            args.Result = func_err;
+            args.Result = await DialogHelper.ShowWindowAsync(this, selection, "Select Formula", true);
         }
 
         [RelayCommand]
@@ -560,8 +557,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await SelectScripture(args.Link);
-            args.Result = navigated;
+            args.Result = await SelectScripture(args.Link);
         }
     }
 }
