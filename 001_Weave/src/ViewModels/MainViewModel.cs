@@ -101,8 +101,6 @@ namespace Weave.ViewModels
 
 		private async Task UpdateAllOnce()
 		{
-			var before = DateTime.Now;
-
 			var plain = SelectedDocument != null ? await SelectedDocument.Compile(new CompileOptions(InlineImages: true)) : "";
 
 			var markdown = SelectedDocument?.GetMarkdown() ?? "";
@@ -124,22 +122,15 @@ namespace Weave.ViewModels
 					: MarkdownOutlineBuilder.BuildOutline(markdown, Session.OutlineLevel);
 			}
 
-
-			var afterProcess = DateTime.Now - before;
-
 			Dispatcher.UIThread.Post(() =>
 			{
 				if (newOutline != null)
 				{
 					OutlineRoot = newOutline;
 				}
-				var after = DateTime.Now - before - afterProcess;
 				if (Session.PreviewVisible) Preview = preview;
-				var afterRenderPreview = DateTime.Now - before - (afterProcess + after);
 
 				CurrentWordCount = MarkdownOutlineBuilder.CountTotalWords(plain, Session.OutlineLevel);
-
-				var afterRenderOutline = DateTime.Now - before - (afterProcess + after + afterRenderPreview);
 			});
 		}
 
