@@ -67,7 +67,7 @@ public partial class ChatEditorViewModel : ViewModelBase
         var engine = SelectedEngineDescriptor;
         if (engine == null) return;
 
-        System.Collections.Generic.IReadOnlyList<string> models;
+        IReadOnlyList<string> models;
         try
         {
             models = await engine.Factory().GetAvailableModelsAsync().ConfigureAwait(false);
@@ -101,7 +101,7 @@ public partial class ChatEditorViewModel : ViewModelBase
     /// its Chat service.</summary>
     partial void OnParentViewModelChanged(MainViewModel value)
     {
-        AvailableEngines = new ObservableCollection<LlmEngineDescriptor>(value?.Chat.AvailableEngines ?? System.Linq.Enumerable.Empty<LlmEngineDescriptor>());
+        AvailableEngines = new ObservableCollection<LlmEngineDescriptor>(value?.Chat.AvailableEngines ?? Enumerable.Empty<LlmEngineDescriptor>());
     }
 
     /// <summary>When the user picks a different engine, sync the Template's EngineName
@@ -174,7 +174,7 @@ public partial class ChatEditorViewModel : ViewModelBase
     {
         var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
         var files = await DialogHelper.OpenFileDialogAsync(this, "Open Chat Template", false, folder, new[] { FileUtils.ChatTemplateFiles });
-        var file = files == null ? null : System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<IStorageFile>(files));
+        var file = files?.FirstOrDefault();
         if (file == null) return;
 
         var template = new ChatTemplate { File = file, ViewModel = this };

@@ -11,7 +11,7 @@ namespace Weave.ViewModels;
 /// <summary>A run task view model for the chat panel.  It streams a completion for
 /// the given history and reports the accumulated response via the Streamed
 /// observable property.</summary>
-public partial class ChatRunTaskViewModel : ViewModelBase, Weave.ViewModels.ITaskViewModel
+public partial class ChatRunTaskViewModel : ViewModelBase, ITaskViewModel
 {
     private readonly ILlmEngine _engine;
     private readonly IReadOnlyList<ChatMessage> _history;

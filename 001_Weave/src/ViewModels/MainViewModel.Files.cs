@@ -539,8 +539,8 @@ namespace Weave.ViewModels
         [RelayCommand]
         Task ScriptureLinkPreview(LinkPreviewArguments<ScriptureLink> args)
         {
-            string xmlPath = System.IO.Path.Combine(Settings.Translations.Path, System.IO.Path.ChangeExtension(Session.Translation, "xml"));
-            if (System.IO.File.Exists(xmlPath))
+            string xmlPath = Path.Combine(Settings.Translations.Path, Path.ChangeExtension(Session.Translation, "xml"));
+            if (File.Exists(xmlPath))
             {
                 var xdoc = ScriptureUtils.GetTranslation(xmlPath);
                 if (xdoc is not null && args.Link is not null)

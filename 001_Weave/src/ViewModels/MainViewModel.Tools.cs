@@ -33,7 +33,7 @@ public partial class MainViewModel
                 {
                     name = r.Name,
                     length = r.Content?.Length ?? 0,
-                    isActive = string.Equals(r.Name, activeName, System.StringComparison.OrdinalIgnoreCase)
+                    isActive = string.Equals(r.Name, activeName, StringComparison.OrdinalIgnoreCase)
                 }).ToList();
                 return Task.FromResult<object>(new
                 {
@@ -438,7 +438,7 @@ public partial class MainViewModel
                     return new { success = false, applied = false, error = $"File no longer exists at {match.Path}." };
 
                 var edits = new List<XlsxAttachmentHelper.CellEdit>();
-                if (args.TryGetProperty("edits", out var editsEl) && editsEl.ValueKind == System.Text.Json.JsonValueKind.Array)
+                if (args.TryGetProperty("edits", out var editsEl) && editsEl.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var e in editsEl.EnumerateArray())
                     {
@@ -462,8 +462,8 @@ public partial class MainViewModel
                     return new { success = false, applied = false, error = $"Could not read workbook: {ex.Message}" };
                 }
 
-                var leftSb = new System.Text.StringBuilder();
-                var rightSb = new System.Text.StringBuilder();
+                var leftSb = new StringBuilder();
+                var rightSb = new StringBuilder();
                 foreach (var (edit, oldValue) in changes)
                 {
                     leftSb.AppendLine($"{edit.Sheet}!{edit.CellRef}: {oldValue}");
@@ -515,8 +515,8 @@ public partial class MainViewModel
             Handler = _ =>
             {
                 var doc = SelectedDocument;
-                if (doc == null) return System.Threading.Tasks.Task.FromResult<object>(new { success = false, text = "", fileName = "", error = "No document is open." });
-                return System.Threading.Tasks.Task.FromResult<object>(new { success = true, fileName = doc.FileName ?? "", text = doc.Document.Text });
+                if (doc == null) return Task.FromResult<object>(new { success = false, text = "", fileName = "", error = "No document is open." });
+                return Task.FromResult<object>(new { success = true, fileName = doc.FileName ?? "", text = doc.Document.Text });
             }
         };
     }
