@@ -71,13 +71,13 @@ namespace Weave.ViewModels
             {
                 await foreach (var file in folder.GetItemsAsync().OfType<IStorageFile>().Where(x => x.Name.EndsWith(".cs")))
                 {
-                    Script doc = new()
+                    Script script = new()
                     {
                         ViewModel = this,
                     };
-                    doc.File = file;
-                    await doc.LoadAsync();
-                    scripts.Add(doc);
+                    script.File = file;
+                    await script.LoadAsync();
+                    scripts.Add(script);
                 }
             }
             Scripts = new ObservableCollection<Script>(scripts.OrderBy(x => x.FileName));

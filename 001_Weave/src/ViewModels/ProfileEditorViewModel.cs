@@ -161,10 +161,10 @@ public partial class ProfileEditorViewModel : ViewModelBase
         var document = ParentViewModel?.SelectedDocument;
         if (Profile == null || document == null)
             return;
-        var r = "";
-        var tvm = new ProfileRunnerViewModel(Profile, document, s => r = s);
-        await DialogHelper.ShowWindowAsync(this, tvm, $"Executing {Profile.FileName}");
-        await DialogHelper.ShowMessageAsync(r, Profile.FileName ?? "");
+        var result = "";
+        var runner = new ProfileRunnerViewModel(Profile, document, s => result = s);
+        await DialogHelper.ShowWindowAsync(this, runner, $"Executing {Profile.FileName}");
+        await DialogHelper.ShowMessageAsync(result, Profile.FileName ?? "");
     }
 
     private class ProfileSelectionViewModel : ViewModelBase, ISelectionViewModel

@@ -37,9 +37,9 @@ namespace Weave.ViewModels
             var selectedFile = selectedFiles?.LastOrDefault();
             if (selectedFile == null) return;
 
-            var localScript = new Script { File = selectedFile, ViewModel = this };
-            await localScript.LoadAsync();
-            Script = localScript;
+            var script = new Script { File = selectedFile, ViewModel = this };
+            await script.LoadAsync();
+            Script = script;
         }
 
         [RelayCommand]
