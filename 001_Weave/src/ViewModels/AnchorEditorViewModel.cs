@@ -76,7 +76,7 @@ namespace Weave.ViewModels
 
 	public partial class VariableEditorViewModel : ViewModelBase, IDialogViewModel
 	{
-		private string[] _othervariablenames;
+		private string[] _otherVariableNames;
 		private bool _syncing;
 
 		[ObservableProperty]
@@ -187,9 +187,9 @@ namespace Weave.ViewModels
 
 		public Array VariableTypes { get; } = Enum.GetValues(typeof(VariableType));
 
-		public VariableEditorViewModel(VariableLink link, IEnumerable<string> othervariablenames, bool creating)
+		public VariableEditorViewModel(VariableLink link, IEnumerable<string> otherVariableNames, bool creating)
 		{
-			_othervariablenames = othervariablenames.ToArray();
+			_otherVariableNames = otherVariableNames.ToArray();
 
 			Link = link;
 
@@ -207,8 +207,8 @@ namespace Weave.ViewModels
 		[RelayCommand]
 		private async Task SelectFile()
 		{
-			var sfile = await DialogHelper.OpenFileDialogAsync(this, "Select File", false, null, Array.Empty<FilePickerFileType>());
-			var file = sfile?.FirstOrDefault();
+			var files = await DialogHelper.OpenFileDialogAsync(this, "Select File", false, null, Array.Empty<FilePickerFileType>());
+			var file = files?.FirstOrDefault();
 			if (file == null) return;
 
 			var path = await DialogHelper.GetRelativePathAsync(this, file);
@@ -222,7 +222,7 @@ namespace Weave.ViewModels
 		public Task<bool> Ok()
 		{
 			if (Creating)
-				if (_othervariablenames.Contains(Name))
+				if (_otherVariableNames.Contains(Name))
 					return Task.FromResult(false);
 
 			Link.Name = Name;

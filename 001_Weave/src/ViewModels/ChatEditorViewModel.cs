@@ -67,7 +67,7 @@ public partial class ChatEditorViewModel : ViewModelBase
         var engine = SelectedEngineDescriptor;
         if (engine == null) return;
 
-        System.Collections.Generic.IReadOnlyList<string> models;
+        IReadOnlyList<string> models;
         try
         {
             models = await engine.Factory().GetAvailableModelsAsync().ConfigureAwait(false);
@@ -101,7 +101,7 @@ public partial class ChatEditorViewModel : ViewModelBase
     /// its Chat service.</summary>
     partial void OnParentViewModelChanged(MainViewModel value)
     {
-        AvailableEngines = new ObservableCollection<LlmEngineDescriptor>(value?.Chat.AvailableEngines ?? System.Linq.Enumerable.Empty<LlmEngineDescriptor>());
+        AvailableEngines = new ObservableCollection<LlmEngineDescriptor>(value?.Chat.AvailableEngines ?? Enumerable.Empty<LlmEngineDescriptor>());
     }
 
     /// <summary>When the user picks a different engine, sync the Template's EngineName
@@ -172,9 +172,9 @@ public partial class ChatEditorViewModel : ViewModelBase
     [RelayCommand]
     private async Task Open()
     {
-        var bookmark = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
-        var files = await DialogHelper.OpenFileDialogAsync(this, "Open Chat Template", false, bookmark, new[] { FileUtils.ChatTemplateFiles });
-        var file = files == null ? null : System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<IStorageFile>(files));
+        var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
+        var files = await DialogHelper.OpenFileDialogAsync(this, "Open Chat Template", false, folder, new[] { FileUtils.ChatTemplateFiles });
+        var file = files?.FirstOrDefault();
         if (file == null) return;
 
         var template = new ChatTemplate { File = file, ViewModel = this };
@@ -214,9 +214,9 @@ public partial class ChatEditorViewModel : ViewModelBase
     {
         if (Template == null) return;
 
-        var bookmark = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
+        var folder = await DialogHelper.GetBookmarkFolderAsync(this, Settings.Chats?.Bookmark);
         var suggested = string.IsNullOrWhiteSpace(Template.Caption) ? "template" : SanitiseFileName(Template.Caption);
-        var file = await DialogHelper.SaveFileDialogAsync(this, "Save Chat Template", bookmark, FileUtils.ChatTemplateFiles, suggested);
+        var file = await DialogHelper.SaveFileDialogAsync(this, "Save Chat Template", folder, FileUtils.ChatTemplateFiles, suggested);
         if (file == null) return;
 
         Template.File = file;

@@ -71,13 +71,13 @@ namespace Weave.ViewModels
             {
                 await foreach (var file in folder.GetItemsAsync().OfType<IStorageFile>().Where(x => x.Name.EndsWith(".cs")))
                 {
-                    Script doc = new()
+                    Script script = new()
                     {
                         ViewModel = this,
                     };
-                    doc.File = file;
-                    await doc.LoadAsync();
-                    scripts.Add(doc);
+                    script.File = file;
+                    await script.LoadAsync();
+                    scripts.Add(script);
                 }
             }
             Scripts = new ObservableCollection<Script>(scripts.OrderBy(x => x.FileName));
@@ -454,8 +454,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await EditVariable(args.Link, [], false);
-            args.Result = navigated;
+            args.Result = await EditVariable(args.Link, [], false);
         }
 
         Task<bool> EditVariable(VariableLink link, IEnumerable<string> others, bool creating)
@@ -494,8 +493,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await EditWordCount(args.Link);
-            args.Result = navigated;
+            args.Result = await EditWordCount(args.Link);
         }
 
         Task<bool> EditWordCount(WordCountLink link)
@@ -535,15 +533,14 @@ namespace Weave.ViewModels
                 return;
 
             FormulaSelectionViewModel selection = new(args.Link, SelectedDocument?.GetVariables() ?? []);
-            var func_err = await DialogHelper.ShowWindowAsync(this, selection, "Select Formula", true);
-            args.Result = func_err;
+            args.Result = await DialogHelper.ShowWindowAsync(this, selection, "Select Formula", true);
         }
 
         [RelayCommand]
         Task ScriptureLinkPreview(LinkPreviewArguments<ScriptureLink> args)
         {
-            string xmlPath = System.IO.Path.Combine(Settings.Translations.Path, System.IO.Path.ChangeExtension(Session.Translation, "xml"));
-            if (System.IO.File.Exists(xmlPath))
+            string xmlPath = Path.Combine(Settings.Translations.Path, Path.ChangeExtension(Session.Translation, "xml"));
+            if (File.Exists(xmlPath))
             {
                 var xdoc = ScriptureUtils.GetTranslation(xmlPath);
                 if (xdoc is not null && args.Link is not null)
@@ -560,8 +557,7 @@ namespace Weave.ViewModels
             if (SelectedDocument is null)
                 return;
 
-            var navigated = await SelectScripture(args.Link);
-            args.Result = navigated;
+            args.Result = await SelectScripture(args.Link);
         }
     }
 }
