@@ -9,7 +9,7 @@ using Weave.Controls;
 namespace Weave.Utils;
 
 public static class ScriptureUtils {
-    public static Dictionary<string, string> GetAbreviations() {
+    public static Dictionary<string, string> GetAbbreviations() {
         Dictionary<string, string> abrev = new();
 
         string[] books = BookNameMap.Values.Distinct().ToArray();

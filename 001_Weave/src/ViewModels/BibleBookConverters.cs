@@ -49,7 +49,7 @@ namespace Weave.ViewModels
 
     public class BookNameAttributeConverter : IValueConverter
     {
-        private static Dictionary<string,string> _abbreviations = ScriptureUtils.GetAbreviations();
+        private static Dictionary<string,string> _abbreviations = ScriptureUtils.GetAbbreviations();
 
         public object Convert(object value, Type targetType,
                               object parameter, CultureInfo culture)
