@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Weave.Tests.HeadlessApp))]
+// One application for the whole run: building a new one for each test races in the headless platform (a render loop owned by the previous test's thread).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Weave.Tests;
 
