@@ -17,8 +17,8 @@ namespace Weave.AI
     using System.Threading;
     using System.Threading.Tasks;
     using InABox.Core;
-    using global::Weave.AI.OAuth;
-    using global::Weave.AI.Tools;
+    using Weave.AI.OAuth;
+    using Weave.AI.Tools;
 
     /// <summary>
     /// <see cref="ILlmEngine"/> implementation backed by the OpenAI ChatGPT
