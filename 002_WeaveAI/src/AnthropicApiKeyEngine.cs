@@ -265,10 +265,10 @@ public sealed class AnthropicApiKeyEngine : ILlmEngine
 		var inputTokens = 0;
 		int outputTokens = 0;
 
-		while (!reader.EndOfStream)
+		string? line;
+		while ((line = await reader.ReadLineAsync(ct).ConfigureAwait(false)) != null)
 		{
 			ct.ThrowIfCancellationRequested();
-			var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
 
 			if (string.IsNullOrEmpty(line)) continue;
 			if (!line.StartsWith("data:", StringComparison.Ordinal)) continue;

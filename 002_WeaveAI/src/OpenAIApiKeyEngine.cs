@@ -231,11 +231,11 @@ public sealed class OpenAIApiKeyEngine : ILlmEngine, IDisposable
         // buffer is dropped once its call has been emitted.
         var fcBuffers = new Dictionary<int, FunctionCallAccumulator>();
 
-        while (!reader.EndOfStream)
+        string? line;
+        while ((line = await reader.ReadLineAsync(ct).ConfigureAwait(false)) != null)
         {
             ct.ThrowIfCancellationRequested();
 
-            var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
             if (string.IsNullOrEmpty(line) || !line.StartsWith("data:", StringComparison.Ordinal))
                 continue;
 

@@ -433,10 +433,10 @@ namespace Weave.AI
             var functionCallBuffers = new Dictionary<int, FunctionCallAccumulator>();
             bool sawTerminal = false;
 
-            while (!reader.EndOfStream)
+            string line;
+            while ((line = await reader.ReadLineAsync(ct).ConfigureAwait(false)) != null)
             {
                 ct.ThrowIfCancellationRequested();
-                string line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
 
                 // Only `data:` lines carry payloads; `[DONE]` marks
                 // end-of-stream.
@@ -545,6 +545,11 @@ namespace Weave.AI
                 {
                     break;
                 }
+            }
+
+            if (!sawTerminal)
+            {
+                throw new HttpRequestException("OpenAI Responses API stream ended before the response completed.");
             }
         }
 

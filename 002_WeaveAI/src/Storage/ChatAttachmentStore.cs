@@ -85,7 +85,7 @@ public sealed class ChatAttachmentStore
             var json = await File.ReadAllTextAsync(_filePath, ct).ConfigureAwait(false);
             return JsonConvert.DeserializeObject<List<ChatAttachment>>(json) ?? new List<ChatAttachment>();
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Array.Empty<ChatAttachment>();
         }

@@ -102,7 +102,7 @@ public sealed class RuleSetStore
                     if (entry != null)
                         entries.Add(entry);
                 }
-                catch
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // A corrupt or half-written file is skipped rather than failing the whole list, same as ChatHistoryStore.ListAsync.
                 }

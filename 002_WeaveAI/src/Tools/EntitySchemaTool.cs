@@ -183,7 +183,7 @@ public static class EntitySchemaTool
         {
             if (!IsDirectProperty(property))
             {
-                if (includeNested && !property.IsObsolete)
+                if (includeNested && !property.IsObsolete && !LinksThroughBlockedEntity(property))
                 {
                     if (LinkDepth(property) > NestedDepth)
                     {
@@ -413,6 +413,20 @@ public static class EntitySchemaTool
     public static bool IsBlockedEntity(Type entityType)
     {
         return BlockedEntityNames.Contains(entityType.Name);
+    }
+
+    private static bool LinksThroughBlockedEntity(IProperty property)
+    {
+        for (var ancestor = property.Parent; ancestor != null; ancestor = ancestor.Parent)
+        {
+            var targetType = ResolveLinkTarget(ancestor.PropertyType);
+            if (targetType != null && IsBlockedEntity(targetType))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static string? FindReplacementFor(IProperty obsolete, List<IProperty> allProperties)

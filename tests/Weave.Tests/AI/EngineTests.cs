@@ -101,6 +101,23 @@ public class EngineTests
         await AssertChatsAndRunsAToolAsync(engine);
         Assert.Equal(1, opened);
         Assert.Equal(["gpt-5.5", "gpt-5.4"], await engine.GetAvailableModelsAsync(Ct));
+
+        using var cut = new OpenAIChatGptEngine(auth, new JsonTokenStore(temp.File("tokens.json")),
+            clientId: StandInServer.ChatGptClientId, issuer: url, apiBaseUrl: url + "/backend-api", http: new HttpClient(new CutBeforeCompletion()));
+        await Assert.ThrowsAsync<HttpRequestException>(() => ChatAsync(cut, "Cut short"));
+        Assert.Equal(1, opened);
+    }
+
+    /// <summary>A connection that drops before the response.completed event arrives.</summary>
+    private sealed class CutBeforeCompletion() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+            response.Content = new StringContent(body.Split("event: response.completed")[0]);
+            return response;
+        }
     }
 
     [Fact]

@@ -19,6 +19,23 @@ public class ToolCatalogTests
         public string Name { get; set; }
     }
 
+    public class User : Entity, IRemotable
+    {
+        public Guid ID { get; set; }
+        public string Password { get; set; }
+    }
+
+    public class UserLink : IEntityLink<User>
+    {
+        public Guid ID { get; set; }
+        public string Password { get; set; }
+    }
+
+    public class Note : Entity, IRemotable
+    {
+        public UserLink Author { get; set; } = new();
+    }
+
     public class Address : IEnclosedEntity
     {
         public string Street { get; set; }
@@ -49,6 +66,8 @@ public class ToolCatalogTests
 
         Assert.Equal("Supplier:SupplierLink -> Supplier", Get(await RunAsync("prs_schema", """{"mode": "links", "entity": "Order"}"""), "links"));
         Assert.Equal("Order.Supplier:SupplierLink", Get(await RunAsync("prs_schema", """{"mode": "referencing", "entity": "Supplier"}"""), "referencedBy"));
+        Assert.Equal("Name:String", (await RunAsync("prs_schema", """{"mode": "describe", "entity": "Order", "includeNested": true}""")).GetProperty("nested").GetProperty("Supplier").GetString());
+        Assert.False((await RunAsync("prs_schema", """{"mode": "describe", "entity": "Note", "includeNested": true}""")).TryGetProperty("nested", out _));
         Assert.StartsWith("Unknown entity 'Orders'", Get(await RunAsync("prs_schema", """{"mode": "describe", "entity": "Orders"}"""), "error"));
     }
 
