@@ -48,11 +48,11 @@ public sealed class GbParagraphOrImageRenderer : Markdig.Renderers.MarkdownObjec
                 ));
             }
 
-            var attrs = new { id = default(int?), sizeSlug = "large", linkDestination = "none", src = HtmlEscape(url) };
+            var attrs = new { id = default(int?), sizeSlug = "large", linkDestination = "none", src = url };
             renderer.AddBlock(new WpBlock(
                 Name: "core/image",
                 Attrs: attrs,
-                InnerHtml: $"<figure class=\"wp-block-image size-large\"><img src=\"{attrs.src}\" alt=\"{HtmlEscape(alt ?? string.Empty)}\" /></figure>"
+                InnerHtml: $"<figure class=\"wp-block-image size-large\"><img src=\"{HtmlEscape(attrs.src)}\" alt=\"{HtmlEscape(alt ?? string.Empty)}\" /></figure>"
             ));
 
             return;

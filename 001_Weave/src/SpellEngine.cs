@@ -7,7 +7,7 @@ public sealed class SpellEngine
 {
     private readonly WordList _dict;
     public event EventHandler UserDictionaryChanged;
-    private readonly HashSet<string> _ok   = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _ok   = new(StringComparer.Ordinal);
     private readonly HashSet<string> _user = new(StringComparer.OrdinalIgnoreCase);
     private readonly string _userDicPath;
     private readonly object _sync = new();

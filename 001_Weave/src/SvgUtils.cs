@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -68,18 +69,16 @@ public static class SvgUtils
         // Replace in attributes
         var svg = svgXml;
 
-        foreach (var r in rules)
-        {
-            // fill="..."
-            svg = ReplaceAttributeColor(svg, "fill", r.FromRegex, r.ToReplacement);
+        // Each value is matched once against all rules, so a swap (A->B, B->A) does not replace twice.
+        // fill="..."
+        svg = ReplaceAttributeColor(svg, "fill", rules);
 
-            // stroke="..."
-            svg = ReplaceAttributeColor(svg, "stroke", r.FromRegex, r.ToReplacement);
+        // stroke="..."
+        svg = ReplaceAttributeColor(svg, "stroke", rules);
 
-            // style="... fill:...; stroke:..."
-            svg = ReplaceStyleColor(svg, "fill", r.FromRegex, r.ToReplacement);
-            svg = ReplaceStyleColor(svg, "stroke", r.FromRegex, r.ToReplacement);
-        }
+        // style="... fill:...; stroke:..."
+        svg = ReplaceStyleColor(svg, "fill", rules);
+        svg = ReplaceStyleColor(svg, "stroke", rules);
 
         return svg;
     }
@@ -153,7 +152,7 @@ public static class SvgUtils
         return patterns;
     }
 
-    private static string ReplaceAttributeColor(string xml, string attrName, Regex from, string to)
+    private static string ReplaceAttributeColor(string xml, string attrName, List<ColorRule> rules)
     {
         // Match:  fill="....." or fill='.....' or stroke="..."
         // Then replace only if the attribute value matches the color.
@@ -176,15 +175,16 @@ public static class SvgUtils
             if (v.StartsWith("url(", StringComparison.OrdinalIgnoreCase))
                 return m.Value;
 
-            // We replace if from matches the attribute value.
-            if (from.IsMatch(v))
-                return $"{attrName}={q}{to}{q}";
+            // We replace with the first rule whose colour matches the attribute value.
+            var rule = rules.FirstOrDefault(r => r.FromRegex.IsMatch(v));
+            if (rule != null)
+                return $"{attrName}={q}{rule.ToReplacement}{q}";
 
             return $"{attrName}={q}{v}{q}";
         });
     }
 
-    private static string ReplaceStyleColor(string xml, string propName, Regex from, string to)
+    private static string ReplaceStyleColor(string xml, string propName, List<ColorRule> rules)
     {
         // Match style="...."
         // Then replace propName: value inside style.
@@ -214,8 +214,9 @@ public static class SvgUtils
                 if (v.StartsWith("url(", StringComparison.OrdinalIgnoreCase))
                     return mm.Value;
 
-                if (from.IsMatch(v))
-                    return pre + to;
+                var rule = rules.FirstOrDefault(r => r.FromRegex.IsMatch(v));
+                if (rule != null)
+                    return pre + rule.ToReplacement;
 
                 return pre + v;
             });

@@ -479,7 +479,7 @@ public static class WordDocumentGenerator
 
                 foreach (string sel in selectors
                              .Select(s => s.Trim())
-                             .Where(s => !string.IsNullOrWhiteSpace(s)))
+                             .Where(s => !string.IsNullOrWhiteSpace(s) && !DynamicPseudoClass.IsMatch(s)))
                 {
                     string normalized = NormalizeSelector(sel);
                     rules.AddRule(normalized, declarations);
@@ -488,6 +488,9 @@ public static class WordDocumentGenerator
 
             return rules;
         }
+
+        // States a written document never has (a pointer over it, focus, a visited link): their rules never apply.
+        private static readonly Regex DynamicPseudoClass = new(@":(hover|active|focus|visited)\b", RegexOptions.IgnoreCase);
 
         public static Dictionary<string, string> ParseDeclarations(string declRaw)
         {

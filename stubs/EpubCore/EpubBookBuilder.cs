@@ -1,9 +1,7 @@
 // Stand-in for EpubCore's fluent EpubBookBuilder (the package is not served): collects the title, authors, cover,
 // images and chapters and writes them as an EPUB 3 book, a zip archive over System.IO.Compression holding the
 // mimetype, META-INF/container.xml, the package document, the navigation document and the files themselves.
-// Titles may come HTML-encoded (as Weave passes them); they are decoded and written as XML text.
 using System.IO.Compression;
-using System.Net;
 using System.Text;
 using System.Xml.Linq;
 
@@ -30,7 +28,7 @@ public sealed class EpubBookBuilder
 
     public EpubBookBuilder WithTitle(string title)
     {
-        _title = WebUtility.HtmlDecode(title);
+        _title = title;
         return this;
     }
 
@@ -55,7 +53,7 @@ public sealed class EpubBookBuilder
     public EpubBookBuilder AddChapter(string title, string xhtml)
     {
         var name = $"chapter{_chapters.Count + 1}.xhtml";
-        _chapters.Add((WebUtility.HtmlDecode(title), name));
+        _chapters.Add((title, name));
         _files.Add((name, Encoding.UTF8.GetBytes(xhtml), false));
         return this;
     }

@@ -187,6 +187,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
             {
                 FoldingManager.Uninstall(_foldingManager);
                 _foldingManager = null;
+                _foldingTimer?.Stop();
             }
         }
     }
@@ -1263,6 +1264,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
 
     #region Folding 
     private FoldingManager? _foldingManager;
+    private DispatcherTimer? _foldingTimer;
     private readonly OutlineWithTripleColonFoldingStrategy _foldingStrategy = new ();
     private static readonly Regex TripleOpenRegex = new(@"^\s*:::\s+\S+.*$", RegexOptions.Compiled);
     private DateTime _updateFoldsRequired;
@@ -1272,8 +1274,8 @@ public partial class BindableTextEditor : UserControl, IDisposable
         _foldingManager = FoldingManager.Install(Editor.TextArea);
         _foldingStrategy.UpdateFoldings(_foldingManager!, Editor.Document);
         TagTripleColonFolds(_foldingManager!, Editor.Document);
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        timer.Tick += (o, args) =>
+        _foldingTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _foldingTimer.Tick += (o, args) =>
         {
             if (_foldingManager == null)
                 return;
@@ -1284,7 +1286,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
                 _updateFoldsRequired = DateTime.MaxValue;
             }
         };
-        timer.Start();                    
+        _foldingTimer.Start();
 
     }
 
@@ -1656,6 +1658,7 @@ public partial class BindableTextEditor : UserControl, IDisposable
     public void Dispose()
     {
         _changeMonitor.Dispose();
+        _foldingTimer?.Stop();
     }
 
     private async void OnPointerReleased(object? s, PointerReleasedEventArgs e)

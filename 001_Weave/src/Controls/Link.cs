@@ -202,12 +202,10 @@ public class LinkTokenGenerator<T> : VisualLineElementGenerator
         linkControl.PointerPressed += async (_, e) => {
             var prop = e.GetCurrentPoint(linkControl).Properties;
             
+            e.Handled = true;
             //only open on left click
             if (!prop.IsLeftButtonPressed)
-            {
-                e.Handled = true;
                 return;
-            }
             if (Click != null)
             {
                 var args = new LinkClickArguments<T>()
@@ -219,8 +217,6 @@ public class LinkTokenGenerator<T> : VisualLineElementGenerator
                 
                 await Click.Invoke(args);
             }
-            
-            e.Handled = true;
 
         };
         

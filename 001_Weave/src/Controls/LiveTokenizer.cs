@@ -65,7 +65,6 @@ public class LiveTokenizer : LinkTokenizer, IBaseLinkHandler
         _pendingChange = null;
 
         _owner = null;
-        _document = null;
     }
 
     private void EnsureTimer()
@@ -134,6 +133,13 @@ public class LiveTokenizer : LinkTokenizer, IBaseLinkHandler
 
         if (UseDebounce)
         {
+            if (_pendingChange != null)
+            {
+                // Widen the pending change to cover both edits, so the earlier one is tokenised too.
+                var start = Math.Min(e.Offset, e.GetNewOffset(_pendingChange.Offset, AnchorMovementType.BeforeInsertion));
+                var end = Math.Max(e.Offset + e.InsertionLength, e.GetNewOffset(_pendingChange.Offset + _pendingChange.InsertionLength, AnchorMovementType.AfterInsertion));
+                e = new DocumentChangeEventArgs(start, "", _document.GetText(start, end - start));
+            }
             _pendingChange = e;
 
             EnsureTimer();

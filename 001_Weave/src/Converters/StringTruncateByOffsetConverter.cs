@@ -29,7 +29,7 @@ namespace Weave.Converters
                 {
                     case TruncateMode.Prefix:
                         if(Offset < 0 || Offset + ELLIPSIS.Length > MaxLength) return input.Substring(0, Math.Max(0, MaxLength));
-                        return ELLIPSIS + input.Substring(0, Offset);
+                        return input.Substring(0, Offset > 0 ? Offset : MaxLength - ELLIPSIS.Length) + ELLIPSIS;
 
                     case TruncateMode.Suffix:
                         if (Offset <= 0) Offset = Math.Max(0, MaxLength - ELLIPSIS.Length);

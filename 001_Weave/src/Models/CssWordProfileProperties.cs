@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Weave.Models;
@@ -40,12 +41,12 @@ public partial class CssWordProfileProperties : WordProfilePropertiesBase
         dict["CssFile"] = CssFile;
         dict["PageSize"] = $"{PageSize}";
         dict["Orientation"] = $"{Orientation}";
-        dict["TopMargin"] = $"{TopMargin:F2}";
-        dict["BottomMargin"] = $"{BottomMargin:F2}";
-        dict["LeftMargin"] = $"{LeftMargin:F2}";
-        dict["RightMargin"] = $"{RightMargin:F2}";
-        dict["Header"] = $"{Header:F2}";
-        dict["Footer"] = $"{Footer:F2}";
+        dict["TopMargin"] = FormattableString.Invariant($"{TopMargin:F2}");
+        dict["BottomMargin"] = FormattableString.Invariant($"{BottomMargin:F2}");
+        dict["LeftMargin"] = FormattableString.Invariant($"{LeftMargin:F2}");
+        dict["RightMargin"] = FormattableString.Invariant($"{RightMargin:F2}");
+        dict["Header"] = FormattableString.Invariant($"{Header:F2}");
+        dict["Footer"] = FormattableString.Invariant($"{Footer:F2}");
         dict["ShowPageNumber"] = $"{ShowPageNumber}";
     }
 
@@ -55,12 +56,12 @@ public partial class CssWordProfileProperties : WordProfilePropertiesBase
         CssFile = dict.TryGetValue("CssFile", out var cssfile) ? cssfile : "{auto}.css";
         PageSize = Enum.TryParse<WordDocumentPageSize>(dict.GetValueOrDefault("PageSize", "A4"), out var pagesize) ? pagesize : WordDocumentPageSize.A4;
         Orientation = Enum.TryParse<WordDocumentOrientation>(dict.GetValueOrDefault("Orientation", "Portrait"), out var orientation) ? orientation : WordDocumentOrientation.Portrait;
-        TopMargin = decimal.TryParse(dict.GetValueOrDefault("TopMargin", "1.27"), out var topmargin) ? topmargin : 1.27m;
-        BottomMargin = decimal.TryParse(dict.GetValueOrDefault("BottomMargin", "1.27"), out var bottommargin) ? bottommargin : 1.27m;
-        LeftMargin = decimal.TryParse(dict.GetValueOrDefault("LeftMargin", "1.27"), out var leftmargin) ? leftmargin : 1.27m;
-        RightMargin = decimal.TryParse(dict.GetValueOrDefault("RightMargin", "1.27"), out var rightmargin) ? rightmargin : 1.27m;
-        Header = decimal.TryParse(dict.GetValueOrDefault("Header", "1.00"), out var header) ? header : 1.00m;
-        Footer = decimal.TryParse(dict.GetValueOrDefault("Footer", "1.00"), out var footer) ? footer : 1.00m;
+        TopMargin = decimal.TryParse(dict.GetValueOrDefault("TopMargin", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var topmargin) ? topmargin : 1.27m;
+        BottomMargin = decimal.TryParse(dict.GetValueOrDefault("BottomMargin", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var bottommargin) ? bottommargin : 1.27m;
+        LeftMargin = decimal.TryParse(dict.GetValueOrDefault("LeftMargin", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var leftmargin) ? leftmargin : 1.27m;
+        RightMargin = decimal.TryParse(dict.GetValueOrDefault("RightMargin", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var rightmargin) ? rightmargin : 1.27m;
+        Header = decimal.TryParse(dict.GetValueOrDefault("Header", "1.00"), NumberStyles.Float, CultureInfo.InvariantCulture, out var header) ? header : 1.00m;
+        Footer = decimal.TryParse(dict.GetValueOrDefault("Footer", "1.00"), NumberStyles.Float, CultureInfo.InvariantCulture, out var footer) ? footer : 1.00m;
         ShowPageNumber = bool.TryParse(dict.GetValueOrDefault("ShowPageNumber", "False"), out var showpagenumber) ? showpagenumber : false;
     }
 }

@@ -65,7 +65,7 @@ public class EpubProfile : PublishingProfile<EpubProfileProperties>
     if (dir != null)
     {
       // Run the process
-      var process = new Process
+      using var process = new Process
       {
         StartInfo = new ProcessStartInfo
         {

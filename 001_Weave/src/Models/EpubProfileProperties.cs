@@ -23,6 +23,6 @@ public partial class EpubProfileProperties : PublishingProfileProperties
     OutputFile = dict.TryGetValue("OutputFile", out var outputfile) ? outputfile : "{auto}.epub";
     CssFile = dict.TryGetValue("CssFile", out var cssfile) ? cssfile : "{auto}.css";
     Cover = dict.TryGetValue("Cover", out var cover) ? cover : "(cover file name)";
-    Author = dict.TryGetValue("Author", out var author) ? author : "(author name)";
+    Author = dict.TryGetValue("Author", out var author) ? author : "(your name)";
   }
 }

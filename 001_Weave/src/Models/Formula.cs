@@ -100,6 +100,7 @@ public partial class Formula : BaseDocument
 				var converted = parameters[i] switch
 				{
 					ScriptVariable => document?.GetVariable(parameters[i].Type, link.Values[i]),
+					_ when parameters[i].Type == typeof(Guid) => Guid.Parse(link.Values[i]),
 					_ => Convert.ChangeType(link.Values[i], parameters[i].Type, CultureInfo.InvariantCulture)
 				};
 				_script.SetValue(name, converted);
@@ -166,7 +167,7 @@ public partial class Formula : BaseDocument
 		Description = dict?.TryGetValue("Description", out var desc)??false ? desc : "";
 
 		var parameters = new List<ScriptParameter>();
-		var parsed = dict?.Where(x => x.Key.StartsWith("Parameter")).OrderBy(x => x.Key).ToArray() ?? [];
+		var parsed = dict?.Where(x => x.Key.StartsWith("Parameter")).OrderBy(x => x.Key.Length).ThenBy(x => x.Key).ToArray() ?? [];
 		var i = 0;
 		foreach(var parameter in parsed)
 		{

@@ -87,7 +87,7 @@ public class HtmlProfile : PublishingProfile<HtmlProfileProperties>
     if (dir != null)
     {
       // Run the process
-      var process = new Process
+      using var process = new Process
       {
         StartInfo = new ProcessStartInfo
         {

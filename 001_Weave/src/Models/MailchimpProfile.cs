@@ -68,7 +68,7 @@ public class MailchimpProfile : PublishingProfile<MailchimpProfileProperties>
       var list = lists.FirstOrDefault(x => string.Equals(x.Name, Properties.Audience));
       if (list == null)
       {
-        return "$Unknown List: " + Properties.Audience;
+        return "Unknown List: " + Properties.Audience;
       }
 
       // Find the segment

@@ -53,7 +53,7 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
 
     // Build the Pandoc parameters
     await report("Executing external program", 2, 3);
-    var markdownfilename = Path.ChangeExtension(Path.GetTempFileName(), ".md");
+    var markdownfilename = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), ".md");
     await System.IO.File.WriteAllTextAsync(markdownfilename, text);
     parameters["-i"] = "\"" + markdownfilename + "\"";
     var pandocParams = string.Join(" ", parameters.Select(p => p.Key + (p.Key.StartsWith("--") ? "=" : " ") + p.Value));
@@ -62,17 +62,18 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
     var result = await RunProcessAsync(Properties.CommandLine, pandocParams);
     await report("Cleaning up", 3, 3);
 
+    // Delete the temporary markdown file
+    System.IO.File.Delete(markdownfilename);
+
     // No result means that it worked
     if (string.IsNullOrWhiteSpace(result))
     {
-      // Delete the temporary markdown file
-      System.IO.File.Delete(markdownfilename);
       // Open the folder
       var dir = (await outputfile.GetParentAsync())?.TryGetLocalPath();
       if (dir != null)
       {
         // Run the process
-        var process = new Process
+        using var process = new Process
         {
           StartInfo = new ProcessStartInfo
           {
@@ -131,7 +132,7 @@ public class PandocProfile : PublishingProfile<PandocProfileProperties>
     var outputBuilder = new StringBuilder();
     var errorBuilder = new StringBuilder();
 
-    var process = new Process
+    using var process = new Process
     {
       StartInfo = new ProcessStartInfo
       {

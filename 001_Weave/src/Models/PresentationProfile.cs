@@ -47,7 +47,7 @@ public class PresentationProfile : PublishingProfile<PresentationProfileProperti
 			await report?.Invoke("Generating Content", 4, 4);
 			ppt.Generate(context);
 			
-			Process p = new Process();
+			using Process p = new Process();
 			p.StartInfo = new ProcessStartInfo()
 			{
 				FileName = Path.GetDirectoryName(outputfilename), UseShellExecute = true

@@ -92,7 +92,7 @@ public abstract partial class PublishingProfile<TProperties> : BaseDocument, IPu
 
 		if (filename.Contains("{auto}", StringComparison.InvariantCultureIgnoreCase))
 		{
-			filename = filename.Replace("{auto}", Path.GetFileNameWithoutExtension(document.FullFileName));
+			filename = filename.Replace("{auto}", Path.GetFileNameWithoutExtension(document.FullFileName), StringComparison.InvariantCultureIgnoreCase);
 			filename = Path.ChangeExtension(filename,type.Patterns?.FirstOrDefault()?.Replace("*.", "") ?? "");
 			var outfile = await folderToOpen.GetFileAsync(filename);
 			outfile ??= await folderToOpen.CreateFileAsync(filename);

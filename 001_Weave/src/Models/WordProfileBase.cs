@@ -35,7 +35,8 @@ public abstract class WordProfileBase<TProperties> : PublishingProfile<TProperti
     }
 
     protected static async Task OpenParentFolderAsync(IStorageFile? outputfile) {
-        var outputFolder = (await outputfile?.GetParentAsync()!)?.TryGetLocalPath();
+        if (outputfile == null) return;
+        var outputFolder = (await outputfile.GetParentAsync())?.TryGetLocalPath();
         if (outputFolder == null) return;
 
         var startInfo = new System.Diagnostics.ProcessStartInfo {

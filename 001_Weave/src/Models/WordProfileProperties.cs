@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Weave.Models;
@@ -28,12 +29,12 @@ public partial class WordProfileProperties : WordProfilePropertiesBase {
         dict["TemplateFile"] = TemplateFile!;
         dict["PageSize"] = $"{PageSize}";
         dict["Orientation"] = $"{Orientation}";
-        dict["TopMargin"] = $"{TopMargin:F2}";
-        dict["BottomMargin"] = $"{BottomMargin:F2}";
-        dict["LeftMargin"] = $"{LeftMargin:F2}";
-        dict["RightMargin"] = $"{RightMargin:F2}";
-        dict["Header"] = $"{Header:F2}";
-        dict["Footer"] = $"{Footer:F2}";
+        dict["TopMargin"] = FormattableString.Invariant($"{TopMargin:F2}");
+        dict["BottomMargin"] = FormattableString.Invariant($"{BottomMargin:F2}");
+        dict["LeftMargin"] = FormattableString.Invariant($"{LeftMargin:F2}");
+        dict["RightMargin"] = FormattableString.Invariant($"{RightMargin:F2}");
+        dict["Header"] = FormattableString.Invariant($"{Header:F2}");
+        dict["Footer"] = FormattableString.Invariant($"{Footer:F2}");
     }
 
     protected override void DoDeserialize(Dictionary<string, string> dict) {
@@ -43,12 +44,12 @@ public partial class WordProfileProperties : WordProfilePropertiesBase {
         TemplateFile = dict.TryGetValue("TemplateFile", out var templateFile) ? templateFile : "{default}";
         PageSize = Enum.TryParse<WordDocumentPageSize>(dict.GetValueOrDefault("PageSize", nameof(WordDocumentPageSize.A4)), out var pageSize) ? pageSize : WordDocumentPageSize.A4;
         Orientation = Enum.TryParse<WordDocumentOrientation>(dict.GetValueOrDefault("Orientation", nameof(WordDocumentOrientation.Portrait)), out var orientation) ? orientation : default;
-        TopMargin = decimal.TryParse(dict.GetValueOrDefault("TopMargin", "2.54"), out var topMargin) ? topMargin : 2.54m;
-        BottomMargin = decimal.TryParse(dict.GetValueOrDefault("BottomMargin", "2.54"), out var bottomMargin) ? bottomMargin : 2.54m;
-        LeftMargin = decimal.TryParse(dict.GetValueOrDefault("LeftMargin", "2.54"), out var leftMargin) ? leftMargin : 2.54m;
-        RightMargin = decimal.TryParse(dict.GetValueOrDefault("RightMargin", "2.54"), out var rightMargin) ? rightMargin : 2.54m;
-        Header = decimal.TryParse(dict.GetValueOrDefault("Header", "1.27"), out var header) ? header : 1.27m;
-        Footer = decimal.TryParse(dict.GetValueOrDefault("Footer", "1.27"), out var footer) ? footer : 1.27m;
+        TopMargin = decimal.TryParse(dict.GetValueOrDefault("TopMargin", "2.54"), NumberStyles.Float, CultureInfo.InvariantCulture, out var topMargin) ? topMargin : 2.54m;
+        BottomMargin = decimal.TryParse(dict.GetValueOrDefault("BottomMargin", "2.54"), NumberStyles.Float, CultureInfo.InvariantCulture, out var bottomMargin) ? bottomMargin : 2.54m;
+        LeftMargin = decimal.TryParse(dict.GetValueOrDefault("LeftMargin", "2.54"), NumberStyles.Float, CultureInfo.InvariantCulture, out var leftMargin) ? leftMargin : 2.54m;
+        RightMargin = decimal.TryParse(dict.GetValueOrDefault("RightMargin", "2.54"), NumberStyles.Float, CultureInfo.InvariantCulture, out var rightMargin) ? rightMargin : 2.54m;
+        Header = decimal.TryParse(dict.GetValueOrDefault("Header", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var header) ? header : 1.27m;
+        Footer = decimal.TryParse(dict.GetValueOrDefault("Footer", "1.27"), NumberStyles.Float, CultureInfo.InvariantCulture, out var footer) ? footer : 1.27m;
     }
 
 }

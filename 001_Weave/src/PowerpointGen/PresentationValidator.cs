@@ -47,7 +47,7 @@ public static class PresentationValidator
         {
             if (ReferenceEquals(x, y)) return true;
             if (x is null || y is null) return false;
-            return StringComparer.OrdinalIgnoreCase.Equals(x.AbsoluteUri, y.AbsoluteUri);
+            return StringComparer.OrdinalIgnoreCase.Equals(x.ToString(), y.ToString());
         }
 
         public int GetHashCode(Uri? obj)

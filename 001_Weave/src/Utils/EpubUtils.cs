@@ -59,13 +59,13 @@ namespace Weave.Utils
                                                         .Build();
 
             var html = Markdig.Markdown.ToHtml(markdown, pipeline);
-            var (encodedTitle, xhtml) =  WrapXhtmlDocument(title, html, css);
+            var (_, xhtml) =  WrapXhtmlDocument(title, html, css);
 
             var builder = EpubCore.Fluent.EpubBookBuilder.Create();
 
             builder
                .WithUniqueIdentifier(Guid.NewGuid().ToString())
-               .WithTitle(encodedTitle)
+               .WithTitle(title)
                .AddAuthor(author);
             if (File.Exists(cover))
             {
@@ -76,7 +76,7 @@ namespace Weave.Utils
             foreach (var image in images)
                 builder.AddJpg(image.Key, image.Value);
 
-            builder.AddChapter(encodedTitle, xhtml);
+            builder.AddChapter(title, xhtml);
 
             using var stream = await outputFile.OpenWriteAsync();
             builder.Build(stream);

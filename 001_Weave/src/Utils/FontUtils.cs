@@ -32,9 +32,10 @@ public static class FontUtils
                 continue;
 
             // find every .ttf / .otf / .ttc under that folder (recursively)
-            var files = Directory.EnumerateFiles(expanded, "*.ttf", SearchOption.AllDirectories)
-                      .Concat(Directory.EnumerateFiles(expanded, "*.otf", SearchOption.AllDirectories))
-                      .Concat(Directory.EnumerateFiles(expanded, "*.ttc", SearchOption.AllDirectories));
+            var options = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 };
+            var files = Directory.EnumerateFiles(expanded, "*.ttf", options)
+                      .Concat(Directory.EnumerateFiles(expanded, "*.otf", options))
+                      .Concat(Directory.EnumerateFiles(expanded, "*.ttc", options));
 
             foreach (var file in files)
             {
@@ -105,9 +106,9 @@ public static class FontUtils
 
         double hMax = Measure(size, styleFlags);
 
-        while (size >= minFontSize & hMax > adjustedHeight)
+        while (size > minFontSize & hMax > adjustedHeight)
         {
-            size--;
+            size = Math.Max(minFontSize, size - 1);
             hMax = Measure(size, styleFlags);
         }
 

@@ -260,26 +260,25 @@ public static class ImageUtils
         for (var i = 0; i < paths.Length; i++)
         {
             var path = paths[i];
-            if (imagePaths[path] > 0.01)
-                holdMs = imagePaths[path];
+            var imageHoldMs = imagePaths[path] > 0.01 ? imagePaths[path] : holdMs;
 
             var frameStream = new MemoryStream();
             using (var fs = File.OpenRead(path))
                 PadWithBlurToSize(fs, frameStream, width, height, 28, SKEncodedImageFormat.Jpeg, 92);
             var tmpFile = Path.ChangeExtension(outputFile, i + ".jpg");
-            File.WriteAllBytes(tmpFile, frameStream.GetBuffer());
+            File.WriteAllBytes(tmpFile, frameStream.ToArray());
             frameStream.Position = 0;
             streams.Add(frameStream);
             filters.Add($"[{i}:v]" +
                         FormattableString.Invariant($"fade=t=in:st=0:d={(xfadeMs * 0.5 / 1000.0):F3},") +
-                        FormattableString.Invariant($"fade=t=out:st={((holdMs - (xfadeMs * 0.5)) / 1000.0):F3}:d={(xfadeMs * 0.5 / 1000.0):F3}") +
+                        FormattableString.Invariant($"fade=t=out:st={((imageHoldMs - (xfadeMs * 0.5)) / 1000.0):F3}:d={(xfadeMs * 0.5 / 1000.0):F3}") +
                         $"[v{i}];");
             concatLabels.Add($"[v{i}]");
 
             Action<FFMpegArgumentOptions> inputOptions = opt => opt
                 .WithCustomArgument("-loop 1")
                 .WithFramerate(25)
-                .WithCustomArgument(FormattableString.Invariant($"-t {(holdMs / 1000.0):F3}"));
+                .WithCustomArgument(FormattableString.Invariant($"-t {(imageHoldMs / 1000.0):F3}"));
             args = args == null
                 ? FFMpegArguments.FromFileInput(tmpFile, true, inputOptions)
                 : args.AddFileInput(tmpFile, true, inputOptions);

@@ -122,7 +122,7 @@ public static class MarkdownPreviewAnchors {
                     insideFence = true;
                     fenceMarker = marker;
                 }
-                else if (marker[0] == fenceMarker[0]) {
+                else if (marker[0] == fenceMarker[0] && marker.Length >= fenceMarker.Length && trimmed.TrimEnd() == marker) {
                     insideFence = false;
                     fenceMarker = string.Empty;
                 }

@@ -85,7 +85,7 @@ public static class MarkdownUtils {
                 using var reader = new StreamReader(s);
                 var content = await reader.ReadToEndAsync();
 
-                var subDirectory = Path.GetDirectoryName(innerRaw) ?? baseDir;
+                var subDirectory = Path.GetDirectoryName(innerRaw) is { Length: > 0 } directory ? directory : baseDir;
                 var processed = await Process(viewModel, content, subDirectory, retainHeader, inlineImages, inlineTextFiles, visited, depth + 1, maxDepth);
 
                 visited.Remove(canon);

@@ -156,7 +156,7 @@ public sealed partial class SlideRenderer
 
     private async Task<byte[]> RenderJpeg(SlideInstance slide, SlideDefinition slideDef)
     {
-        var canvas = new Image<Rgba32>(_geometry.Width, _geometry.Height);
+        using var canvas = new Image<Rgba32>(_geometry.Width, _geometry.Height);
         RenderBackground(canvas, slide, slideDef);
 
         foreach (var inst in slide.Blocks)
@@ -203,7 +203,8 @@ public sealed partial class SlideRenderer
                 bg = new Image<Rgba32>(_geometry.Width, _geometry.Height);
 
             using (bg)
-                canvas.Mutate(ctx => ctx.DrawImage(bg.Clone(c => c.Resize(_geometry.Width, _geometry.Height)), new Point(0, 0), 1f));
+            using (var resized = bg.Clone(c => c.Resize(_geometry.Width, _geometry.Height)))
+                canvas.Mutate(ctx => ctx.DrawImage(resized, new Point(0, 0), 1f));
         }
         else
         {
@@ -261,6 +262,7 @@ public sealed partial class SlideRenderer
 
             if (stream is not null)
             {
+                await using var source = stream;
                 using var withBorder = new MemoryStream();
                 if (FileUtils.LooksLikeImageFile(filename))
                 {

@@ -492,7 +492,7 @@ public partial class MainViewModel
                 }
                 catch (Exception ex)
                 {
-                    return new { success = false, applied = true, error = $"Write failed: {ex.Message}" };
+                    return new { success = false, applied = false, error = $"Write failed: {ex.Message}" };
                 }
 
                 return new { success = true, applied = true, edits = edits.Count };

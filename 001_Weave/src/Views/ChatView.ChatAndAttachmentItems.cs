@@ -39,7 +39,7 @@ public partial class ChatView : UserControl
             FontSize = 12
         };
         Grid.SetColumn(renameBox, 0);
-        renameBox.Bind(TextBox.TextProperty, new Binding("Title") { Mode = BindingMode.TwoWay });
+        renameBox.Bind(TextBox.TextProperty, new Binding("Title") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit });
         renameBox.Bind(IsVisibleProperty, new Binding("IsRenaming"));
         renameBox.Bind(TagProperty, new Binding());
         renameBox.PropertyChanged += RenameTextBox_PropertyChanged;

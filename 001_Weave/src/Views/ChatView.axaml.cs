@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -113,6 +114,12 @@ public partial class ChatView : UserControl
 
     private void OnTurnPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // A reset of the turns carries no old items, so a cleared turn is let go the next time it changes.
+        if (sender is ChatTurn turn && _wiredVm?.Turns.Contains(turn) != true)
+        {
+            turn.PropertyChanged -= OnTurnPropertyChanged;
+            return;
+        }
         if (e.PropertyName == nameof(ChatTurn.Content))
             RequestScrollToEnd();
     }
@@ -218,11 +225,13 @@ public partial class ChatView : UserControl
         if (e.Key == Key.Enter)
         {
             e.Handled = true;
+            BindingOperations.GetBindingExpressionBase(tb, TextBox.TextProperty)?.UpdateSource();
             CommitRenameFor(tb.Tag);
         }
         else if (e.Key == Key.Escape)
         {
             e.Handled = true;
+            BindingOperations.GetBindingExpressionBase(tb, TextBox.TextProperty)?.UpdateTarget();
             switch (tb.Tag)
             {
                 case ChatHistoryEntry entry:
@@ -244,7 +253,9 @@ public partial class ChatView : UserControl
             RuleSet rs => rs.IsRenaming,
             _ => false
         };
-        if (isRenaming) CommitRenameFor(tb.Tag);
+        if (!isRenaming) return;
+        BindingOperations.GetBindingExpressionBase(tb, TextBox.TextProperty)?.UpdateSource();
+        CommitRenameFor(tb.Tag);
     }
 
     // Shared dispatch for rename commit — keyed off whichever tag is

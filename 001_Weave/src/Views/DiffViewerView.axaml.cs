@@ -22,6 +22,7 @@ public partial class DiffViewerView : UserControl
     {
         if (this.DataContext is not DiffViewerViewModel viewModel)
             return;
+        AttachedToVisualTree -= this.OnAttachedToVisualTree;
 
         if (this.LeftEditor is { } leftEditor)
         {

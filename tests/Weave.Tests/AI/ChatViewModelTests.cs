@@ -129,6 +129,10 @@ public class ChatViewModelTests
         window.KeyTextInput("Garden plans");
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         WaitFor(() => File.ReadAllText(file).Contains("\"Garden plans\""));
+        chat.BeginRenameCommand.Execute(entry);
+        window.KeyTextInput("Oops");
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal("Garden plans", entry.Title);
 
         var delete = Find<Button>(list, x => x.DataContext == entry);
         delete.Command!.Execute(delete.CommandParameter);

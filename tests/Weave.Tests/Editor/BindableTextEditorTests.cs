@@ -57,14 +57,15 @@ public class BindableTextEditorTests
         editor.LinkHandlers.Add(new AnchorTokenLinkHandler
         {
             Background = Brushes.LightGreen,
-            Click = new AsyncRelayCommand<LinkClickArguments<AnchorLink>>(args =>
+            Click = new AsyncRelayCommand<LinkClickArguments<AnchorLink>>(async args =>
             {
+                await Task.Yield();
                 args!.Link.Label = "Start";
                 args.Result = true;
-                return Task.CompletedTask;
             })
         });
-        var (window, _) = Show(editor);
+        var (window, textEditor) = Show(editor);
+        textEditor.CaretOffset = textEditor.Text.Length;
         Dispatcher.UIThread.RunJobs();
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
 
@@ -74,6 +75,25 @@ public class BindableTextEditorTests
         window.MouseUp(centre, MouseButton.Left);
 
         WaitFor(() => doc.Text == "See [Start](#intro).");
+        Assert.Equal(textEditor.Text.Length, textEditor.CaretOffset);
+    }
+
+    [AvaloniaFact]
+    public void Links_typed_in_two_distant_places_at_once_both_become_chips_and_a_tokenizer_attached_again_still_tokenises()
+    {
+        var doc = new BindableText { Text = "Top\n" + string.Concat(Enumerable.Repeat("A line of plain words.\n", 30)) + "End" };
+        var (window, textEditor) = Show(new BindableTextEditor { Document = doc });
+        textEditor.Document.Insert(textEditor.Text.Length, " [b](#b)");
+        textEditor.Document.Insert(0, "[a](#a) ");
+        WaitFor(() => doc.Text.StartsWith("[a](#a) Top") && doc.Text.EndsWith("End [b](#b)") && !textEditor.Text.Contains('['));
+
+        var document = new TextDocument();
+        var tokenizer = new LiveTokenizer(document, new LinkTokenStore(document));
+        tokenizer.Attach(new BindableTextEditor());
+        tokenizer.Attach(new BindableTextEditor());
+        document.Insert(0, "[a](#a)");
+        WaitFor(() => document.TextLength == 1);
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -123,7 +143,7 @@ public class BindableTextEditorTests
     {
         using var folder = new TempFolder();
         File.WriteAllText(folder.File("index.aff"), "SET UTF-8\nTRY esianrtolcdugmphbyfvkwz\n");
-        File.WriteAllText(folder.File("index.dic"), "2\nhello\nworld\n");
+        File.WriteAllText(folder.File("index.dic"), "3\nhello\nworld\nParis\n");
         var doc = new BindableText { Text = "hello wrold Weavr" };
         var editor = new BindableTextEditor { Document = doc, SpellingActive = true, DictionaryPath = folder.Path };
         var (window, textEditor) = Show(editor);
@@ -137,6 +157,8 @@ public class BindableTextEditorTests
         RightClick(window, textEditor, "Weavr").Single(i => "Add to dictionary".Equals(i.Header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal(["Weavr"], File.ReadAllLines(folder.File("user.dic")));
         Assert.True(new SpellEngine(folder.Path).IsCorrect("weavr"));
+        var engine = new SpellEngine(folder.Path);
+        Assert.Equal((true, false), (engine.IsCorrect("Paris"), engine.IsCorrect("paris")));
         Assert.Equal(["Cut", "Copy", "Paste"], RightClick(window, textEditor, "Weavr").Select(i => (string)i.Header!));
 
         doc.Set(text: " helo");

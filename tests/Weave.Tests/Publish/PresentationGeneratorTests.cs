@@ -58,6 +58,8 @@ public class PresentationGeneratorTests
 
         new PresentationGenerator { Template = template, Slides = slides, Path = path }.Generate(null!);
 
+        Assert.True(new PresentationValidator.CaseInsensitiveUriEqualityComparer().Equals(
+            new Uri("/ppt/slides/slide1.xml", UriKind.Relative), new Uri("/PPT/Slides/slide1.xml", UriKind.Relative)));
         using var document = PresentationDocument.Open(path, false);
         Assert.Empty(new OpenXmlValidator().Validate(document, TestContext.Current.CancellationToken));
         var presentation = document.PresentationPart!;

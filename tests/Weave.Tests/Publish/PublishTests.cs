@@ -1,7 +1,9 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -75,7 +77,7 @@ public class PublishTests
     [AvaloniaFact]
     public async Task Html_export_writes_the_page_with_the_theme_inlined_image_and_rendered_slide()
     {
-        var (result, output) = await Publish<HtmlProfile>("page", p => p.Properties.IncludeSlides = true);
+        var (result, output) = await Publish<HtmlProfile>("page", p => (p.Properties.IncludeSlides, p.Properties.OutputFile) = (true, "{Auto}.html"));
 
         Assert.Equal("Successfully Created HTML File", result);
         var html = await System.IO.File.ReadAllTextAsync(output + ".html");
@@ -125,9 +127,11 @@ public class PublishTests
     [AvaloniaFact]
     public async Task Word_from_css_writes_the_document_with_its_image_and_page_numbers()
     {
-        var docs = ProgramTests.Registered().Settings.Documents!.Path;
+        var settings = ProgramTests.Registered().Settings;
+        var docs = settings.Documents!.Path;
         await System.IO.File.WriteAllTextAsync(Path.Combine(docs, "shape.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\"/>");
-        var (result, output) = await Publish<CssWordProfile>("css", p => p.Properties.ShowPageNumber = true, $$"""
+        await System.IO.File.WriteAllTextAsync(Path.Combine(settings.Themes!.Path, "Hover.css"), ViewModelBase.Theme.Css.Text + "\na:hover { color: #00FF00 }");
+        var (result, output) = await Publish<CssWordProfile>("css", p => (p.Properties.ShowPageNumber, p.Properties.CssFile) = (true, "Hover.css"), $$"""
 
 
             <style>p { color: red }</style>
@@ -158,6 +162,7 @@ public class PublishTests
         Assert.Equal(40 * 9525, block.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().Single().Cx!.Value);
         Assert.NotEqual(LineSpacingRuleValues.Exact, block.ParagraphProperties!.SpacingBetweenLines!.LineRule!.Value);
         Assert.Contains("Page", word.MainDocumentPart.FooterParts.Single().Footer.InnerText);
+        Assert.DoesNotContain(body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Color>(), c => c.Val == "00FF00");
         Assert.Empty(new OpenXmlValidator().Validate(word, TestContext.Current.CancellationToken));
     }
 
@@ -208,12 +213,18 @@ public class PublishTests
         Assert.Contains("Line one<br />line two.", html);
         Assert.Contains("<li>first item", html);
         Assert.Contains("src=\"data:image/jpeg;base64,", html);
+
+        var marker = Guid.NewGuid().ToString();
+        var (failed, _) = await Publish<PandocProfile>("pandoc", p =>
+            (p.Properties.CommandLine, p.Properties.OutputFile, p.Properties.Parameters) = ("/usr/bin/pandoc", "{auto}.html", "--from=nosuchformat"), marker);
+        Assert.Contains("Process exited with code", failed);
+        Assert.DoesNotContain(Directory.EnumerateFiles(Path.GetTempPath(), "*.md"), f => System.IO.File.ReadAllText(f).Contains(marker));
     }
 
     [AvaloniaFact]
     public async Task Epub_export_builds_a_book_with_the_image_and_the_rendered_slide()
     {
-        var (result, output) = await Publish<EpubProfile>("book", p => (p.Properties.IncludeSlides, p.Properties.Author) = (true, "Ann Author"));
+        var (result, output) = await Publish<EpubProfile>("Fish & Chips", p => (p.Properties.IncludeSlides, p.Properties.Author) = (true, "Ann Author"));
 
         Assert.Equal("Successfully Created Epub file", result);
         using var zip = ZipFile.OpenRead(output + ".epub");
@@ -224,6 +235,7 @@ public class PublishTests
         Assert.Equal(2, zip.Entries.Count(e => e.Name.EndsWith(".jpg")));
         var package = new StreamReader(zip.Entries.Single(e => e.Name.EndsWith(".opf")).Open()).ReadToEnd();
         Assert.Contains("Ann Author", package);
+        Assert.Contains(">Fish &amp; Chips</", package);
         var pic = Assert.Single(zip.Entries, e => e.Name.EndsWith(".jpg") && Image.Load(e.Open()).Width == 40);
         Assert.Contains($"href=\"{pic.Name}\"", package);
         Assert.Contains($"src=\"{pic.Name}\"", chapter);
@@ -253,6 +265,8 @@ public class PublishTests
         Assert.Contains("src=\"data:image/jpeg;base64,", html);
         Assert.DoesNotContain("<br", html);
         Assert.DoesNotContain("Slide body", html);
+        var (unknown, _) = await Publish<MailchimpProfile>("mail", p => (p.Properties.ApiKey, p.Properties.Audience) = (StandInServer.MailchimpApiKey, "Nobody"));
+        Assert.Equal("Unknown List: Nobody", unknown);
     }
 
     [AvaloniaFact]
@@ -291,6 +305,19 @@ public class PublishTests
             foreach (var p in properties.GetType().GetProperties())
                 Assert.Equal(p.GetValue(properties), p.GetValue(loaded.Properties));
         }
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var (css, word) = (new CssWordProfileProperties(), new WordProfileProperties());
+            css.Deserialize([]);
+            word.Deserialize(new() { ["TopMargin"] = "3.25" });
+            var saved = new Dictionary<string, string>();
+            word.Serialize(saved);
+            Assert.Equal((1.27m, 3.25m, "3.25"), (css.TopMargin, word.TopMargin, saved["TopMargin"]));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [AvaloniaFact]
@@ -314,6 +341,7 @@ public class PublishTests
         var title = await ProgramTests.Run(renderer.RenderToDataUri("::: slide\n{title=Welcome to this rather long bold heading of the talk}\n:::"));
         var rows = Ink(Image.Load<Rgba32>(Convert.FromBase64String(title[0].Split(',')[1]))).Select(p => p.Y).ToArray();
         Assert.True(rows.Min() > 3 && rows.Max() < 54, $"{rows.Min()}..{rows.Max()}");
+        Assert.Equal(6f, FontUtils.FitTextToImage(100, 20, new FontSpec { SizePt = 12 }, string.Join(" ", Enumerable.Repeat("word", 200)), new Avalonia.Thickness(0)));
     }
 
     [Fact]
@@ -325,5 +353,9 @@ public class PublishTests
         Assert.Contains("<code>listed", markup);
         Assert.Contains("<li>point</li>", markup);
         Assert.Contains("inner", markup);
+
+        var image = GutenbergPipeline.Render("![pic](https://example.com/a.png?w=1&h=2)\n").Blocks.Single();
+        Assert.Equal("https://example.com/a.png?w=1&h=2", JsonSerializer.SerializeToNode(image.Attrs)!["src"]!.ToString());
+        Assert.Contains("src=\"https://example.com/a.png?w=1&amp;h=2\"", image.InnerHtml);
     }
 }

@@ -171,6 +171,34 @@ public class ProgramTests
     }
 
     [AvaloniaFact]
+    public async Task A_saved_formula_takes_ten_or_more_values_in_order_and_a_Guid_constant()
+    {
+        var vm = Registered();
+        var formula = new Dictionary<string, string>
+        {
+            ["Code"] = "public class Module { public Weave.Models.MarkdownDocument Document { get; set; } public object? Context { get; set; } "
+                + string.Concat(Enumerable.Range(0, 10).Select(i => $"public int P{i} {{ get; set; }} "))
+                + "public System.Guid Id { get; set; } public async System.Threading.Tasks.Task<string> Execute() => $\"{P2} {P9} {Id:N}\"; }"
+        };
+        for (var i = 0; i < 10; i++)
+            formula[$"Parameter{i}"] = $"ScriptConstant|P{i}|Int32";
+        formula["Parameter10"] = "ScriptConstant|Id|Guid";
+        File.WriteAllText(Path.Combine(vm.Settings.Formulae!.Path, "Many.json"), JsonConvert.SerializeObject(formula));
+        vm.ResetFormulae();
+
+        var doc = new MarkdownDocument { ViewModel = vm };
+        doc.SetMarkdown("[formula name=\"Many\" values=\"0,1,2,3,4,5,6,7,8,9,0f8fad5b-d9cb-469f-a165-70867728950e\"]");
+        Assert.Equal("2 9 0f8fad5bd9cb469fa16570867728950e", (await Run(doc.Compile())).Trim());
+    }
+
+    [Fact]
+    public void Preview_line_anchors_stay_out_of_a_fenced_block_that_holds_a_shorter_fence_or_a_fence_with_an_info_string()
+    {
+        var marked = MarkdownPreviewAnchors.AddSourceLineMarkers("````\n```\n\ncode\n````\n\n```\n```cs\n\nmore\n```\n\nAfter");
+        Assert.Equal([1, 7, 13], System.Text.RegularExpressions.Regex.Matches(marked, @"weave-source-line:(\d+)").Select(m => int.Parse(m.Groups[1].Value)));
+    }
+
+    [AvaloniaFact]
     public async Task Compile_for_the_preview_renders_each_slide_to_an_image_while_the_UI_thread_stays_free()
     {
         var vm = Registered();

@@ -110,4 +110,18 @@ public class ShellTests
         Assert.False(coordinator.IsEntitledTo(Entitlement.Subscribed));
         Assert.NotNull(coordinator.Current.LastError);
     }
+
+    [AvaloniaFact]
+    public void The_diff_view_sets_up_its_editors_once_however_often_it_is_shown()
+    {
+        var view = new Weave.Views.DiffViewerView { DataContext = new DiffViewerViewModel("same\nold [a](#a)", "same\nnew [a](#a)", "left", "right") };
+        var window = new Window { Content = view };
+        window.Show();
+        var editor = view.FindControl<BindableTextEditor>("LeftEditor")!;
+        var handlers = editor.LinkHandlers.Count;
+        window.Content = null;
+        window.Content = view;
+        Assert.Equal(handlers, editor.LinkHandlers.Count);
+        window.Close();
+    }
 }
