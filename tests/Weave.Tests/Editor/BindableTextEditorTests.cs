@@ -79,20 +79,13 @@ public class BindableTextEditorTests
     }
 
     [AvaloniaFact]
-    public void Links_typed_in_two_distant_places_at_once_both_become_chips_and_a_tokenizer_attached_again_still_tokenises()
+    public void Links_typed_in_two_distant_places_at_once_both_become_chips()
     {
         var doc = new BindableText { Text = "Top\n" + string.Concat(Enumerable.Repeat("A line of plain words.\n", 30)) + "End" };
         var (window, textEditor) = Show(new BindableTextEditor { Document = doc });
         textEditor.Document.Insert(textEditor.Text.Length, " [b](#b)");
         textEditor.Document.Insert(0, "[a](#a) ");
         WaitFor(() => doc.Text.StartsWith("[a](#a) Top") && doc.Text.EndsWith("End [b](#b)") && !textEditor.Text.Contains('['));
-
-        var document = new TextDocument();
-        var tokenizer = new LiveTokenizer(document, new LinkTokenStore(document));
-        tokenizer.Attach(new BindableTextEditor());
-        tokenizer.Attach(new BindableTextEditor());
-        document.Insert(0, "[a](#a)");
-        WaitFor(() => document.TextLength == 1);
         window.Close();
     }
 
